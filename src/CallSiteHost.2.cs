@@ -1,0 +1,278 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using Microsoft.CSharp.RuntimeBinder;
+
+internal sealed partial class CallSiteHost
+{
+    /// <summary>
+    /// Keyed by member name; entries are added on first use and never removed.
+    /// </summary>
+    private static readonly Dictionary<string, CallSite<Func<CallSite, object, object>>> lateBoundReaders =
+        new Dictionary<string, CallSite<Func<CallSite, object, object>>>();
+
+    private static CallSite<ValueProducer<CallSite, Type, object, string, string, object>> lookupByPathSite;
+    private static CallSite<Func<CallSite, Type, object, object, object, string, object>> activeContextSite;
+    private static CallSite<Func<CallSite, Type, object, object, string, string, object>> candidateContextSite;
+
+    /// <summary>
+    /// Returns null for a blank path, when nothing matches, or when any COM step fails; callers
+    /// cannot tell these cases apart.
+    /// </summary>
+    internal static object FindByPath(string path)
+    {
+        if (string.IsNullOrWhiteSpace(path))
+        {
+            return null;
+        }
+        string normalized = PathResolver.NormalizePath(path);
+        try
+        {
+            object app = GetActiveOfficeObject();
+            if (app != null)
+            {
+                string foundName = null;
+                // The active instance is tried first; only if it yields nothing readable are all
+                // running instances scanned.
+                object document = InvokeLookupByPath(app, normalized, ref foundName);
+                if (document != null)
+                {
+                    try
+                    {
+                        return ReadLateBoundMember(document, RuntimeProbe.zc(720600478));
+                    }
+                    catch
+                    {
+                    }
+                }
+            }
+            // Every level has its own catch so one broken instance or item is skipped without
+            // ending the scan.
+            foreach (Tuple<object, string> entry in GetRunningObjects())
+            {
+                try
+                {
+                    object owner = entry.Item1;
+                    IEnumerable items = (dynamic)ReadLateBoundMember(owner, RuntimeProbe.zc(720574476));
+                    foreach (object item in items)
+                    {
+                        try
+                        {
+                            string fullName = null;
+                            try
+                            {
+                                fullName = ReadLateBoundMember(item, RuntimeProbe.zc(720600310)) as string;
+                            }
+                            catch
+                            {
+                            }
+                            // Items with no readable name cannot be compared and are skipped.
+                            if (string.IsNullOrEmpty(fullName))
+                            {
+                                continue;
+                            }
+                            // An exact normalized match or a same-file-name match both count, so a
+                            // file opened from a different folder with the same name can also be
+                            // returned; the first such item wins.
+                            if (PathResolver.NormalizePath(fullName) == normalized || PathResolver.HaveSameFileName(fullName, normalized))
+                            {
+                                try
+                                {
+                                    return ReadLateBoundMember(item, RuntimeProbe.zc(720600478));
+                                }
+                                catch
+                                {
+                                }
+                            }
+                        }
+                        catch
+                        {
+                        }
+                    }
+                }
+                catch
+                {
+                }
+            }
+        }
+        catch
+        {
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// Falls back from the active instance to a scan of running instances; returns null only when
+    /// no candidate yields a context or an outer failure occurs.
+    /// </summary>
+    internal static HostContext ResolveHostContext(bool preferForeground)
+    {
+        try
+        {
+            try
+            {
+                object app = GetActiveOfficeObject();
+                if (app != null)
+                {
+                    object context = InvokeActiveContext(app, RuntimeProbe.zc(720520352));
+                    if (context != null)
+                    {
+                        return (dynamic)context;
+                    }
+                }
+            }
+            catch
+            {
+            }
+            // Stays zero when foreground matching is off or the call fails, and a zero handle
+            // never matches below.
+            IntPtr foreground = IntPtr.Zero;
+            if (preferForeground)
+            {
+                try
+                {
+                    foreground = GetForegroundWindow();
+                }
+                catch
+                {
+                }
+            }
+            HostContext first = null;
+            HostContext foregroundMatch = null;
+            foreach (Tuple<object, string> entry in GetRunningObjects())
+            {
+                try
+                {
+                    object candidate = entry.Item1;
+                    string label = entry.Item2;
+                    int handle = 0;
+                    try
+                    {
+                        // A missing or unreadable handle leaves it at zero, which excludes this
+                        // candidate from foreground matching but still lets it be the first
+                        // fallback.
+                        handle = (int)(dynamic)ReadLateBoundMember(candidate, RuntimeProbe.zc(720586298));
+                    }
+                    catch
+                    {
+                    }
+                    IntPtr window = handle != 0 ? new IntPtr(handle) : IntPtr.Zero;
+                    object member = null;
+                    string memberName = null;
+                    try
+                    {
+                        member = ReadLateBoundMember(candidate, RuntimeProbe.zc(720520527));
+                        memberName = (member == null ? null : ReadLateBoundMember(member, RuntimeProbe.zc(720587885))) as string;
+                    }
+                    catch
+                    {
+                    }
+                    // The member and its name may both be null here if reading them failed; the
+                    // candidate is still offered for a context.
+                    object context = InvokeCandidateContext(candidate, member, memberName, label);
+                    if (context == null)
+                    {
+                        continue;
+                    }
+                    // The first candidate yielding a context is kept so there is a result even
+                    // when no window is in front.
+                    if (first == null)
+                    {
+                        first = (dynamic)context;
+                    }
+                    if (preferForeground && window != IntPtr.Zero && foreground == window)
+                    {
+                        foregroundMatch = (dynamic)context;
+                        // The scan stops at the first foreground match; without it, later
+                        // candidates would still be queried for nothing.
+                        break;
+                    }
+                }
+                catch
+                {
+                }
+            }
+            // With preferForeground false this is always the first context found.
+            return foregroundMatch ?? first;
+        }
+        catch (Exception)
+        {
+            return null;
+        }
+    }
+
+    private static object ReadLateBoundMember(object target, string memberName)
+    {
+        CallSite<Func<CallSite, object, object>> site;
+        lock (lateBoundReaders)
+        {
+            if (!lateBoundReaders.TryGetValue(memberName, out site))
+            {
+                // The binder is created once per member name and reused, so repeated reads of the
+                // same member skip rebinding; the cache is shared across threads, hence the lock.
+                site = CallSite<Func<CallSite, object, object>>.Create(Binder.GetMember(CSharpBinderFlags.None, memberName, typeof(CallSiteHost),
+                    new[] { CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null) }));
+                lateBoundReaders[memberName] = site;
+            }
+        }
+        // The site is invoked outside the lock, so only the cache lookup and insert are
+        // serialized, not the COM call itself.
+        return site.Target(site, target);
+    }
+
+    private static object InvokeLookupByPath(object app, string path, ref string foundName)
+    {
+        // The site is created lazily without a lock, so two threads may each build one; the last
+        // assignment wins and either site binds the same call.
+        if (lookupByPathSite == null)
+        {
+            // The last argument is passed by reference and flagged as out, so the callee can fill
+            // foundName.
+            lookupByPathSite = CallSite<ValueProducer<CallSite, Type, object, string, string, object>>.Create(Binder.InvokeMember(CSharpBinderFlags.None, RuntimeProbe.zc(720520326), null, typeof(CallSiteHost), new[]
+            {
+                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType | CSharpArgumentInfoFlags.IsStaticType, null),
+                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null),
+                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null),
+                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType | CSharpArgumentInfoFlags.IsOut, null)
+            }));
+        }
+        // typeof(CallSiteHost) is the static receiver, so the call binds to a static method on
+        // this class rather than on the COM object.
+        return lookupByPathSite.Target(lookupByPathSite, typeof(CallSiteHost), app, path, ref foundName);
+    }
+
+    private static object InvokeActiveContext(object app, string label)
+    {
+        if (activeContextSite == null)
+        {
+            activeContextSite = CallSite<Func<CallSite, Type, object, object, object, string, object>>.Create(Binder.InvokeMember(CSharpBinderFlags.None, RuntimeProbe.zc(720520347), null, typeof(CallSiteHost), new[]
+            {
+                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType | CSharpArgumentInfoFlags.IsStaticType, null),
+                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null),
+                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.Constant, null),
+                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.Constant, null),
+                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType | CSharpArgumentInfoFlags.Constant, null)
+            }));
+        }
+        // The two nulls are passed as constants, so overload resolution sees literal nulls rather
+        // than typed arguments.
+        return activeContextSite.Target(activeContextSite, typeof(CallSiteHost), app, null, null, label);
+    }
+
+    private static object InvokeCandidateContext(object candidate, object member, string memberName, string label)
+    {
+        if (candidateContextSite == null)
+        {
+            candidateContextSite = CallSite<Func<CallSite, Type, object, object, string, string, object>>.Create(Binder.InvokeMember(CSharpBinderFlags.None, RuntimeProbe.zc(720520428), null, typeof(CallSiteHost), new[]
+            {
+                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType | CSharpArgumentInfoFlags.IsStaticType, null),
+                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null),
+                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null),
+                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null),
+                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null)
+            }));
+        }
+        return candidateContextSite.Target(candidateContextSite, typeof(CallSiteHost), candidate, member, memberName, label);
+    }
+}

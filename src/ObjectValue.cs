@@ -1,0 +1,47 @@
+using System;
+
+/// <summary>
+/// Holds a reference to another DataValue under kind code 2.
+/// </summary>
+internal sealed class ObjectValue : OpaqueDataValue
+{
+    private DataValue value;
+
+    public ObjectValue() : base(2)
+    {
+    }
+
+    public DataValue GetValue()
+    {
+        return value;
+    }
+
+    public void SetValue(DataValue value)
+    {
+        this.value = value;
+    }
+
+    public override DataValue CopyFrom(DataValue dt)
+    {
+        bej(dt.iyo());
+        if (dt.bej() == 2)
+        {
+            // Only the reference is shared; the inner value is not duplicated.
+            SetValue(((ObjectValue)dt).GetValue());
+        }
+        else
+        {
+            throw new ArgumentOutOfRangeException();
+        }
+        return this;
+    }
+
+    public override DataValue __n06eefecff9551e6d1ec2d02a()
+    {
+        ObjectValue val = new ObjectValue();
+        // The clone points at the same inner value as the original.
+        val.SetValue(GetValue());
+        val.bej(iyo());
+        return val;
+    }
+}

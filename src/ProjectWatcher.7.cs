@@ -1,0 +1,229 @@
+using Microsoft.CSharp.RuntimeBinder;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Threading;
+
+internal sealed partial class ProjectWatcher
+{
+	private static class BinderSites
+	{
+		public static CallSite<Func<CallSite, object, dynamic>> GetKey;
+
+		public static CallSite<Func<CallSite, Dictionary<string, string>, object, object>> ContentLookup;
+
+		public static CallSite<Func<CallSite, Dictionary<string, DateTime>, object, object>> TimestampLookup;
+	}
+
+	private static class ConvertSites
+	{
+		public static CallSite<Func<CallSite, object, dynamic>> GetKey;
+
+		public static CallSite<Func<CallSite, object, dynamic>> GetKind;
+
+		public static CallSite<Action<CallSite, ProjectWatcher, object>> ProcessForm;
+
+		public static CallSite<Action<CallSite, ProjectWatcher, object, string, string>> ProcessModule;
+	}
+
+	/// <summary>
+	/// Removes the named entry from one object in the settings file; a missing file, missing object
+	/// or missing entry leaves the file untouched, and any parse or write error is swallowed.
+	/// </summary>
+	private void RemoveFromJson(string entryName)
+	{
+		try
+		{
+			string path = Path.Combine(backupRoot, RuntimeProbe.zc(720585540));
+			if (!File.Exists(path))
+			{
+				return;
+			}
+			JObject val = JObject.Parse(FileStore.ReadText(path));
+			if (val[RuntimeProbe.zc(720585389)] != null && val[RuntimeProbe.zc(720585389)][entryName] != null)
+			{
+				(val[RuntimeProbe.zc(720585389)] as JObject)?.Remove(entryName);
+				FileStore.SaveWithBackup(path, val.ToString(Formatting.Indented));
+			}
+		}
+		catch (Exception)
+		{
+		}
+	}
+
+	private void Store(object component, string source, string content)
+	{
+		// While a pause is active, edits are dropped rather than queued.
+		if (IsPauseActive())
+		{
+			return;
+		}
+		if (BinderSites.GetKey == null)
+		{
+			BinderSites.GetKey = CallSite<Func<CallSite, object, dynamic>>.Create(Binder.GetMember(CSharpBinderFlags.None, RuntimeProbe.zc(720587885), typeof(ProjectWatcher), new CSharpArgumentInfo[1]
+			{
+				CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null)
+			}));
+		}
+		dynamic key = BinderSites.GetKey.Target(BinderSites.GetKey, component);
+		lock (syncLock)
+		{
+			if (BinderSites.ContentLookup == null)
+			{
+				BinderSites.ContentLookup = CallSite<Func<CallSite, Dictionary<string, string>, object, object>>.Create(Binder.InvokeMember(CSharpBinderFlags.None, RuntimeProbe.zc(720585622), null, typeof(ProjectWatcher), new CSharpArgumentInfo[2]
+				{
+					CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null),
+					CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null)
+				}));
+			}
+			dynamic known = BinderSites.ContentLookup.Target(BinderSites.ContentLookup, contentCache, (object)key);
+			// The edit is skipped only when the key is already cached and its stored text equals
+			// the new content; a missing key falls through so the first sighting is always queued.
+			if (known && contentCache[key] == content)
+			{
+				return;
+			}
+			if (BinderSites.TimestampLookup == null)
+			{
+				BinderSites.TimestampLookup = CallSite<Func<CallSite, Dictionary<string, DateTime>, object, object>>.Create(Binder.InvokeMember(CSharpBinderFlags.None, RuntimeProbe.zc(720585622), null, typeof(ProjectWatcher), new CSharpArgumentInfo[2]
+				{
+					CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null),
+					CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null)
+				}));
+			}
+			dynamic stamped = BinderSites.TimestampLookup.Target(BinderSites.TimestampLookup, timestamps, (object)key);
+			if (stamped)
+			{
+				// A component stamped within the debounce window is ignored, so content written
+				// back by the form path does not re-enter the queue as a fresh edit.
+				if (DateTime.Now - timestamps[key] < debounceWindow)
+				{
+					return;
+				}
+			}
+			CacheEntry entry = new CacheEntry
+			{
+				ird = component
+			};
+			entry.cdu(source);
+			entry.cdv(content);
+			entry.cdu(DateTime.Now);
+			// Keyed by component, so repeated edits before a flush overwrite each other and only
+			// the latest content per component is written.
+			cacheEntries[key] = entry;
+		}
+		// One work item is queued per accepted edit; each flush drains the whole dictionary, so
+		// later work items may find it empty and do nothing.
+		ThreadPool.QueueUserWorkItem(cce);
+	}
+
+	private void FlushPending()
+	{
+		// The pause lets bursts of edits collect before writing, shorter (250 ms against 500 ms)
+		// when recent activity was seen.
+		Thread.Sleep(HasRecentActivity() ? 250 : 500);
+		if (IsPauseActive())
+		{
+			return;
+		}
+		object obj = syncLock;
+		bool value = false;
+		List<CacheEntry> list;
+		try
+		{
+			Monitor.Enter(obj, ref value);
+			// The pending entries are copied and cleared under the lock so the slow writes below
+			// run without holding it and new edits can queue meanwhile.
+			list = new List<CacheEntry>(cacheEntries.Values);
+			cacheEntries.Clear();
+		}
+		finally
+		{
+			if (value)
+			{
+				Monitor.Exit(obj);
+			}
+		}
+		foreach (CacheEntry item in list)
+		{
+			// Entries skipped during a pause have already been removed from the queue and are not
+			// retried.
+			if (IsPauseActive())
+			{
+				continue;
+			}
+			// A failure on one component is swallowed so the remaining entries still get written.
+			try
+			{
+				object component = item.ird;
+				if (ConvertSites.GetKey == null)
+				{
+					ConvertSites.GetKey = CallSite<Func<CallSite, object, dynamic>>.Create(Binder.GetMember(CSharpBinderFlags.None, RuntimeProbe.zc(720587885), typeof(ProjectWatcher), new CSharpArgumentInfo[1]
+					{
+						CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null)
+					}));
+				}
+				string text = ConvertSites.GetKey.Target(ConvertSites.GetKey, component);
+				if (ConvertSites.GetKind == null)
+				{
+					ConvertSites.GetKind = CallSite<Func<CallSite, object, dynamic>>.Create(Binder.GetMember(CSharpBinderFlags.None, RuntimeProbe.zc(720587800), typeof(ProjectWatcher), new CSharpArgumentInfo[1]
+					{
+						CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null)
+					}));
+				}
+				// Kind 3 takes the form path; every other kind goes through the module path with
+				// its stored source and content.
+				if ((int)ConvertSites.GetKind.Target(ConvertSites.GetKind, component) == 3)
+				{
+					if (ConvertSites.ProcessForm == null)
+					{
+						ConvertSites.ProcessForm = CallSite<Action<CallSite, ProjectWatcher, object>>.Create(Binder.InvokeMember(CSharpBinderFlags.InvokeSimpleName | CSharpBinderFlags.ResultDiscarded, RuntimeProbe.zc(720585428), null, typeof(ProjectWatcher), new CSharpArgumentInfo[2]
+						{
+							CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null),
+							CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null)
+						}));
+					}
+					ConvertSites.ProcessForm.Target(ConvertSites.ProcessForm, this, component);
+					object obj2 = syncLock;
+					bool value2 = false;
+					try
+					{
+						Monitor.Enter(obj2, ref value2);
+						// After a form is handled its content and time are recorded, so Store
+						// treats the same text as unchanged and ignores edits inside the debounce
+						// window.
+						contentCache[text] = item.cdv();
+						timestamps[text] = DateTime.Now;
+					}
+					finally
+					{
+						if (value2)
+						{
+							Monitor.Exit(obj2);
+						}
+					}
+				}
+				else
+				{
+					if (ConvertSites.ProcessModule == null)
+					{
+						ConvertSites.ProcessModule = CallSite<Action<CallSite, ProjectWatcher, object, string, string>>.Create(Binder.InvokeMember(CSharpBinderFlags.InvokeSimpleName | CSharpBinderFlags.ResultDiscarded, RuntimeProbe.zc(720585257), null, typeof(ProjectWatcher), new CSharpArgumentInfo[4]
+						{
+							CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null),
+							CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null),
+							CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null),
+							CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null)
+						}));
+					}
+					ConvertSites.ProcessModule.Target(ConvertSites.ProcessModule, this, component, item.jak(), item.cdv());
+				}
+			}
+			catch (Exception)
+			{
+			}
+		}
+	}
+}

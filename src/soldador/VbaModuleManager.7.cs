@@ -1,0 +1,63 @@
+using System;
+using System.IO;
+using System.Text;
+using Microsoft.Vbe.Interop;
+using Newtonsoft.Json;
+
+namespace soldador
+{
+    /// <summary>
+    /// 负责把本地 .bas/.cls/.frm 文件导入到 VBE 工程中
+    /// 以及把 VBE 工程中的组件导出到文件系统
+    /// </summary>
+    public partial class VbaModuleManager
+    {
+        /// <summary>
+        /// 导入：按项目目录下 dict.json 清单中的条目把组件导入到 VBProject 中
+        /// </summary>
+        /// <param name="vbProject">目标工程（通常是 ThisWorkbook.VBProject）</param>
+        public bool ImportProject(dynamic vbProject)
+        {
+            if (vbProject == null)
+                return false;
+
+            // Any exception, including from reading or parsing dict.json, ends the whole import
+            // with false, so entries already imported stay in the project.
+            try
+            {
+                // 项目本地路径
+                dynamic projPath = GetProjectPath(vbProject);
+                if (!Directory.Exists(projPath))
+                    return false;
+
+                // 读 dict.json
+                dynamic dictFile = Path.Combine(projPath, "dict.json");
+                if (!File.Exists(dictFile))
+                    return false;
+
+                dynamic dictJson = File.ReadAllText(dictFile, Encoding.UTF8);
+                dynamic dict = JsonConvert.DeserializeObject<ExportManifest>(dictJson);
+                // A manifest that deserializes to null or has no Project section is treated like a
+                // missing one.
+                if (dict == null || dict.Project == null)
+                    return false;
+
+                int imported = 0;
+                foreach (var entry in dict.Project.Modules)
+                {
+                    if (ImportModule(vbProject, projPath, entry))
+                        imported++;
+                }
+
+                // True only when at least one manifest entry imported; an empty module list or
+                // every entry failing both give false, the same as a missing folder or manifest.
+                return imported > 0;
+            }
+            catch (Exception)
+            {
+                // 吞掉异常并返回 false，让调用方决定如何处理
+                return false;
+            }
+        }
+    }
+}
