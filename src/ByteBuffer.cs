@@ -65,4 +65,21 @@ internal sealed partial class ByteBuffer : IByteAccessor, System.IDisposable
             count++;
         }
     }
+
+    /// <summary>
+    /// Undoes TransformWrite at the same index.
+    /// </summary>
+    private static byte TransformRead(byte stored, int index)
+    {
+        return (byte)(stored ^ (byte)(index * 167 + 91));
+    }
+
+    /// <summary>
+    /// Stores a byte XORed with a mask taken from its position, so equal values (and the zero
+    /// padding) differ from slot to slot.
+    /// </summary>
+    private static byte TransformWrite(byte value, int index)
+    {
+        return (byte)(value ^ (byte)(index * 167 + 91));
+    }
 }

@@ -106,7 +106,7 @@ internal sealed partial class ComObjectCache
 			}
 
 			// 构建手动范围标识
-			string manualRange = string.Format("R{0}C{1}:R{2}C{3}", new object[4]
+			string manualRange = string.Format("{0}{1}:{2}{3}", new object[4]
 			{
 				ToColumnLetters(startColumn),
 				startRow,

@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Microsoft.Vbe.Interop;
 using soldador;
+using UserConfig = soldador.UserConfig;
 
 /// <summary>
 /// 导出模式转换器 - 用于PropertyGrid显示

@@ -39,8 +39,8 @@ internal abstract class TypedNode : OpaqueDataValue {
     public TypedNode(int count) : base(count) { }
     public Type GetTargetType() => targetType;
     public void SetTargetType(Type value) { targetType = value; }
-    public abstract object GetValue();
-    public abstract void SetValue(object val);
+    public abstract override object GetValue();
+    public abstract override void SetValue(object val);
     public abstract bool IsCompatibleWith(TypedNode other);
 }
 internal sealed class ModuleOperationRequest : MessageHeader {

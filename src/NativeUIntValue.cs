@@ -13,7 +13,7 @@ internal sealed class NativeUIntValue : DataValue
     {
     }
 
-    public nuint GetValue()
+    public new nuint GetValue()
     {
         return storedValue;
     }

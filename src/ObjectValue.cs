@@ -11,7 +11,7 @@ internal sealed class ObjectValue : OpaqueDataValue
     {
     }
 
-    public DataValue GetValue()
+    public new DataValue GetValue()
     {
         return value;
     }

@@ -92,6 +92,27 @@ internal static class PathResolver
         }
     }
     /// <summary>
+    /// Same job as FindFilePath; the name its callers use.
+    /// </summary>
+    public static string? Resolve(dynamic? target)
+    {
+        return FindFilePath(target);
+    }
+    /// <summary>
+    /// The raw FullName, as ReadPathProperty reads it.
+    /// </summary>
+    public static string? GetFullName(dynamic? target)
+    {
+        return ReadPathProperty(target);
+    }
+    /// <summary>
+    /// A workbook's FullName, as ReadPathProperty reads it.
+    /// </summary>
+    public static string? GetWorkbookPath(dynamic? target)
+    {
+        return ReadPathProperty(target);
+    }
+    /// <summary>
     /// 鑾峰彇document.FullName锛堝師濮嬪€硷級
     /// </summary>
     public static string? ReadPathProperty(dynamic? target)
@@ -121,6 +142,13 @@ internal static class PathResolver
             return System.IO.Path.GetFullPath(path).ToLowerInvariant();
         }
         catch { return path.ToLowerInvariant(); }
+    }
+    /// <summary>
+    /// Same job as NormalizePath; the name its callers use.
+    /// </summary>
+    public static string? Normalize(string? path)
+    {
+        return NormalizePath(path);
     }
     public static string? TrimToKnownExtension(string? path)
     {
@@ -252,7 +280,7 @@ internal static class PathResolver
         if (string.IsNullOrEmpty(fileName)) return null;
         try
         {
-            var regex = System.Text.RegularExpressions.Regex.Match(fileName, @"^(.+?)\.(?:[A-Z]+)$", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+            var regex = System.Text.RegularExpressions.Regex.Match(fileName, @"^(?<baseName>.+?)\.(?:[A-Z]+)$", System.Text.RegularExpressions.RegexOptions.CultureInvariant | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             if (regex.Success)
             {
                 var captured = regex.Groups["baseName"].Value;
@@ -305,6 +333,14 @@ internal static class PathResolver
         string cacheDir = WorkspaceResolver.ResolveWorkspaceRoot();
         string safeFileName = WorkspaceResolver.BuildFolderName(outputPath);
         return System.IO.Path.Combine(cacheDir, safeFileName);
+    }
+    /// <summary>
+    /// The export folder of a host file, as GetExportPath gives it, so module exports land where
+    /// the service reads them.
+    /// </summary>
+    public static string GetDirectoryName(string? filePath)
+    {
+        return GetExportPath(filePath);
     }
     public static string? GetExportDirectory(string? outputPath)
     {

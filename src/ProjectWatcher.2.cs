@@ -24,7 +24,7 @@ internal sealed partial class ProjectWatcher
         // outer caller's flag on exit.
         var wasInternal = this.archiveInProgress;
         this.archiveInProgress = true;
-        this.IsArchiving = true;
+        IsArchiving = true;
         try
         {
             if (string.IsNullOrEmpty(targetProjectPath))
@@ -39,8 +39,8 @@ internal sealed partial class ProjectWatcher
             dynamic component = null;
             foreach (dynamic com in project.VBComponents)
             {
-                // Matching stops at the first component whose FullPath equals the name exactly.
-                if (com.FullPath == moduleName)
+                // Matching stops at the first component whose Name equals the name exactly.
+                if (com.Name == moduleName)
                 {
                     component = com;
                     break;
@@ -85,11 +85,11 @@ internal sealed partial class ProjectWatcher
                     }
                 }
                 Directory.CreateDirectory(folder);
-                ComTypeDocumentationExporter.bcf(component, folder, false);
+                ComTypeDocumentationExporter.ExportForm(component, folder, false);
             }
             else
             {
-                dynamic fullName = this.caf(component);
+                dynamic fullName = this.GetComponentFilePath(component);
                 if (string.IsNullOrEmpty(fullName))
                 {
                     return false;
@@ -97,9 +97,9 @@ internal sealed partial class ProjectWatcher
                 dynamic directoryName = Path.GetDirectoryName(fullName);
                 Directory.CreateDirectory(directoryName);
                 dynamic codeModule = component.CodeModule;
-                // Lines is 1-based, so reading from line 1 for Length lines takes the whole
+                // Lines is 1-based, so reading from line 1 for CountOfLines lines takes the whole
                 // module; an empty module writes an empty file.
-                dynamic code = codeModule.Length > 0 ? codeModule.Lines[1, codeModule.Length] : string.Empty;
+                dynamic code = codeModule.CountOfLines > 0 ? codeModule.Lines[1, codeModule.CountOfLines] : string.Empty;
                 // UTF-8 is written without a byte order mark.
                 File.WriteAllText(fullName, code, new UTF8Encoding(false));
             }
@@ -112,7 +112,7 @@ internal sealed partial class ProjectWatcher
         finally
         {
             // IsArchiving is always cleared, even when an outer call is still archiving.
-            this.IsArchiving = false;
+            IsArchiving = false;
             if (!wasInternal)
             {
                 this.archiveInProgress = false;

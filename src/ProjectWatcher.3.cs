@@ -37,8 +37,8 @@ internal sealed partial class ProjectWatcher
             var canSend = !string.IsNullOrEmpty(projectKey) && this.configStore != null && this.configStore.HasConnections();
             if (canSend)
             {
-                dynamic message = SyncMessage.Create(projectKey, fileName, vbaModuleType, lines);
-                this.configStore.Send(message);
+                dynamic message = SyncMessage.CreateModuleSelect(projectKey, fileName, vbaModuleType, null, lines);
+                this.configStore.SendMessage(message);
             }
         }
         catch (Exception)

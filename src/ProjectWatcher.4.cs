@@ -58,7 +58,7 @@ internal sealed partial class ProjectWatcher
                 return;
             }
 
-            dynamic code = GetModuleCode(codeModule);
+            dynamic code = ReadModuleCode(codeModule);
 
             // 增量更新检测
             bool changed = false;
@@ -104,7 +104,7 @@ internal sealed partial class ProjectWatcher
                 }
                 else
                 {
-                    ExportModule(component, codeModule, code);
+                    ExportModule(moduleKey, ToModuleType((int)component.Type) ?? VbaModuleType.StandardModule);
                 }
             }
         }

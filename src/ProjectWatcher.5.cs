@@ -55,7 +55,7 @@ internal sealed partial class ProjectWatcher
                                 if (File.Exists(filePath))
                                 {
                                     dynamic fileText = File.ReadAllText(filePath, new UTF8Encoding(false));
-                                    dynamic normalizedFileText = this.NormalizeFileText(fileText);
+                                    dynamic normalizedFileText = this.NormalizeCode(fileText);
                                     // Comparison uses normalised forms on both sides, but the raw,
                                     // unnormalised module code is what gets written.
                                     if (normalizedFileText != normalizedCode)

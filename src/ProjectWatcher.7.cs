@@ -106,18 +106,18 @@ internal sealed partial class ProjectWatcher
 			}
 			CacheEntry entry = new CacheEntry
 			{
-				ird = component
+				Payload = component
 			};
-			entry.cdu(source);
-			entry.cdv(content);
-			entry.cdu(DateTime.Now);
+			entry.SetKey(source);
+			entry.SetLabel(content);
+			entry.SetTimestamp(DateTime.Now);
 			// Keyed by component, so repeated edits before a flush overwrite each other and only
 			// the latest content per component is written.
 			cacheEntries[key] = entry;
 		}
 		// One work item is queued per accepted edit; each flush drains the whole dictionary, so
 		// later work items may find it empty and do nothing.
-		ThreadPool.QueueUserWorkItem(cce);
+		ThreadPool.QueueUserWorkItem(Refresh);
 	}
 
 	private void FlushPending()
@@ -158,7 +158,7 @@ internal sealed partial class ProjectWatcher
 			// A failure on one component is swallowed so the remaining entries still get written.
 			try
 			{
-				object component = item.ird;
+				object component = item.Payload;
 				if (ConvertSites.GetKey == null)
 				{
 					ConvertSites.GetKey = CallSite<Func<CallSite, object, dynamic>>.Create(Binder.GetMember(CSharpBinderFlags.None, RuntimeProbe.zc(720587885), typeof(ProjectWatcher), new CSharpArgumentInfo[1]
@@ -195,7 +195,7 @@ internal sealed partial class ProjectWatcher
 						// After a form is handled its content and time are recorded, so Store
 						// treats the same text as unchanged and ignores edits inside the debounce
 						// window.
-						contentCache[text] = item.cdv();
+						contentCache[text] = item.GetLabel();
 						timestamps[text] = DateTime.Now;
 					}
 					finally
@@ -218,7 +218,7 @@ internal sealed partial class ProjectWatcher
 							CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null)
 						}));
 					}
-					ConvertSites.ProcessModule.Target(ConvertSites.ProcessModule, this, component, item.jak(), item.cdv());
+					ConvertSites.ProcessModule.Target(ConvertSites.ProcessModule, this, component, item.GetKey(), item.GetLabel());
 				}
 			}
 			catch (Exception)

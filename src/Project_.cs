@@ -393,6 +393,20 @@ internal sealed partial class RemoteCheckClient
 		{
 		}
 
+		/// <summary>
+		/// Thread body of StartBackgroundCheck: the blocking fetch, then the callback with its text
+		/// (null when the check failed).
+		/// </summary>
+		public void hah()
+		{
+			string text = RemoteCheckClient.FetchResultText(this.query, this.onSuccess);
+			bool hasCallback = this.onResult != null;
+			if (hasCallback)
+			{
+				this.onResult(text);
+			}
+		}
+
 		public string query;
 
 		public Action onSuccess;
@@ -1040,7 +1054,7 @@ internal sealed class IntegerValue : OpaqueDataValue
 	{
 	}
 
-	public int GetValue()
+	public new int GetValue()
 	{
 		return this.value;
 	}
@@ -1085,7 +1099,7 @@ internal sealed class ByteValue3 : DataValue
 	{
 	}
 
-	public byte GetValue()
+	public new byte GetValue()
 	{
 		return this.value;
 	}

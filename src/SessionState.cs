@@ -1,8 +1,11 @@
 using Microsoft.CSharp.RuntimeBinder;
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.ComTypes;
 
 /// <summary>
 /// Process-wide static state with no locking; callers sharing it across threads must coordinate
@@ -21,6 +24,7 @@ internal static class SessionState
     private static object valueTwo;
     private static string path;
     private static string name;
+    private static readonly Dictionary<int, object> connections = new Dictionary<int, object>();
 
     public static StaTaskRunner GetContext()
     {
@@ -42,7 +46,7 @@ internal static class SessionState
         SessionState.store = value;
     }
 
-    public static object ValueOne
+    public static dynamic ValueOne
     {
         get
         {
@@ -143,6 +147,78 @@ internal static class SessionState
     {
         return SessionState.GetName();
     }
+
+    /// <summary>
+    /// The VBE object for a connection id: the one already held for it, else the running-object
+    /// table entry whose display name ends with the id (the character before it not a digit),
+    /// which is then held. Null when there is none; ole32 exists only on Windows, so elsewhere
+    /// only a held object is found.
+    /// </summary>
+    public static object GetConnection(int connectionId)
+    {
+        object connection;
+        lock (SessionState.connections)
+        {
+            if (SessionState.connections.TryGetValue(connectionId, out connection))
+            {
+                return connection;
+            }
+        }
+
+        try
+        {
+            connection = SessionState.FindRunningObject(connectionId.ToString(CultureInfo.InvariantCulture));
+        }
+        catch (DllNotFoundException)
+        {
+            return null;
+        }
+
+        if (connection != null)
+        {
+            lock (SessionState.connections)
+            {
+                SessionState.connections[connectionId] = connection;
+            }
+        }
+
+        return connection;
+    }
+
+    private static object FindRunningObject(string suffix)
+    {
+        IRunningObjectTable table;
+        IBindCtx bindContext;
+        if (SessionState.GetRunningObjectTable(0, out table) != 0 || SessionState.CreateBindCtx(0, out bindContext) != 0)
+        {
+            return null;
+        }
+
+        IEnumMoniker monikers;
+        table.EnumRunning(out monikers);
+        var batch = new IMoniker[1];
+        while (monikers.Next(1, batch, IntPtr.Zero) == 0)
+        {
+            string displayName;
+            batch[0].GetDisplayName(bindContext, null, out displayName);
+            if (displayName != null && displayName.Length > suffix.Length && displayName.EndsWith(suffix, StringComparison.Ordinal) && !char.IsDigit(displayName[displayName.Length - suffix.Length - 1]))
+            {
+                object value;
+                if (table.GetObject(batch[0], out value) == 0)
+                {
+                    return value;
+                }
+            }
+        }
+
+        return null;
+    }
+
+    [DllImport("ole32.dll")]
+    private static extern int GetRunningObjectTable(int reserved, out IRunningObjectTable table);
+
+    [DllImport("ole32.dll")]
+    private static extern int CreateBindCtx(int reserved, out IBindCtx bindContext);
 
     /// <summary>
     /// Releases the COM object held in ValueTwo, then evicts the named entry from ComObjectCache;

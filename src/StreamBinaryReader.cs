@@ -47,7 +47,7 @@ internal sealed class StreamBinaryReader : IDisposable
         {
             throw new ArgumentNullException();
         }
-        if (!source.__n72b36255c6556dc506222944())
+        if (!source.CanRead())
         {
             throw new ArgumentException();
         }
@@ -91,7 +91,7 @@ internal sealed class StreamBinaryReader : IDisposable
         {
             source = stream;
             stream = null;
-            source?.__n72b36255c6556dc506222944();
+            source?.Close();
         }
         stream = null;
         buffer = null;

@@ -457,7 +457,7 @@ internal sealed class SyncServer
 			{
 				switch (message.Type)
 				{
-				case SyncMessageType.CONNECTION_STATUS:
+				case SyncMessageType.CONNECT:
 					if (!string.IsNullOrEmpty(message.ProjectId))
 					{
 						connections[message.ProjectId] = connection;
@@ -541,7 +541,7 @@ internal sealed class SyncServer
 
 	private static bool ShouldQueue(SyncMessageType type)
 	{
-		if (type == SyncMessageType.CONNECTION_STATUS || type == SyncMessageType.HEARTBEAT || type == SyncMessageType.STATUS_UPDATE)
+		if (type == SyncMessageType.CONNECT || type == SyncMessageType.HEARTBEAT || type == SyncMessageType.STATUS_UPDATE)
 		{
 			return false;
 		}
@@ -739,7 +739,7 @@ internal sealed class SyncServer
 
 	public static string ReadHostFileHash(string directory)
 	{
-		string path = Path.Combine(directory, "project.json");
+		string path = Path.Combine(directory, "export_list.json");
 		if (!File.Exists(path))
 		{
 			return null;
@@ -760,7 +760,7 @@ internal sealed class SyncServer
 
 	public static ExportManifest ReadHostFileInfo(string directory)
 	{
-		string path = Path.Combine(directory, "project.json");
+		string path = Path.Combine(directory, "export_list.json");
 		if (!File.Exists(path))
 		{
 			return null;

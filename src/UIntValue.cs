@@ -12,7 +12,7 @@ internal sealed class UIntValue : DataValue
     {
     }
 
-    public uint Value()
+    public new uint Value()
     {
         return this.value;
     }

@@ -40,7 +40,7 @@ namespace soldador
                     // Counters run from 1 to 200 and the first name that is free or holds the same
                     // type wins.
                     var candidateName = BuildUniqueModuleName(baseName, counter);
-                    var candidateStatus = GetNameStatus(components, candidateName);
+                    var candidateStatus = GetModuleStatus(components, candidateName);
 
                     if (candidateStatus.Exists)
                     {

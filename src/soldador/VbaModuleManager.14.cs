@@ -25,17 +25,17 @@ namespace soldador
             switch (kind)
             {
                 case 1:
-                    file = $"Module: {name}";
+                    file = $"modules/{name}.bas";
                     this.ExportStandardModule(component, Path.Combine(exportRoot, "modules", $"{name}.bas"));
                     break;
                 case 2:
-                    file = $"Class: {name}";
+                    file = $"classes/{name}.cls";
                     this.ExportClassModule(component, Path.Combine(exportRoot, "classes", $"{name}.cls"));
                     break;
                 case 3:
                     // Forms get a path without extension; ExportFormModule decides the file names.
                     dynamic formPath = Path.Combine(exportRoot, "forms", name);
-                    file = $"Form: {name}";
+                    file = $"forms/{name}.frm";
                     this.ExportFormModule(component, formPath);
                     break;
                 case 100:
@@ -43,7 +43,7 @@ namespace soldador
                     // A missing key or null map leaves documentName null for ResolveDocumentName.
                     if (documentNames != null) documentNames.TryGetValue(name, out documentName);
                     string fileName = (string)this.ResolveDocumentName(name, documentName);
-                    file = $"Document: {fileName}.cls";
+                    file = $"documents/{fileName}.cls";
                     this.ExportDocumentModule(component, Path.Combine(exportRoot, "documents", $"{fileName}.cls"));
                     break;
             }

@@ -8,8 +8,6 @@ namespace soldador
     /// </summary>
     public partial class VbaModuleManager
     {
-        private readonly dynamic hostObject;
-
         /// <summary>
         /// Returns a map of sheet Name to CodeName, keyed case-insensitively; every failure yields
         /// the map built so far, so callers never see an exception.

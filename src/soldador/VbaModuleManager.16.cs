@@ -116,20 +116,21 @@ namespace soldador
         }
 
         /// <summary>
-        /// Unknown codes give a readable placeholder name instead of throwing.
+        /// The kind names the manifest records and CreateComponent reads back; unknown codes give a
+        /// readable placeholder name instead of throwing.
         /// </summary>
         private string GetModuleTypeName(int type)
         {
             switch (type)
             {
                 case 1:
-                    return "标准模块";
+                    return "Module";
                 case 2:
-                    return "类模块";
+                    return "Class";
                 case 3:
-                    return "UserForm";
+                    return "Form";
                 case 100:
-                    return "工作表/ThisWorkbook";
+                    return "Document";
                 default:
                     return "未知类型";
             }

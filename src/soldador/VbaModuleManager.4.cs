@@ -66,7 +66,7 @@ namespace soldador
         /// </summary>
         public VbaOperationResult RenameModule(dynamic vbProject, string oldName, string newName)
         {
-            var result = new VbaOperationResult { ModuleName = newName, Error = oldName };
+            var result = new VbaOperationResult { ModuleName = newName };
 
             if (vbProject == null)
             {

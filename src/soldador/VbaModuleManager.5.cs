@@ -110,7 +110,7 @@ namespace soldador
                 {
                     // Each component adds its entry to records, so the manifest written below
                     // lists only components exported before any failure.
-                    ExportComponent(component, exportPath, records, exportContext);
+                    ExportModule(component, exportPath, records, exportContext);
                 }
                 
                 // Write export records

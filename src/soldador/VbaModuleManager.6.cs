@@ -16,7 +16,7 @@ namespace soldador
         public bool ExportProject(string exportPath = null)
         {
             // The success result comes straight from ExportVbProject.
-            return ExportVbProject(GetActiveProject(), exportPath);
+            return ExportProject(GetActiveProject(), exportPath);
         }
     }
 }

@@ -13,7 +13,7 @@ namespace soldador
     public partial class VbaModuleManager
     {
         /// <summary>
-        /// 导入：按项目目录下 dict.json 清单中的条目把组件导入到 VBProject 中
+        /// 导入：按项目目录下 export_list.json 清单中的条目把组件导入到 VBProject 中
         /// </summary>
         /// <param name="vbProject">目标工程（通常是 ThisWorkbook.VBProject）</param>
         public bool ImportProject(dynamic vbProject)
@@ -21,17 +21,17 @@ namespace soldador
             if (vbProject == null)
                 return false;
 
-            // Any exception, including from reading or parsing dict.json, ends the whole import
+            // Any exception, including from reading or parsing export_list.json, ends the whole import
             // with false, so entries already imported stay in the project.
             try
             {
                 // 项目本地路径
-                dynamic projPath = GetProjectPath(vbProject);
+                dynamic projPath = GetExportPath(vbProject);
                 if (!Directory.Exists(projPath))
                     return false;
 
-                // 读 dict.json
-                dynamic dictFile = Path.Combine(projPath, "dict.json");
+                // 读 export_list.json
+                dynamic dictFile = Path.Combine(projPath, "export_list.json");
                 if (!File.Exists(dictFile))
                     return false;
 
@@ -39,13 +39,13 @@ namespace soldador
                 dynamic dict = JsonConvert.DeserializeObject<ExportManifest>(dictJson);
                 // A manifest that deserializes to null or has no Project section is treated like a
                 // missing one.
-                if (dict == null || dict.Project == null)
+                if (dict == null || dict.Modules == null)
                     return false;
 
                 int imported = 0;
-                foreach (var entry in dict.Project.Modules)
+                foreach (var entry in dict.Modules.Values)
                 {
-                    if (ImportModule(vbProject, projPath, entry))
+                    if (TryImportModule(vbProject, entry, projPath))
                         imported++;
                 }
 

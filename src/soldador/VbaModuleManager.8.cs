@@ -48,9 +48,9 @@ namespace soldador
             }
             try
             {
-                // The manifest is required, so a folder without _manifest.json imports nothing,
+                // The manifest is required, so a folder without export_list.json imports nothing,
                 // even if it holds module files.
-                string manifestPath = Path.Combine(importPath, "_manifest.json");
+                string manifestPath = Path.Combine(importPath, "export_list.json");
                 if (!File.Exists(manifestPath))
                 {
                     return false;
@@ -66,7 +66,7 @@ namespace soldador
                 HashSet<string> importedFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (ModuleInfo item in manifest.Modules.Values)
                 {
-                    if (this.ImportComponent(vbProject, importPath, item))
+                    if (this.TryImportModule(vbProject, item, importPath))
                     {
                         importedCount++;
                         if (!string.IsNullOrEmpty(item?.File))
@@ -84,7 +84,7 @@ namespace soldador
                 {
                     // The manifest is rewritten only when extra modules came in; a run that
                     // imports just the listed modules leaves the file untouched.
-                    this.SaveProject(manifestPath, manifest);
+                    this.SaveManifest(manifestPath, manifest);
                 }
                 importedCount += extraCount;
 

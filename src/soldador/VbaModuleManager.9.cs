@@ -22,12 +22,12 @@ namespace soldador
 
             try
             {
-                dynamic exportDirectory = GetExportDirectory(vbProject);
+                dynamic exportDirectory = GetExportPath(vbProject);
                 dynamic moduleName = GetModuleName(exportDirectory, filePath);
                 if (string.IsNullOrEmpty(moduleName)) return false;
-                moduleName = NormalizeModuleName(moduleName);
+                moduleName = SanitizeModuleName(moduleName);
 
-                dynamic manifestPath = Path.Combine(exportDirectory, "manifest.json");
+                dynamic manifestPath = Path.Combine(exportDirectory, "export_list.json");
                 if (!File.Exists(manifestPath))
                 {
                     // With no list on disk, the file is imported with no list to update.
@@ -42,17 +42,17 @@ namespace soldador
 
                 foreach (dynamic entry in manifest.Modules.Values)
                 {
-                    dynamic entryName = ResolveEntryName(entry.FileName);
+                    dynamic entryName = ResolveEntryName(entry.File);
                     // The first entry whose resolved name matches wins, either by name ignoring
                     // case or by the path ending in that name with dots turned into underscores.
                     if (string.Equals(entryName, moduleName, StringComparison.OrdinalIgnoreCase) ||
                         filePath.EndsWith(entryName.Replace(".", "_"), StringComparison.OrdinalIgnoreCase))
                     {
-                        return ImportManifestEntry(vbProject, exportDirectory, entry);
+                        return TryImportModule(vbProject, entry, exportDirectory);
                     }
                 }
 
-                dynamic imported = ImportAndRegisterModule(vbProject, exportDirectory, filePath, moduleName, manifest);
+                dynamic imported = ImportModuleFile(vbProject, exportDirectory, filePath, moduleName, manifest);
                 if (imported)
                 {
                     // The list is written back only after a successful import, so a failed import

@@ -1,7 +1,9 @@
+// Stand-in (part of the licence client, see LicenseClient.cs): the account record the licence
+// client library behind ActivationForm returns. First committed as src/CounterState.cs.
 /// <summary>
 /// A mutable pair of an integer count and a boolean flag, with no checks on either.
 /// </summary>
-internal sealed class CounterState
+public sealed class ConfigurationRecord
 {
     private int count;
 

@@ -1,0 +1,104 @@
+using System;
+using System.IO;
+
+/// <summary>
+/// ByteSource over a byte array in memory. StreamBinaryReader reads it in place: jgk() is the
+/// current offset into giz(), jgi(n) consumes up to n bytes and gjb() reads an Int32.
+/// </summary>
+internal sealed class ChunkedByteStream : ByteSource
+{
+    private readonly byte[] buffer;
+
+    private int position;
+
+    private bool isOpen;
+
+    public ChunkedByteStream(byte[] buffer)
+    {
+        this.buffer = buffer;
+        this.isOpen = true;
+    }
+
+    public override bool CanRead()
+    {
+        return this.isOpen;
+    }
+
+    public override void Close()
+    {
+        this.isOpen = false;
+    }
+
+    public override int __n72b36255c6556dc506222944()
+    {
+        if (this.position >= this.buffer.Length)
+        {
+            return -1;
+        }
+        return this.buffer[this.position++];
+    }
+
+    public override void __n72b36255c6556dc506222944(long position)
+    {
+        this.position = (int)position;
+    }
+
+    public override long __n72b36255c6556dc506222944(long offset, int origin)
+    {
+        long start = origin == 0 ? 0 : (origin == 1 ? this.position : this.buffer.Length);
+        this.position = (int)(start + offset);
+        return this.position;
+    }
+
+    public override int __n72b36255c6556dc506222944(byte[] target, int offset, int count)
+    {
+        int taken = this.jgi(count);
+        Buffer.BlockCopy(this.buffer, this.position - taken, target, offset, taken);
+        return taken;
+    }
+
+    public override bool __n9a205fefe559ceeb98371cc7()
+    {
+        return this.isOpen;
+    }
+
+    public override long __n50803c11f3c1e754ed2d0e39()
+    {
+        return this.position;
+    }
+
+    public int jgk()
+    {
+        return this.position;
+    }
+
+    /// <summary>
+    /// Moves past up to count bytes and returns how many it moved, 0 at the end.
+    /// </summary>
+    public int jgi(int count)
+    {
+        int taken = Math.Max(0, Math.Min(count, this.buffer.Length - this.position));
+        this.position += taken;
+        return taken;
+    }
+
+    public byte[] giz()
+    {
+        return this.buffer;
+    }
+
+    /// <summary>
+    /// Reads four bytes in the order StreamBinaryReader.ReadInt32 uses for other sources ([0]
+    /// lowest, then [2], [1], [3] highest), so both paths give the same number.
+    /// </summary>
+    public int gjb()
+    {
+        if (this.buffer.Length - this.position < 4)
+        {
+            throw new EndOfStreamException();
+        }
+        int p = this.position;
+        this.position += 4;
+        return this.buffer[p] | (this.buffer[p + 3] << 24) | (this.buffer[p + 1] << 16) | (this.buffer[p + 2] << 8);
+    }
+}

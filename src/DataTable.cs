@@ -1,0 +1,49 @@
+using System;
+using System.Collections.Generic;
+
+/// <summary>
+/// A sheet grid as ComObjectCache reads it: the sheet's name and number, the shown row and column
+/// counts, and the cells row by row. Not System.Data's DataTable.
+/// </summary>
+internal sealed class DataTable
+{
+    private readonly List<List<Cell>> cells = new List<List<Cell>>();
+
+    public string SheetName { get; set; }
+
+    public int SheetIndex { get; set; }
+
+    public int RowCount { get; set; }
+
+    public int ColumnCount { get; set; }
+
+    public List<List<Cell>> Cells
+    {
+        get { return this.cells; }
+    }
+
+    public void Name(string name)
+    {
+        this.SheetName = name;
+    }
+
+    public void Name(int index)
+    {
+        this.SheetIndex = index;
+    }
+
+    public void SetRows(int count)
+    {
+        this.RowCount = count;
+    }
+
+    public void SetIndex(int count)
+    {
+        this.ColumnCount = count;
+    }
+
+    public List<List<Cell>> GetCells()
+    {
+        return this.cells;
+    }
+}

@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+using System.Text;
+
+/// <summary>
+/// Writes timestamped lines to the console. gjo and gjp are the info and warning levels under the
+/// names some callers use.
+/// </summary>
+internal static class Logger
+{
+    private static readonly object writeLock = new object();
+
+    public static void Initialize(int bufferSize)
+    {
+        lock (writeLock)
+        {
+            Console.SetOut(new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false), bufferSize) { AutoFlush = true });
+        }
+    }
+
+    public static void Info(string message)
+    {
+        Write("INFO", message);
+    }
+
+    public static void Warn(string message)
+    {
+        Write("WARN", message);
+    }
+
+    public static void gjo(string message)
+    {
+        Info(message);
+    }
+
+    public static void gjp(string message)
+    {
+        Warn(message);
+    }
+
+    private static void Write(string level, string message)
+    {
+        lock (writeLock)
+        {
+            Console.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{level}] {message}");
+        }
+    }
+}

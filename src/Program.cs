@@ -1,0 +1,32 @@
+using System;
+
+/// <summary>
+/// The program's entry: reads the launcher options from the command line and runs the service until
+/// it is shut down (Ctrl+C, the hub's shutdown command or process exit).
+/// </summary>
+internal static class Program
+{
+    private static int Main(string[] args)
+    {
+        // Verbs (a first argument that names a job instead of an option) are dispatched here,
+        // before the options are read.
+
+        LauncherOptions options;
+        try
+        {
+            options = new LauncherOptions(args);
+        }
+        catch (ArgumentException ex)
+        {
+            Console.Error.WriteLine(ex.Message);
+            return 2;
+        }
+
+        using (var service = new SyncService(options))
+        {
+            service.Run();
+        }
+
+        return 0;
+    }
+}

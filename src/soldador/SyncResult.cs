@@ -1,0 +1,54 @@
+using System.Collections.Generic;
+
+namespace soldador
+{
+    /// <summary>
+    /// Outcome of a sync request. Callers use several names for the same values: the Set/Get pairs
+    /// (SyncService), the hcn/hco/jhu/jhv overloads (SyncServer, McpServer) and the properties
+    /// (SyncServer2). The missing modules of SyncService are the skipped modules of SyncServer.
+    /// </summary>
+    internal sealed class SyncResult
+    {
+        public bool Success { get; set; }
+
+        public string Message { get; set; }
+
+        public List<string> SyncedModules { get; set; } = new List<string>();
+
+        public List<string> SkippedModules { get; set; } = new List<string>();
+
+        public List<string> Errors { get; set; }
+
+        public List<string> Output { get; set; }
+
+        public void SetSuccess(bool value) => this.Success = value;
+
+        public bool IsSuccess() => this.Success;
+
+        public void SetMessage(string value) => this.Message = value;
+
+        public string GetMessage() => this.Message;
+
+        public void SetSyncedModules(List<string> value) => this.SyncedModules = value;
+
+        public void SetMissingModules(List<string> value) => this.SkippedModules = value;
+
+        public List<string> GetMissingModules() => this.SkippedModules;
+
+        public bool hcn() => this.Success;
+
+        public void hcn(bool value) => this.Success = value;
+
+        public void hcn(string value) => this.Message = value;
+
+        public void hcn(List<string> value) => this.SyncedModules = value;
+
+        public List<string> hco() => this.SkippedModules;
+
+        public void hco(List<string> value) => this.SkippedModules = value;
+
+        public string jhu() => this.Message;
+
+        public List<string> jhv() => this.SyncedModules;
+    }
+}

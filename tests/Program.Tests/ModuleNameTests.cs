@@ -1,0 +1,28 @@
+using Microsoft.Vbe.Interop;
+using soldador;
+using Xunit;
+
+public class ModuleNameTests
+{
+    private readonly VbaModuleManager manager = new VbaModuleManager(new VBE());
+
+    [Fact]
+    public void ValidNameIsEnabled()
+    {
+        Assert.True(this.manager.ValidateModuleName("Module_1").GetEnabled());
+    }
+
+    [Theory]
+    [InlineData("", "Module")]
+    [InlineData("1abc", "M1abc")]
+    [InlineData("my-mod 1", "my_mod_1")]
+    [InlineData("Date", "Date_")]
+    [InlineData("A234567890123456789012345678901234", "A234567890123456789012345678901")]
+    public void InvalidNameIsRefusedWithMessageAndSuggestion(string name, string suggestion)
+    {
+        var result = this.manager.ValidateModuleName(name);
+        Assert.False(result.GetEnabled());
+        Assert.False(string.IsNullOrEmpty(result.GetTarget()));
+        Assert.Equal(suggestion, result.GetArguments());
+    }
+}
