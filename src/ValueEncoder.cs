@@ -35,8 +35,27 @@ internal static class ValueEncoder
         return Encoding.UTF8.GetBytes(Convert.ToString(value, CultureInfo.InvariantCulture));
     }
 
+    /// <summary>
+    /// The message's encoding run through the engine in blocks of its input size, the outputs
+    /// joined and cut to at most length bytes.
+    /// </summary>
     public static byte[] Encode(object message, ulong length, BlockCipherEngine engine, RandomNumberGenerator random)
     {
-        throw new NotImplementedException("pending: licence");
+        byte[] data = Encode(message);
+        int blockSize = engine.__nf73333ed0164304ec7871abb();
+        byte[] block = new byte[engine.__n709c9bd2f0b00244e6c30704()];
+        using (MemoryStream joined = new MemoryStream())
+        {
+            for (int offset = 0; offset < data.Length; offset += blockSize)
+            {
+                int written = engine.__nf73333ed0164304ec7871abb(data, offset, Math.Min(blockSize, data.Length - offset), block, 0, random);
+                joined.Write(block, 0, written);
+            }
+            if ((ulong)joined.Length > length)
+            {
+                joined.SetLength((long)length);
+            }
+            return joined.ToArray();
+        }
     }
 }

@@ -78,6 +78,10 @@ namespace Fleck
     {
         private readonly ConnectionBehavior behavior;
 
+        private readonly object sendLock = new object();
+
+        private Task lastSend = Task.FromResult<object>(null);
+
         public WebSocketConnection(ConnectionBehavior behavior)
         {
             this.behavior = behavior;
@@ -99,36 +103,23 @@ namespace Fleck
         }
 
         /// <summary>
-        /// As in Fleck, a send on a connection that is not open, or one that fails, gives a faulted
-        /// task instead of throwing.
+        /// As in Fleck, sends go out in the order they were made, and a send on a connection that
+        /// is not open, or one that fails, gives a faulted task instead of throwing.
         /// </summary>
         public Task Send(string message)
         {
-            TaskCompletionSource<object> completion = new TaskCompletionSource<object>();
-            if (!this.IsAvailable)
+            lock (this.sendLock)
             {
-                completion.SetException(new InvalidOperationException("Connection is not available"));
-                return completion.Task;
-            }
-            try
-            {
-                this.behavior.SendText(message, sent =>
+                this.lastSend = this.lastSend.ContinueWith(previous =>
                 {
-                    if (sent)
+                    if (!this.IsAvailable)
                     {
-                        completion.TrySetResult(null);
+                        throw new InvalidOperationException("Connection is not available");
                     }
-                    else
-                    {
-                        completion.TrySetException(new InvalidOperationException("Send failed"));
-                    }
-                });
+                    this.behavior.SendText(message);
+                }, TaskScheduler.Default);
+                return this.lastSend;
             }
-            catch (Exception ex)
-            {
-                completion.TrySetException(ex);
-            }
-            return completion.Task;
         }
 
         public void Close()
@@ -141,9 +132,9 @@ namespace Fleck
     {
         public WebSocketConnection Connection { get; set; }
 
-        public void SendText(string message, Action<bool> completed)
+        public void SendText(string message)
         {
-            this.SendAsync(message, completed);
+            this.Send(message);
         }
 
         public void CloseConnection()

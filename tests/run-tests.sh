@@ -6,4 +6,4 @@ cd "$(dirname "$0")/.."
 dotnet build tests/Program.Tests/Program.Tests.csproj -v q -nologo
 runner="$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 home=$(mktemp -d)
-HOME="$home" MONO_IOMAP=all xvfb-run -a mono "$runner" tests/Program.Tests/bin/Debug/net48/Program.Tests.dll -noshadow "$@"
+env -u XDG_CONFIG_HOME HOME="$home" MONO_IOMAP=all xvfb-run -a mono "$runner" tests/Program.Tests/bin/Debug/net48/Program.Tests.dll -noshadow "$@"
