@@ -4,16 +4,24 @@ using System.Text;
 
 /// <summary>
 /// Writes timestamped lines to the console. gjo and gjp are the info and warning levels under the
-/// names some callers use.
+/// names some callers use. Initialize sets up the console writer once per process; a later call
+/// keeps the writer in place.
 /// </summary>
 internal static class Logger
 {
     private static readonly object writeLock = new object();
+    private static bool initialized;
 
     public static void Initialize(int bufferSize)
     {
         lock (writeLock)
         {
+            if (initialized)
+            {
+                return;
+            }
+
+            initialized = true;
             Console.SetOut(new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false), bufferSize) { AutoFlush = true });
         }
     }

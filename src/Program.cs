@@ -10,6 +10,7 @@ internal static class Program
     {
         // Verbs (a first argument that names a job instead of an option) are dispatched here,
         // before the options are read.
+        if (args.Length > 0 && args[0] == "settings") return soldador.UserConfig.AppSettings.Instance.ShowConfigDialog() ? 0 : 1;
         if (args.Length > 0 && args[0] == "activate") { new ActivationForm("Program", string.Empty, AppVersion.GetVersionString(), null, null, 10000, string.Empty).ShowActivation(); return 0; }
 
         LauncherOptions options;

@@ -28,4 +28,22 @@ public class PathResolverTests
         Assert.False(PathResolver.HaveSameFileName("/a/Book.XLSM", "/a/Other.XLSM"));
         Assert.False(PathResolver.HaveSameFileName(null, "/a/Book.XLSM"));
     }
+
+    [Theory]
+    [InlineData("/d/a.docx", "/d/a_\u2764\ufe0f_SELRIZOdocx.htm")]
+    [InlineData("/d/Book.tar.xlsm", "/d/Book.tar_\u2764\ufe0f_SELRIZOxlsm.htm")]
+    [InlineData("", null)]
+    public void BuildExtensionSuffixedPathFoldsTheExtensionIntoTheName(string input, string expected)
+    {
+        Assert.Equal(expected, PathResolver.BuildExtensionSuffixedPath(input));
+    }
+
+    [Fact]
+    public void ResolveTrimsATemporaryHostNameWhileGetFullNameKeepsIt()
+    {
+        var document = new OfficeStandIn.OfficeObject().With("FullName", "/d/Report.DOCX~12.tmp");
+        Assert.Equal("/d/Report.DOCX", PathResolver.Resolve(document));
+        Assert.Equal("/d/Report.DOCX~12.tmp", PathResolver.GetFullName(document));
+        Assert.Null(PathResolver.Resolve(new OfficeStandIn.OfficeObject().With("FullName", "")));
+    }
 }

@@ -358,10 +358,9 @@ namespace soldador.UserConfig
         /// </summary>
         private void CopyFrom(AppSettings other)
         {
-            // GetProperties() returns public properties only. Only those that are writable and
-            // carry [JsonProperty] are copied, so the internal ExportModeSetting is not among
-            // them.
-            foreach (var prop in typeof(AppSettings).GetProperties())
+            // Public and internal properties that are writable and carry [JsonProperty] are
+            // copied, so the internal ExportModeSetting is read back as well.
+            foreach (var prop in typeof(AppSettings).GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance))
             {
                 if (prop.CanWrite && prop.GetCustomAttributes(typeof(JsonPropertyAttribute), false)
                         .Length > 0)
