@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
@@ -201,29 +202,96 @@ internal sealed partial class CallSiteHost
         return new HostContext(app, document, name, label);
     }
 
+    /// <summary>
+    /// The documents open in the host application, each with its name and full path.
+    /// </summary>
     internal static object ExtractEntries(HostContext host)
     {
-        throw new NotImplementedException("pending: workbook data");
+        var documents = new List<Dictionary<string, object>>();
+        foreach (object document in (IEnumerable)(dynamic)ReadLateBoundMember(host.Primary, RuntimeProbe.zc(720574476)))
+        {
+            documents.Add(new Dictionary<string, object>
+            {
+                [RuntimeProbe.zc(720596405)] = ReadLateBoundMember(document, RuntimeProbe.zc(720587885)),
+                [RuntimeProbe.zc(720598969)] = ReadLateBoundMember(document, RuntimeProbe.zc(720600310))
+            });
+        }
+        return documents;
     }
 
+    /// <summary>
+    /// The context's document (name, full path) and the application's window handle.
+    /// </summary>
     internal static object DescribeWindow(HostContext host)
     {
-        throw new NotImplementedException("pending: workbook data");
+        var result = new Dictionary<string, object>
+        {
+            [RuntimeProbe.zc(720596405)] = host.Name,
+            [RuntimeProbe.zc(720598969)] = null,
+            [RuntimeProbe.zc(720579276)] = 0
+        };
+        try
+        {
+            result[RuntimeProbe.zc(720598969)] = ReadLateBoundMember(host.Secondary, RuntimeProbe.zc(720600310));
+            result[RuntimeProbe.zc(720596405)] = ReadLateBoundMember(host.Secondary, RuntimeProbe.zc(720587885));
+        }
+        catch
+        {
+        }
+        try
+        {
+            result[RuntimeProbe.zc(720579276)] = (int)(dynamic)ReadLateBoundMember(host.Primary, RuntimeProbe.zc(720586298));
+        }
+        catch
+        {
+        }
+        return result;
     }
 
+    /// <summary>
+    /// The value of a member of the document, else of the application; a value that is not
+    /// plain data is given as its text.
+    /// </summary>
     internal static object LookupMember(HostContext host, string member)
     {
-        throw new NotImplementedException("pending: workbook data");
+        if (string.IsNullOrWhiteSpace(member)) throw new ArgumentException("Member name cannot be empty", nameof(member));
+
+        object value;
+        try
+        {
+            value = ReadLateBoundMember(host.Secondary, member);
+        }
+        catch
+        {
+            value = ReadLateBoundMember(host.Primary, member);
+        }
+        return new Dictionary<string, object>
+        {
+            [RuntimeProbe.zc(720580471)] = member,
+            [RuntimeProbe.zc(720590695)] = value == null || value is IConvertible ? value : value.ToString()
+        };
     }
 
+    /// <summary>
+    /// The text of the document's content, cut to maxLength characters when longer.
+    /// </summary>
     internal static object ReadValue(HostContext host, int maxLength)
     {
-        throw new NotImplementedException("pending: workbook data");
+        string text = (string)(dynamic)ReadLateBoundMember(ReadLateBoundMember(host.Secondary, "Content"), RuntimeProbe.zc(720587166)) ?? string.Empty;
+        bool truncated = maxLength > 0 && text.Length > maxLength;
+        return new Dictionary<string, object>
+        {
+            [RuntimeProbe.zc(720597730)] = truncated ? text.Substring(0, maxLength) : text,
+            [RuntimeProbe.zc(720598074)] = truncated
+        };
     }
 
+    /// <summary>
+    /// Same job as ComObjectCache.RunMacro, for the host's application and document.
+    /// </summary>
     internal static object ExecuteAndReport(HostContext host, string projectPath, string macroName, List<object> arguments)
     {
-        throw new NotImplementedException("pending: workbook data");
+        return ComObjectCache.RunMacro(new ComObjectCache.WindowInfo(host?.Primary, host?.Secondary), projectPath, macroName, arguments);
     }
 
     [DllImport("user32.dll", EntryPoint = "GetForegroundWindow")]

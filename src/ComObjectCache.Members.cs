@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
@@ -426,29 +427,152 @@ internal sealed partial class ComObjectCache
         return result;
     }
 
+    /// <summary>
+    /// The workbooks open in the application, each with its name and full path.
+    /// </summary>
     public static object ExtractRecords(WindowInfo window)
     {
-        throw new NotImplementedException("pending: workbook data");
+        if (window?.Instance == null) throw new InvalidOperationException(RuntimeProbe.zc(720600112));
+
+        var books = new List<Dictionary<string, object>>();
+        foreach (object workbook in (IEnumerable)(dynamic)GetComMember(window.Instance, RuntimeProbe.zc(720600462)))
+        {
+            books.Add(new Dictionary<string, object>
+            {
+                [RuntimeProbe.zc(720596405)] = GetComMember(workbook, RuntimeProbe.zc(720587885)),
+                [RuntimeProbe.zc(720598969)] = GetComMember(workbook, RuntimeProbe.zc(720600310))
+            });
+        }
+        return books;
     }
 
+    /// <summary>
+    /// The entry's workbook (else the active one): its name, full path and active sheet.
+    /// </summary>
     public static object efi(WindowInfo window)
     {
-        throw new NotImplementedException("pending: workbook data");
+        if (window?.Instance == null) throw new InvalidOperationException(RuntimeProbe.zc(720600112));
+
+        object workbook = (object)window.Source ?? GetComMember(window.Instance, RuntimeProbe.zc(720600622));
+        return new Dictionary<string, object>
+        {
+            [RuntimeProbe.zc(720598095)] = GetComMember(workbook, RuntimeProbe.zc(720587885)),
+            [RuntimeProbe.zc(720598969)] = GetComMember(workbook, RuntimeProbe.zc(720600310)),
+            [RuntimeProbe.zc(720599724)] = GetComMember(GetComMember(workbook, RuntimeProbe.zc(720600091)), RuntimeProbe.zc(720587885))
+        };
     }
 
+    /// <summary>
+    /// The sheets of the entry's workbook (else the active one): name, number and used range.
+    /// </summary>
     public static object ExpandRecords(WindowInfo window)
     {
-        throw new NotImplementedException("pending: workbook data");
+        if (window?.Instance == null) throw new InvalidOperationException(RuntimeProbe.zc(720600112));
+
+        object workbook = (object)window.Source ?? GetComMember(window.Instance, RuntimeProbe.zc(720600622));
+        var sheets = new List<Dictionary<string, object>>();
+        foreach (object sheet in (IEnumerable)(dynamic)GetComMember(workbook, RuntimeProbe.zc(720585331)))
+        {
+            sheets.Add(new Dictionary<string, object>
+            {
+                [RuntimeProbe.zc(720599724)] = GetComMember(sheet, RuntimeProbe.zc(720587885)),
+                [RuntimeProbe.zc(720598943)] = GetComMember(sheet, RuntimeProbe.zc(720587468)),
+                [RuntimeProbe.zc(720599740)] = GetComMember(GetComMember(sheet, RuntimeProbe.zc(720600165)), RuntimeProbe.zc(720591688))
+            });
+        }
+        return sheets;
     }
 
+    /// <summary>
+    /// Where the user is: the active workbook (name, path), the active sheet (name, used range)
+    /// and the selection (address, cell count). An entry that cannot be read is left out.
+    /// </summary>
     public static List<ResultEntry> ReadEntries(WindowInfo window)
     {
-        throw new NotImplementedException("pending: workbook data");
+        if (window?.Instance == null) throw new InvalidOperationException(RuntimeProbe.zc(720600112));
+
+        var entries = new List<ResultEntry>();
+        try
+        {
+            object workbook = GetComMember(window.Instance, RuntimeProbe.zc(720600622));
+            entries.Add(new ResultEntry(GetComMember(workbook, RuntimeProbe.zc(720587885)), GetComMember(workbook, RuntimeProbe.zc(720600310))));
+        }
+        catch
+        {
+        }
+        try
+        {
+            object sheet = GetComMember(window.Instance, RuntimeProbe.zc(720600091));
+            entries.Add(new ResultEntry(GetComMember(sheet, RuntimeProbe.zc(720587885)), GetComMember(GetComMember(sheet, RuntimeProbe.zc(720600165)), RuntimeProbe.zc(720591688))));
+        }
+        catch
+        {
+        }
+        try
+        {
+            object selection = GetComMember(window.Instance, RuntimeProbe.zc(720598517));
+            entries.Add(new ResultEntry(GetComMember(selection, RuntimeProbe.zc(720591688)), GetComMember(selection, RuntimeProbe.zc(720600124))));
+        }
+        catch
+        {
+        }
+        return entries;
     }
 
+    /// <summary>
+    /// The formulas of a range (default: the used range) of a sheet (default: the active one),
+    /// capped at 200 rows by 100 columns; a cell that cannot be read gives null.
+    /// </summary>
     public static object egc(WindowInfo window, string sheetName, string range)
     {
-        throw new NotImplementedException("pending: workbook data");
+        if (window?.Instance == null) throw new InvalidOperationException(RuntimeProbe.zc(720600112));
+
+        var result = new Dictionary<string, object>();
+        try
+        {
+            object sheet = string.IsNullOrWhiteSpace(sheetName)
+                ? GetComMember(window.Instance, RuntimeProbe.zc(720600091))
+                : GetComItem(GetComMember(window.Instance, RuntimeProbe.zc(720600622)), RuntimeProbe.zc(720585331), sheetName);
+            object target = string.IsNullOrWhiteSpace(range)
+                ? GetComMember(sheet, RuntimeProbe.zc(720600165))
+                : GetComItem(sheet, RuntimeProbe.zc(720599541), range);
+            int rowCount = (int)(dynamic)GetComMember(GetComMember(target, RuntimeProbe.zc(720600181)), RuntimeProbe.zc(720600124));
+            int columnCount = (int)(dynamic)GetComMember(GetComMember(target, RuntimeProbe.zc(720600142)), RuntimeProbe.zc(720600124));
+            int shownRows = Math.Min(rowCount, 200);
+            int shownColumns = Math.Min(columnCount, 100);
+
+            result[RuntimeProbe.zc(720599724)] = GetComMember(sheet, RuntimeProbe.zc(720587885));
+            result[RuntimeProbe.zc(720599740)] = GetComMember(target, RuntimeProbe.zc(720591688));
+            result[RuntimeProbe.zc(720598248)] = rowCount;
+            result[RuntimeProbe.zc(720598257)] = columnCount;
+            result[RuntimeProbe.zc(720598235)] = shownRows;
+            result[RuntimeProbe.zc(720598056)] = shownColumns;
+            result[RuntimeProbe.zc(720598074)] = rowCount > 200 || columnCount > 100;
+
+            var rows = new List<List<object>>();
+            for (int row = 1; row <= shownRows; row++)
+            {
+                var formulas = new List<object>();
+                for (int column = 1; column <= shownColumns; column++)
+                {
+                    try
+                    {
+                        formulas.Add(GetComMember(GetComCell(target, RuntimeProbe.zc(720600156), row, column), RuntimeProbe.zc(720600999)));
+                    }
+                    catch
+                    {
+                        formulas.Add(null);
+                    }
+                }
+                rows.Add(formulas);
+            }
+            result[RuntimeProbe.zc(720597569)] = rows;
+        }
+        catch (Exception ex)
+        {
+            throw new InvalidOperationException(RuntimeProbe.zc(720601067) + ex.Message, ex);
+        }
+        return result;
     }
 
     /// <summary>
