@@ -362,7 +362,11 @@ internal sealed partial class ProjectWatcher
                     break;
                 }
                 failureCount = 0;
-                if (NativeWindowFinder.IsErrorDialogOpen())
+                // The dialog search is Windows-only; where it fails, the pass goes on as with no
+                // dialog, like the key-state check above.
+                bool dialogOpen = false;
+                try { dialogOpen = NativeWindowFinder.IsErrorDialogOpen(); } catch (Exception) { }
+                if (dialogOpen)
                 {
                     // Marks a sync as due, so the modules are synced on the first pass after the
                     // dialog closes.
@@ -377,17 +381,14 @@ internal sealed partial class ProjectWatcher
                     IsSyncing = false;
                 }
                 object currentProject = project;
-                GetType().InvokeMember(RuntimeProbe.zc(720586357), ownMethodFlags, null, this, new object[] { currentProject });
-                // Recent activity picks a different scan step than idle polling; both steps share
-                // the same dictionary across passes.
-                if (HasRecentActivity())
-                {
-                    GetType().InvokeMember(RuntimeProbe.zc(720586318), ownMethodFlags, null, this, new object[] { currentProject, dictionary });
-                }
-                else
-                {
-                    GetType().InvokeMember(RuntimeProbe.zc(720586307), ownMethodFlags, null, this, new object[] { currentProject, dictionary });
-                }
+                // The steps named by hidden ids are reached where a method of that shape exists:
+                // the selection notice (TrySync) and the scan (Synchronize, the one method taking
+                // a project and the code dictionary, for the active and the idle step alike; the
+                // dictionary is shared across passes).
+                TrySync(currentProject);
+                Synchronize(currentProject, dictionary);
+                // The last hidden step matches no single method here; the call fails and the pass's
+                // catch runs.
                 GetType().InvokeMember(RuntimeProbe.zc(720586324), ownMethodFlags, null, this, new object[] { currentProject });
             }
             catch (Exception)
@@ -440,6 +441,8 @@ internal sealed partial class ProjectWatcher
                 Monitor.Exit(obj2);
             }
         }
-        GetType().InvokeMember(RuntimeProbe.zc(720585129), BindingFlags.InvokeMethod | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, this, new object[] { obj });
+        // The handler named by a hidden id is BackupProject, the method of that shape; the timer's
+        // null state makes it back up this watcher's own project.
+        BackupProject(obj as string);
     }
 }

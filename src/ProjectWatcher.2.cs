@@ -57,29 +57,29 @@ internal sealed partial class ProjectWatcher
             switch (componentType)
             {
                 case 1:
-                    folder = Path.Combine(this.backupRoot, "StandardModules");
+                    folder = Path.Combine(this.backupRoot, "modules");
                     break;
                 case 2:
-                    folder = Path.Combine(this.backupRoot, "ClassModules");
+                    folder = Path.Combine(this.backupRoot, "classes");
                     break;
                 case 3:
-                    folder = Path.Combine(this.backupRoot, "Forms", moduleName);
+                    folder = Path.Combine(this.backupRoot, "forms");
                     break;
                 case 100:
-                    folder = Path.Combine(this.backupRoot, "Documents");
+                    folder = Path.Combine(this.backupRoot, "documents");
                     break;
             }
             if (string.IsNullOrEmpty(folder))
             {
                 return false;
             }
-            // Form folders are emptied of files first so files from an earlier export do not
-            // linger; subfolders are left in place.
+            // The form's own files are removed from the forms folder first so files from an earlier
+            // export do not linger; other forms are left in place.
             if (componentType == 3)
             {
                 if (Directory.Exists(folder))
                 {
-                    foreach (string file in Directory.GetFiles(folder))
+                    foreach (string file in Directory.GetFiles(folder, moduleName + ".*"))
                     {
                         File.Delete(file);
                     }

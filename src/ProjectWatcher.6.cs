@@ -41,10 +41,11 @@ internal sealed partial class ProjectWatcher
 						bool isQueued = false;
 						lock (queueLock)
 						{
-							isQueued = queuedPaths.Contains(name);
+							isQueued = queuedPaths.Remove((string)GetItemPath(component));
 						}
-						// A queued name means the tool made this change itself, so it is not
-						// reported, but the stored code below is still updated.
+						// A queued path (QueuePath, the component's file) means the tool made this
+						// change itself, so it is not reported, but the stored code below is still
+						// updated; the path is taken off the queue.
 						if (!isQueued)
 						{
 							MarkModified(name);

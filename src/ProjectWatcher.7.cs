@@ -79,7 +79,9 @@ internal sealed partial class ProjectWatcher
 					CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null)
 				}));
 			}
-			dynamic known = BinderSites.ContentLookup.Target(BinderSites.ContentLookup, contentCache, (object)key);
+			// Both lookups named by a hidden id are the dictionary's ContainsKey, the method of that
+			// shape (a key in, a bool out, guarding the indexer read after it).
+			dynamic known = contentCache.ContainsKey(key);
 			// The edit is skipped only when the key is already cached and its stored text equals
 			// the new content; a missing key falls through so the first sighting is always queued.
 			if (known && contentCache[key] == content)
@@ -94,7 +96,7 @@ internal sealed partial class ProjectWatcher
 					CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null)
 				}));
 			}
-			dynamic stamped = BinderSites.TimestampLookup.Target(BinderSites.TimestampLookup, timestamps, (object)key);
+			dynamic stamped = timestamps.ContainsKey(key);
 			if (stamped)
 			{
 				// A component stamped within the debounce window is ignored, so content written
@@ -218,7 +220,8 @@ internal sealed partial class ProjectWatcher
 							CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null)
 						}));
 					}
-					ConvertSites.ProcessModule.Target(ConvertSites.ProcessModule, this, component, item.GetKey(), item.GetLabel());
+					// The module step named by a hidden id is WriteFile, the method of that shape.
+					WriteFile(component, item.GetKey(), item.GetLabel());
 				}
 			}
 			catch (Exception)

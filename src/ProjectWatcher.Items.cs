@@ -80,7 +80,7 @@ internal sealed partial class ProjectWatcher
     }
 
     /// <summary>
-    /// Removes a component's backup by trying a folder first, then two fixed file locations, then a
+    /// Removes a component's backup by trying a folder first, then fixed file locations, then a
     /// name match in a further folder. The JSON entry is removed even when no file was found.
     /// </summary>
     private void DeleteItem(string name)
@@ -108,11 +108,16 @@ internal sealed partial class ProjectWatcher
                 string[] candidates = new string[]
                 {
                     Path.Combine(this.backupRoot, RuntimeProbe.zc(720586525), name + RuntimeProbe.zc(720585598)),
-                    Path.Combine(this.backupRoot, RuntimeProbe.zc(720586518), name + RuntimeProbe.zc(720585587))
+                    Path.Combine(this.backupRoot, RuntimeProbe.zc(720586518), name + RuntimeProbe.zc(720585587)),
+                    // The files SaveItem writes (GetItemPath, VbaModuleManager's export layout).
+                    Path.Combine(this.backupRoot, "modules", name + ".bas"),
+                    Path.Combine(this.backupRoot, "classes", name + ".cls"),
+                    Path.Combine(this.backupRoot, "forms", name + ".frm"),
+                    Path.Combine(this.backupRoot, "documents", name + ".cls")
                 };
                 foreach (string candidate in candidates)
                 {
-                    // Both candidates are checked. If both exist, deletedPath names the last one
+                    // Every candidate is checked. If several exist, deletedPath names the last one
                     // deleted.
                     if (File.Exists(candidate))
                     {

@@ -199,8 +199,8 @@ internal sealed partial class ProjectWatcher
     }
 
     /// <summary>
-    /// The export file of a code component under backupRoot by its type; null for forms (they
-    /// are a folder) and for types without a folder.
+    /// The export file of a code component under backupRoot by its type, in VbaModuleManager's
+    /// export layout; null for forms and for types without a folder.
     /// </summary>
     private string GetComponentFilePath(dynamic component)
     {
@@ -208,26 +208,26 @@ internal sealed partial class ProjectWatcher
         switch ((int)component.Type)
         {
             case 1:
-                return Path.Combine(backupRoot, "StandardModules", name + ".bas");
+                return Path.Combine(backupRoot, "modules", name + ".bas");
             case 2:
-                return Path.Combine(backupRoot, "ClassModules", name + ".cls");
+                return Path.Combine(backupRoot, "classes", name + ".cls");
             case 100:
-                return Path.Combine(backupRoot, "Documents", name + ".cls");
+                return Path.Combine(backupRoot, "documents", name + ".cls");
             default:
                 return null;
         }
     }
 
     /// <summary>
-    /// The file a component is saved to: forms get the .frm inside their own folder, other
-    /// components their export file.
+    /// The file a component is saved to: forms/Name.frm for a form, the export file for other
+    /// components.
     /// </summary>
     private string GetItemPath(dynamic component)
     {
         if ((int)component.Type == 3)
         {
             string name = component.Name;
-            return Path.Combine(backupRoot, "Forms", name, name + ".frm");
+            return Path.Combine(backupRoot, "forms", name + ".frm");
         }
         return GetComponentFilePath(component);
     }
@@ -270,13 +270,27 @@ internal sealed partial class ProjectWatcher
         RecordPath(name);
     }
 
+    /// <summary>
+    /// The component selected in the editor of the project given as state, as FileName (its
+    /// name) and FileType (its kind); null when none is selected.
+    /// </summary>
     private dynamic ParseChange(dynamic state)
     {
-        throw new NotImplementedException("pending: project watcher");
+        dynamic component = GetActiveComponent(state);
+        if (component == null)
+        {
+            return null;
+        }
+        return new { FileName = (string)component.Name, FileType = (int)component.Type, Component = component };
     }
 
+    /// <summary>
+    /// The line the cursor is on in the selected component's code pane.
+    /// </summary>
     private dynamic ReadLines(dynamic change)
     {
-        throw new NotImplementedException("pending: project watcher");
+        int startLine, startColumn, endLine, endColumn;
+        change.Component.CodeModule.CodePane.GetSelection(out startLine, out startColumn, out endLine, out endColumn);
+        return startLine;
     }
 }

@@ -36,12 +36,11 @@ internal sealed partial class ProjectWatcher
                 return false;
             }
 
-            var pathInfo = typeof(PathResolver).InvokeMember("",
-                System.Reflection.BindingFlags.InvokeMethod | System.Reflection.BindingFlags.Static |
-                System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic,
-                null, null, new object[] { project });
+            // PathResolver reads only a document's FullName, which a VBProject lacks; the project's
+            // document path comes from VbaModuleManager, as ExportProject's check takes it.
+            var pathInfo = new VbaModuleManager(hostObject).GetProjectFilePath(project);
 
-            if ((bool)typeof(string).InvokeMember("",
+            if ((bool)typeof(string).InvokeMember("IsNullOrEmpty",
                 System.Reflection.BindingFlags.InvokeMethod | System.Reflection.BindingFlags.Static |
                 System.Reflection.BindingFlags.Public,
                 null, null, new object[] { pathInfo }))
@@ -55,13 +54,14 @@ internal sealed partial class ProjectWatcher
                 // cleanup.
                 ZipDirectory(backupRoot, archiveOutputDir);
 
-                // 清理文件夹
+                // 清理文件夹 (dot folders and "backups", where ZipDirectory archives when no
+                // archive folder is given, stay)
                 var directories = Directory.GetDirectories(backupRoot);
                 foreach (string dir in directories)
                 {
                     string dirName = Path.GetFileName(dir);
-                    if (!dirName.StartsWith("") &&
-                        !dirName.Equals("", StringComparison.OrdinalIgnoreCase))
+                    if (!dirName.StartsWith(".") &&
+                        !dirName.Equals("backups", StringComparison.OrdinalIgnoreCase))
                     {
                         Directory.Delete(dir, true);
                     }
@@ -104,8 +104,8 @@ internal sealed partial class ProjectWatcher
         try
         {
             var backupDirectory = !string.IsNullOrEmpty(backupRootPath)
-                ? Path.Combine(backupRootPath, "")
-                : Path.Combine(sourcePath, "");
+                ? Path.Combine(backupRootPath, "backups")
+                : Path.Combine(sourcePath, "backups");
 
             if (!Directory.Exists(backupDirectory))
             {
@@ -118,8 +118,8 @@ internal sealed partial class ProjectWatcher
             foreach (string entry in entries)
             {
                 string entryName = Path.GetFileName(entry);
-                if (!entryName.Equals("", StringComparison.OrdinalIgnoreCase) &&
-                    !entryName.StartsWith(""))
+                if (!entryName.Equals("backups", StringComparison.OrdinalIgnoreCase) &&
+                    !entryName.StartsWith("."))
                 {
                     hasContentToBackup = true;
                     break;
@@ -131,7 +131,7 @@ internal sealed partial class ProjectWatcher
             if (!hasContentToBackup)
                 return;
 
-            string dateTimeStr = DateTime.Now.ToString("");
+            string dateTimeStr = DateTime.Now.ToString("yyyyMMdd_HHmmss");
             string backupFileName = Path.Combine(backupDirectory, $"{dateTimeStr}.zip");
 
             // Create mode fails if a file with this timestamp name already exists; the catch below
@@ -164,8 +164,8 @@ internal sealed partial class ProjectWatcher
         foreach (string directory in Directory.GetDirectories(currentPath))
         {
             string dirName = Path.GetFileName(directory);
-            if (!dirName.Equals("", StringComparison.OrdinalIgnoreCase) && 
-                !dirName.StartsWith(""))
+            if (!dirName.Equals("backups", StringComparison.OrdinalIgnoreCase) && 
+                !dirName.StartsWith("."))
             {
                 AddDirectoryToArchive(zip, directory, rootPath);
             }
@@ -180,7 +180,7 @@ internal sealed partial class ProjectWatcher
         try
         {
             string[] zipFiles = Directory.GetFiles(
-                backupDirectory, "");
+                backupDirectory, "*.zip");
 
             // Sorting is by full path text, so "newest" holds only while the timestamp names sort
             // in chronological order.

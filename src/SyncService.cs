@@ -170,6 +170,7 @@ internal sealed class SyncService : IDisposable
         }
 
         this.mcpServer?.Stop();
+        this.WatchProject(null);
         this.syncServer?.Stop();
         this.pipeServer?.Stop();
         this.messageHub?.Stop();
@@ -548,6 +549,8 @@ internal sealed class SyncService : IDisposable
                     Logger.Warn(RuntimeProbe.GetString(720632906) + ex.Message);
                 }
             }
+
+            this.WatchProject(documentPath);
         }
     }
 
@@ -807,6 +810,28 @@ internal sealed class SyncService : IDisposable
 
         watcher.SetCanSyncCheck(new Func<bool>(this.IsVbaReady));
         watcher.SetCompletedHandler(new Action(this.ReportVbaError));
+    }
+
+    /// <summary>The watcher of the registered project (ProjectWatcher); null when none runs.</summary>
+    private ProjectWatcher projectWatcher;
+
+    /// <summary>
+    /// Stops the watcher of the previous project; for a document path on an attached VBE, starts
+    /// one that mirrors that project into its export folder and tells the sync server's clients.
+    /// </summary>
+    private void WatchProject(string documentPath)
+    {
+        this.projectWatcher?.Stop();
+        this.projectWatcher = null;
+        if (string.IsNullOrWhiteSpace(documentPath) || SessionState.ValueOne == null || this.stopped)
+        {
+            return;
+        }
+
+        var watcher = new ProjectWatcher(SessionState.ValueOne, documentPath, PathResolver.GetExportPath(documentPath), null, this.syncServer);
+        this.BindVbaCallbacks(watcher);
+        watcher.Start();
+        this.projectWatcher = watcher;
     }
 
     /// <summary>
