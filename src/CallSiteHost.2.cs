@@ -12,10 +12,6 @@ internal sealed partial class CallSiteHost
     private static readonly Dictionary<string, CallSite<Func<CallSite, object, object>>> lateBoundReaders =
         new Dictionary<string, CallSite<Func<CallSite, object, object>>>();
 
-    private static CallSite<ValueProducer<CallSite, Type, object, string, string, object>> lookupByPathSite;
-    private static CallSite<Func<CallSite, Type, object, object, object, string, object>> activeContextSite;
-    private static CallSite<Func<CallSite, Type, object, object, string, string, object>> candidateContextSite;
-
     /// <summary>
     /// Returns null for a blank path, when nothing matches, or when any COM step fails; callers
     /// cannot tell these cases apart.
@@ -35,7 +31,7 @@ internal sealed partial class CallSiteHost
                 string foundName = null;
                 // The active instance is tried first; only if it yields nothing readable are all
                 // running instances scanned.
-                object document = InvokeLookupByPath(app, normalized, ref foundName);
+                object document = FindWorkbook(app, normalized, out foundName);
                 if (document != null)
                 {
                     try
@@ -115,7 +111,7 @@ internal sealed partial class CallSiteHost
                 object app = GetActiveOfficeObject();
                 if (app != null)
                 {
-                    object context = InvokeActiveContext(app, RuntimeProbe.zc(720520352));
+                    object context = CreateHostContext(app, null, null, RuntimeProbe.zc(720520352));
                     if (context != null)
                     {
                         return (dynamic)context;
@@ -170,7 +166,7 @@ internal sealed partial class CallSiteHost
                     }
                     // The member and its name may both be null here if reading them failed; the
                     // candidate is still offered for a context.
-                    object context = InvokeCandidateContext(candidate, member, memberName, label);
+                    object context = BuildHostContext(candidate, member, memberName, label);
                     if (context == null)
                     {
                         continue;
@@ -219,60 +215,5 @@ internal sealed partial class CallSiteHost
         // The site is invoked outside the lock, so only the cache lookup and insert are
         // serialized, not the COM call itself.
         return site.Target(site, target);
-    }
-
-    private static object InvokeLookupByPath(object app, string path, ref string foundName)
-    {
-        // The site is created lazily without a lock, so two threads may each build one; the last
-        // assignment wins and either site binds the same call.
-        if (lookupByPathSite == null)
-        {
-            // The last argument is passed by reference and flagged as out, so the callee can fill
-            // foundName.
-            lookupByPathSite = CallSite<ValueProducer<CallSite, Type, object, string, string, object>>.Create(Binder.InvokeMember(CSharpBinderFlags.None, RuntimeProbe.zc(720520326), null, typeof(CallSiteHost), new[]
-            {
-                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType | CSharpArgumentInfoFlags.IsStaticType, null),
-                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null),
-                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null),
-                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType | CSharpArgumentInfoFlags.IsOut, null)
-            }));
-        }
-        // typeof(CallSiteHost) is the static receiver, so the call binds to a static method on
-        // this class rather than on the COM object.
-        return lookupByPathSite.Target(lookupByPathSite, typeof(CallSiteHost), app, path, ref foundName);
-    }
-
-    private static object InvokeActiveContext(object app, string label)
-    {
-        if (activeContextSite == null)
-        {
-            activeContextSite = CallSite<Func<CallSite, Type, object, object, object, string, object>>.Create(Binder.InvokeMember(CSharpBinderFlags.None, RuntimeProbe.zc(720520347), null, typeof(CallSiteHost), new[]
-            {
-                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType | CSharpArgumentInfoFlags.IsStaticType, null),
-                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null),
-                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.Constant, null),
-                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.Constant, null),
-                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType | CSharpArgumentInfoFlags.Constant, null)
-            }));
-        }
-        // The two nulls are passed as constants, so overload resolution sees literal nulls rather
-        // than typed arguments.
-        return activeContextSite.Target(activeContextSite, typeof(CallSiteHost), app, null, null, label);
-    }
-
-    private static object InvokeCandidateContext(object candidate, object member, string memberName, string label)
-    {
-        if (candidateContextSite == null)
-        {
-            candidateContextSite = CallSite<Func<CallSite, Type, object, object, string, string, object>>.Create(Binder.InvokeMember(CSharpBinderFlags.None, RuntimeProbe.zc(720520428), null, typeof(CallSiteHost), new[]
-            {
-                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType | CSharpArgumentInfoFlags.IsStaticType, null),
-                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null),
-                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null),
-                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null),
-                CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null)
-            }));
-        }
-        return candidateContextSite.Target(candidateContextSite, typeof(CallSiteHost), candidate, member, memberName, label);
     }
 }

@@ -9,7 +9,6 @@ internal sealed partial class ComObjectCache {
     private static class ValueSites {
       internal static CallSite<Func<CallSite, object, object>> TextCall;
       internal static CallSite<Func<CallSite, Type, object, object>> ConvertCall;
-      internal static CallSite<Func<CallSite, Type, object, object>> FormatCall;
       internal static CallSite<Func<CallSite, object, object>> FirstMember;
       internal static CallSite<Func<CallSite, object, object>> SecondMember;
       internal static CallSite<Func<CallSite, object, object>> ThirdMember;
@@ -53,7 +52,7 @@ internal sealed partial class ComObjectCache {
       try {
         Dictionary<string, object> properties = new Dictionary<string, object>();
         properties[RuntimeProbe.zc(720596525)] = InvokeParameterless(GetMemberValue(ref ValueSites.FirstMember, RuntimeProbe.zc(720596513), value));
-        properties[RuntimeProbe.zc(720596355)] = InvokeStatic(ref ValueSites.FormatCall, typeof (ComObjectCache), RuntimeProbe.zc(720596529), GetMemberValue(ref ValueSites.SecondMember, RuntimeProbe.zc(720600966), value));
+        properties[RuntimeProbe.zc(720596355)] = FormatValue(GetMemberValue(ref ValueSites.SecondMember, RuntimeProbe.zc(720600966), value));
         properties[RuntimeProbe.zc(720596490)] = InvokeParameterless(GetMemberValue(ref ValueSites.ThirdMember, RuntimeProbe.zc(720586078), value));
         return properties;
       } catch {

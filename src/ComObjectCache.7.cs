@@ -184,29 +184,9 @@ internal sealed partial class ComObjectCache
 					{
 						try
 						{
-							if (BinderSiteCache.fjf == null)
-							{
-								BinderSiteCache.fjf = CallSite<Func<CallSite, object, string>>.Create(Binder.Convert(CSharpBinderFlags.None, typeof(string), typeof(ComObjectCache)));
-							}
-							if (BinderSiteCache.fje == null)
-							{
-								BinderSiteCache.fje = CallSite<Func<CallSite, Type, object, object>>.Create(Binder.InvokeMember(CSharpBinderFlags.None, RuntimeProbe.zc(720598781), null, typeof(ComObjectCache), new CSharpArgumentInfo[2]
-								{
-									CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType | CSharpArgumentInfoFlags.IsStaticType, null),
-									CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null)
-								}));
-							}
-							if (BinderSiteCache.fjd == null)
-							{
-								BinderSiteCache.fjd = CallSite<Func<CallSite, Type, object, object>>.Create(Binder.InvokeMember(CSharpBinderFlags.None, RuntimeProbe.zc(720598774), null, typeof(ComObjectCache), new CSharpArgumentInfo[2]
-								{
-									CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType | CSharpArgumentInfoFlags.IsStaticType, null),
-									CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null)
-								}));
-							}
 							// The first match wins, so if two open workbooks resolve to the same
 							// path, only the earlier one in the collection is used.
-							if (BinderSiteCache.fjf.Target(BinderSiteCache.fjf, BinderSiteCache.fje.Target(BinderSiteCache.fje, typeof(PathResolver), BinderSiteCache.fjd.Target(BinderSiteCache.fjd, typeof(PathResolver), candidate))) == normalizedPath)
+							if (PathResolver.NormalizePath(PathResolver.GetWorkbookPath(candidate)) == normalizedPath)
 							{
 								workbook = candidate;
 								break;

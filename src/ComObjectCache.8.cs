@@ -131,7 +131,7 @@ internal sealed partial class ComObjectCache
                     {
                         dynamic cellsProperty = LateGetIndexed(effectiveRange, RuntimeProbe.zc(720600156));
                         object cell = cellsProperty[row, column];
-                        object cellInfo = LateInvokeStatic(RuntimeProbe.zc(720597826), cell, startRow + row - 1, startColumn + column - 1);
+                        object cellInfo = BuildSnapshot(cell, startRow + row - 1, startColumn + column - 1);
                         LateInvokeDiscarded(cells, RuntimeProbe.zc(720591181), cellInfo);
                     }
                     catch (Exception ex)
@@ -183,7 +183,7 @@ internal sealed partial class ComObjectCache
     /// </summary>
     private static object LateGet(object target, string name)
     {
-        // Cache keys carry a prefix per binder kind ("get:", "indexed:", "static:", "discard:"),
+        // Cache keys carry a prefix per binder kind ("get:", "indexed:", "discard:"),
         // so one member name used in two ways gets two separate sites. A site created for one
         // delegate type must never be reused under another, or the cast in GetLateSite fails.
         var site = GetLateSite<Func<CallSite, object, object>>("get:" + name, () => Binder.GetMember(CSharpBinderFlags.None, name, typeof(ComObjectCache), new[]
@@ -217,24 +217,6 @@ internal sealed partial class ComObjectCache
         // value, it throws at runtime.
         dynamic value = LateGet(target, name);
         return value;
-    }
-
-    /// <summary>
-    /// 动态调用本类的静态方法
-    /// </summary>
-    private static object LateInvokeStatic(string name, object cell, int row, int column)
-    {
-        // The first argument is flagged IsStaticType, so the call binds to a static method of
-        // ComObjectCache named by name. The row and column keep their compile-time int type, while
-        // the cell is bound by its runtime type.
-        var site = GetLateSite<Func<CallSite, Type, object, int, int, object>>("static:" + name, () => Binder.InvokeMember(CSharpBinderFlags.None, name, null, typeof(ComObjectCache), new[]
-        {
-            CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType | CSharpArgumentInfoFlags.IsStaticType, null),
-            CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null),
-            CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null),
-            CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null)
-        }));
-        return site.Target(site, typeof(ComObjectCache), cell, row, column);
     }
 
     /// <summary>

@@ -59,9 +59,6 @@ internal sealed partial class ComObjectCache
         public static CallSite<Func<CallSite, object, bool>> fja;
         public static CallSite<Func<CallSite, object, bool, object>> fjb;
         public static CallSite<Func<CallSite, object, bool, object>> fjc;
-        public static CallSite<Func<CallSite, Type, object, object>> fjd;
-        public static CallSite<Func<CallSite, Type, object, object>> fje;
-        public static CallSite<Func<CallSite, object, string>> fjf;
         public static CallSite<Func<CallSite, object, object>> fjg;
         public static CallSite<Func<CallSite, object, IEnumerable>> fjh;
         public static CallSite<Func<CallSite, object, object, object>> fji;

@@ -283,7 +283,16 @@ internal sealed partial class ComObjectCache
                 yield return new CandidateEntry(pair.Value.Instance, pair.Key);
             }
         }
-        foreach (CandidateEntry candidate in EnumerateRunningTable())
+        // The kept entries are offered even where the running-object table cannot be read.
+        List<CandidateEntry> running = new List<CandidateEntry>();
+        try
+        {
+            running.AddRange(EnumerateRunningTable());
+        }
+        catch (Exception)
+        {
+        }
+        foreach (CandidateEntry candidate in running)
         {
             yield return candidate;
         }

@@ -192,13 +192,12 @@ public class OfficeDataTests : IDisposable
     }
 
     [Fact]
-    public void ActiveHostContextEndsInItsCatchPath()
+    public void ActiveHostContextIsTheKeptApplicationsActiveDocument()
     {
-        // ResolveHostContext builds each context through a static of CallSiteHost reached by its
-        // hidden (digit) name, which no C# method can have: the binder fails, each candidate is
-        // skipped, and the running-object table is not there. The answer is null, never a throw.
-        Assert.Null(CallSiteHost.grn(true));
-        Assert.Null(CallSiteHost.grn(false));
+        // The active object (ole32) and the foreground window (user32) are not there, so the scan
+        // of the running instances offers the kept application, with or without the preference.
+        Assert.Same(book, CallSiteHost.grn(true).Secondary);
+        Assert.Same(book, CallSiteHost.grn(false).Secondary);
     }
 
     // ---- 2. Read ----
@@ -399,7 +398,7 @@ public class OfficeDataTests : IDisposable
         File.WriteAllText(exportPath, "stale");
         var macro = new MacroApp(new OfficeObject().WithItem(1, book), a =>
         {
-            if ((string)a[0] == "Module1.Report")
+            if ((string)a[0] == Z(720598731))
                 File.WriteAllText(exportPath, "done");
             return null;
         });
@@ -410,10 +409,10 @@ public class OfficeDataTests : IDisposable
         Assert.False(result.ContainsKey(Z(720597303)));
         // The run: the preliminary call (the short-name separator is hidden, so the whole name),
         // the macro with its arguments (bound as one array), the closing call; both settings off
-        // during the run. The workbook is not found to qualify the name: its paths are compared
-        // through PathResolver statics reached by hidden names, which do not bind.
+        // during the run. The open workbook with the given path is found, and the name is
+        // qualified with it through a hidden format (its digits here).
         Assert.Equal(new object[] { Z(720598567), "Module1.Report", false, false }, macro.Calls[0]);
-        Assert.Equal("Module1.Report", macro.Calls[1][0]);
+        Assert.Equal(Z(720598731), macro.Calls[1][0]);
         Assert.Equal(new object[] { 1, "two" }, macro.Calls[1][1]);
         Assert.Equal(new object[] { false, false }, macro.Calls[1].Skip(2));
         Assert.Equal(Z(720597487), macro.Calls[2][0]);
