@@ -1,17 +1,18 @@
 using System;
 
 /// <summary>
-/// Window tools of a document host for McpServer.
+/// Window tools of a document host for McpServer: the host application's main window, as
+/// WindowNative reads and pins it.
 /// </summary>
 internal static class ExtensionTools
 {
     public static object iyf(CallSiteHost.HostContext host)
     {
-        throw new NotImplementedException("pending: MCP server");
+        return WindowNative.Describe(host?.Primary);
     }
 
     public static object bby(CallSiteHost.HostContext host, bool enabled)
     {
-        throw new NotImplementedException("pending: MCP server");
+        return WindowNative.Pin(host?.Primary, enabled);
     }
 }

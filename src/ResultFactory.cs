@@ -1,12 +1,26 @@
 using System;
+using System.Runtime.InteropServices;
 
 /// <summary>
-/// The VBE window tool of McpServer.
+/// The VBE window tool of McpServer: puts the VBE's main window always on top, or takes it off.
+/// options is the window handle; null finds the VBE's main window by its class (user32, Windows
+/// only). flags are added to the SetWindowPos flags.
 /// </summary>
 internal static class ResultFactory
 {
     public static object cuw(bool enabled, object options, int flags)
     {
-        throw new NotImplementedException("pending: MCP server");
+        try
+        {
+            IntPtr handle = options != null ? new IntPtr(Convert.ToInt64(options)) : FindWindow("wndclass_desked_gsk", null);
+            return WindowNative.Pin(handle, enabled, flags);
+        }
+        catch (Exception ex)
+        {
+            return WindowNative.Failure(ex);
+        }
     }
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    private static extern IntPtr FindWindow(string className, string windowName);
 }

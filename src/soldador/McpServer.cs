@@ -984,7 +984,8 @@ namespace soldador
             }
             catch (Exception ex)
             {
-                return BuildToolResult(StringDecoder.zc(720579446) + ex.Message, true);
+                // A handler's exception reaches here wrapped by task.Result; its own message is shown.
+                return BuildToolResult(StringDecoder.zc(720579446) + (ex is AggregateException ? ex.GetBaseException() : ex).Message, true);
             }
         }
 
