@@ -1,8 +1,8 @@
 /// <summary>
 /// Stream-like source that StreamBinaryReader reads from. The overloads of
 /// __n72b36255c6556dc506222944 are the reading and positioning members; its no-argument form is
-/// ReadByte. Two other no-argument members, CanRead and Close, had the same name in the first
-/// commit, which C# cannot tell apart by return type, so they carry their own names.
+/// ReadByte. CanRead and Close, also without arguments, carry their own names, since C# cannot tell
+/// overloads apart by return type.
 /// </summary>
 internal abstract class ByteSource
 {
@@ -21,8 +21,8 @@ internal abstract class ByteSource
     public abstract void __n72b36255c6556dc506222944(long position);
 
     /// <summary>
-    /// Moves the position by offset from the start (origin 0), the current position (1) or the
-    /// end (2); returns the new position.
+    /// Moves the position by offset from the current position (the reader passes origin 1);
+    /// returns the new position.
     /// </summary>
     public abstract long __n72b36255c6556dc506222944(long offset, int origin);
 

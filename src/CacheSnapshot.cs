@@ -4,18 +4,14 @@
 /// </summary>
 internal sealed class CacheSnapshot<T1, T2, T3>
 {
-	private readonly T1 appId;
-	private readonly T2 updateTime;
-	private readonly T3 path;
+	public T1 APP_ID { get; }
+	public T2 UpdateTime { get; }
+	public T3 Path { get; }
 
-	public T1 APP_ID => appId;
-	public T2 UpdateTime => updateTime;
-	public T3 Path => path;
-
-	public CacheSnapshot(T1 APP_ID, T2 UpdateTime, T3 Path)
+	public CacheSnapshot(T1 appId, T2 updateTime, T3 path)
 	{
-		appId = APP_ID;
-		updateTime = UpdateTime;
-		path = Path;
+		APP_ID = appId;
+		UpdateTime = updateTime;
+		Path = path;
 	}
 }

@@ -1,5 +1,3 @@
-using System;
-
 /// <summary>
 /// One cell of a DataTable grid. The overloaded Row/Column/Format/Comment/Note calls each set their
 /// own slot; the slots are public properties so the grid serializes to JSON.

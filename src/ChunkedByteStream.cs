@@ -45,8 +45,7 @@ internal sealed class ChunkedByteStream : ByteSource
 
     public override long __n72b36255c6556dc506222944(long offset, int origin)
     {
-        long start = origin == 0 ? 0 : (origin == 1 ? this.position : this.buffer.Length);
-        this.position = (int)(start + offset);
+        this.position += (int)offset;
         return this.position;
     }
 

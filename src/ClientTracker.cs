@@ -4,14 +4,13 @@ using System.Linq;
 using System.Threading;
 
 /// <summary>
-/// Keeps the ids of the connected pipe clients with the time each was first seen. Every five
-/// seconds it compares them with the ids the source gives: clients that connected before the
-/// tracker started are added, clients gone without a disconnect are dropped, and both are logged.
+/// Keeps the ids of the connected pipe clients. Every five seconds it compares them with the ids
+/// the source gives: clients that connected before the tracker started are added, clients gone
+/// without a disconnect are dropped, and both are logged.
 /// </summary>
 internal sealed class ClientTracker : IDisposable
 {
-    private readonly object trackLock = new object();
-    private readonly Dictionary<int, DateTime> tracked = new Dictionary<int, DateTime>();
+    private readonly HashSet<int> tracked = new HashSet<int>();
     private Func<IEnumerable<int>> clientIds;
     private Timer timer;
 
@@ -24,18 +23,15 @@ internal sealed class ClientTracker : IDisposable
 
     public void TrackClient(int clientId)
     {
-        lock (this.trackLock)
+        lock (this.tracked)
         {
-            if (!this.tracked.ContainsKey(clientId))
-            {
-                this.tracked[clientId] = DateTime.UtcNow;
-            }
+            this.tracked.Add(clientId);
         }
     }
 
     public void UntrackClient(int clientId)
     {
-        lock (this.trackLock)
+        lock (this.tracked)
         {
             this.tracked.Remove(clientId);
         }
@@ -44,48 +40,29 @@ internal sealed class ClientTracker : IDisposable
     public void Dispose()
     {
         this.timer?.Dispose();
-        this.timer = null;
-        lock (this.trackLock)
-        {
-            this.tracked.Clear();
-        }
     }
 
     private void Reconcile(object state)
     {
-        try
+        var live = new HashSet<int>(this.clientIds());
+        List<int> added;
+        List<int> gone;
+        lock (this.tracked)
         {
-            var live = new HashSet<int>(this.clientIds());
-            List<int> added;
-            List<int> gone;
-            lock (this.trackLock)
-            {
-                added = live.Where(id => !this.tracked.ContainsKey(id)).ToList();
-                gone = this.tracked.Keys.Where(id => !live.Contains(id)).ToList();
-                foreach (var id in added)
-                {
-                    this.tracked[id] = DateTime.UtcNow;
-                }
-
-                foreach (var id in gone)
-                {
-                    this.tracked.Remove(id);
-                }
-            }
-
-            foreach (var id in added)
-            {
-                Logger.Info(string.Format("client tracker: client {0} tracked", id));
-            }
-
-            foreach (var id in gone)
-            {
-                Logger.Info(string.Format("client tracker: client {0} no longer connected", id));
-            }
+            added = live.Where(id => !this.tracked.Contains(id)).ToList();
+            gone = this.tracked.Where(id => !live.Contains(id)).ToList();
+            this.tracked.UnionWith(added);
+            this.tracked.ExceptWith(gone);
         }
-        catch (Exception ex)
+
+        foreach (var id in added)
         {
-            Logger.Warn("client tracker: " + ex.Message);
+            Logger.Info(string.Format("client tracker: client {0} tracked", id));
+        }
+
+        foreach (var id in gone)
+        {
+            Logger.Info(string.Format("client tracker: client {0} no longer connected", id));
         }
     }
 }

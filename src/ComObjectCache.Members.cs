@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Dynamic;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Text;
@@ -261,7 +262,6 @@ internal sealed partial class ComObjectCache
         }
         lock (entriesLock)
         {
-            entries.Remove(name);
             entries.Remove(PathResolver.NormalizePath(name));
         }
     }
@@ -388,52 +388,23 @@ internal sealed partial class ComObjectCache
     }
 
     /// <summary>
-    /// The grid of a sheet named in the active workbook, capped by rows and cols, one value per
-    /// cell; the named-sheet form of BuildGrid.
+    /// The grid of a sheet named in the active workbook, capped by rows and cols: BuildGrid, handed
+    /// an application whose active sheet is the named one.
     /// </summary>
     internal static DataTable ReadTable(WindowInfo window, string sheetName, int rows, int cols)
     {
         if (window?.Instance == null) throw new InvalidOperationException(RuntimeProbe.zc(720600112));
 
-        DataTable result = new DataTable();
+        IDictionary<string, object> application = new ExpandoObject();
         try
         {
-            object worksheet = GetComItem(GetComMember(window.Instance, RuntimeProbe.zc(720600622)), RuntimeProbe.zc(720585331), sheetName);
-            result.Name((string)(dynamic)GetComMember(worksheet, RuntimeProbe.zc(720587885)));
-            result.Name((int)(dynamic)GetComMember(worksheet, RuntimeProbe.zc(720587468)));
-            object usedRange = GetComMember(worksheet, RuntimeProbe.zc(720600165));
-            int max = (int)Math.Min((dynamic)GetComMember(GetComMember(usedRange, RuntimeProbe.zc(720600181)), RuntimeProbe.zc(720600124)), rows);
-            int maxCols = (int)Math.Min((dynamic)GetComMember(GetComMember(usedRange, RuntimeProbe.zc(720600142)), RuntimeProbe.zc(720600124)), cols);
-            result.SetRows(max);
-            result.SetIndex(maxCols);
-
-            for (int r = 1; r <= max; r++)
-            {
-                List<Cell> row_out = new List<Cell>();
-                for (int c = 1; c <= maxCols; c++)
-                {
-                    Cell cell_out = new Cell();
-                    cell_out.Row(r);
-                    cell_out.Column(c);
-                    try
-                    {
-                        cell_out.Row(GetComMember(GetComCell(usedRange, RuntimeProbe.zc(720600156), r, c), RuntimeProbe.zc(720600144)));
-                    }
-                    catch
-                    {
-                        cell_out.Row((object)null);
-                    }
-                    row_out.Add(cell_out);
-                }
-                result.GetCells().Add(row_out);
-            }
+            application[RuntimeProbe.zc(720600091)] = GetComItem(GetComMember(window.Instance, RuntimeProbe.zc(720600622)), RuntimeProbe.zc(720585331), sheetName);
         }
         catch (Exception ex)
         {
             throw new InvalidOperationException(RuntimeProbe.zc(720601067) + ex.Message, ex);
         }
-
-        return result;
+        return BuildGrid(new WindowInfo(application, null), rows, cols, false);
     }
 
     /// <summary>

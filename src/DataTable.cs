@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 
 /// <summary>
@@ -7,8 +6,6 @@ using System.Collections.Generic;
 /// </summary>
 internal sealed class DataTable
 {
-    private readonly List<List<Cell>> cells = new List<List<Cell>>();
-
     public string SheetName { get; set; }
 
     public int SheetIndex { get; set; }
@@ -17,10 +14,7 @@ internal sealed class DataTable
 
     public int ColumnCount { get; set; }
 
-    public List<List<Cell>> Cells
-    {
-        get { return this.cells; }
-    }
+    public List<List<Cell>> Cells { get; } = new List<List<Cell>>();
 
     public void Name(string name)
     {
@@ -44,6 +38,6 @@ internal sealed class DataTable
 
     public List<List<Cell>> GetCells()
     {
-        return this.cells;
+        return this.Cells;
     }
 }

@@ -1,16 +1,14 @@
-using System.Threading;
-
 /// <summary>
 /// Tells the project watcher that the program itself is changing the VBA project, so the
 /// watcher does not mirror those changes.
 /// </summary>
 internal static class ExclusiveScope
 {
-    // Number of exclusive spans now open; no code in src/ opens one yet.
+    // Number of exclusive spans open; nothing in src/ opens one.
     private static int depth;
 
     public static bool IsInScope()
     {
-        return Volatile.Read(ref depth) > 0;
+        return depth > 0;
     }
 }

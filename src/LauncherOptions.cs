@@ -2,8 +2,7 @@ using System;
 using System.Globalization;
 
 /// <summary>
-/// The start options read from the command line. Each option takes its value as the next argument
-/// or after '=':
+/// The start options read from the command line. Each option takes its value as the next argument:
 ///   --host NAME        the name of the pipe the VBE add-in connects to (default "Program");
 ///   --mcp-port N       the MCP server's port; 0 (the default) uses the configured port;
 ///   --worker-port N    a connection id attached at start; 0 (the default) means none.
@@ -23,24 +22,16 @@ internal sealed class LauncherOptions
         for (var i = 0; i < args.Length; i++)
         {
             var name = args[i];
-            string value = null;
-            var equals = name.IndexOf('=');
-            if (name.StartsWith("--", StringComparison.Ordinal) && equals > 0)
-            {
-                value = name.Substring(equals + 1);
-                name = name.Substring(0, equals);
-            }
-
             switch (name)
             {
                 case "--host":
-                    this.hostName = value ?? NextValue(args, ref i);
+                    this.hostName = NextValue(args, ref i);
                     break;
                 case "--mcp-port":
-                    this.mcpServerPort = ParseNumber(name, value ?? NextValue(args, ref i));
+                    this.mcpServerPort = ParseNumber(name, NextValue(args, ref i));
                     break;
                 case "--worker-port":
-                    this.workerPort = ParseNumber(name, value ?? NextValue(args, ref i));
+                    this.workerPort = ParseNumber(name, NextValue(args, ref i));
                     break;
                 default:
                     throw new ArgumentException("unknown option: " + args[i]);

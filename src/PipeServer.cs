@@ -304,13 +304,7 @@ internal sealed class PipeServer
                 Array.Reverse(header);
             }
 
-            var length = BitConverter.ToInt32(header, 0);
-            if (length < 0)
-            {
-                throw new InvalidDataException("negative frame length " + length);
-            }
-
-            var body = new byte[length];
+            var body = new byte[BitConverter.ToInt32(header, 0)];
             ReadExactly(client.Stream, body, false);
             try
             {

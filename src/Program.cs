@@ -9,10 +9,21 @@ internal static class Program
     [STAThread]
     private static int Main(string[] args)
     {
-        // Verbs (a first argument that names a job instead of an option) are dispatched here,
-        // before the options are read.
-        if (args.Length > 0 && args[0] == "settings") return soldador.UserConfig.AppSettings.Instance.ShowConfigDialog() ? 0 : 1;
-        if (args.Length > 0 && args[0] == "activate") { using (var form = new ActivationForm("Program", string.Empty, AppVersion.GetVersionString(), null, null, 10000, string.Empty)) form.ShowActivation(); return 0; }
+        // A first argument naming a verb opens that dialog instead of running the service.
+        if (args.Length > 0 && args[0] == "settings")
+        {
+            return soldador.UserConfig.AppSettings.Instance.ShowConfigDialog() ? 0 : 1;
+        }
+
+        if (args.Length > 0 && args[0] == "activate")
+        {
+            using (var form = new ActivationForm("Program", string.Empty, AppVersion.GetVersionString(), null, null, 10000, string.Empty))
+            {
+                form.ShowActivation();
+            }
+
+            return 0;
+        }
 
         LauncherOptions options;
         try

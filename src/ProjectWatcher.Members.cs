@@ -6,7 +6,7 @@ using System.Threading;
 using soldador;
 
 /// <summary>
-/// State, construction, start and stop of the watcher, and the small helpers its parts call.
+/// State, construction, start and stop of the watcher, and the small members its parts call.
 /// </summary>
 internal sealed partial class ProjectWatcher
 {
@@ -87,10 +87,6 @@ internal sealed partial class ProjectWatcher
     /// </summary>
     public void Start()
     {
-        if (isRunning)
-        {
-            return;
-        }
         SetCurrentId(ConfigLoader.bjc());
         lastModifiedTime = File.Exists(projectPath) ? File.GetLastWriteTime(projectPath) : DateTime.MinValue;
         isRunning = true;
@@ -107,12 +103,7 @@ internal sealed partial class ProjectWatcher
     public void Stop()
     {
         isRunning = false;
-        Timer timer = fileCheckTimer;
-        fileCheckTimer = null;
-        if (timer != null)
-        {
-            timer.Dispose();
-        }
+        fileCheckTimer?.Dispose();
     }
 
     public Func<bool> GetCanSyncCheck()

@@ -151,8 +151,7 @@ internal static class SessionState
     /// <summary>
     /// The VBE object for a connection id: the one already held for it, else the running-object
     /// table entry whose display name ends with the id (the character before it not a digit),
-    /// which is then held. Null when there is none; ole32 exists only on Windows, so elsewhere
-    /// only a held object is found.
+    /// which is then held. Null when there is none.
     /// </summary>
     public static object GetConnection(int connectionId)
     {
@@ -165,15 +164,7 @@ internal static class SessionState
             }
         }
 
-        try
-        {
-            connection = SessionState.FindRunningObject(connectionId.ToString(CultureInfo.InvariantCulture));
-        }
-        catch (DllNotFoundException)
-        {
-            return null;
-        }
-
+        connection = SessionState.FindRunningObject(connectionId.ToString(CultureInfo.InvariantCulture));
         if (connection != null)
         {
             lock (SessionState.connections)

@@ -11,13 +11,7 @@ internal sealed class StaTaskRunner
 
     public void Start()
     {
-        if (this.worker != null)
-        {
-            return;
-        }
-
-        this.stopSignal.Reset();
-        this.worker = new Thread(this.WorkerLoop)
+        this.worker = new Thread(this.stopSignal.Wait)
         {
             IsBackground = true,
             Name = "StaTaskRunner"
@@ -31,25 +25,12 @@ internal sealed class StaTaskRunner
     /// </summary>
     public void Stop()
     {
-        var thread = this.worker;
-        if (thread == null)
-        {
-            return;
-        }
-
         this.stopSignal.Set();
-        thread.Join(2000);
-        this.worker = null;
+        this.worker.Join(2000);
     }
 
     public bool IsWorkerAlive()
     {
-        var thread = this.worker;
-        return thread != null && thread.IsAlive;
-    }
-
-    private void WorkerLoop()
-    {
-        this.stopSignal.Wait();
+        return this.worker.IsAlive;
     }
 }

@@ -39,6 +39,7 @@ internal sealed class SyncService : IDisposable
     private McpServer mcpServer;
     private SyncServer syncServer;
     private ClientTracker clientTracker;
+    private ProjectWatcher projectWatcher;
     private volatile bool disposed;
     private string activeClientKey;
     private string activeDocumentPath;
@@ -812,9 +813,6 @@ internal sealed class SyncService : IDisposable
         watcher.SetCompletedHandler(new Action(this.ReportVbaError));
     }
 
-    /// <summary>The watcher of the registered project (ProjectWatcher); null when none runs.</summary>
-    private ProjectWatcher projectWatcher;
-
     /// <summary>
     /// Stops the watcher of the previous project; for a document path on an attached VBE, starts
     /// one that mirrors that project into its export folder and tells the sync server's clients.
@@ -823,7 +821,7 @@ internal sealed class SyncService : IDisposable
     {
         this.projectWatcher?.Stop();
         this.projectWatcher = null;
-        if (string.IsNullOrWhiteSpace(documentPath) || SessionState.ValueOne == null || this.stopped)
+        if (documentPath == null || SessionState.ValueOne == null || this.stopped)
         {
             return;
         }

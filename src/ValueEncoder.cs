@@ -18,7 +18,7 @@ internal static class ValueEncoder
     {
         if (value is byte[] bytes)
         {
-            return (byte[])bytes.Clone();
+            return bytes;
         }
         if (!(value is string) && value is IEnumerable sequence)
         {

@@ -35,18 +35,7 @@ internal static class WindowNative
     {
         try
         {
-            return Describe(HandleOf(application));
-        }
-        catch (Exception ex)
-        {
-            return Failure(ex);
-        }
-    }
-
-    internal static Dictionary<string, object> Describe(IntPtr handle)
-    {
-        try
-        {
+            IntPtr handle = HandleOf(application);
             NativePlacement native = new NativePlacement { length = Marshal.SizeOf(typeof(NativePlacement)) };
             if (!GetWindowPlacement(handle, ref native))
             {
@@ -91,26 +80,22 @@ internal static class WindowNative
         }
     }
 
+    /// <summary>
+    /// The same for a window handle; a failure throws.
+    /// </summary>
     internal static Dictionary<string, object> Pin(IntPtr handle, bool enabled, int flags)
     {
-        try
+        IntPtr insertAfter = new IntPtr(enabled ? -1 : -2);
+        if (!SetWindowPos(handle, insertAfter, 0, 0, 0, 0, SWP_NOMOVE | SWP_NOSIZE | SWP_NOACTIVATE | (uint)flags))
         {
-            IntPtr insertAfter = new IntPtr(enabled ? -1 : -2);
-            if (!SetWindowPos(handle, insertAfter, 0, 0, 0, 0, SWP_NOMOVE | SWP_NOSIZE | SWP_NOACTIVATE | (uint)flags))
-            {
-                throw new Win32Exception(Marshal.GetLastWin32Error());
-            }
-            return new Dictionary<string, object>
-            {
-                [StringDecoder.zc(720600887)] = true,
-                [StringDecoder.zc(720579276)] = handle.ToInt64(),
-                [StringDecoder.zc(720594029)] = enabled
-            };
+            throw new Win32Exception(Marshal.GetLastWin32Error());
         }
-        catch (Exception ex)
+        return new Dictionary<string, object>
         {
-            return Failure(ex);
-        }
+            [StringDecoder.zc(720600887)] = true,
+            [StringDecoder.zc(720579276)] = handle.ToInt64(),
+            [StringDecoder.zc(720594029)] = enabled
+        };
     }
 
     /// <summary>
@@ -118,10 +103,6 @@ internal static class WindowNative
     /// </summary>
     private static IntPtr HandleOf(object application)
     {
-        if (application == null)
-        {
-            throw new InvalidOperationException(StringDecoder.zc(720600112));
-        }
         var site = CallSite<Func<CallSite, object, object>>.Create(Binder.GetMember(CSharpBinderFlags.None, StringDecoder.zc(720586298), typeof(WindowNative),
             new[] { CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null) }));
         return new IntPtr(Convert.ToInt64(site.Target(site, application)));

@@ -5,20 +5,12 @@
 internal sealed class WorkbookSession
 {
     private readonly object application;
-    private readonly object document;
-    private readonly string name;
-    private readonly object project;
-    private readonly int kind;
     private string path;
 
     public WorkbookSession(object application, object document, string name, object project, string path, int kind)
     {
         this.application = application;
-        this.document = document;
-        this.name = name;
-        this.project = project;
         this.path = path;
-        this.kind = kind;
     }
 
     /// <summary>

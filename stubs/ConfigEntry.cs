@@ -1,5 +1,5 @@
 // Stand-in (part of the licence client, see LicenseClient.cs): the answer of a key check, as the
-// licence client library behind ActivationForm returns it. First committed as src/RequestContext.cs.
+// licence client library behind ActivationForm returns it.
 using System.Collections.Generic;
 
 /// <summary>

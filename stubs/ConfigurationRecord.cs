@@ -1,5 +1,5 @@
 // Stand-in (part of the licence client, see LicenseClient.cs): the account record the licence
-// client library behind ActivationForm returns. First committed as src/CounterState.cs.
+// client library behind ActivationForm returns.
 /// <summary>
 /// A mutable pair of an integer count and a boolean flag, with no checks on either.
 /// </summary>

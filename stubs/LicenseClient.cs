@@ -99,12 +99,7 @@ public sealed class SavedKeyStore
 
     internal SavedKeyStore(string appId)
     {
-        string name = string.IsNullOrEmpty(appId) ? "default" : appId;
-        foreach (char invalid in Path.GetInvalidFileNameChars())
-        {
-            name = name.Replace(invalid, '_');
-        }
-        this.path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Program", "licence", name + ".key");
+        this.path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Program", "licence", appId + ".key");
     }
 
     internal string Load()

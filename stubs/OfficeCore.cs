@@ -14,7 +14,7 @@ namespace Microsoft.Office.Core
 
     public interface _CommandBars
     {
-        /// <summary>The first control of that type and id (a null argument matches any), or null.</summary>
+        /// <summary>The first control of that type and id, or null.</summary>
         CommandBarControl FindControl(object Type, object Id);
     }
 
@@ -29,7 +29,7 @@ namespace Microsoft.Office.Core
 
         public CommandBarControl FindControl(object Type, object Id)
         {
-            return this.controls.Find(c => (Type == null || (int)c.Type == Convert.ToInt32(Type)) && (Id == null || c.Id == Convert.ToInt32(Id)));
+            return this.controls.Find(c => c.Type.Equals(Type) && c.Id.Equals(Id));
         }
     }
 

@@ -2,7 +2,8 @@
 // on the package feed. It is an in-memory VBE: projects hold components, each component holds a
 // code module whose text is kept as lines, so editing lines really changes the module's code.
 // Only the members the program calls are here. Component types are ints, as the program reads
-// them; collections are enumerable with a 1-based Item.
+// them; collections are enumerable, VBProjects with a 1-based Item and VBComponents with an Item by
+// name.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -13,10 +14,7 @@ namespace Microsoft.Vbe.Interop
 {
     public enum vbext_ComponentType
     {
-        vbext_ct_StdModule = 1,
-        vbext_ct_ClassModule = 2,
         vbext_ct_MSForm = 3,
-        vbext_ct_ActiveXDesigner = 11,
         vbext_ct_Document = 100
     }
 
@@ -78,16 +76,6 @@ namespace Microsoft.Vbe.Interop
         public int Count
         {
             get { return this.items.Count; }
-        }
-
-        /// <summary>1-based.</summary>
-        public VBComponent Item(int index)
-        {
-            if (index < 1 || index > this.items.Count)
-            {
-                throw new IndexOutOfRangeException("Subscript out of range");
-            }
-            return this.items[index - 1];
         }
 
         /// <summary>By name, ignoring case; throws when no component has that name.</summary>
@@ -329,7 +317,7 @@ namespace Microsoft.Vbe.Interop
             this.lines.InsertRange(Math.Min(line - 1, this.lines.Count), added);
         }
 
-        public void DeleteLines(int startLine, int count = 1)
+        public void DeleteLines(int startLine, int count)
         {
             if (startLine < 1 || count < 0 || startLine - 1 + count > this.lines.Count)
             {

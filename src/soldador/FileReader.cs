@@ -12,26 +12,13 @@ namespace soldador
         /// </summary>
         public static string ReadTextDetectEncoding(string path)
         {
-            byte[] bytes = File.ReadAllBytes(path);
-            if (bytes.Length >= 3 && bytes[0] == 0xEF && bytes[1] == 0xBB && bytes[2] == 0xBF)
-            {
-                return Encoding.UTF8.GetString(bytes, 3, bytes.Length - 3);
-            }
-            if (bytes.Length >= 2 && bytes[0] == 0xFF && bytes[1] == 0xFE)
-            {
-                return Encoding.Unicode.GetString(bytes, 2, bytes.Length - 2);
-            }
-            if (bytes.Length >= 2 && bytes[0] == 0xFE && bytes[1] == 0xFF)
-            {
-                return Encoding.BigEndianUnicode.GetString(bytes, 2, bytes.Length - 2);
-            }
             try
             {
-                return new UTF8Encoding(false, true).GetString(bytes);
+                return File.ReadAllText(path, new UTF8Encoding(false, true));
             }
             catch (DecoderFallbackException)
             {
-                return Encoding.Default.GetString(bytes);
+                return File.ReadAllText(path, Encoding.Default);
             }
         }
     }

@@ -54,19 +54,13 @@ namespace soldador
         public Dictionary<string, object> GetWorkbookToProjectMapping()
         {
             var mapping = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-            try
+            foreach (dynamic project in this.vbe.VBProjects)
             {
-                foreach (dynamic project in this.vbe.VBProjects)
+                string path = GetProjectFilePath(project);
+                if (!string.IsNullOrEmpty(path))
                 {
-                    string path = GetProjectFilePath(project);
-                    if (!string.IsNullOrEmpty(path))
-                    {
-                        mapping[path] = project;
-                    }
+                    mapping[path] = project;
                 }
-            }
-            catch (Exception)
-            {
             }
             return mapping;
         }

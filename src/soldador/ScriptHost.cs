@@ -22,10 +22,6 @@ namespace soldador
             dynamic target = project ?? this.host.ActiveVBProject;
             string file = frmFile ?? clsFile ?? basFile;
             dynamic component = target.VBComponents.Import(file);
-            if (component == null)
-            {
-                return false;
-            }
             // The editor names an imported component after its Attribute VB_Name line (or a
             // numbered name when taken), so the wanted name is set afterwards.
             if (!string.IsNullOrEmpty(name) && (string)component.Name != name)

@@ -104,19 +104,12 @@ namespace soldador
         }
 
         /// <summary>
-        /// Reading the components fails when access to the project's object model is not trusted
-        /// (or the project is locked); that failure ends the export with a clear message.
+        /// Reading the components throws when access to the project's object model is not trusted
+        /// (or the project is locked), which ends the export.
         /// </summary>
         private void EnsureVbaProjectAccessTrust(dynamic vbProject)
         {
-            try
-            {
-                int count = (int)vbProject.VBComponents.Count;
-            }
-            catch (Exception ex)
-            {
-                throw new InvalidOperationException("Access to the VBA project object model is not trusted.", ex);
-            }
+            int count = (int)vbProject.VBComponents.Count;
         }
 
         /// <summary>
@@ -162,10 +155,7 @@ namespace soldador
             Dictionary<string, string> sheetCodeNames = ReadModuleProperties(null, hostDocument);
             foreach (KeyValuePair<string, string> pair in sheetCodeNames)
             {
-                if (!string.IsNullOrEmpty(pair.Value))
-                {
-                    documentNames[pair.Value] = pair.Key;
-                }
+                documentNames[pair.Value] = pair.Key;
             }
             return documentNames;
         }
@@ -247,10 +237,6 @@ namespace soldador
             }
             if (manifest != null)
             {
-                if (manifest.Modules == null)
-                {
-                    manifest.Modules = new Dictionary<string, ModuleInfo>();
-                }
                 manifest.Modules[moduleName] = module;
             }
             return true;

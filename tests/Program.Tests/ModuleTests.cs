@@ -88,7 +88,7 @@ public class ModuleTests : IDisposable
         Assert.True(renamed.Success);
         Assert.Null(renamed.Error);
         Assert.False(string.IsNullOrEmpty(renamed.Message));
-        Assert.Equal("Tools", project.VBComponents.Item(2).Name);
+        Assert.Equal("Tools", project.VBComponents.Item("tools").Name);
 
         VbaOperationResult deleted = this.manager.DeleteModule(project, "Tools");
         Assert.True(deleted.Success);

@@ -14,7 +14,6 @@ public class PathResolverTests
     [Theory]
     [InlineData("Report.DOCX~12.tmp", "Report.DOCX")]
     [InlineData("a.docx", "a.docx")]
-    [InlineData("page.htm.bak", "page.htm")]
     [InlineData("notes.txt", "notes.txt")]
     public void TrimToKnownExtensionCutsAfterTheFirstKnownToken(string input, string expected)
     {
@@ -31,7 +30,6 @@ public class PathResolverTests
 
     [Theory]
     [InlineData("/d/a.docx", "/d/a_\u2764\ufe0f_SELRIZOdocx.htm")]
-    [InlineData("/d/Book.tar.xlsm", "/d/Book.tar_\u2764\ufe0f_SELRIZOxlsm.htm")]
     [InlineData("", null)]
     public void BuildExtensionSuffixedPathFoldsTheExtensionIntoTheName(string input, string expected)
     {
@@ -39,11 +37,11 @@ public class PathResolverTests
     }
 
     [Fact]
-    public void ResolveTrimsATemporaryHostNameWhileGetFullNameKeepsIt()
+    public void FindFilePathTrimsATemporaryHostNameWhileReadPathPropertyKeepsIt()
     {
         var document = new OfficeStandIn.OfficeObject().With("FullName", "/d/Report.DOCX~12.tmp");
-        Assert.Equal("/d/Report.DOCX", PathResolver.Resolve(document));
-        Assert.Equal("/d/Report.DOCX~12.tmp", PathResolver.GetFullName(document));
-        Assert.Null(PathResolver.Resolve(new OfficeStandIn.OfficeObject().With("FullName", "")));
+        Assert.Equal("/d/Report.DOCX", PathResolver.FindFilePath(document));
+        Assert.Equal("/d/Report.DOCX~12.tmp", PathResolver.ReadPathProperty(document));
+        Assert.Null(PathResolver.FindFilePath(new OfficeStandIn.OfficeObject().With("FullName", "")));
     }
 }

@@ -214,7 +214,7 @@ public class ServiceTests : IDisposable
 
         SyncMessage update = editor.Next(SyncMessageType.STATUS_UPDATE);
         Assert.Equal(ConnectionStatus.Connected, update.Status);
-        Assert.True(SpinWait.SpinUntil(() => vbeHeld ? SessionState.ValueTwo != null : this.log.Count(K(720619094)) == 2, 5000));
+        Assert.True(SpinWait.SpinUntil(() => vbeHeld ? SessionState.ValueTwo != null : this.log.Count(K(720617955)) == 2, 5000));
         Assert.Equal(document, SessionState.GetName());
         Assert.Equal("p1", SessionState.GetPath());
         if (vbeHeld)
@@ -226,8 +226,8 @@ public class ServiceTests : IDisposable
         }
         else
         {
-            // Nothing attached: the register attaches its own connection (found nothing here),
-            // then the document lookup, which needs Windows, finds nothing either.
+            // Nothing attached: the register attaches its own connection, whose running-object
+            // table lookup needs Windows and fails here, then the document lookup finds nothing.
             Assert.Equal(1, this.log.Count(K(720633263)));
             Assert.Null(SessionState.ValueOne);
             Assert.Null(SessionState.ValueTwo);
@@ -382,7 +382,7 @@ public class ServiceTests : IDisposable
     }
 
     [Theory]
-    [InlineData("--host=X --mcp-port 9000 --worker-port=3", "X|9000|3")]
+    [InlineData("--host X --mcp-port 9000 --worker-port 3", "X|9000|3")]
     [InlineData("", "Program|0|0")]
     [InlineData("--mcp-port", null)]
     [InlineData("--mcp-port x", null)]

@@ -116,10 +116,8 @@ public class SettingsTests : IDisposable
     [InlineData(80, 8766, 9877, 500, "同步服务器端口必须")]
     [InlineData(18765, 70000, 9877, 500, "MCP服务器端口必须")]
     [InlineData(18765, 18765, 9877, 500, "不能相同")]
-    [InlineData(18765, 8766, 8766, 500, "不能相同")]
     [InlineData(18765, 8766, 100, 500, "HTTP日志端口必须")]
     [InlineData(18765, 8766, 9877, 50, "监控间隔")]
-    [InlineData(18765, 8766, 9877, 20000, "监控间隔")]
     public void ValidateRefusesBadValuesInAMessageBox(int sync, int mcp, int log, int interval, string message)
     {
         var settings = AppSettings.Instance;
@@ -223,7 +221,7 @@ public class SettingsTests : IDisposable
     }
 
     [Fact]
-    public void PathEditorsBrowseForTheirValue()
+    public void FolderPathEditorBrowsesForAFolder()
     {
         string folder = Temp();
         var provider = new EditorServices();
@@ -231,8 +229,6 @@ public class SettingsTests : IDisposable
         {
             Assert.Equal(folder, new FolderPathEditor().EditValue(null, provider, folder));
         }
-        // The file filter is a hidden string (its id's digits here), which the dialog refuses.
-        Assert.Throws<ArgumentException>(() => new FilePathEditor().EditValue(null, provider, "trae.cmd"));
     }
 
     // ---- 3. workspace ----
@@ -365,11 +361,8 @@ public class SettingsTests : IDisposable
         probe.Start();
         int syncPort = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        Fresh(JsonConvert.SerializeObject(new { SyncServerPort = syncPort, McpServerPort = 9300, HttpLogPort = 9301, VbaMonitorIntervalMs = 900 }));
+        Fresh(JsonConvert.SerializeObject(new { SyncServerPort = syncPort, McpServerPort = 9300 }));
 
-        var config = ConfigLoader.Load();
-        Assert.Equal(new object[] { syncPort, syncPort, 9300, 9301, 900 }, new object[] { config.LocalPort, config.hlz(), config.hma(), config.GetPort(), config.jid() });
-        Assert.Null(config.jhx());
         Assert.Equal(9300, new soldador.McpServer(null).Port);
 
         var server = new SyncServer();

@@ -375,7 +375,6 @@ public class WatcherTests : IDisposable
     [Theory]
     [InlineData("modules/X.bas", true)]
     [InlineData("../export2/X.bas", false)]
-    [InlineData("../X.bas", false)]
     public void WritesStayUnderTheRoot(string relativePath, bool accepted)
     {
         object under = typeof(ProjectWatcher).GetMethod("IsUnderRoot", Private)

@@ -24,7 +24,6 @@ namespace soldador.UserConfig
             ClientSize = new Size(560, 600);
             MinimizeBox = false;
             MaximizeBox = false;
-            ShowInTaskbar = true;
 
             _propertyGrid = new PropertyGrid
             {
