@@ -44,8 +44,8 @@ public class McpTests : IDisposable
     readonly McpServer server;
     readonly string folder = Path.Combine(Path.GetTempPath(), "mcp-" + Guid.NewGuid().ToString("N"));
     readonly string bookPath;
-    readonly Grid data = new Grid("Data", 1);
-    readonly Grid other = new Grid("Other", 2);
+    readonly SheetModel data = new SheetModel("Data", 1);
+    readonly SheetModel other = new SheetModel("Other", 2);
     readonly OfficeObject book;
     readonly OfficeObject app;
     readonly VBE vbe = new VBE();
@@ -114,59 +114,6 @@ public class McpTests : IDisposable
     }
 
     static OfficeObject Both(OfficeObject o, int id, string plain, object value) => o.With(Z(id), value).With(plain, value);
-
-    /// <summary>A sheet of cells on the stand-in; ranges are built over its cells by address.</summary>
-    sealed class Grid
-    {
-        readonly Dictionary<(int, int), OfficeObject> cells = new Dictionary<(int, int), OfficeObject>();
-        public readonly OfficeObject Sheet;
-
-        public Grid(string name, int index)
-        {
-            OfficeObject byAddress = new OfficeObject().WithIndexer(i => Range((string)i[0]));
-            OfficeObject byPosition = new OfficeObject().WithIndexer(i => Cell((int)i[0], (int)i[1]));
-            Sheet = Both(new OfficeObject(), Name, "Name", name).With(Z(Index), index).With(Z(RangeAt), byAddress).With("Range", byAddress).With(Z(Cells), byPosition);
-        }
-
-        public OfficeObject Cell(int r, int c)
-        {
-            if (!cells.TryGetValue((r, c), out OfficeObject cell))
-            {
-                cell = Both(new OfficeObject(), Value, "Value", null).With(Z(Row), r).With(Z(Column), c).With(Z(Address), A1(r, c)).With(Z(MergeCells), false);
-                cells[(r, c)] = cell;
-            }
-            return cell;
-        }
-
-        public void Put(int r, int c, object value) => Both(Cell(r, c), Value, "Value", value);
-
-        public OfficeObject Range(int r1, int c1, int r2, int c2)
-        {
-            int rows = r2 - r1 + 1, columns = c2 - c1 + 1;
-            OfficeObject cellSet = Both(new OfficeObject(), Count, "Count", rows * columns).WithIndexer(i => Cell(r1 + (int)i[0] - 1, c1 + (int)i[1] - 1));
-            OfficeObject range = new OfficeObject().With(Z(Row), r1).With(Z(Column), c1).With(Z(Count), rows * columns).With(Z(Parent), Sheet);
-            Both(range, Address, "Address", A1(r1, c1) + (rows * columns > 1 ? ":" + A1(r2, c2) : ""));
-            Both(range, Rows, "Rows", Both(new OfficeObject(), Count, "Count", rows));
-            Both(range, Columns, "Columns", Both(new OfficeObject(), Count, "Count", columns));
-            return Both(range, Cells, "Cells", cellSet);
-        }
-
-        OfficeObject Range(string address)
-        {
-            Match m = Regex.Match(address.Replace("$", ""), @"^([A-Z]+)(\d+)(?::([A-Z]+)(\d+))?$");
-            int c1 = Letters(m.Groups[1].Value), r1 = int.Parse(m.Groups[2].Value);
-            return m.Groups[3].Success ? Range(r1, c1, int.Parse(m.Groups[4].Value), Letters(m.Groups[3].Value)) : Range(r1, c1, r1, c1);
-        }
-
-        static int Letters(string text) => text.Aggregate(0, (n, ch) => n * 26 + ch - 'A' + 1);
-
-        static string A1(int r, int c)
-        {
-            string letters = "";
-            for (; c > 0; c = (c - 1) / 26) letters = (char)('A' + (c - 1) % 26) + letters;
-            return "$" + letters + "$" + r;
-        }
-    }
 
     void StartTcpFallback() =>
         typeof(McpServer).GetMethod("StartTcpListener", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(server, null);
