@@ -424,6 +424,13 @@ namespace soldador
             var response = context.Response;
             try
             {
+                if (IsForeignOrigin(request.Headers["Origin"]))
+                {
+                    response.StatusCode = 403;
+                    response.Close();
+                    return;
+                }
+
                 // 设置响应头
                 response.Headers.Add("Access-Control-Allow-Origin", "*");
                 response.Headers.Add("Access-Control-Allow-Methods", "GET, POST, OPTIONS");
@@ -476,9 +483,10 @@ namespace soldador
             response.Headers.Add("Cache-Control", "no-cache");
             response.Headers.Add("Connection", "keep-alive");
             
+            var subscriber = new ClientSubscriber { Output = response.OutputStream, OnClose = () => response.Close() };
             lock (clientsLock)
             {
-                sseClients.Add(new ClientSubscriber { Output = response.OutputStream, OnClose = () => response.Close() });
+                sseClients.Add(subscriber);
             }
             
             // 发送初始连接事件
@@ -486,11 +494,12 @@ namespace soldador
             connData = Encoding.UTF8.GetBytes("\n\n");
             await response.OutputStream.WriteAsync(connData, 0, connData.Length, ct);
             
-            while (!ct.IsCancellationRequested)
+            while (!ct.IsCancellationRequested && IsSubscribed(subscriber))
             {
-                // 保持连接直到取消
+                // 保持连接直到取消，或广播发现客户端已断开
                 await Task.Delay(1000, ct);
             }
+            response.Close();
         }
 
         /// <summary>
@@ -518,9 +527,9 @@ namespace soldador
             byte[] payloadBytes = Encoding.UTF8.GetBytes(payload);
             lock (clientsLock)
             {
-                foreach (var client in sseClients)
+                foreach (var client in sseClients.ToArray())
                 {
-                    try { client.Output.Write(payloadBytes, 0, payloadBytes.Length); } catch { }
+                    try { client.Output.Write(payloadBytes, 0, payloadBytes.Length); } catch { sseClients.Remove(client); }
                 }
             }
 
@@ -1748,6 +1757,7 @@ namespace soldador
                     path = path.ToLowerInvariant();
 
                     int contentLength = 0;
+                    bool foreignOrigin = false;
                     for (int i = 1; i < lines.Length; i++)
                     {
                         string line = lines[i];
@@ -1755,6 +1765,16 @@ namespace soldador
                         {
                             int.TryParse(line.Substring(15).Trim(), out contentLength);
                         }
+                        else if (line.StartsWith("Origin:", StringComparison.OrdinalIgnoreCase))
+                        {
+                            foreignOrigin = IsForeignOrigin(line.Substring(7).Trim());
+                        }
+                    }
+                    if (foreignOrigin)
+                    {
+                        byte[] forbidden = Encoding.ASCII.GetBytes("HTTP/1.1 403 Forbidden\r\nContent-Length: 0\r\n\r\n");
+                        await stream.WriteAsync(forbidden, 0, forbidden.Length, ct).ConfigureAwait(false);
+                        return;
                     }
 
                     int available = head.Length - bodyStart;
@@ -1825,21 +1845,28 @@ namespace soldador
             if (path == StringDecoder.zc(720572624) && method == StringDecoder.zc(720585808))
             {
                 WriteText(StringDecoder.zc(720572453));
+                var subscriber = new ClientSubscriber { Output = stream, OnClose = CloseStream };
                 lock (clientsLock)
                 {
-                    sseClients.Add(new ClientSubscriber { Output = stream, OnClose = CloseStream });
+                    sseClients.Add(subscriber);
                 }
                 byte[] connData = Encoding.UTF8.GetBytes("\n\n");
                 await stream.WriteAsync(connData, 0, connData.Length, ct).ConfigureAwait(false);
                 await stream.FlushAsync(ct).ConfigureAwait(false);
+                // An SSE client sends nothing more: the read ends when it disconnects.
+                Task<int> disconnected = stream.ReadAsync(new byte[1], 0, 1, ct);
                 try
                 {
-                    while (!ct.IsCancellationRequested && isRunning)
+                    while (!ct.IsCancellationRequested && isRunning && !disconnected.IsCompleted && IsSubscribed(subscriber))
                     {
                         await Task.Delay(1000, ct).ConfigureAwait(false);
                     }
                 }
                 catch (OperationCanceledException) { }
+                lock (clientsLock)
+                {
+                    sseClients.Remove(subscriber);
+                }
                 return;
             }
 
@@ -1851,9 +1878,9 @@ namespace soldador
                 byte[] payloadBytes = Encoding.UTF8.GetBytes(payload);
                 lock (clientsLock)
                 {
-                    foreach (var client in sseClients)
+                    foreach (var client in sseClients.ToArray())
                     {
-                        try { client.Output.Write(payloadBytes, 0, payloadBytes.Length); } catch { }
+                        try { client.Output.Write(payloadBytes, 0, payloadBytes.Length); } catch { sseClients.Remove(client); }
                     }
                 }
                 WriteText(StringDecoder.zc(720573204));
@@ -1874,6 +1901,23 @@ namespace soldador
 
             WriteText(StringDecoder.zc(720572946));
             stream.Flush();
+        }
+
+        private bool IsSubscribed(ClientSubscriber subscriber)
+        {
+            lock (clientsLock)
+            {
+                return sseClients.Contains(subscriber);
+            }
+        }
+
+        /// <summary>
+        /// A browser names the page that sends a request in its Origin header: only pages of this
+        /// machine may call the server; clients that send no Origin are not browsers.
+        /// </summary>
+        private static bool IsForeignOrigin(string origin)
+        {
+            return !string.IsNullOrEmpty(origin) && !(Uri.TryCreate(origin, UriKind.Absolute, out Uri uri) && uri.IsLoopback);
         }
 
         private static int FindHeaderEnd(byte[] data)

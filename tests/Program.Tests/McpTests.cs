@@ -121,19 +121,20 @@ public class McpTests : IDisposable
     /// <summary>
     /// The fallback splits its head at a hidden separator and reads the length from a hidden
     /// header name, so the body is what arrives with the head: the request goes in one write.
+    /// Extra header lines go between hidden separators.
     /// </summary>
-    TcpClient Open(string method, string path, string body)
+    TcpClient Open(string method, string path, string body, string headers = "")
     {
         var client = new TcpClient("127.0.0.1", port) { ReceiveTimeout = 20000 };
-        byte[] request = Encoding.UTF8.GetBytes($"{method} {path} HTTP/1.1\r\nHost: 127.0.0.1:{port}\r\nContent-Length: {Encoding.UTF8.GetByteCount(body)}\r\n\r\n{body}");
+        byte[] request = Encoding.UTF8.GetBytes($"{method} {path} HTTP/1.1{headers}\r\nHost: 127.0.0.1:{port}\r\nContent-Length: {Encoding.UTF8.GetByteCount(body)}\r\n\r\n{body}");
         client.GetStream().Write(request, 0, request.Length);
         return client;
     }
 
     /// <summary>One request; the fallback answers and closes the connection.</summary>
-    string Send(string method, string path, string body = "")
+    string Send(string method, string path, string body = "", string headers = "")
     {
-        using (TcpClient client = Open(method, path, body))
+        using (TcpClient client = Open(method, path, body, headers))
             return new StreamReader(client.GetStream(), Encoding.UTF8).ReadToEnd();
     }
 
@@ -248,9 +249,23 @@ public class McpTests : IDisposable
             HttpResponseMessage post = http.PostAsync($"http://127.0.0.1:{port}/{Z(RpcPath)}", new StringContent(Request(Initialize))).Result;
             Assert.Equal(HttpStatusCode.NotFound, post.StatusCode);
             Assert.Equal("Not Found", post.Content.ReadAsStringAsync().Result);
+            var foreign = new HttpRequestMessage(HttpMethod.Post, $"http://127.0.0.1:{port}/x") { Content = new StringContent(Request(Initialize)) };
+            foreign.Headers.Add("Origin", "http://example.com");
+            Assert.Equal(HttpStatusCode.Forbidden, http.SendAsync(foreign).Result.StatusCode);
         }
         server.Stop();
         Assert.False(server.IsRunning);
+    }
+
+    [Fact]
+    public void TcpFallbackRefusesPagesOfOtherSites()
+    {
+        StartTcpFallback();
+        string write = Request(CallToolMethod, new JObject { [Z(NameKey)] = Z(720569245), [Z(ArgumentsKey)] = JObject.Parse("{'720572900': 'Other!A1', '720590695': 9}") });
+        Assert.StartsWith("HTTP/1.1 403 ", Send("POST", Z(RpcPath), write, Z(720571530) + "Origin: http://example.com" + Z(720571530)));
+        Assert.Equal("x", other.Cell(1, 1).GetValue(Z(Value)));
+        Assert.StartsWith("HTTP/1.1 200 ", Send("POST", Z(RpcPath), write, Z(720571530) + "Origin: http://localhost:3000" + Z(720571530)));
+        Assert.Equal(9L, other.Cell(1, 1).GetValue(Z(Value)));
     }
 
     // ---- 4. Workbook tools ----
