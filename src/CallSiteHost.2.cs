@@ -45,6 +45,7 @@ internal sealed partial class CallSiteHost
             }
             // Every level has its own catch so one broken instance or item is skipped without
             // ending the scan.
+            object nameMatch = null;
             foreach (Tuple<object, string> entry in GetRunningObjects())
             {
                 try
@@ -70,8 +71,8 @@ internal sealed partial class CallSiteHost
                             }
                             // An exact normalized match or a same-file-name match both count, so a
                             // file opened from a different folder with the same name can also be
-                            // returned; the first such item wins.
-                            if (PathResolver.NormalizePath(fullName) == normalized || PathResolver.HaveSameFileName(fullName, normalized))
+                            // returned; an exact match wins over the first same-name item.
+                            if (PathResolver.NormalizePath(fullName) == normalized)
                             {
                                 try
                                 {
@@ -80,6 +81,10 @@ internal sealed partial class CallSiteHost
                                 catch
                                 {
                                 }
+                            }
+                            else if (nameMatch == null && PathResolver.HaveSameFileName(fullName, normalized))
+                            {
+                                nameMatch = item;
                             }
                         }
                         catch
@@ -90,6 +95,10 @@ internal sealed partial class CallSiteHost
                 catch
                 {
                 }
+            }
+            if (nameMatch != null)
+            {
+                return ReadLateBoundMember(nameMatch, RuntimeProbe.zc(720600478));
             }
         }
         catch

@@ -148,12 +148,13 @@ internal sealed partial class CallSiteHost
     }
 
     /// <summary>
-    /// The open workbook of the application whose normalized full path equals the given one, or
-    /// which has the same file name; caption gets its Name. Null when none matches.
+    /// The open workbook of the application whose normalized full path equals the given one, else
+    /// the first which has the same file name; caption gets its Name. Null when none matches.
     /// </summary>
     private static object FindWorkbook(object app, string normalizedPath, out string caption)
     {
         caption = null;
+        object found = null;
         foreach (dynamic item in ((dynamic)app).Workbooks)
         {
             try
@@ -163,8 +164,11 @@ internal sealed partial class CallSiteHost
                 {
                     continue;
                 }
-                if (PathResolver.NormalizePath(fullName) == normalizedPath || PathResolver.HaveSameFileName(fullName, normalizedPath))
+                bool samePath = PathResolver.NormalizePath(fullName) == normalizedPath;
+                if (samePath || (found == null && PathResolver.HaveSameFileName(fullName, normalizedPath)))
                 {
+                    found = item;
+                    caption = null;
                     try
                     {
                         caption = item.Name as string;
@@ -172,14 +176,17 @@ internal sealed partial class CallSiteHost
                     catch
                     {
                     }
-                    return item;
+                    if (samePath)
+                    {
+                        break;
+                    }
                 }
             }
             catch
             {
             }
         }
-        return null;
+        return found;
     }
 
     /// <summary>

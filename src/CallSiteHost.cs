@@ -81,11 +81,13 @@ internal sealed partial class CallSiteHost
                         }
 
                         // A workbook matches on an equal normalized full path or just the same
-                        // file name, so a same-named file in another folder also matches; the
-                        // first match found wins.
-                        if (PathResolver.NormalizePath(fullName) == normalizedName || PathResolver.HaveSameFileName(fullName, normalizedName))
+                        // file name, so a same-named file in another folder also matches; an
+                        // equal path wins over the first file-name match.
+                        bool samePath = PathResolver.NormalizePath(fullName) == normalizedName;
+                        if (samePath || (workbook == null && PathResolver.HaveSameFileName(fullName, normalizedName)))
                         {
                             workbook = item;
+                            workbookPath = null;
                             try
                             {
                                 // If Name cannot be read, workbookPath stays null but the match
@@ -95,7 +97,10 @@ internal sealed partial class CallSiteHost
                             catch
                             {
                             }
-                            break;
+                            if (samePath)
+                            {
+                                break;
+                            }
                         }
                     }
                     catch

@@ -54,7 +54,7 @@ internal static class PathResolver
                             try { wrap = target.FullName; } catch { }
                             if (wrap != null)
                             {
-                                ComObjectCache.WindowInfo? window = ComObjectCache.FromHandle(new IntPtr(wrap.Application.Hwnd));
+                                ComObjectCache.WindowInfo? window = ComObjectCache.FromHandle(new IntPtr(target.Application.Hwnd));
                                 dynamic? owner = window != null ? window.Instance : null;
                                 if (owner != null)
                                 {
@@ -163,12 +163,12 @@ internal static class PathResolver
             {
                 return path;
             }
-            var tokens = new[] { ".docx", ".doc", ".html", ".htm", ".xml", ".mht" };
+            var tokens = new[] { ".docx", ".docm", ".doc", ".html", ".htm", ".xml", ".mht" };
             string fileLower = file.ToLowerInvariant();
             foreach (var t in tokens)
             {
-                // Tokens are tried in list order and the first hit wins, so ".docx" has to come
-                // before ".doc". Otherwise "a.docx" would be cut to "a.doc". The file name is
+                // Tokens are tried in list order and the first hit wins, so ".docx" and ".docm" have
+                // to come before ".doc". Otherwise "a.docx" would be cut to "a.doc". The file name is
                 // searched in lower case but cut from the original, so the casing is kept. For
                 // example, "Report.DOCX~12.tmp" becomes "Report.DOCX".
                 int idx = fileLower.IndexOf(t, StringComparison.Ordinal);
@@ -208,7 +208,7 @@ internal static class PathResolver
             {
                 return null;
             }
-            ComObjectCache.WindowInfo? window = ComObjectCache.FromHandle(new IntPtr(source.Application.Hwnd));
+            ComObjectCache.WindowInfo? window = ComObjectCache.FromHandle(new IntPtr(target.Application.Hwnd));
             dynamic? owner = window != null ? window.Instance : null;
             if (owner == null)
             {
