@@ -66,8 +66,11 @@ internal sealed partial class ProjectWatcher
             Monitor.Enter(obj, ref lockTaken);
             archiveInProgress = true;
             // A timed pause sets no count; it ends by itself once the clock passes this time, or
-            // sooner through EndPause or ResetPause.
-            lastCheckTime = DateTime.Now.AddMilliseconds(milliseconds);
+            // sooner through EndPause or ResetPause. A counted pause keeps its endless time.
+            if (pauseCount == 0)
+            {
+                lastCheckTime = DateTime.Now.AddMilliseconds(milliseconds);
+            }
         }
         finally
         {
@@ -236,7 +239,12 @@ internal sealed partial class ProjectWatcher
         // name used depends on the name of the current process.
         try
         {
-            Process[] array = Process.GetProcessesByName(Process.GetCurrentProcess().ProcessName.ToUpperInvariant().Contains(RuntimeProbe.zc(720586255)) ? RuntimeProbe.zc(720586255) : RuntimeProbe.zc(720586269));
+            string currentName;
+            using (Process current = Process.GetCurrentProcess())
+            {
+                currentName = current.ProcessName;
+            }
+            Process[] array = Process.GetProcessesByName(currentName.ToUpperInvariant().Contains(RuntimeProbe.zc(720586255)) ? RuntimeProbe.zc(720586255) : RuntimeProbe.zc(720586269));
             bool found = array.Length != 0;
             foreach (Process process in array)
             {

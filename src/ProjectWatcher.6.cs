@@ -15,7 +15,8 @@ internal sealed partial class ProjectWatcher
 		{
 			if (IsPauseActive())
 			{
-				break;
+				// An unfinished scan tells nothing of removed components: the known names stay.
+				return;
 			}
 			try
 			{
@@ -71,12 +72,13 @@ internal sealed partial class ProjectWatcher
 			{
 				if (IsPauseActive())
 				{
-					break;
+					return;
 				}
 				DeleteItem(removedName);
 				knownCode.Remove(removedName);
+				collectedNames.Remove(removedName);
 			}
+			collectedNames = seenNames;
 		}
-		collectedNames = seenNames;
 	}
 }

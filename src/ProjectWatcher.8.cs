@@ -93,9 +93,9 @@ internal sealed partial class ProjectWatcher
             return path;
         }
 
-        // The extra character skipped is the separator after the root, so "C:\p" and
-        // "C:\p\a\b.bas" give "a/b.bas".
-        return path.Substring(backupRoot.Length + 1).Replace('\\', '/');
+        // The separator after the root is trimmed, so "C:\p" (or "C:\p\") and "C:\p\a\b.bas" give
+        // "a/b.bas", and the root itself gives "".
+        return path.Substring(backupRoot.Length).TrimStart('\\', '/').Replace('\\', '/');
     }
 
     private void SendBatch(List<string> forChanged, List<string> forDeleted)

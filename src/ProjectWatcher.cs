@@ -50,8 +50,7 @@ internal sealed partial class ProjectWatcher
             if (Directory.Exists(backupRoot))
             {
                 // The folder is archived before it is emptied, so its current contents survive in
-                // the zip. A failure inside ZipDirectory is swallowed there and does not stop the
-                // cleanup.
+                // the zip. A failure inside ZipDirectory ends the backup before the cleanup.
                 ZipDirectory(backupRoot, archiveOutputDir);
 
                 // 清理文件夹 (dot folders and "backups", where ZipDirectory archives when no
@@ -135,7 +134,7 @@ internal sealed partial class ProjectWatcher
             string backupFileName = Path.Combine(backupDirectory, $"{dateTimeStr}.zip");
 
             // Create mode fails if a file with this timestamp name already exists; the catch below
-            // absorbs that.
+            // passes that on, like any failure to write the archive.
             using (var zip = ZipFile.Open(backupFileName, ZipArchiveMode.Create))
             {
                 AddDirectoryToArchive(zip, sourcePath, sourcePath);
@@ -145,6 +144,7 @@ internal sealed partial class ProjectWatcher
         }
         catch (Exception)
         {
+            throw;
         }
     }
 

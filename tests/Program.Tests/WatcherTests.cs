@@ -276,6 +276,31 @@ public class WatcherTests : IDisposable
     }
 
     [Fact]
+    public void ModuleRemovedWhenAPauseBeginsIsRemovedAfterThePause()
+    {
+        VBComponent y = this.project.VBComponents.Add(2);
+        string yFile = Path.Combine(this.root, "classes", y.Name + ".cls");
+        MethodInfo synchronize = typeof(ProjectWatcher).GetMethod("Synchronize", Private);
+        var known = new Dictionary<string, string>();
+        this.Watch();
+        synchronize.Invoke(this.watcher, new object[] { this.project, known });
+        Assert.True(File.Exists(yFile));
+
+        this.project.VBComponents.Remove(y);
+        IEnumerable<object> componentsThenPause()
+        {
+            foreach (object component in this.project.VBComponents) yield return component;
+            this.watcher.BeginPause();
+        }
+        synchronize.Invoke(this.watcher, new object[] { OfficeObject.Create().With("VBComponents", componentsThenPause()), known });
+        Assert.True(File.Exists(yFile));
+        this.watcher.EndPause();
+        synchronize.Invoke(this.watcher, new object[] { this.project, known });
+
+        Assert.False(File.Exists(yFile));
+    }
+
+    [Fact]
     public void BackupArchivesTheRootKeepsTenAndReexports()
     {
         string archives = Path.Combine(this.dir, "archives");
@@ -421,7 +446,13 @@ public class WatcherTests : IDisposable
         File.WriteAllText(Path.Combine(this.root, "keep.txt"), "x");
 
         Assert.False(this.Watch().BackupProject(Path.Combine(this.dir, "Other.xlsm")));
+        Assert.True(File.Exists(Path.Combine(this.root, "keep.txt")));
 
+        // The archive cannot be written where a file stands in place of its folder.
+        string archives = Path.Combine(this.dir, "archives");
+        Directory.CreateDirectory(archives);
+        File.WriteAllText(Path.Combine(archives, "backups"), "not a folder");
+        Assert.False(this.Watch(null, archives).BackupProject(null));
         Assert.True(File.Exists(Path.Combine(this.root, "keep.txt")));
         Assert.False(ProjectWatcher.IsArchiving);
     }
