@@ -40,7 +40,7 @@ namespace soldador
                     {
                         // Looking up a missing component throws instead of returning null, so the
                         // catch treats any lookup failure as "create it from the file".
-                        wbitem = doc.VBProject.VBComponents(m.Name);
+                        wbitem = doc.VBProject.VBComponents.Item(m.Name);
                     }
                     catch
                     {

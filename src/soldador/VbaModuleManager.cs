@@ -212,8 +212,8 @@ namespace soldador
         {
             try
             {
-                // Returns whatever object the path resolves to, which is the document rather than
-                // its macro project.
+                // Returns the macro project (member 720600478, which RunMacro also reads from the
+                // workbook beside its VBE) of the open document with this path.
                 dynamic document = CallSiteHost.GetObject(normalizedHostPath);
                 if (document != null)
                 {

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Microsoft.Vbe.Interop;
 using Newtonsoft.Json;
 using soldador;
@@ -190,6 +191,24 @@ public class ModuleTests : IDisposable
         Assert.Equal("Sub B()\r\nEnd Sub", Code(project, "Utils"));
         Assert.Equal("Sub H()\r\nEnd Sub", Code(project, "Helper"));
         Assert.Equal("modules/Helper.bas", ReadManifest(folder).Modules["Helper"].File);
+    }
+
+    [Fact]
+    public void LoadingAModuleThatExistsReplacesItsCode()
+    {
+        VBProject project = this.OpenBook("a", "Book1.xlsm");
+        string folder = Path.Combine(this.root, "in");
+        Directory.CreateDirectory(Path.Combine(folder, "modules"));
+        File.WriteAllText(Path.Combine(folder, "modules", "Utils.bas"), "Sub B()\r\nEnd Sub");
+        var document = OfficeStandIn.OfficeObject.Create().With("VBProject", project);
+        var entry = new ModuleInfo { Name = "Utils", Type = "Module", File = "modules/Utils.bas" };
+        int count = project.VBComponents.Count;
+
+        Assert.True((bool)typeof(VbaModuleManager).GetMethod("TryLoadModule", BindingFlags.NonPublic | BindingFlags.Instance)
+            .Invoke(this.manager, new object[] { document, folder, entry }));
+
+        Assert.Equal(count, project.VBComponents.Count);
+        Assert.Equal("Sub B()\r\nEnd Sub", Code(project, "Utils"));
     }
 
     [Fact]
