@@ -303,8 +303,10 @@ internal sealed class SyncServer
 			return;
 		}
 		heartbeatCancellation?.Cancel();
+		List<string> closedIds;
 		lock (syncRoot)
 		{
+			closedIds = connections.Keys.ToList();
 			foreach (IWebSocketConnection connection in connections.Values)
 			{
 				try
@@ -322,6 +324,16 @@ internal sealed class SyncServer
 		server = null;
 		isRunning = false;
 		SetStatus(ConnectionStatus.Disconnected);
+		foreach (string id in closedIds)
+		{
+			try
+			{
+				connectionChanged?.Invoke(id, false);
+			}
+			catch
+			{
+			}
+		}
 	}
 
 	public void DisconnectAll()
@@ -354,6 +366,16 @@ internal sealed class SyncServer
 			connectionTags.Clear();
 			pendingMessages.Clear();
 			SetStatus(ConnectionStatus.Disconnected);
+		}
+		foreach (KeyValuePair<string, IWebSocketConnection> item in list)
+		{
+			try
+			{
+				connectionChanged?.Invoke(item.Key, false);
+			}
+			catch
+			{
+			}
 		}
 	}
 
@@ -504,8 +526,9 @@ internal sealed class SyncServer
 			}
 			messageReceived?.Invoke(message.ProjectId, message);
 		}
-		catch (Exception)
+		catch (Exception ex)
 		{
+			Logger.gjp("处理消息失败: " + ex.Message);
 		}
 	}
 

@@ -196,8 +196,8 @@ internal sealed class SyncServer2
             if (File.Exists(cfgPath))
             {
                 // The timing settings come from a separate JSON file beside the assembly. A
-                // missing section or file, or any parse or cast error, leads to SetDefaultConfig.
-                // That call also overwrites the address and port just read from ServerConfig.
+                // missing section or file, or any parse or cast error, leads to SetDefaultConfig,
+                // which keeps the address and port just read from ServerConfig.
                 dynamic dyn = JsonConvert.DeserializeObject<dynamic>(File.ReadAllText(cfgPath));
                 if (dyn?[RuntimeProbe.GetString(720631499)] != null)
                 {
@@ -225,8 +225,8 @@ internal sealed class SyncServer2
 
     private void SetDefaultConfig()
     {
-        this._listenAddress = RuntimeProbe.GetString(720624224);
-        this._listenPort = 18765;
+        this._listenAddress = this._listenAddress ?? RuntimeProbe.GetString(720624224);
+        this._listenPort = this._listenPort != 0 ? this._listenPort : 18765;
         this._heartbeatInterval = 3000;
         this._connectionTimeout = 10000;
         this._maxRetryAttempts = 3;
@@ -308,11 +308,9 @@ internal sealed class SyncServer2
         }
 
         // All messages go to one client: the first active session in dictionary enumeration order.
-        // They are never broadcast.
+        // They are never broadcast. A message whose immediate send fails is queued.
         var conn = GetFirstConnection();
-        if (conn != null)
-            SendMessageToConnection(conn, message);          // 先尝试立即发送
-        else
+        if (conn == null || !SendMessageToConnection(conn, message))          // 先尝试立即发送
             EnqueueMessage(message);
     }
 

@@ -364,6 +364,7 @@ public class SettingsTests : IDisposable
         Fresh(JsonConvert.SerializeObject(new { SyncServerPort = syncPort, McpServerPort = 9300 }));
 
         Assert.Equal(9300, new soldador.McpServer(null).Port);
+        Assert.Equal(syncPort, typeof(SyncServer2).GetField("_listenPort", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(new SyncServer2()));
 
         var server = new SyncServer();
         try
