@@ -262,8 +262,10 @@ internal sealed class SyncServer2
             Task.Run(() => MessageQueueProcessor(_cancellationTokenSource.Token));
             Task.Run(() => ConnectionMonitor(_cancellationTokenSource.Token));
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            // IsRunning stays false; the reason is logged, as SyncServer does.
+            Logger.gjo("启动WebSocket服务器失败: " + ex);
             UpdateConnectionStatus(ConnectionStatus.Disconnected);
         }
     }
