@@ -13,8 +13,8 @@ internal struct Slot
         // A struct constructor must assign every field before calling an instance method such as
         // SetIndex.
         this.index = 0;
-        this.SetIndex(index);
         this.tag = tag;
+        this.SetIndex(index);
     }
 
     [TagAttribute]

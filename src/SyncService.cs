@@ -351,14 +351,19 @@ internal sealed class SyncService : IDisposable
                     Logger.Info(RuntimeProbe.GetString(720618562) + ex.Message);
                 }
 
-                // Atomically takes a pending request. probeRunning is released only when none is
-                // pending, so a caller that saw probeRunning == 1 is always served by this loop.
+                // Atomically takes a pending request. A request set just before probeRunning is
+                // released is taken by claiming the loop again, so a caller that saw
+                // probeRunning == 1 is always served by a loop.
                 if (Interlocked.CompareExchange(ref probeRequested, 0, 1) == 1)
                 {
                     continue;
                 }
 
                 Interlocked.Exchange(ref probeRunning, 0);
+                if (Volatile.Read(ref probeRequested) == 1 && Interlocked.CompareExchange(ref probeRunning, 1, 0) == 0)
+                {
+                    continue;
+                }
                 break;
             }
         });
@@ -610,7 +615,8 @@ internal sealed class SyncService : IDisposable
             return false;
         }
 
-        this.pendingResponse = null;
+        // Only this waiter is taken off the slot; a newer request's waiter stays.
+        Interlocked.CompareExchange(ref this.pendingResponse, null, pending);
         pending.TrySetResult(message);
         return true;
     }
@@ -940,8 +946,8 @@ internal sealed class SyncService : IDisposable
             if (!pending.Task.Wait(25000))
             {
                 // Clearing on timeout means a late response is no longer treated as this request's
-                // answer.
-                this.pendingResponse = null;
+                // answer; a newer request's waiter stays.
+                Interlocked.CompareExchange(ref this.pendingResponse, null, pending);
                 result.SetMessage(string.Format(RuntimeProbe.GetString(720631195), 25000));
                 return result;
             }

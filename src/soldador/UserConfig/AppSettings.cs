@@ -21,7 +21,7 @@ namespace soldador.UserConfig
         /// Created lazily by Instance and then shared by every caller, so a Reset or a property
         /// change is seen by all users of the settings.
         /// </summary>
-        private static AppSettings _instance;
+        private static volatile AppSettings _instance;
         private static readonly object _lock = new object();
         private readonly string _configFilePath;
 
@@ -56,8 +56,9 @@ namespace soldador.UserConfig
                     {
                         if (_instance == null)
                         {
-                            _instance = new AppSettings();
-                            _instance.Load();
+                            var settings = new AppSettings();
+                            settings.Load();
+                            _instance = settings;
                         }
                     }
                 }
