@@ -6,12 +6,12 @@ using System;
 /// </summary>
 internal static class ExtensionTools
 {
-    public static object iyf(CallSiteHost.HostContext host)
+    public static object DescribeHostWindow(CallSiteHost.HostContext host)
     {
         return WindowNative.Describe(host?.Primary);
     }
 
-    public static object bby(CallSiteHost.HostContext host, bool enabled)
+    public static object PinHostWindow(CallSiteHost.HostContext host, bool enabled)
     {
         return WindowNative.Pin(host?.Primary, enabled);
     }

@@ -3,16 +3,16 @@ using System.Runtime.InteropServices;
 
 /// <summary>
 /// The VBE window tool of McpServer: puts the VBE's main window always on top, or takes it off.
-/// options is the window handle; null finds the VBE's main window by its class (user32, Windows
+/// windowHandle is the window handle; null finds the VBE's main window by its class (user32, Windows
 /// only). flags are added to the SetWindowPos flags.
 /// </summary>
 internal static class ResultFactory
 {
-    public static object cuw(bool enabled, object options, int flags)
+    public static object PinVbeWindow(bool enabled, object windowHandle, int flags)
     {
         try
         {
-            IntPtr handle = options != null ? new IntPtr(Convert.ToInt64(options)) : FindWindow("wndclass_desked_gsk", null);
+            IntPtr handle = windowHandle != null ? new IntPtr(Convert.ToInt64(windowHandle)) : FindWindow("wndclass_desked_gsk", null);
             return WindowNative.Pin(handle, enabled, flags);
         }
         catch (Exception ex)

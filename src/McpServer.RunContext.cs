@@ -10,7 +10,7 @@ namespace soldador
         {
             /// <summary>
             /// Adds ModuleCode to the workbook's project as a standard module named ModuleName,
-            /// runs its procedure SearchText (when blank, the first procedure of the code) through
+            /// runs its procedure ProcedureName (when blank, the first procedure of the code) through
             /// the application's Run, and removes the module again. Result holds the macro and what
             /// it returned; a failure is kept in Error.
             /// </summary>
@@ -24,9 +24,9 @@ namespace soldador
                     component = components.Add(1);
                     component.Name = ModuleName;
                     component.CodeModule.InsertLines(1, ModuleCode);
-                    string procedure = string.IsNullOrWhiteSpace(SearchText)
+                    string procedure = string.IsNullOrWhiteSpace(ProcedureName)
                         ? Regex.Match(ModuleCode, @"^\s*(?:(?:Public|Private)\s+)?(?:Sub|Function)\s+(\w+)", RegexOptions.Multiline | RegexOptions.IgnoreCase).Groups[1].Value
-                        : SearchText.Trim();
+                        : ProcedureName.Trim();
                     string macro = "'" + GetDynamicMember(Project.Source, StringDecoder.zc(720587885)) + "'!" + ModuleName + "." + procedure;
                     object value = InvokeDynamicMember(Project.Instance, StringDecoder.zc(720598573), macro);
                     Result = new Dictionary<string, object>

@@ -79,10 +79,9 @@ namespace soldador
                 try
                 {
                     dynamic vbe = Vbe;
-                    int handleRef;
-                    handleRef = vbe.MainWindow.Handle;
-                    lastVbeHwnd = handleRef;
-                    return handleRef;
+                    int handle = vbe.MainWindow.Handle;
+                    lastVbeHwnd = handle;
+                    return handle;
                 }
                 catch (System.Runtime.InteropServices.COMException comEx) when (comEx.HResult == unchecked((int)0x8001010A))
                 {
@@ -144,10 +143,9 @@ namespace soldador
         {
             try
             {
-                string pathRef;
-                pathRef = SessionState.GetNameAlias();
-                if (!string.IsNullOrWhiteSpace(pathRef))
-                    return pathRef;
+                string path = SessionState.GetNameAlias();
+                if (!string.IsNullOrWhiteSpace(path))
+                    return path;
             }
             catch (Exception)
             {
@@ -165,10 +163,10 @@ namespace soldador
             {
                 if (info?.Source == null)
                     return null;
-                string pathRef = GetDynamicMember(info.Source, StringDecoder.zc(720600310));
-                if (string.IsNullOrWhiteSpace(pathRef))
+                string path = GetDynamicMember(info.Source, StringDecoder.zc(720600310));
+                if (string.IsNullOrWhiteSpace(path))
                     return null;
-                return PathResolver.NormalizePath(pathRef);
+                return PathResolver.NormalizePath(path);
             }
             catch
             {
@@ -185,10 +183,10 @@ namespace soldador
             {
                 if (context?.Secondary == null)
                     return null;
-                string pathRef = GetDynamicMember(context.Secondary, StringDecoder.zc(720600310));
-                if (string.IsNullOrWhiteSpace(pathRef))
+                string path = GetDynamicMember(context.Secondary, StringDecoder.zc(720600310));
+                if (string.IsNullOrWhiteSpace(path))
                     return null;
-                return PathResolver.NormalizePath(pathRef);
+                return PathResolver.NormalizePath(path);
             }
             catch
             {
@@ -214,9 +212,7 @@ namespace soldador
                 }
                 
                 httpListener = new HttpListener();
-                string prefix;
-                prefix = $"http://127.0.0.1:{serverPort}/";
-                httpListener.Prefixes.Add(prefix);
+                httpListener.Prefixes.Add($"http://127.0.0.1:{serverPort}/");
                 httpListener.Start();
                 isRunning = true;
                 SetLastStartError(null);
@@ -272,8 +268,7 @@ namespace soldador
                 }
                 
                 // 错误处理
-                string userHint;
-                userHint = DescribeListenerError(hle);
+                string userHint = DescribeListenerError(hle);
                 SetLastStartError($"启动HTTP监听器失败: {userHint} (原始错误: {hle.Message}) [{hle.ErrorCode}/{hle.NativeErrorCode}]");
                 Logger.gjo($"启动服务失败: {LastStartError}");
             }
@@ -293,13 +288,10 @@ namespace soldador
         {
             try
             {
-                string prefix;
-                prefix = $"http://127.0.0.1:{serverPort}/";
-                string user;
-                user = System.Security.Principal.WindowsIdentity.GetCurrent().Name;
+                string prefix = $"http://127.0.0.1:{serverPort}/";
+                string user = System.Security.Principal.WindowsIdentity.GetCurrent().Name;
                 // 只加 localhost 是为了最小权限
-                string args;
-                args = $"http add urlacl url=\"{prefix}\" user=\"{user}\" listen=yes";
+                string args = $"http add urlacl url=\"{prefix}\" user=\"{user}\" listen=yes";
 
                 var psi = new System.Diagnostics.ProcessStartInfo
                 {
@@ -404,8 +396,7 @@ namespace soldador
             {
                 try
                 {
-                    HttpListenerContext context;
-                    context = await httpListener.GetContextAsync();
+                    HttpListenerContext context = await httpListener.GetContextAsync();
                     _ = Task.Run(() => HandleContextAsync(context, ct), ct);
                 }
                 catch (HttpListenerException)
@@ -444,8 +435,7 @@ namespace soldador
                     return;
                 }
                 
-                string path;
-                path = request.Url.AbsolutePath.ToLower();
+                string path = request.Url.AbsolutePath.ToLower();
                 if (path == StringDecoder.zc(720572624))
                 {
                     await ServeSseAsync(context, ct);
@@ -461,8 +451,7 @@ namespace soldador
                 else
                 {
                     response.StatusCode = 404;
-                    byte[] notFound;
-                    notFound = Encoding.UTF8.GetBytes("Not Found");
+                    byte[] notFound = Encoding.UTF8.GetBytes("Not Found");
                     response.OutputStream.Write(notFound, 0, notFound.Length);
                     response.Close();
                 }
@@ -490,8 +479,7 @@ namespace soldador
             }
             
             // 发送初始连接事件
-            byte[] connData;
-            connData = Encoding.UTF8.GetBytes("\n\n");
+            byte[] connData = Encoding.UTF8.GetBytes("\n\n");
             await response.OutputStream.WriteAsync(connData, 0, connData.Length, ct);
             
             while (!ct.IsCancellationRequested && IsSubscribed(subscriber))
@@ -560,10 +548,7 @@ namespace soldador
             }
             
             // 返回结果给主客户端
-            string result;
-            result = HandleJsonRpc(requestBody);
-            byte[] resultBytes;
-            resultBytes = Encoding.UTF8.GetBytes(result);
+            byte[] resultBytes = Encoding.UTF8.GetBytes(HandleJsonRpc(requestBody));
             response.ContentLength64 = resultBytes.Length;
             await response.OutputStream.WriteAsync(resultBytes, 0, resultBytes.Length);
             response.Close();
@@ -1071,7 +1056,7 @@ namespace soldador
             if (name == StringDecoder.zc(720581997))
             {
                 bool enabled = args[StringDecoder.zc(720594029)]?.Value<bool>() ?? true;
-                return ResultFactory.cuw(enabled, null, 0);
+                return ResultFactory.PinVbeWindow(enabled, null, 0);
             }
             if (name == StringDecoder.zc(720581387))
                 return runner.flq();
@@ -1104,11 +1089,11 @@ namespace soldador
                 return CallSiteHost.ReadValue(host, maxLength);
             }
             if (name == StringDecoder.zc(720580304))
-                return ExtensionTools.iyf(host);
+                return ExtensionTools.DescribeHostWindow(host);
             if (name == StringDecoder.zc(720580175))
             {
                 bool enabled = args[StringDecoder.zc(720594029)]?.Value<bool>() ?? true;
-                return ExtensionTools.bby(host, enabled);
+                return ExtensionTools.PinHostWindow(host, enabled);
             }
             if (name == StringDecoder.zc(720584655))
             {
@@ -1118,7 +1103,7 @@ namespace soldador
                 {
                     return BuildToolResult(StringDecoder.zc(720579151), true);
                 }
-                string normalizedName = macroName?.Replace('!', '.') ?? macroName;
+                string normalizedName = macroName.Replace('!', '.');
                 List<object> callArgs = null;
                 if (macroArgs != null && macroArgs.Count > 0)
                 {
@@ -1234,9 +1219,9 @@ namespace soldador
                 {
                     run.ModuleName = StringDecoder.zc(720578385);
                 }
-                run.SearchText = args[StringDecoder.zc(720568679)]?.ToString();
-                run.ProjectVersion = target?.GetProcessId() ?? 0;
-                run.ProjectName = target?.GetTitle();
+                run.ProcedureName = args[StringDecoder.zc(720568679)]?.ToString();
+                run.ProcessId = target?.GetProcessId() ?? 0;
+                run.WindowTitle = target?.GetTitle();
                 run.Result = null;
                 run.Error = null;
 
@@ -1466,7 +1451,7 @@ namespace soldador
                 {
                     return BuildToolResult(StringDecoder.zc(720576661), true);
                 }
-                string normalizedName = macroName?.Replace('!', '.') ?? macroName;
+                string normalizedName = macroName.Replace('!', '.');
                 List<object> callArgs = null;
                 if (macroArgs != null && macroArgs.Count > 0)
                 {
@@ -1562,7 +1547,7 @@ namespace soldador
         {
             try
             {
-                if (target?.Source != null && target?.Instance != null)
+                if (target?.Source != null && target.Instance != null)
                 {
                     InvokeDynamicMember(target.Source, StringDecoder.zc(720572854));
                 }
@@ -1997,9 +1982,9 @@ namespace soldador
         private sealed partial class VbaRunContext
         {
             public ComObjectCache.WindowInfo Project;
-            public int ProjectVersion;
-            public string ProjectName;
-            public string SearchText;
+            public int ProcessId;
+            public string WindowTitle;
+            public string ProcedureName;
             public string ModuleCode;
             public string ModuleName;
             public Dictionary<string, object> Result;
