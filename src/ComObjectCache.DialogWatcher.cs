@@ -51,31 +51,31 @@ internal sealed partial class ComObjectCache
     /// </summary>
     private static class BinderSiteCache
     {
-        public static CallSite<Func<CallSite, object, object, object>> fiv;
-        public static CallSite<Func<CallSite, object, bool>> fiw;
-        public static CallSite<Func<CallSite, object, object>> fix;
-        public static CallSite<Func<CallSite, object, bool>> fiy;
-        public static CallSite<Func<CallSite, object, object>> fiz;
-        public static CallSite<Func<CallSite, object, bool>> fja;
-        public static CallSite<Func<CallSite, object, bool, object>> fjb;
-        public static CallSite<Func<CallSite, object, bool, object>> fjc;
-        public static CallSite<Func<CallSite, object, object>> fjg;
-        public static CallSite<Func<CallSite, object, IEnumerable>> fjh;
-        public static CallSite<Func<CallSite, object, object, object>> fji;
-        public static CallSite<Func<CallSite, object, bool>> fjj;
-        public static CallSite<Func<CallSite, object, object>> fjk;
-        public static CallSite<Func<CallSite, object, object>> fjl;
-        public static CallSite<Func<CallSite, object, object>> fjo;
-        public static CallSite<Func<CallSite, object, Microsoft.Vbe.Interop.VBE>> fjp;
-        public static CallSite<Func<CallSite, object, object>> fjq;
-        public static CallSite<Func<CallSite, object, int>> fjr;
-        public static CallSite<Action<CallSite, object, string, string>> fjs;
-        public static CallSite<Action<CallSite, Type, object, Microsoft.Vbe.Interop.VBE>> fju;
-        public static CallSite<Action<CallSite, object, string, object[]>> fjv;
-        public static CallSite<Action<CallSite, object, string>> fjw;
-        public static CallSite<Action<CallSite, object, string, string>> fjx;
-        public static CallSite<Action<CallSite, object, string>> fjy;
-        public static CallSite<Func<CallSite, object, bool, object>> fjz;
-        public static CallSite<Func<CallSite, object, bool, object>> fka;
+        public static CallSite<Func<CallSite, object, object, object>> InstanceEqualsSite;
+        public static CallSite<Func<CallSite, object, bool>> InstanceIsTrueSite;
+        public static CallSite<Func<CallSite, object, object>> GetFirstSettingSite;
+        public static CallSite<Func<CallSite, object, bool>> FirstSettingToBoolSite;
+        public static CallSite<Func<CallSite, object, object>> GetSecondSettingSite;
+        public static CallSite<Func<CallSite, object, bool>> SecondSettingToBoolSite;
+        public static CallSite<Func<CallSite, object, bool, object>> SwitchOffFirstSettingSite;
+        public static CallSite<Func<CallSite, object, bool, object>> SwitchOffSecondSettingSite;
+        public static CallSite<Func<CallSite, object, object>> GetWorkbooksSite;
+        public static CallSite<Func<CallSite, object, IEnumerable>> WorkbooksToEnumerableSite;
+        public static CallSite<Func<CallSite, object, object, object>> WorkbookNotEqualsSite;
+        public static CallSite<Func<CallSite, object, bool>> WorkbookIsTrueSite;
+        public static CallSite<Func<CallSite, object, object>> GetWorkbookNameSite;
+        public static CallSite<Func<CallSite, object, object>> GetWatchTargetSite;
+        public static CallSite<Func<CallSite, object, object>> GetVbeSite;
+        public static CallSite<Func<CallSite, object, Microsoft.Vbe.Interop.VBE>> ToVbeSite;
+        public static CallSite<Func<CallSite, object, object>> GetWindowHandleSite;
+        public static CallSite<Func<CallSite, object, int>> WindowHandleToIntSite;
+        public static CallSite<Action<CallSite, object, string, string>> PreRunSite;
+        public static CallSite<Action<CallSite, Type, object, Microsoft.Vbe.Interop.VBE>> HandleOpenDialogSite;
+        public static CallSite<Action<CallSite, object, string, object[]>> RunWithArgumentsSite;
+        public static CallSite<Action<CallSite, object, string>> RunSite;
+        public static CallSite<Action<CallSite, object, string, string>> LogAlertSite;
+        public static CallSite<Action<CallSite, object, string>> PostRunSite;
+        public static CallSite<Func<CallSite, object, bool, object>> RestoreFirstSettingSite;
+        public static CallSite<Func<CallSite, object, bool, object>> RestoreSecondSettingSite;
     }
 }

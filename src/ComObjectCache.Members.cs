@@ -380,14 +380,6 @@ internal sealed partial class ComObjectCache
     }
 
     /// <summary>
-    /// Same job as RunMacro; the name McpServer calls.
-    /// </summary>
-    public static Dictionary<string, object> efv(WindowInfo window, string workbookPath, string macroName, List<object> arguments)
-    {
-        return RunMacro(window, workbookPath, macroName, arguments);
-    }
-
-    /// <summary>
     /// The grid of a sheet named in the active workbook, capped by rows and cols: BuildGrid, handed
     /// an application whose active sheet is the named one.
     /// </summary>
@@ -429,7 +421,7 @@ internal sealed partial class ComObjectCache
     /// <summary>
     /// The entry's workbook (else the active one): its name, full path and active sheet.
     /// </summary>
-    public static object efi(WindowInfo window)
+    public static object ReadWorkbookInfo(WindowInfo window)
     {
         if (window?.Instance == null) throw new InvalidOperationException(RuntimeProbe.zc(720600112));
 
@@ -503,7 +495,7 @@ internal sealed partial class ComObjectCache
     /// The formulas of a range (default: the used range) of a sheet (default: the active one),
     /// capped at 200 rows by 100 columns; a cell that cannot be read gives null.
     /// </summary>
-    public static object egc(WindowInfo window, string sheetName, string range)
+    public static object ReadFormulas(WindowInfo window, string sheetName, string range)
     {
         if (window?.Instance == null) throw new InvalidOperationException(RuntimeProbe.zc(720600112));
 
@@ -571,7 +563,7 @@ internal sealed partial class ComObjectCache
     /// <summary>
     /// The text a macro run left in the export file; null when there is no path or no file.
     /// </summary>
-    private static object efx(string path)
+    private static object ReadOutputFile(string path)
     {
         if (string.IsNullOrEmpty(path) || !System.IO.File.Exists(path))
         {

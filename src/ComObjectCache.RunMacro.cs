@@ -39,13 +39,13 @@ internal sealed partial class ComObjectCache
 		// The dynamic call sites are created lazily on first use and cached in static fields, so
 		// later calls skip binder construction; two threads racing here at worst build the same
 		// site twice.
-		if (BinderSiteCache.fiw == null)
+		if (BinderSiteCache.InstanceIsTrueSite == null)
 		{
-			BinderSiteCache.fiw = CallSite<Func<CallSite, object, bool>>.Create(Binder.UnaryOperation(CSharpBinderFlags.None, ExpressionType.IsTrue, typeof(ComObjectCache), new CSharpArgumentInfo[1] { CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null) }));
+			BinderSiteCache.InstanceIsTrueSite = CallSite<Func<CallSite, object, bool>>.Create(Binder.UnaryOperation(CSharpBinderFlags.None, ExpressionType.IsTrue, typeof(ComObjectCache), new CSharpArgumentInfo[1] { CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null) }));
 		}
-		if (BinderSiteCache.fiv == null)
+		if (BinderSiteCache.InstanceEqualsSite == null)
 		{
-			BinderSiteCache.fiv = CallSite<Func<CallSite, object, object, object>>.Create(Binder.BinaryOperation(CSharpBinderFlags.None, ExpressionType.Equal, typeof(ComObjectCache), new CSharpArgumentInfo[2]
+			BinderSiteCache.InstanceEqualsSite = CallSite<Func<CallSite, object, object, object>>.Create(Binder.BinaryOperation(CSharpBinderFlags.None, ExpressionType.Equal, typeof(ComObjectCache), new CSharpArgumentInfo[2]
 			{
 				CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null),
 				CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.Constant, null)
@@ -53,7 +53,7 @@ internal sealed partial class ComObjectCache
 		}
 		// A null window and a window whose Instance is null both take this early return, before
 		// any application setting is touched, so nothing needs restoring.
-		if (BinderSiteCache.fiw.Target(BinderSiteCache.fiw, BinderSiteCache.fiv.Target(BinderSiteCache.fiv, (object)(window?.Instance), null)))
+		if (BinderSiteCache.InstanceIsTrueSite.Target(BinderSiteCache.InstanceIsTrueSite, BinderSiteCache.InstanceEqualsSite.Target(BinderSiteCache.InstanceEqualsSite, (object)(window?.Instance), null)))
 		{
 			dictionary[RuntimeProbe.zc(720600837)] = RuntimeProbe.zc(720598806);
 			dictionary[RuntimeProbe.zc(720598791)] = RuntimeProbe.zc(720598903);
@@ -91,38 +91,38 @@ internal sealed partial class ComObjectCache
 			}
 			try
 			{
-				if (BinderSiteCache.fiy == null)
+				if (BinderSiteCache.FirstSettingToBoolSite == null)
 				{
-					BinderSiteCache.fiy = CallSite<Func<CallSite, object, bool>>.Create(Binder.Convert(CSharpBinderFlags.None, typeof(bool), typeof(ComObjectCache)));
+					BinderSiteCache.FirstSettingToBoolSite = CallSite<Func<CallSite, object, bool>>.Create(Binder.Convert(CSharpBinderFlags.None, typeof(bool), typeof(ComObjectCache)));
 				}
-				if (BinderSiteCache.fix == null)
+				if (BinderSiteCache.GetFirstSettingSite == null)
 				{
-					BinderSiteCache.fix = CallSite<Func<CallSite, object, object>>.Create(Binder.GetMember(CSharpBinderFlags.None, RuntimeProbe.zc(720599560), typeof(ComObjectCache), new CSharpArgumentInfo[1]
+					BinderSiteCache.GetFirstSettingSite = CallSite<Func<CallSite, object, object>>.Create(Binder.GetMember(CSharpBinderFlags.None, RuntimeProbe.zc(720599560), typeof(ComObjectCache), new CSharpArgumentInfo[1]
 					{
 						CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null)
 					}));
 				}
 				// Reading the current value happens before it is switched off below; reversing the
 				// order would save false and leave the setting off after the run.
-				previousFirstSetting = BinderSiteCache.fiy.Target(BinderSiteCache.fiy, BinderSiteCache.fix.Target(BinderSiteCache.fix, application));
+				previousFirstSetting = BinderSiteCache.FirstSettingToBoolSite.Target(BinderSiteCache.FirstSettingToBoolSite, BinderSiteCache.GetFirstSettingSite.Target(BinderSiteCache.GetFirstSettingSite, application));
 			}
 			catch
 			{
 			}
 			try
 			{
-				if (BinderSiteCache.fja == null)
+				if (BinderSiteCache.SecondSettingToBoolSite == null)
 				{
-					BinderSiteCache.fja = CallSite<Func<CallSite, object, bool>>.Create(Binder.Convert(CSharpBinderFlags.None, typeof(bool), typeof(ComObjectCache)));
+					BinderSiteCache.SecondSettingToBoolSite = CallSite<Func<CallSite, object, bool>>.Create(Binder.Convert(CSharpBinderFlags.None, typeof(bool), typeof(ComObjectCache)));
 				}
-				if (BinderSiteCache.fiz == null)
+				if (BinderSiteCache.GetSecondSettingSite == null)
 				{
-					BinderSiteCache.fiz = CallSite<Func<CallSite, object, object>>.Create(Binder.GetMember(CSharpBinderFlags.None, RuntimeProbe.zc(720598678), typeof(ComObjectCache), new CSharpArgumentInfo[1]
+					BinderSiteCache.GetSecondSettingSite = CallSite<Func<CallSite, object, object>>.Create(Binder.GetMember(CSharpBinderFlags.None, RuntimeProbe.zc(720598678), typeof(ComObjectCache), new CSharpArgumentInfo[1]
 					{
 						CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null)
 					}));
 				}
-				previousSecondSetting = BinderSiteCache.fja.Target(BinderSiteCache.fja, BinderSiteCache.fiz.Target(BinderSiteCache.fiz, application));
+				previousSecondSetting = BinderSiteCache.SecondSettingToBoolSite.Target(BinderSiteCache.SecondSettingToBoolSite, BinderSiteCache.GetSecondSettingSite.Target(BinderSiteCache.GetSecondSettingSite, application));
 			}
 			catch
 			{
@@ -131,30 +131,30 @@ internal sealed partial class ComObjectCache
 			// outer finally.
 			try
 			{
-				if (BinderSiteCache.fjb == null)
+				if (BinderSiteCache.SwitchOffFirstSettingSite == null)
 				{
-					BinderSiteCache.fjb = CallSite<Func<CallSite, object, bool, object>>.Create(Binder.SetMember(CSharpBinderFlags.None, RuntimeProbe.zc(720599560), typeof(ComObjectCache), new CSharpArgumentInfo[2]
+					BinderSiteCache.SwitchOffFirstSettingSite = CallSite<Func<CallSite, object, bool, object>>.Create(Binder.SetMember(CSharpBinderFlags.None, RuntimeProbe.zc(720599560), typeof(ComObjectCache), new CSharpArgumentInfo[2]
 					{
 						CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null),
 						CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType | CSharpArgumentInfoFlags.Constant, null)
 					}));
 				}
-				BinderSiteCache.fjb.Target(BinderSiteCache.fjb, application, false);
+				BinderSiteCache.SwitchOffFirstSettingSite.Target(BinderSiteCache.SwitchOffFirstSettingSite, application, false);
 			}
 			catch
 			{
 			}
 			try
 			{
-				if (BinderSiteCache.fjc == null)
+				if (BinderSiteCache.SwitchOffSecondSettingSite == null)
 				{
-					BinderSiteCache.fjc = CallSite<Func<CallSite, object, bool, object>>.Create(Binder.SetMember(CSharpBinderFlags.None, RuntimeProbe.zc(720598678), typeof(ComObjectCache), new CSharpArgumentInfo[2]
+					BinderSiteCache.SwitchOffSecondSettingSite = CallSite<Func<CallSite, object, bool, object>>.Create(Binder.SetMember(CSharpBinderFlags.None, RuntimeProbe.zc(720598678), typeof(ComObjectCache), new CSharpArgumentInfo[2]
 					{
 						CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null),
 						CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType | CSharpArgumentInfoFlags.Constant, null)
 					}));
 				}
-				BinderSiteCache.fjc.Target(BinderSiteCache.fjc, application, false);
+				BinderSiteCache.SwitchOffSecondSettingSite.Target(BinderSiteCache.SwitchOffSecondSettingSite, application, false);
 			}
 			catch
 			{
@@ -167,20 +167,20 @@ internal sealed partial class ComObjectCache
 				try
 				{
 					string normalizedPath = PathResolver.NormalizePath(workbookPath);
-					if (BinderSiteCache.fjh == null)
+					if (BinderSiteCache.WorkbooksToEnumerableSite == null)
 					{
-						BinderSiteCache.fjh = CallSite<Func<CallSite, object, IEnumerable>>.Create(Binder.Convert(CSharpBinderFlags.None, typeof(IEnumerable), typeof(ComObjectCache)));
+						BinderSiteCache.WorkbooksToEnumerableSite = CallSite<Func<CallSite, object, IEnumerable>>.Create(Binder.Convert(CSharpBinderFlags.None, typeof(IEnumerable), typeof(ComObjectCache)));
 					}
-					if (BinderSiteCache.fjg == null)
+					if (BinderSiteCache.GetWorkbooksSite == null)
 					{
-						BinderSiteCache.fjg = CallSite<Func<CallSite, object, object>>.Create(Binder.GetMember(CSharpBinderFlags.None, RuntimeProbe.zc(720600462), typeof(ComObjectCache), new CSharpArgumentInfo[1]
+						BinderSiteCache.GetWorkbooksSite = CallSite<Func<CallSite, object, object>>.Create(Binder.GetMember(CSharpBinderFlags.None, RuntimeProbe.zc(720600462), typeof(ComObjectCache), new CSharpArgumentInfo[1]
 						{
 							CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null)
 						}));
 					}
 					// A failure on one candidate only skips that candidate; a failure enumerating
 					// the collection leaves workbook null.
-					foreach (object candidate in BinderSiteCache.fjh.Target(BinderSiteCache.fjh, BinderSiteCache.fjg.Target(BinderSiteCache.fjg, application)))
+					foreach (object candidate in BinderSiteCache.WorkbooksToEnumerableSite.Target(BinderSiteCache.WorkbooksToEnumerableSite, BinderSiteCache.GetWorkbooksSite.Target(BinderSiteCache.GetWorkbooksSite, application)))
 					{
 						try
 						{
@@ -201,13 +201,13 @@ internal sealed partial class ComObjectCache
 				{
 				}
 			}
-			if (BinderSiteCache.fjj == null)
+			if (BinderSiteCache.WorkbookIsTrueSite == null)
 			{
-				BinderSiteCache.fjj = CallSite<Func<CallSite, object, bool>>.Create(Binder.UnaryOperation(CSharpBinderFlags.None, ExpressionType.IsTrue, typeof(ComObjectCache), new CSharpArgumentInfo[1] { CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null) }));
+				BinderSiteCache.WorkbookIsTrueSite = CallSite<Func<CallSite, object, bool>>.Create(Binder.UnaryOperation(CSharpBinderFlags.None, ExpressionType.IsTrue, typeof(ComObjectCache), new CSharpArgumentInfo[1] { CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null) }));
 			}
-			if (BinderSiteCache.fji == null)
+			if (BinderSiteCache.WorkbookNotEqualsSite == null)
 			{
-				BinderSiteCache.fji = CallSite<Func<CallSite, object, object, object>>.Create(Binder.BinaryOperation(CSharpBinderFlags.None, ExpressionType.NotEqual, typeof(ComObjectCache), new CSharpArgumentInfo[2]
+				BinderSiteCache.WorkbookNotEqualsSite = CallSite<Func<CallSite, object, object, object>>.Create(Binder.BinaryOperation(CSharpBinderFlags.None, ExpressionType.NotEqual, typeof(ComObjectCache), new CSharpArgumentInfo[2]
 				{
 					CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null),
 					CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.Constant, null)
@@ -217,16 +217,16 @@ internal sealed partial class ComObjectCache
 			// When a workbook was found, the macro name is qualified with a value read from that
 			// workbook so it runs in that workbook rather than whichever one the application would
 			// pick.
-			if (BinderSiteCache.fjj.Target(BinderSiteCache.fjj, BinderSiteCache.fji.Target(BinderSiteCache.fji, workbook, null)))
+			if (BinderSiteCache.WorkbookIsTrueSite.Target(BinderSiteCache.WorkbookIsTrueSite, BinderSiteCache.WorkbookNotEqualsSite.Target(BinderSiteCache.WorkbookNotEqualsSite, workbook, null)))
 			{
-				if (BinderSiteCache.fjk == null)
+				if (BinderSiteCache.GetWorkbookNameSite == null)
 				{
-					BinderSiteCache.fjk = CallSite<Func<CallSite, object, object>>.Create(Binder.GetMember(CSharpBinderFlags.None, RuntimeProbe.zc(720587885), typeof(ComObjectCache), new CSharpArgumentInfo[1]
+					BinderSiteCache.GetWorkbookNameSite = CallSite<Func<CallSite, object, object>>.Create(Binder.GetMember(CSharpBinderFlags.None, RuntimeProbe.zc(720587885), typeof(ComObjectCache), new CSharpArgumentInfo[1]
 					{
 						CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null)
 					}));
 				}
-				qualifiedMacroName = string.Format(RuntimeProbe.zc(720598731), BinderSiteCache.fjk.Target(BinderSiteCache.fjk, workbook), macroName);
+				qualifiedMacroName = string.Format(RuntimeProbe.zc(720598731), BinderSiteCache.GetWorkbookNameSite.Target(BinderSiteCache.GetWorkbookNameSite, workbook), macroName);
 			}
 			else
 			{
@@ -238,32 +238,32 @@ internal sealed partial class ComObjectCache
 			}
 			else
 			{
-				if (BinderSiteCache.fjl == null)
+				if (BinderSiteCache.GetWatchTargetSite == null)
 				{
-					BinderSiteCache.fjl = CallSite<Func<CallSite, object, object>>.Create(Binder.GetMember(CSharpBinderFlags.None, RuntimeProbe.zc(720600478), typeof(ComObjectCache), new CSharpArgumentInfo[1]
+					BinderSiteCache.GetWatchTargetSite = CallSite<Func<CallSite, object, object>>.Create(Binder.GetMember(CSharpBinderFlags.None, RuntimeProbe.zc(720600478), typeof(ComObjectCache), new CSharpArgumentInfo[1]
 					{
 						CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null)
 					}));
 				}
-				watcher.target = BinderSiteCache.fjl.Target(BinderSiteCache.fjl, workbook);
+				watcher.target = BinderSiteCache.GetWatchTargetSite.Target(BinderSiteCache.GetWatchTargetSite, workbook);
 			}
 			// Reset before each attempt so a failed lookup leaves null rather than a value left
 			// over from a previous use of the watcher.
 			watcher.Vbe = null;
 			try
 			{
-				if (BinderSiteCache.fjp == null)
+				if (BinderSiteCache.ToVbeSite == null)
 				{
-					BinderSiteCache.fjp = CallSite<Func<CallSite, object, Microsoft.Vbe.Interop.VBE>>.Create(Binder.Convert(CSharpBinderFlags.ConvertExplicit, typeof(Microsoft.Vbe.Interop.VBE), typeof(ComObjectCache)));
+					BinderSiteCache.ToVbeSite = CallSite<Func<CallSite, object, Microsoft.Vbe.Interop.VBE>>.Create(Binder.Convert(CSharpBinderFlags.ConvertExplicit, typeof(Microsoft.Vbe.Interop.VBE), typeof(ComObjectCache)));
 				}
-				if (BinderSiteCache.fjo == null)
+				if (BinderSiteCache.GetVbeSite == null)
 				{
-					BinderSiteCache.fjo = CallSite<Func<CallSite, object, object>>.Create(Binder.GetMember(CSharpBinderFlags.None, RuntimeProbe.zc(720598747), typeof(ComObjectCache), new CSharpArgumentInfo[1]
+					BinderSiteCache.GetVbeSite = CallSite<Func<CallSite, object, object>>.Create(Binder.GetMember(CSharpBinderFlags.None, RuntimeProbe.zc(720598747), typeof(ComObjectCache), new CSharpArgumentInfo[1]
 					{
 						CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null)
 					}));
 				}
-				watcher.Vbe = BinderSiteCache.fjp.Target(BinderSiteCache.fjp, BinderSiteCache.fjo.Target(BinderSiteCache.fjo, application));
+				watcher.Vbe = BinderSiteCache.ToVbeSite.Target(BinderSiteCache.ToVbeSite, BinderSiteCache.GetVbeSite.Target(BinderSiteCache.GetVbeSite, application));
 			}
 			catch
 			{
@@ -272,18 +272,18 @@ internal sealed partial class ComObjectCache
 			watcher.processId = 0u;
 			try
 			{
-				if (BinderSiteCache.fjr == null)
+				if (BinderSiteCache.WindowHandleToIntSite == null)
 				{
-					BinderSiteCache.fjr = CallSite<Func<CallSite, object, int>>.Create(Binder.Convert(CSharpBinderFlags.ConvertExplicit, typeof(int), typeof(ComObjectCache)));
+					BinderSiteCache.WindowHandleToIntSite = CallSite<Func<CallSite, object, int>>.Create(Binder.Convert(CSharpBinderFlags.ConvertExplicit, typeof(int), typeof(ComObjectCache)));
 				}
-				if (BinderSiteCache.fjq == null)
+				if (BinderSiteCache.GetWindowHandleSite == null)
 				{
-					BinderSiteCache.fjq = CallSite<Func<CallSite, object, object>>.Create(Binder.GetMember(CSharpBinderFlags.None, RuntimeProbe.zc(720586298), typeof(ComObjectCache), new CSharpArgumentInfo[1]
+					BinderSiteCache.GetWindowHandleSite = CallSite<Func<CallSite, object, object>>.Create(Binder.GetMember(CSharpBinderFlags.None, RuntimeProbe.zc(720586298), typeof(ComObjectCache), new CSharpArgumentInfo[1]
 					{
 						CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null)
 					}));
 				}
-				watcher.processId = NativeWindowFinder.GetProcessIdOf(new IntPtr(BinderSiteCache.fjr.Target(BinderSiteCache.fjr, BinderSiteCache.fjq.Target(BinderSiteCache.fjq, application))));
+				watcher.processId = NativeWindowFinder.GetProcessIdOf(new IntPtr(BinderSiteCache.WindowHandleToIntSite.Target(BinderSiteCache.WindowHandleToIntSite, BinderSiteCache.GetWindowHandleSite.Target(BinderSiteCache.GetWindowHandleSite, application))));
 			}
 			catch
 			{
@@ -304,16 +304,16 @@ internal sealed partial class ComObjectCache
 			}
 			try
 			{
-				if (BinderSiteCache.fjs == null)
+				if (BinderSiteCache.PreRunSite == null)
 				{
-					BinderSiteCache.fjs = CallSite<Action<CallSite, object, string, string>>.Create(Binder.InvokeMember(CSharpBinderFlags.ResultDiscarded, RuntimeProbe.zc(720598573), null, typeof(ComObjectCache), new CSharpArgumentInfo[3]
+					BinderSiteCache.PreRunSite = CallSite<Action<CallSite, object, string, string>>.Create(Binder.InvokeMember(CSharpBinderFlags.ResultDiscarded, RuntimeProbe.zc(720598573), null, typeof(ComObjectCache), new CSharpArgumentInfo[3]
 					{
 						CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null),
 						CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType | CSharpArgumentInfoFlags.Constant, null),
 						CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null)
 					}));
 				}
-				BinderSiteCache.fjs.Target(BinderSiteCache.fjs, application, RuntimeProbe.zc(720598567), shortMacroName);
+				BinderSiteCache.PreRunSite.Target(BinderSiteCache.PreRunSite, application, RuntimeProbe.zc(720598567), shortMacroName);
 			}
 			catch (Exception)
 			{
@@ -336,16 +336,16 @@ internal sealed partial class ComObjectCache
 					// the 600 ms pause gives it time to close before the macro is invoked.
 					if (NativeWindowFinder.IsErrorDialogOpen())
 					{
-						if (BinderSiteCache.fju == null)
+						if (BinderSiteCache.HandleOpenDialogSite == null)
 						{
-							BinderSiteCache.fju = CallSite<Action<CallSite, Type, object, Microsoft.Vbe.Interop.VBE>>.Create(Binder.InvokeMember(CSharpBinderFlags.ResultDiscarded, RuntimeProbe.zc(720598580), null, typeof(ComObjectCache), new CSharpArgumentInfo[3]
+							BinderSiteCache.HandleOpenDialogSite = CallSite<Action<CallSite, Type, object, Microsoft.Vbe.Interop.VBE>>.Create(Binder.InvokeMember(CSharpBinderFlags.ResultDiscarded, RuntimeProbe.zc(720598580), null, typeof(ComObjectCache), new CSharpArgumentInfo[3]
 							{
 								CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType | CSharpArgumentInfoFlags.IsStaticType, null),
 								CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null),
 								CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null)
 							}));
 						}
-						BinderSiteCache.fju.Target(BinderSiteCache.fju, typeof(ComObjectCache), watcher.target, watcher.Vbe);
+						BinderSiteCache.HandleOpenDialogSite.Target(BinderSiteCache.HandleOpenDialogSite, typeof(ComObjectCache), watcher.target, watcher.Vbe);
 						Thread.Sleep(600);
 					}
 				}
@@ -356,28 +356,28 @@ internal sealed partial class ComObjectCache
 				// passing an empty array.
 				if (arguments != null && arguments.Count > 0)
 				{
-					if (BinderSiteCache.fjv == null)
+					if (BinderSiteCache.RunWithArgumentsSite == null)
 					{
-						BinderSiteCache.fjv = CallSite<Action<CallSite, object, string, object[]>>.Create(Binder.InvokeMember(CSharpBinderFlags.ResultDiscarded, RuntimeProbe.zc(720598573), null, typeof(ComObjectCache), new CSharpArgumentInfo[3]
+						BinderSiteCache.RunWithArgumentsSite = CallSite<Action<CallSite, object, string, object[]>>.Create(Binder.InvokeMember(CSharpBinderFlags.ResultDiscarded, RuntimeProbe.zc(720598573), null, typeof(ComObjectCache), new CSharpArgumentInfo[3]
 						{
 							CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null),
 							CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null),
 							CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null)
 						}));
 					}
-					BinderSiteCache.fjv.Target(BinderSiteCache.fjv, application, qualifiedMacroName, arguments.ToArray());
+					BinderSiteCache.RunWithArgumentsSite.Target(BinderSiteCache.RunWithArgumentsSite, application, qualifiedMacroName, arguments.ToArray());
 				}
 				else
 				{
-					if (BinderSiteCache.fjw == null)
+					if (BinderSiteCache.RunSite == null)
 					{
-						BinderSiteCache.fjw = CallSite<Action<CallSite, object, string>>.Create(Binder.InvokeMember(CSharpBinderFlags.ResultDiscarded, RuntimeProbe.zc(720598573), null, typeof(ComObjectCache), new CSharpArgumentInfo[2]
+						BinderSiteCache.RunSite = CallSite<Action<CallSite, object, string>>.Create(Binder.InvokeMember(CSharpBinderFlags.ResultDiscarded, RuntimeProbe.zc(720598573), null, typeof(ComObjectCache), new CSharpArgumentInfo[2]
 						{
 							CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null),
 							CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null)
 						}));
 					}
-					BinderSiteCache.fjw.Target(BinderSiteCache.fjw, application, qualifiedMacroName);
+					BinderSiteCache.RunSite.Target(BinderSiteCache.RunSite, application, qualifiedMacroName);
 				}
 				// Success is recorded only when the invoke call returns without throwing; an
 				// exception skips this and lands in the outer catch after the finally below has
@@ -413,16 +413,16 @@ internal sealed partial class ComObjectCache
 							alert.Message ?? string.Empty,
 							alert.ClickedButton ?? string.Empty
 						});
-						if (BinderSiteCache.fjx == null)
+						if (BinderSiteCache.LogAlertSite == null)
 						{
-							BinderSiteCache.fjx = CallSite<Action<CallSite, object, string, string>>.Create(Binder.InvokeMember(CSharpBinderFlags.ResultDiscarded, RuntimeProbe.zc(720598573), null, typeof(ComObjectCache), new CSharpArgumentInfo[3]
+							BinderSiteCache.LogAlertSite = CallSite<Action<CallSite, object, string, string>>.Create(Binder.InvokeMember(CSharpBinderFlags.ResultDiscarded, RuntimeProbe.zc(720598573), null, typeof(ComObjectCache), new CSharpArgumentInfo[3]
 							{
 								CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null),
 								CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType | CSharpArgumentInfoFlags.Constant, null),
 								CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null)
 							}));
 						}
-						BinderSiteCache.fjx.Target(BinderSiteCache.fjx, application, RuntimeProbe.zc(720597406), logLine);
+						BinderSiteCache.LogAlertSite.Target(BinderSiteCache.LogAlertSite, application, RuntimeProbe.zc(720597406), logLine);
 					}
 					catch (Exception)
 					{
@@ -430,22 +430,22 @@ internal sealed partial class ComObjectCache
 				}
 				try
 				{
-					if (BinderSiteCache.fjy == null)
+					if (BinderSiteCache.PostRunSite == null)
 					{
-						BinderSiteCache.fjy = CallSite<Action<CallSite, object, string>>.Create(Binder.InvokeMember(CSharpBinderFlags.ResultDiscarded, RuntimeProbe.zc(720598573), null, typeof(ComObjectCache), new CSharpArgumentInfo[2]
+						BinderSiteCache.PostRunSite = CallSite<Action<CallSite, object, string>>.Create(Binder.InvokeMember(CSharpBinderFlags.ResultDiscarded, RuntimeProbe.zc(720598573), null, typeof(ComObjectCache), new CSharpArgumentInfo[2]
 						{
 							CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null),
 							CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType | CSharpArgumentInfoFlags.Constant, null)
 						}));
 					}
-					BinderSiteCache.fjy.Target(BinderSiteCache.fjy, application, RuntimeProbe.zc(720597487));
+					BinderSiteCache.PostRunSite.Target(BinderSiteCache.PostRunSite, application, RuntimeProbe.zc(720597487));
 				}
 				catch (Exception)
 				{
 				}
 				// The output is read even when the macro threw, so partial output is still
 				// returned.
-				dictionary[RuntimeProbe.zc(720598791)] = efx(exportPath);
+				dictionary[RuntimeProbe.zc(720598791)] = ReadOutputFile(exportPath);
 				if (alerts.Count > 0)
 				{
 					List<Dictionary<string, object>> alertRows = new List<Dictionary<string, object>>();
@@ -498,30 +498,30 @@ internal sealed partial class ComObjectCache
 			// others.
 			try
 			{
-				if (BinderSiteCache.fjz == null)
+				if (BinderSiteCache.RestoreFirstSettingSite == null)
 				{
-					BinderSiteCache.fjz = CallSite<Func<CallSite, object, bool, object>>.Create(Binder.SetMember(CSharpBinderFlags.None, RuntimeProbe.zc(720599560), typeof(ComObjectCache), new CSharpArgumentInfo[2]
+					BinderSiteCache.RestoreFirstSettingSite = CallSite<Func<CallSite, object, bool, object>>.Create(Binder.SetMember(CSharpBinderFlags.None, RuntimeProbe.zc(720599560), typeof(ComObjectCache), new CSharpArgumentInfo[2]
 					{
 						CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null),
 						CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null)
 					}));
 				}
-				BinderSiteCache.fjz.Target(BinderSiteCache.fjz, application, previousFirstSetting);
+				BinderSiteCache.RestoreFirstSettingSite.Target(BinderSiteCache.RestoreFirstSettingSite, application, previousFirstSetting);
 			}
 			catch
 			{
 			}
 			try
 			{
-				if (BinderSiteCache.fka == null)
+				if (BinderSiteCache.RestoreSecondSettingSite == null)
 				{
-					BinderSiteCache.fka = CallSite<Func<CallSite, object, bool, object>>.Create(Binder.SetMember(CSharpBinderFlags.None, RuntimeProbe.zc(720598678), typeof(ComObjectCache), new CSharpArgumentInfo[2]
+					BinderSiteCache.RestoreSecondSettingSite = CallSite<Func<CallSite, object, bool, object>>.Create(Binder.SetMember(CSharpBinderFlags.None, RuntimeProbe.zc(720598678), typeof(ComObjectCache), new CSharpArgumentInfo[2]
 					{
 						CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null),
 						CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null)
 					}));
 				}
-				BinderSiteCache.fka.Target(BinderSiteCache.fka, application, previousSecondSetting);
+				BinderSiteCache.RestoreSecondSettingSite.Target(BinderSiteCache.RestoreSecondSettingSite, application, previousSecondSetting);
 			}
 			catch
 			{

@@ -1135,7 +1135,7 @@ namespace soldador
             if (name == StringDecoder.zc(720571024))
                 return ComObjectCache.ExtractRecords(target);
             if (name == StringDecoder.zc(720570884))
-                return ComObjectCache.efi(target);
+                return ComObjectCache.ReadWorkbookInfo(target);
             if (name == StringDecoder.zc(720569788))
                 return ComObjectCache.ExpandRecords(target);
             if (name == StringDecoder.zc(720569799))
@@ -1472,7 +1472,7 @@ namespace soldador
                 }
                 try
                 {
-                    return ComObjectCache.efv(target, projectPath, normalizedName, callArgs);
+                    return ComObjectCache.RunMacro(target, projectPath, normalizedName, callArgs);
                 }
                 catch (Exception ex)
                 {
@@ -1509,7 +1509,7 @@ namespace soldador
             {
                 string sheet = args[StringDecoder.zc(720599724)]?.ToString();
                 string range = args[StringDecoder.zc(720572900)]?.ToString();
-                return ComObjectCache.egc(target, sheet, range);
+                return ComObjectCache.ReadFormulas(target, sheet, range);
             }
             if (name == StringDecoder.zc(720582350))
             {

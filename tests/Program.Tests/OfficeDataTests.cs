@@ -183,7 +183,7 @@ public class OfficeDataTests : IDisposable
         var books = (List<Dictionary<string, object>>)ComObjectCache.ExtractRecords(window);
         Assert.Equal(bookPath, Assert.Single(books)[Z(FileKey)]);
 
-        var info = (Dictionary<string, object>)ComObjectCache.efi(window);
+        var info = (Dictionary<string, object>)ComObjectCache.ReadWorkbookInfo(window);
         Assert.Equal(new object[] { "Book.xlsm", bookPath, "Data" }, new[] { info[Z(WorkbookKey)], info[Z(FileKey)], info[Z(SheetKey)] });
 
         var sheets = (List<Dictionary<string, object>>)ComObjectCache.ExpandRecords(window);
@@ -199,10 +199,10 @@ public class OfficeDataTests : IDisposable
     public void FormulasOfARangeOrOfTheUsedRange()
     {
         data.Cell(2, 3).With(Z(Formula), F("B2+1"));
-        var part = (Dictionary<string, object>)ComObjectCache.egc(window, "Data", "B2:C2");
+        var part = (Dictionary<string, object>)ComObjectCache.ReadFormulas(window, "Data", "B2:C2");
         Assert.Equal(new List<List<object>> { new List<object> { null, F("B2+1") } }, part[Z(720597569)]);
 
-        var used = (Dictionary<string, object>)ComObjectCache.egc(window, null, null);
+        var used = (Dictionary<string, object>)ComObjectCache.ReadFormulas(window, null, null);
         Assert.Equal("$B$2:$D$5", used[Z(AddressKey)]);
         Assert.Equal(4, used[Z(ShownRowsKey)]);
     }
@@ -336,7 +336,7 @@ public class OfficeDataTests : IDisposable
             return null;
         });
 
-        Dictionary<string, object> result = ComObjectCache.efv(new ComObjectCache.WindowInfo(macro.App, book), bookPath, "Module1.Report", new List<object> { 1, "two" });
+        Dictionary<string, object> result = ComObjectCache.RunMacro(new ComObjectCache.WindowInfo(macro.App, book), bookPath, "Module1.Report", new List<object> { 1, "two" });
         Assert.Equal(true, result[Z(Ok)]);
         Assert.Equal("done", result[Z(OutputKey)]);
         Assert.False(result.ContainsKey(Z(720597303)));
