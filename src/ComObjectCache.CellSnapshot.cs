@@ -6,32 +6,32 @@ using Microsoft.CSharp.RuntimeBinder;
 internal sealed partial class ComObjectCache
 {
 	/// <summary>
-	/// Builds the snapshot dictionary from a late-bound application object; start and exceed are
-	/// stored as given. Each section sits in its own try block, so a failing lookup leaves only its
+	/// Builds the snapshot dictionary from a late-bound cell; row and column are stored as
+	/// given. Each section sits in its own try block, so a failing lookup leaves only its
 	/// keys absent. An exception outside those blocks stops the remaining sections and is recorded
 	/// under a single error key.
 	/// </summary>
-	private static Dictionary<string, object> BuildSnapshot(object wpsApp, int start, int exceed)
+	private static Dictionary<string, object> BuildSnapshot(object cell, int row, int column)
 	{
 		Dictionary<string, object> dictionary = new Dictionary<string, object>();
-		dictionary[RuntimeProbe.zc(720597847)] = start;
-		dictionary[RuntimeProbe.zc(720597673)] = exceed;
+		dictionary[RuntimeProbe.zc(720597847)] = row;
+		dictionary[RuntimeProbe.zc(720597673)] = column;
 		// This read is outside the outer try, so a failure here propagates to the caller and no
 		// dictionary is returned.
-		dictionary[RuntimeProbe.zc(720599740)] = SnapshotSites.Get(wpsApp, RuntimeProbe.zc(720591688));
+		dictionary[RuntimeProbe.zc(720599740)] = SnapshotSites.Get(cell, RuntimeProbe.zc(720591688));
 		try
 		{
-			dictionary[RuntimeProbe.zc(720590695)] = SnapshotSites.Get(wpsApp, RuntimeProbe.zc(720600144));
-			dictionary[RuntimeProbe.zc(720597730)] = SnapshotSites.Get(wpsApp, RuntimeProbe.zc(720587166));
+			dictionary[RuntimeProbe.zc(720590695)] = SnapshotSites.Get(cell, RuntimeProbe.zc(720600144));
+			dictionary[RuntimeProbe.zc(720597730)] = SnapshotSites.Get(cell, RuntimeProbe.zc(720587166));
 			try
 			{
 				// The cast throws if the property is not a boolean; the catch below then leaves
 				// both this flag and the section unset.
-				bool flag = (bool)(dynamic)SnapshotSites.Get(wpsApp, RuntimeProbe.zc(720597751));
+				bool flag = (bool)(dynamic)SnapshotSites.Get(cell, RuntimeProbe.zc(720597751));
 				dictionary[RuntimeProbe.zc(720597702)] = flag;
 				if (flag)
 				{
-					object source = SnapshotSites.Get(wpsApp, RuntimeProbe.zc(720597719));
+					object source = SnapshotSites.Get(cell, RuntimeProbe.zc(720597719));
 					Dictionary<string, object> section = new Dictionary<string, object>();
 					section[RuntimeProbe.zc(720599740)] = SnapshotSites.Get(source, RuntimeProbe.zc(720591688));
 					section[RuntimeProbe.zc(720597559)] = SnapshotSites.Get(source, RuntimeProbe.zc(720597080));
@@ -51,8 +51,8 @@ internal sealed partial class ComObjectCache
 					dictionary[RuntimeProbe.zc(720597543)] = section;
 					// Both pairs are compared with dynamic ==, so the values must support equality
 					// under runtime binding. The second pair is read only when the first matches.
-					bool same = (dynamic)SnapshotSites.Get(wpsApp, RuntimeProbe.zc(720597080)) == (dynamic)SnapshotSites.Get(source, RuntimeProbe.zc(720597080))
-						&& (dynamic)SnapshotSites.Get(wpsApp, RuntimeProbe.zc(720597074)) == (dynamic)SnapshotSites.Get(source, RuntimeProbe.zc(720597074));
+					bool same = (dynamic)SnapshotSites.Get(cell, RuntimeProbe.zc(720597080)) == (dynamic)SnapshotSites.Get(source, RuntimeProbe.zc(720597080))
+						&& (dynamic)SnapshotSites.Get(cell, RuntimeProbe.zc(720597074)) == (dynamic)SnapshotSites.Get(source, RuntimeProbe.zc(720597074));
 					dictionary[RuntimeProbe.zc(720597621)] = same;
 				}
 			}
@@ -61,7 +61,7 @@ internal sealed partial class ComObjectCache
 			}
 			try
 			{
-				string text = (string)(dynamic)SnapshotSites.Get(wpsApp, RuntimeProbe.zc(720600999));
+				string text = (string)(dynamic)SnapshotSites.Get(cell, RuntimeProbe.zc(720600999));
 				// The text is kept only when it is non-empty and starts with the given prefix;
 				// otherwise the key stays absent rather than holding an empty value.
 				if (!string.IsNullOrEmpty(text) && text.StartsWith(RuntimeProbe.zc(720600924)))
@@ -74,14 +74,14 @@ internal sealed partial class ComObjectCache
 			}
 			try
 			{
-				dictionary[RuntimeProbe.zc(720597591)] = SnapshotSites.Get(wpsApp, RuntimeProbe.zc(720601013));
+				dictionary[RuntimeProbe.zc(720597591)] = SnapshotSites.Get(cell, RuntimeProbe.zc(720601013));
 			}
 			catch
 			{
 			}
 			try
 			{
-				object selection = SnapshotSites.Get(wpsApp, RuntimeProbe.zc(720586219));
+				object selection = SnapshotSites.Get(cell, RuntimeProbe.zc(720586219));
 				Dictionary<string, object> section = new Dictionary<string, object>();
 				section[RuntimeProbe.zc(720596405)] = SnapshotSites.Get(selection, RuntimeProbe.zc(720587885));
 				section[RuntimeProbe.zc(720596366)] = SnapshotSites.Get(selection, RuntimeProbe.zc(720585985));
@@ -98,7 +98,7 @@ internal sealed partial class ComObjectCache
 			}
 			try
 			{
-				object current = SnapshotSites.Get(wpsApp, RuntimeProbe.zc(720600986));
+				object current = SnapshotSites.Get(cell, RuntimeProbe.zc(720600986));
 				Dictionary<string, object> section = new Dictionary<string, object>();
 				section[RuntimeProbe.zc(720596355)] = SnapshotSites.CallStatic(RuntimeProbe.zc(720596470), SnapshotSites.Get(current, RuntimeProbe.zc(720600966)));
 				section[RuntimeProbe.zc(720596427)] = SnapshotSites.Call(SnapshotSites.Get(current, RuntimeProbe.zc(720596441)), RuntimeProbe.zc(720600571));
@@ -112,7 +112,7 @@ internal sealed partial class ComObjectCache
 			{
 				// This reads the same member as the selection section, but in its own try, so this
 				// value can still be stored when the selection section fails.
-				dictionary[RuntimeProbe.zc(720596254)] = SnapshotSites.CallStatic(RuntimeProbe.zc(720596324), SnapshotSites.Get(SnapshotSites.Get(wpsApp, RuntimeProbe.zc(720586219)), RuntimeProbe.zc(720600966)));
+				dictionary[RuntimeProbe.zc(720596254)] = SnapshotSites.CallStatic(RuntimeProbe.zc(720596324), SnapshotSites.Get(SnapshotSites.Get(cell, RuntimeProbe.zc(720586219)), RuntimeProbe.zc(720600966)));
 			}
 			catch
 			{
@@ -120,9 +120,9 @@ internal sealed partial class ComObjectCache
 			try
 			{
 				Dictionary<string, object> section = new Dictionary<string, object>();
-				section[RuntimeProbe.zc(720596297)] = SnapshotSites.Call(SnapshotSites.Get(wpsApp, RuntimeProbe.zc(720596312)), RuntimeProbe.zc(720600571));
-				section[RuntimeProbe.zc(720596130)] = SnapshotSites.Call(SnapshotSites.Get(wpsApp, RuntimeProbe.zc(720596147)), RuntimeProbe.zc(720600571));
-				section[RuntimeProbe.zc(720596123)] = SnapshotSites.Get(wpsApp, RuntimeProbe.zc(720596200));
+				section[RuntimeProbe.zc(720596297)] = SnapshotSites.Call(SnapshotSites.Get(cell, RuntimeProbe.zc(720596312)), RuntimeProbe.zc(720600571));
+				section[RuntimeProbe.zc(720596130)] = SnapshotSites.Call(SnapshotSites.Get(cell, RuntimeProbe.zc(720596147)), RuntimeProbe.zc(720600571));
+				section[RuntimeProbe.zc(720596123)] = SnapshotSites.Get(cell, RuntimeProbe.zc(720596200));
 				dictionary[RuntimeProbe.zc(720596345)] = section;
 			}
 			catch
@@ -133,13 +133,13 @@ internal sealed partial class ComObjectCache
 				Dictionary<string, object> section = new Dictionary<string, object>();
 				// Indexes 7 to 10 are read one after another in a single try, so a failure at any
 				// index drops the whole section, including entries already filled.
-				object entry = SnapshotSites.GetIndexed(wpsApp, RuntimeProbe.zc(720596217), 7);
+				object entry = SnapshotSites.GetIndexed(cell, RuntimeProbe.zc(720596217), 7);
 				section[RuntimeProbe.zc(720596175)] = SnapshotSites.CallStatic(RuntimeProbe.zc(720596160), entry);
-				entry = SnapshotSites.GetIndexed(wpsApp, RuntimeProbe.zc(720596217), 8);
+				entry = SnapshotSites.GetIndexed(cell, RuntimeProbe.zc(720596217), 8);
 				section[RuntimeProbe.zc(720596181)] = SnapshotSites.CallStatic(RuntimeProbe.zc(720596015), entry);
-				entry = SnapshotSites.GetIndexed(wpsApp, RuntimeProbe.zc(720596217), 9);
+				entry = SnapshotSites.GetIndexed(cell, RuntimeProbe.zc(720596217), 9);
 				section[RuntimeProbe.zc(720596000)] = SnapshotSites.CallStatic(RuntimeProbe.zc(720596023), entry);
-				entry = SnapshotSites.GetIndexed(wpsApp, RuntimeProbe.zc(720596217), 10);
+				entry = SnapshotSites.GetIndexed(cell, RuntimeProbe.zc(720596217), 10);
 				section[RuntimeProbe.zc(720595976)] = SnapshotSites.CallStatic(RuntimeProbe.zc(720595996), entry);
 				dictionary[RuntimeProbe.zc(720595985)] = section;
 			}
@@ -148,7 +148,7 @@ internal sealed partial class ComObjectCache
 			}
 			try
 			{
-				object sheets = SnapshotSites.Get(wpsApp, RuntimeProbe.zc(720596071));
+				object sheets = SnapshotSites.Get(cell, RuntimeProbe.zc(720596071));
 				// The sheet list is added only when the count is above zero; with no sheets the
 				// key is absent, not an empty list.
 				if ((dynamic)SnapshotSites.Get(sheets, RuntimeProbe.zc(720600124)) > 0)
@@ -183,7 +183,7 @@ internal sealed partial class ComObjectCache
 			}
 			try
 			{
-				object item = SnapshotSites.Get(wpsApp, RuntimeProbe.zc(720596971));
+				object item = SnapshotSites.Get(cell, RuntimeProbe.zc(720596971));
 				// The item is kept only when it is non-null and the member is non-zero; that
 				// member is compared with dynamic !=.
 				if (item != null && (dynamic)SnapshotSites.Get(item, RuntimeProbe.zc(720587800)) != 0)
@@ -203,7 +203,7 @@ internal sealed partial class ComObjectCache
 			}
 			try
 			{
-				object item = SnapshotSites.Get(wpsApp, RuntimeProbe.zc(720596854));
+				object item = SnapshotSites.Get(cell, RuntimeProbe.zc(720596854));
 				if (item != null)
 				{
 					dictionary[RuntimeProbe.zc(720596804)] = SnapshotSites.Get(item, RuntimeProbe.zc(720587166));
@@ -216,8 +216,8 @@ internal sealed partial class ComObjectCache
 			{
 				// Both settings are stored in one try, so if the second read fails the first is
 				// kept and the second is absent.
-				dictionary[RuntimeProbe.zc(720596826)] = SnapshotSites.Get(wpsApp, RuntimeProbe.zc(720596650));
-				dictionary[RuntimeProbe.zc(720596666)] = SnapshotSites.Get(wpsApp, RuntimeProbe.zc(720596612));
+				dictionary[RuntimeProbe.zc(720596826)] = SnapshotSites.Get(cell, RuntimeProbe.zc(720596650));
+				dictionary[RuntimeProbe.zc(720596666)] = SnapshotSites.Get(cell, RuntimeProbe.zc(720596612));
 			}
 			catch
 			{

@@ -5,55 +5,54 @@ using Microsoft.CSharp.RuntimeBinder;
 
 internal sealed partial class ComObjectCache
 {
-    public static object ReadCell(WindowInfo thisParam, int pos1, int pos2)
+    public static object ReadCell(WindowInfo window, int row, int column)
     {
-        if (thisParam?.Instance == null)
+        if (window?.Instance == null)
         {
             throw new InvalidOperationException(RuntimeProbe.zc(720600112));
         }
 
         try
         {
-            object collection = GetMemberByName((object)thisParam.Instance, RuntimeProbe.zc(720600091), false);
-            dynamic items = GetMemberByName(collection, RuntimeProbe.zc(720600156), true);
-            object itemByIndex = items[pos1, pos2];
-            return GetMemberByName(itemByIndex, RuntimeProbe.zc(720600144), false);
+            object sheet = GetMemberByName((object)window.Instance, RuntimeProbe.zc(720600091), false);
+            dynamic cells = GetMemberByName(sheet, RuntimeProbe.zc(720600156), true);
+            object cell = cells[row, column];
+            return GetMemberByName(cell, RuntimeProbe.zc(720600144), false);
         }
         catch (Exception ex)
         {
             // Failures are rethrown with both indices and the inner message, keeping the original
             // exception as the cause.
-            throw new InvalidOperationException(string.Format(RuntimeProbe.zc(720601038), (object)pos1, (object)pos2, (object)ex.Message), ex);
+            throw new InvalidOperationException(string.Format(RuntimeProbe.zc(720601038), row, column, ex.Message), ex);
         }
     }
 
-    public static Dictionary<string, object> WriteCell(WindowInfo thisParam, int rowIndex, int colIndex,
-        object content, string keyName, string keyValue)
+    public static Dictionary<string, object> WriteCell(WindowInfo window, int rowIndex, int colIndex,
+        object content, string formula, string sheetName)
     {
         // Result always carries the same three keys, so callers can read them without checking
         // presence; every early return leaves both flags false.
-        Dictionary<string, object> rs = new Dictionary<string, object>
+        Dictionary<string, object> result = new Dictionary<string, object>
         {
             { RuntimeProbe.zc(720600887), false },
             { RuntimeProbe.zc(720600837), string.Empty },
             { RuntimeProbe.zc(720600859), false }
         };
-        if (thisParam?.Instance == null)
+        if (window?.Instance == null)
         {
-            rs[RuntimeProbe.zc(720600837)] = RuntimeProbe.zc(720600112);
-            return rs;
+            result[RuntimeProbe.zc(720600837)] = RuntimeProbe.zc(720600112);
+            return result;
         }
 
         // Indices are 1-based; zero or negative values are refused here instead of surfacing as a
         // COM error.
         if (rowIndex <= 0 || colIndex <= 0)
         {
-            rs[RuntimeProbe.zc(720600837)] = RuntimeProbe.zc(720600937);
-            return rs;
+            result[RuntimeProbe.zc(720600837)] = RuntimeProbe.zc(720600937);
+            return result;
         }
 
         bool hasContent;
-        bool startsWithEquals;
         // Null and whitespace-only strings count as no value, but any non-string object, including
         // zero or false, counts as a value.
         if (content != null)
@@ -71,55 +70,54 @@ internal sealed partial class ComObjectCache
         {
             hasContent = false;
         }
-        startsWithEquals = !string.IsNullOrWhiteSpace(keyName) && keyName.TrimStart(Array.Empty<char>()).StartsWith(RuntimeProbe.zc(720600924));
+        bool startsWithEquals = !string.IsNullOrWhiteSpace(formula) && formula.TrimStart(Array.Empty<char>()).StartsWith(RuntimeProbe.zc(720600924));
         if (!hasContent && !startsWithEquals)
         {
-            rs[RuntimeProbe.zc(720600837)] = RuntimeProbe.zc(720600916);
-            return rs;
+            result[RuntimeProbe.zc(720600837)] = RuntimeProbe.zc(720600916);
+            return result;
         }
 
         // Exactly one of value or formula is accepted; supplying both is rejected before any COM
         // access, so no partial write can happen.
         if (hasContent && startsWithEquals)
         {
-            rs[RuntimeProbe.zc(720600837)] = RuntimeProbe.zc(720600831);
-            return rs;
+            result[RuntimeProbe.zc(720600837)] = RuntimeProbe.zc(720600831);
+            return result;
         }
         try
         {
-            object collection;
-            // A non-blank keyValue selects the sheet by name from the owner's sheet collection;
+            object sheet;
+            // A non-blank sheetName selects the sheet by name from the owner's sheet collection;
             // blank or null falls back to the active-sheet member also used by ReadCell.
-            if (!string.IsNullOrWhiteSpace(keyValue))
+            if (!string.IsNullOrWhiteSpace(sheetName))
             {
-                object owner = GetMemberByName((object)thisParam.Instance, RuntimeProbe.zc(720600622), false);
+                object owner = GetMemberByName((object)window.Instance, RuntimeProbe.zc(720600622), false);
                 dynamic sheets = GetMemberByName(owner, RuntimeProbe.zc(720585331), true);
-                collection = sheets[keyValue];
+                sheet = sheets[sheetName];
             }
             else
             {
-                collection = GetMemberByName((object)thisParam.Instance, RuntimeProbe.zc(720600091), false);
+                sheet = GetMemberByName((object)window.Instance, RuntimeProbe.zc(720600091), false);
             }
-            object item = collection;
-            dynamic items = GetMemberByName(item, RuntimeProbe.zc(720600156), true);
-            object value = items[rowIndex, colIndex];
+            dynamic cells = GetMemberByName(sheet, RuntimeProbe.zc(720600156), true);
+            object cell = cells[rowIndex, colIndex];
             if (startsWithEquals)
             {
-                SetMemberByName(value, RuntimeProbe.zc(720600629), keyName.Trim());
+                SetMemberByName(cell, RuntimeProbe.zc(720600629), formula.Trim());
             }
             else
             {
-                SetMemberByName(value, RuntimeProbe.zc(720600144), content);
+                SetMemberByName(cell, RuntimeProbe.zc(720600144), content);
             }
-            rs[RuntimeProbe.zc(720600887)] = true;
-            rs[RuntimeProbe.zc(720600837)] = startsWithEquals ? RuntimeProbe.zc(720600603) : RuntimeProbe.zc(720600586);
-            rs[RuntimeProbe.zc(720600859)] = true;
-            return rs;
+            result[RuntimeProbe.zc(720600887)] = true;
+            result[RuntimeProbe.zc(720600837)] = startsWithEquals ? RuntimeProbe.zc(720600603) : RuntimeProbe.zc(720600586);
+            result[RuntimeProbe.zc(720600859)] = true;
+            return result;
         }
         catch (Exception ex)
         {
-            rs[RuntimeProbe.zc(720600837)] = RuntimeProbe.zc(720600682) + ex.Message;
-            return rs;
+            result[RuntimeProbe.zc(720600837)] = RuntimeProbe.zc(720600682) + ex.Message;
+            return result;
         }
     }
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 internal sealed partial class ComObjectCache
 {
-    internal static void ClearPendingFlag(object app)
+    internal static void ResetStatusBar(object app)
     {
         try
         {
@@ -24,8 +24,8 @@ internal sealed partial class ComObjectCache
 
         try
         {
+            string workbookName = null;
             string sheetName = null;
-            string cellRange = null;
             string rangeToProcess = range;
             if (range.Contains("!"))
             {
@@ -34,52 +34,52 @@ internal sealed partial class ComObjectCache
                 var parts = range.Split(new[] { '!' }, 2);
                 var sheetPart = parts[0].Trim().Trim('\'', '"');
                 rangeToProcess = parts[1].Trim();
-                // In "[Book]Sheet" form the bracketed part becomes sheetName (used as a workbook
-                // key) and the rest becomes cellRange (used as a worksheet key); without brackets
-                // the whole prefix is treated as a worksheet name.
+                // In "[Book]Sheet" form the bracketed part becomes workbookName and the rest
+                // becomes sheetName; without brackets the whole prefix is treated as a worksheet
+                // name.
                 if (sheetPart.StartsWith("[") && sheetPart.Contains("]"))
                 {
                     var bracketEnd = sheetPart.IndexOf("]");
-                    sheetName = sheetPart.Substring(1, bracketEnd - 1);
-                    cellRange = sheetPart.Substring(bracketEnd + 1);
+                    workbookName = sheetPart.Substring(1, bracketEnd - 1);
+                    sheetName = sheetPart.Substring(bracketEnd + 1);
                 }
                 else
                 {
-                    cellRange = sheetPart;
+                    sheetName = sheetPart;
                 }
             }
 
             dynamic app = window.Instance;
-            dynamic activeWorkbook = null;
+            dynamic workbook = null;
             dynamic targetSheet = null;
 
-            if (!string.IsNullOrEmpty(sheetName))
+            if (!string.IsNullOrEmpty(workbookName))
             {
                 try
                 {
                     // An unknown workbook name makes the indexer throw; swallowing it leaves
-                    // activeWorkbook null so the error below names the missing workbook.
-                    activeWorkbook = app.Workbooks[sheetName];
+                    // workbook null so the error below names the missing workbook.
+                    workbook = app.Workbooks[workbookName];
                 }
                 catch { }
 
-                if (activeWorkbook == null)
+                if (workbook == null)
                 {
-                    throw new InvalidOperationException($"Sheet '{sheetName}' not found");
+                    throw new InvalidOperationException($"Sheet '{workbookName}' not found");
                 }
             }
             else
             {
-                activeWorkbook = app.ActiveWorkbook;
+                workbook = app.ActiveWorkbook;
             }
 
-            if (!string.IsNullOrEmpty(cellRange))
+            if (!string.IsNullOrEmpty(sheetName))
             {
-                targetSheet = activeWorkbook.Worksheets[cellRange];
+                targetSheet = workbook.Worksheets[sheetName];
             }
             else
             {
-                targetSheet = activeWorkbook.ActiveSheet;
+                targetSheet = workbook.ActiveSheet;
             }
 
             var targetRange = targetSheet.Range[rangeToProcess];
@@ -133,14 +133,14 @@ internal sealed partial class ComObjectCache
         return result;
     }
 
-    public static bool TryParseQuery(string rawArgs, out string workbookName, out string range)
+    public static bool TryParseQuery(string query, out string sheetName, out string range)
     {
-        workbookName = null;
+        sheetName = null;
         range = null;
 
-        if (string.IsNullOrWhiteSpace(rawArgs)) return false;
+        if (string.IsNullOrWhiteSpace(query)) return false;
 
-        var trimmed = rawArgs.Trim();
+        var trimmed = query.Trim();
         // Only one outer pair of parentheses is removed, so "(Sheet1!A1)" parses like "Sheet1!A1".
         if (trimmed.StartsWith("(") && trimmed.EndsWith(")"))
         {
@@ -152,7 +152,7 @@ internal sealed partial class ComObjectCache
         if (trimmed.Contains("!"))
         {
             var parts = trimmed.Split(new[] { '!' }, 2);
-            workbookName = parts[0].Trim().Trim('\'', '"');
+            sheetName = parts[0].Trim().Trim('\'', '"');
             range = parts[1].Trim();
         }
         else

@@ -30,7 +30,7 @@ internal sealed partial class ComObjectCache {
           if (code == ExcelNone) {
             return null;
           }
-          return string.Format(RuntimeProbe.zc(720596731), (object) code);
+          return string.Format(RuntimeProbe.zc(720596731), code);
         }
         int number = InvokeStatic(ref ValueSites.ConvertCall, typeof (Convert), RuntimeProbe.zc(720596681), value);
         // A zero is checked against the value's text before it is treated as the number 0.
@@ -38,7 +38,7 @@ internal sealed partial class ComObjectCache {
           return RuntimeProbe.zc(720596703);
         }
         // Only the low 24 bits are kept, so 0x12345678 formats as 0x345678.
-        return string.Format(RuntimeProbe.zc(720596731), (object) (number & 0xFFFFFF));
+        return string.Format(RuntimeProbe.zc(720596731), number & 0xFFFFFF);
       } catch {
         // A value that cannot be converted still yields its text, unless it is null.
         return value == null ? null : InvokeParameterless(value);
@@ -65,7 +65,7 @@ internal sealed partial class ComObjectCache {
     /// </summary>
     private static dynamic InvokeParameterless(object target) {
       if (ValueSites.TextCall == null) {
-        ValueSites.TextCall = CallSite<Func<CallSite, object, object>>.Create(Binder.InvokeMember(CSharpBinderFlags.None, RuntimeProbe.zc(720600571), (IEnumerable<Type>) null, typeof (ComObjectCache), new CSharpArgumentInfo[] { CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, (string) null) }));
+        ValueSites.TextCall = CallSite<Func<CallSite, object, object>>.Create(Binder.InvokeMember(CSharpBinderFlags.None, RuntimeProbe.zc(720600571), null, typeof (ComObjectCache), new CSharpArgumentInfo[] { CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null) }));
       }
       return ValueSites.TextCall.Target(ValueSites.TextCall, target);
     }
@@ -76,14 +76,14 @@ internal sealed partial class ComObjectCache {
     /// </summary>
     private static dynamic InvokeStatic(ref CallSite<Func<CallSite, Type, object, object>> site, Type type, string name, object argument) {
       if (site == null) {
-        site = CallSite<Func<CallSite, Type, object, object>>.Create(Binder.InvokeMember(CSharpBinderFlags.None, name, (IEnumerable<Type>) null, typeof (ComObjectCache), new CSharpArgumentInfo[] { CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType | CSharpArgumentInfoFlags.IsStaticType, (string) null), CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, (string) null) }));
+        site = CallSite<Func<CallSite, Type, object, object>>.Create(Binder.InvokeMember(CSharpBinderFlags.None, name, null, typeof (ComObjectCache), new CSharpArgumentInfo[] { CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType | CSharpArgumentInfoFlags.IsStaticType, null), CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null) }));
       }
       return site.Target(site, type, argument);
     }
 
     private static object GetMemberValue(ref CallSite<Func<CallSite, object, object>> site, string name, object target) {
       if (site == null) {
-        site = CallSite<Func<CallSite, object, object>>.Create(Binder.GetMember(CSharpBinderFlags.None, name, typeof (ComObjectCache), new CSharpArgumentInfo[] { CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, (string) null) }));
+        site = CallSite<Func<CallSite, object, object>>.Create(Binder.GetMember(CSharpBinderFlags.None, name, typeof (ComObjectCache), new CSharpArgumentInfo[] { CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null) }));
       }
       return site.Target(site, target);
     }

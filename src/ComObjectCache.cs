@@ -28,14 +28,14 @@ internal sealed partial class ComObjectCache
 
             // The row count is capped by the caller's limit. For example, 500 used rows with rows
             // = 100 gives 100, and rows = 0 gives no loop at all.
-            int max = (int)Math.Min((dynamic)GetComMember(GetComMember(usedRange, RuntimeProbe.zc(720600181)), RuntimeProbe.zc(720600124)), rows);
+            int maxRows = (int)Math.Min((dynamic)GetComMember(GetComMember(usedRange, RuntimeProbe.zc(720600181)), RuntimeProbe.zc(720600124)), rows);
             int maxCols = (int)Math.Min((dynamic)GetComMember(GetComMember(usedRange, RuntimeProbe.zc(720600142)), RuntimeProbe.zc(720600124)), cols);
-            result.SetRows(max);
+            result.SetRows(maxRows);
             result.SetIndex(maxCols);
 
-            for (int r = 1; r <= max; r++)
+            for (int r = 1; r <= maxRows; r++)
             {
-                List<Cell> row_out = new List<Cell>();
+                List<Cell> rowCells = new List<Cell>();
                 for (int c = 1; c <= maxCols; c++)
                 {
                     try
@@ -44,23 +44,23 @@ internal sealed partial class ComObjectCache
                         // differ from absolute sheet positions when the range does not start at
                         // A1.
                         object cell = ((dynamic)GetComMember(usedRange, RuntimeProbe.zc(720600156), true))[r, c];
-                        Cell cell_out = new Cell();
-                        cell_out.Row(r);
-                        cell_out.Column(c);
-                        cell_out.Row(GetComMember(cell, RuntimeProbe.zc(720600144)));
+                        Cell gridCell = new Cell();
+                        gridCell.Row(r);
+                        gridCell.Column(c);
+                        gridCell.Row(GetComMember(cell, RuntimeProbe.zc(720600144)));
                         // Each optional property has its own empty catch, so one unreadable
                         // attribute leaves the others set instead of dropping the cell.
                         if (preview)
                         {
-                            try { cell_out.Row((string)(dynamic)GetComMember(cell, RuntimeProbe.zc(720600999))); } catch { }
-                            try { cell_out.Column((string)(dynamic)GetComMember(cell, RuntimeProbe.zc(720601013))); } catch { }
-                            try { cell_out.Format((string)(dynamic)GetComMember(GetComMember(cell, RuntimeProbe.zc(720586219)), RuntimeProbe.zc(720587885))); } catch { }
-                            try { cell_out.Row((double?)(dynamic)GetComMember(GetComMember(cell, RuntimeProbe.zc(720586219)), RuntimeProbe.zc(720585985))); } catch { }
-                            try { cell_out.Row((bool)(dynamic)GetComMember(GetComMember(cell, RuntimeProbe.zc(720586219)), RuntimeProbe.zc(720586010))); } catch { }
-                            try { cell_out.Comment((string)(dynamic)InvokeComMember(GetComMember(GetComMember(cell, RuntimeProbe.zc(720600986)), RuntimeProbe.zc(720600966)), RuntimeProbe.zc(720600571))); } catch { }
-                            try { cell_out.Note((string)(dynamic)InvokeComMember(GetComMember(GetComMember(cell, RuntimeProbe.zc(720586219)), RuntimeProbe.zc(720600966)), RuntimeProbe.zc(720600571))); } catch { }
+                            try { gridCell.Row((string)(dynamic)GetComMember(cell, RuntimeProbe.zc(720600999))); } catch { }
+                            try { gridCell.Column((string)(dynamic)GetComMember(cell, RuntimeProbe.zc(720601013))); } catch { }
+                            try { gridCell.Format((string)(dynamic)GetComMember(GetComMember(cell, RuntimeProbe.zc(720586219)), RuntimeProbe.zc(720587885))); } catch { }
+                            try { gridCell.Row((double?)(dynamic)GetComMember(GetComMember(cell, RuntimeProbe.zc(720586219)), RuntimeProbe.zc(720585985))); } catch { }
+                            try { gridCell.Row((bool)(dynamic)GetComMember(GetComMember(cell, RuntimeProbe.zc(720586219)), RuntimeProbe.zc(720586010))); } catch { }
+                            try { gridCell.Comment((string)(dynamic)InvokeComMember(GetComMember(GetComMember(cell, RuntimeProbe.zc(720600986)), RuntimeProbe.zc(720600966)), RuntimeProbe.zc(720600571))); } catch { }
+                            try { gridCell.Note((string)(dynamic)InvokeComMember(GetComMember(GetComMember(cell, RuntimeProbe.zc(720586219)), RuntimeProbe.zc(720600966)), RuntimeProbe.zc(720600571))); } catch { }
                         }
-                        row_out.Add(cell_out);
+                        rowCells.Add(gridCell);
                     }
                     catch
                     {
@@ -68,10 +68,10 @@ internal sealed partial class ComObjectCache
                         empty.Row(r);
                         empty.Column(c);
                         empty.Row((object)null);
-                        row_out.Add(empty);
+                        rowCells.Add(empty);
                     }
                 }
-                result.GetCells().Add(row_out);
+                result.GetCells().Add(rowCells);
             }
         }
         catch (Exception ex)
