@@ -1,6 +1,6 @@
 /// <summary>
-/// One cell of a DataTable grid. The overloaded Row/Column/Format/Comment/Note calls each set their
-/// own slot; the slots are public properties so the grid serializes to JSON.
+/// One cell of a DataTable grid. Each setter fills its own slot; the slots are public properties so
+/// the grid serializes to JSON.
 /// </summary>
 internal sealed class Cell
 {
@@ -26,52 +26,52 @@ internal sealed class Cell
 
     public string NoteText { get; set; }
 
-    public void Row(int index)
+    public void SetRowIndex(int index)
     {
         this.RowIndex = index;
     }
 
-    public void Row(object value)
+    public void SetValue(object value)
     {
         this.Value = value;
     }
 
-    public void Row(string formula)
+    public void SetFormula(string formula)
     {
         this.Formula = formula;
     }
 
-    public void Row(double? number)
+    public void SetRowNumber(double? number)
     {
         this.RowNumber = number;
     }
 
-    public void Row(bool flag)
+    public void SetRowFlag(bool flag)
     {
         this.RowFlag = flag;
     }
 
-    public void Column(int index)
+    public void SetColumnIndex(int index)
     {
         this.ColumnIndex = index;
     }
 
-    public void Column(string text)
+    public void SetColumnText(string text)
     {
         this.ColumnText = text;
     }
 
-    public void Format(string name)
+    public void SetFormatName(string name)
     {
         this.FormatName = name;
     }
 
-    public void Comment(string text)
+    public void SetCommentText(string text)
     {
         this.CommentText = text;
     }
 
-    public void Note(string text)
+    public void SetNoteText(string text)
     {
         this.NoteText = text;
     }

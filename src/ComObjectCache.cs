@@ -22,16 +22,16 @@ internal sealed partial class ComObjectCache
         try
         {
             object worksheet = GetComMember(window.Instance, RuntimeProbe.zc(720600091));
-            result.Name((string)(dynamic)GetComMember(worksheet, RuntimeProbe.zc(720587885)));
-            result.Name((int)(dynamic)GetComMember(worksheet, RuntimeProbe.zc(720587468)));
+            result.SetSheetName((string)(dynamic)GetComMember(worksheet, RuntimeProbe.zc(720587885)));
+            result.SetSheetIndex((int)(dynamic)GetComMember(worksheet, RuntimeProbe.zc(720587468)));
             object usedRange = GetComMember(worksheet, RuntimeProbe.zc(720600165));
 
             // The row count is capped by the caller's limit. For example, 500 used rows with rows
             // = 100 gives 100, and rows = 0 gives no loop at all.
             int maxRows = (int)Math.Min((dynamic)GetComMember(GetComMember(usedRange, RuntimeProbe.zc(720600181)), RuntimeProbe.zc(720600124)), rows);
             int maxCols = (int)Math.Min((dynamic)GetComMember(GetComMember(usedRange, RuntimeProbe.zc(720600142)), RuntimeProbe.zc(720600124)), cols);
-            result.SetRows(maxRows);
-            result.SetIndex(maxCols);
+            result.SetRowCount(maxRows);
+            result.SetColumnCount(maxCols);
 
             for (int r = 1; r <= maxRows; r++)
             {
@@ -45,29 +45,29 @@ internal sealed partial class ComObjectCache
                         // A1.
                         object cell = ((dynamic)GetComMember(usedRange, RuntimeProbe.zc(720600156), true))[r, c];
                         Cell gridCell = new Cell();
-                        gridCell.Row(r);
-                        gridCell.Column(c);
-                        gridCell.Row(GetComMember(cell, RuntimeProbe.zc(720600144)));
+                        gridCell.SetRowIndex(r);
+                        gridCell.SetColumnIndex(c);
+                        gridCell.SetValue(GetComMember(cell, RuntimeProbe.zc(720600144)));
                         // Each optional property has its own empty catch, so one unreadable
                         // attribute leaves the others set instead of dropping the cell.
                         if (preview)
                         {
-                            try { gridCell.Row((string)(dynamic)GetComMember(cell, RuntimeProbe.zc(720600999))); } catch { }
-                            try { gridCell.Column((string)(dynamic)GetComMember(cell, RuntimeProbe.zc(720601013))); } catch { }
-                            try { gridCell.Format((string)(dynamic)GetComMember(GetComMember(cell, RuntimeProbe.zc(720586219)), RuntimeProbe.zc(720587885))); } catch { }
-                            try { gridCell.Row((double?)(dynamic)GetComMember(GetComMember(cell, RuntimeProbe.zc(720586219)), RuntimeProbe.zc(720585985))); } catch { }
-                            try { gridCell.Row((bool)(dynamic)GetComMember(GetComMember(cell, RuntimeProbe.zc(720586219)), RuntimeProbe.zc(720586010))); } catch { }
-                            try { gridCell.Comment((string)(dynamic)InvokeComMember(GetComMember(GetComMember(cell, RuntimeProbe.zc(720600986)), RuntimeProbe.zc(720600966)), RuntimeProbe.zc(720600571))); } catch { }
-                            try { gridCell.Note((string)(dynamic)InvokeComMember(GetComMember(GetComMember(cell, RuntimeProbe.zc(720586219)), RuntimeProbe.zc(720600966)), RuntimeProbe.zc(720600571))); } catch { }
+                            try { gridCell.SetFormula((string)(dynamic)GetComMember(cell, RuntimeProbe.zc(720600999))); } catch { }
+                            try { gridCell.SetColumnText((string)(dynamic)GetComMember(cell, RuntimeProbe.zc(720601013))); } catch { }
+                            try { gridCell.SetFormatName((string)(dynamic)GetComMember(GetComMember(cell, RuntimeProbe.zc(720586219)), RuntimeProbe.zc(720587885))); } catch { }
+                            try { gridCell.SetRowNumber((double?)(dynamic)GetComMember(GetComMember(cell, RuntimeProbe.zc(720586219)), RuntimeProbe.zc(720585985))); } catch { }
+                            try { gridCell.SetRowFlag((bool)(dynamic)GetComMember(GetComMember(cell, RuntimeProbe.zc(720586219)), RuntimeProbe.zc(720586010))); } catch { }
+                            try { gridCell.SetCommentText((string)(dynamic)InvokeComMember(GetComMember(GetComMember(cell, RuntimeProbe.zc(720600986)), RuntimeProbe.zc(720600966)), RuntimeProbe.zc(720600571))); } catch { }
+                            try { gridCell.SetNoteText((string)(dynamic)InvokeComMember(GetComMember(GetComMember(cell, RuntimeProbe.zc(720586219)), RuntimeProbe.zc(720600966)), RuntimeProbe.zc(720600571))); } catch { }
                         }
                         rowCells.Add(gridCell);
                     }
                     catch
                     {
                         Cell empty = new Cell();
-                        empty.Row(r);
-                        empty.Column(c);
-                        empty.Row((object)null);
+                        empty.SetRowIndex(r);
+                        empty.SetColumnIndex(c);
+                        empty.SetValue(null);
                         rowCells.Add(empty);
                     }
                 }

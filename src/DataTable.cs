@@ -16,22 +16,22 @@ internal sealed class DataTable
 
     public List<List<Cell>> Cells { get; } = new List<List<Cell>>();
 
-    public void Name(string name)
+    public void SetSheetName(string name)
     {
         this.SheetName = name;
     }
 
-    public void Name(int index)
+    public void SetSheetIndex(int index)
     {
         this.SheetIndex = index;
     }
 
-    public void SetRows(int count)
+    public void SetRowCount(int count)
     {
         this.RowCount = count;
     }
 
-    public void SetIndex(int count)
+    public void SetColumnCount(int count)
     {
         this.ColumnCount = count;
     }
