@@ -120,10 +120,10 @@ internal sealed partial class CallSiteHost
                 object app = GetActiveOfficeObject();
                 if (app != null)
                 {
-                    object context = CreateHostContext(app, null, null, RuntimeProbe.zc(720520352));
+                    HostContext context = CreateHostContext(app, null, null, RuntimeProbe.zc(720520352));
                     if (context != null)
                     {
-                        return (dynamic)context;
+                        return context;
                     }
                 }
             }
@@ -175,7 +175,7 @@ internal sealed partial class CallSiteHost
                     }
                     // The member and its name may both be null here if reading them failed; the
                     // candidate is still offered for a context.
-                    object context = BuildHostContext(candidate, member, memberName, label);
+                    HostContext context = BuildHostContext(candidate, member, memberName, label);
                     if (context == null)
                     {
                         continue;
@@ -184,11 +184,11 @@ internal sealed partial class CallSiteHost
                     // when no window is in front.
                     if (first == null)
                     {
-                        first = (dynamic)context;
+                        first = context;
                     }
                     if (preferForeground && window != IntPtr.Zero && foreground == window)
                     {
-                        foregroundMatch = (dynamic)context;
+                        foregroundMatch = context;
                         // The scan stops at the first foreground match; without it, later
                         // candidates would still be queried for nothing.
                         break;

@@ -36,22 +36,6 @@ internal sealed partial class CallSiteHost
     }
 
     /// <summary>
-    /// Same job as FindWindowInfo; the name McpServer calls.
-    /// </summary>
-    internal static HostContext grl(string hostId)
-    {
-        return FindWindowInfo(hostId);
-    }
-
-    /// <summary>
-    /// Same job as ResolveHostContext; the name McpServer calls.
-    /// </summary>
-    internal static HostContext grn(bool preferForeground)
-    {
-        return ResolveHostContext(preferForeground);
-    }
-
-    /// <summary>
     /// Same job as FindByPath; the name SyncService calls.
     /// </summary>
     internal static object FindDocument(string path)
@@ -305,5 +289,5 @@ internal sealed partial class CallSiteHost
     private static extern IntPtr GetForegroundWindow();
 
     [DllImport("user32.dll", SetLastError = true, EntryPoint = "GetWindowThreadProcessId")]
-    private static extern uint gre(IntPtr windowHandle, out uint processId);
+    private static extern uint GetWindowThreadProcessId(IntPtr windowHandle, out uint processId);
 }

@@ -5,16 +5,16 @@ internal sealed partial class CallSiteHost
     /// <summary>
     /// 根据工作簿路径查找打开该工作簿的Office实例
     /// </summary>
-    /// <param name="workbookName">工作簿路径</param>
+    /// <param name="workbookPath">工作簿路径</param>
     /// <returns>找到的实例信息，未找到则返回null</returns>
-    internal static HostContext FindWindowInfo(string workbookName)
+    internal static HostContext FindHostContext(string workbookPath)
     {
-        if (string.IsNullOrWhiteSpace(workbookName))
+        if (string.IsNullOrWhiteSpace(workbookPath))
         {
             return null;
         }
 
-        string normalizedName = PathResolver.NormalizePath(workbookName);
+        string normalizedPath = PathResolver.NormalizePath(workbookPath);
 
         // 优先在当前活动实例中查找
         try
@@ -23,7 +23,7 @@ internal sealed partial class CallSiteHost
             if (application != null)
             {
                 string caption = null;
-                dynamic workbook = FindWorkbook(application, normalizedName, out caption);
+                dynamic workbook = FindWorkbook(application, normalizedPath, out caption);
                 if (workbook != null)
                 {
                     // If no context is built here, the scan below still runs, and it may find this
@@ -49,12 +49,12 @@ internal sealed partial class CallSiteHost
             {
                 dynamic application = entry.Item1;
                 dynamic workbook = null;
-                string workbookPath = null;
+                string workbookName = null;
                 try
                 {
                     int hwnd = (int)application.Hwnd;
                     uint processId;
-                    gre(new IntPtr(hwnd), out processId);
+                    GetWindowThreadProcessId(new IntPtr(hwnd), out processId);
                 }
                 catch
                 {
@@ -83,16 +83,16 @@ internal sealed partial class CallSiteHost
                         // A workbook matches on an equal normalized full path or just the same
                         // file name, so a same-named file in another folder also matches; an
                         // equal path wins over the first file-name match.
-                        bool samePath = PathResolver.NormalizePath(fullName) == normalizedName;
-                        if (samePath || (workbook == null && PathResolver.HaveSameFileName(fullName, normalizedName)))
+                        bool samePath = PathResolver.NormalizePath(fullName) == normalizedPath;
+                        if (samePath || (workbook == null && PathResolver.HaveSameFileName(fullName, normalizedPath)))
                         {
                             workbook = item;
-                            workbookPath = null;
+                            workbookName = null;
                             try
                             {
-                                // If Name cannot be read, workbookPath stays null but the match
+                                // If Name cannot be read, workbookName stays null but the match
                                 // still stands.
-                                workbookPath = item.Name as string;
+                                workbookName = item.Name as string;
                             }
                             catch
                             {
@@ -110,7 +110,7 @@ internal sealed partial class CallSiteHost
 
                 if (workbook != null)
                 {
-                    return BuildHostContext(application, workbook, workbookPath, entry.Item2);
+                    return BuildHostContext(application, workbook, workbookName, entry.Item2);
                 }
             }
             catch

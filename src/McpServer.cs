@@ -880,7 +880,7 @@ namespace soldador
                     CallSiteHost.HostContext host = null;
                     if (!string.IsNullOrEmpty(hostId))
                     {
-                        host = CallSiteHost.grl(hostId);
+                        host = CallSiteHost.FindHostContext(hostId);
                         if (host == null || !host.IsPresent())
                         {
                             return BuildToolResult(StringDecoder.zc(720578909) + hostId + StringDecoder.zc(720578748), true);
@@ -895,7 +895,7 @@ namespace soldador
                         }
                         if (host == null || !host.IsPresent())
                         {
-                            host = CallSiteHost.grn(true);
+                            host = CallSiteHost.ResolveHostContext(true);
                             if (host == null || !host.IsPresent())
                             {
                                 return BuildToolResult(StringDecoder.zc(720578711), true);

@@ -114,7 +114,7 @@ public class OfficeDataTests : IDisposable
         Assert.Same(project, CallSiteHost.FindDocument(bookPath));
         Assert.Same(project, CallSiteHost.GetObject(Path.Combine(folder, "BOOK.xlsm")));
 
-        CallSiteHost.HostContext byPath = CallSiteHost.grl(bookPath);
+        CallSiteHost.HostContext byPath = CallSiteHost.FindHostContext(bookPath);
         Assert.True(byPath.IsPresent());
         Assert.Same(book, byPath.Secondary);
         Assert.Equal("Book.xlsm", byPath.Name);
@@ -129,8 +129,8 @@ public class OfficeDataTests : IDisposable
     {
         // The active object (ole32) and the foreground window (user32) are not there, so the scan
         // of the running instances offers the kept application, with or without the preference.
-        Assert.Same(book, CallSiteHost.grn(true).Secondary);
-        Assert.Same(book, CallSiteHost.grn(false).Secondary);
+        Assert.Same(book, CallSiteHost.ResolveHostContext(true).Secondary);
+        Assert.Same(book, CallSiteHost.ResolveHostContext(false).Secondary);
     }
 
     // ---- 2. Read ----
@@ -375,7 +375,7 @@ public class OfficeDataTests : IDisposable
     public void HostToolsListDescribeLookUpAndRead()
     {
         book.With("Content", new OfficeObject().With(Z(720587166), "Hello host"));
-        CallSiteHost.HostContext host = CallSiteHost.grl(bookPath);
+        CallSiteHost.HostContext host = CallSiteHost.FindHostContext(bookPath);
 
         var documents = (List<Dictionary<string, object>>)CallSiteHost.ExtractEntries(host);
         Assert.Equal("Book.xlsm", Assert.Single(documents)[Z(NameKey)]);
