@@ -290,7 +290,7 @@ internal sealed partial class ComObjectCache
 			}
 			// An existing export file is emptied before the run, so whatever is read back
 			// afterwards was produced by this run.
-			exportPath = PathResolver.GetExportDirectory(workbookPath);
+			exportPath = PathResolver.GetExportScriptPath(workbookPath);
 			if (!string.IsNullOrEmpty(exportPath) && System.IO.File.Exists(exportPath))
 			{
 				System.IO.File.WriteAllText(exportPath, string.Empty);

@@ -3,7 +3,7 @@ using System;
 internal static class PathResolver
 {
     /// <summary>
-    /// 鑾峰彇鎵цdocument鐨勫畠灞炵殑鏂囦欢璺緞锛堣櫄鎷熷寲缃戠珯鏂囦欢鍏跺疄妫€绱㈠埌鐨勪笉鏄疄闄呰嚜宸辩殑璺緞锛?
+    /// 获取执行document的它属的文件路径（虚拟化网站文件其实检索到的不是实际自己的路径）
     /// </summary>
     public static string? FindFilePath(dynamic? target)
     {
@@ -113,7 +113,7 @@ internal static class PathResolver
         return ReadPathProperty(target);
     }
     /// <summary>
-    /// 鑾峰彇document.FullName锛堝師濮嬪€硷級
+    /// 获取document.FullName（原始值）
     /// </summary>
     public static string? ReadPathProperty(dynamic? target)
     {
@@ -155,7 +155,7 @@ internal static class PathResolver
         if (string.IsNullOrEmpty(path)) return path;
         try
         {
-            // 鍏堟埅鍙栨枃浠跺悕閮ㄥ垎锛屽苟鐢熸垚绋冲畾鐨勮鑼冨寲鏂囦欢鍚嶏紙閬垮厤 Substring(0, -1) 瀵艰嚧 ArgumentOutOfRangeException锛?
+            // 先截取文件名部分，并生成稳定的规范化文件名（避免 Substring(0, -1) 导致 ArgumentOutOfRangeException）
             string dir = System.IO.Path.GetDirectoryName(path);
             string file = System.IO.Path.GetFileName(path);
             // A path ending in a separator has no file name, so it is returned untouched.
@@ -237,14 +237,14 @@ internal static class PathResolver
         catch (Exception) { }
         return null;
     }
-    internal static bool HaveSameFileNameObjects(dynamic? pres1, dynamic? pres2)
+    internal static bool HaveSameFileNameObjects(dynamic? first, dynamic? second)
     {
         try
         {
             string? fullName1 = null;
             string? fullName2 = null;
-            try { fullName1 = (string)pres1?.FullName; } catch { }
-            try { fullName2 = (string)pres2?.FullName; } catch { }
+            try { fullName1 = (string)first?.FullName; } catch { }
+            try { fullName2 = (string)second?.FullName; } catch { }
             string base1 = ExtractBaseName(fullName1);
             string base2 = ExtractBaseName(fullName2);
             // An empty base name never matches, so two objects without names are not counted as
@@ -280,10 +280,10 @@ internal static class PathResolver
         if (string.IsNullOrEmpty(fileName)) return null;
         try
         {
-            var regex = System.Text.RegularExpressions.Regex.Match(fileName, @"^(?<baseName>.+?)\.(?:[A-Z]+)$", System.Text.RegularExpressions.RegexOptions.CultureInvariant | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            if (regex.Success)
+            var match = System.Text.RegularExpressions.Regex.Match(fileName, @"^(?<baseName>.+?)\.(?:[A-Z]+)$", System.Text.RegularExpressions.RegexOptions.CultureInvariant | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            if (match.Success)
             {
-                var captured = regex.Groups["baseName"].Value;
+                var captured = match.Groups["baseName"].Value;
                 if (!string.IsNullOrEmpty(captured)) return captured;
             }
         }
@@ -334,15 +334,7 @@ internal static class PathResolver
         string safeFileName = WorkspaceResolver.BuildFolderName(outputPath);
         return System.IO.Path.Combine(cacheDir, safeFileName);
     }
-    /// <summary>
-    /// The export folder of a host file, as GetExportPath gives it, so module exports land where
-    /// the service reads them.
-    /// </summary>
-    public static string GetDirectoryName(string? filePath)
-    {
-        return GetExportPath(filePath);
-    }
-    public static string? GetExportDirectory(string? outputPath)
+    public static string? GetExportScriptPath(string? outputPath)
     {
         if (string.IsNullOrEmpty(outputPath))
         {

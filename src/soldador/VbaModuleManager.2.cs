@@ -54,7 +54,7 @@ namespace soldador
             // Unsaved projects have no file path, so they have no export folder either.
             var filePath = GetProjectFilePath(project);
             if (string.IsNullOrEmpty(filePath)) return null;
-            return PathResolver.GetDirectoryName(filePath);
+            return PathResolver.GetExportPath(filePath);
         }
     }
 }

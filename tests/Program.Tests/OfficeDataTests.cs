@@ -326,7 +326,7 @@ public class OfficeDataTests : IDisposable
     [Fact]
     public void MacroRunsWithItsArgumentsAndOutputAndSettingsComeBack()
     {
-        string exportPath = PathResolver.GetExportDirectory(bookPath);
+        string exportPath = PathResolver.GetExportScriptPath(bookPath);
         Directory.CreateDirectory(Path.GetDirectoryName(exportPath));
         File.WriteAllText(exportPath, "stale");
         var macro = new MacroApp(new OfficeObject().WithItem(1, book), a =>

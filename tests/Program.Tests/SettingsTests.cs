@@ -342,11 +342,11 @@ public class SettingsTests : IDisposable
 
         Fresh(JsonConvert.SerializeObject(new { WorkspaceRootPath = root, ExportModeSetting = 0 }));
         Assert.Equal(beside, PathResolver.GetExportPath(host));
-        Assert.Equal(Path.Combine(beside, "components", "prod.min.js"), PathResolver.GetExportDirectory(host));
+        Assert.Equal(Path.Combine(beside, "components", "prod.min.js"), PathResolver.GetExportScriptPath(host));
 
         Fresh(JsonConvert.SerializeObject(new { WorkspaceRootPath = root, ExportModeSetting = 1 }));
         Assert.Equal(workspace, PathResolver.GetExportPath(host));
-        Assert.Equal(Path.Combine(workspace, "components", "prod.min.js"), PathResolver.GetExportDirectory(host));
+        Assert.Equal(Path.Combine(workspace, "components", "prod.min.js"), PathResolver.GetExportScriptPath(host));
         // A folder beside the host that carries the host's META is kept.
         Meta(beside, MetaFor(host));
         Assert.Equal(beside, PathResolver.GetExportPath(host));
