@@ -32,7 +32,7 @@ internal static partial class NativeWindowFinder
         /// <summary>
         /// Takes the first visible dialog whose title holds one of the dialog markers.
         /// </summary>
-        public bool dea(nint window, nint parameter)
+        public bool OnWindow(nint window, nint parameter)
         {
             if (!IsVisibleDialog(window))
             {
@@ -56,7 +56,7 @@ internal static partial class NativeWindowFinder
         /// <summary>
         /// Takes the first visible dialog that has an owner window.
         /// </summary>
-        public bool ddv(nint window, nint parameter)
+        public bool OnWindow(nint window, nint parameter)
         {
             // 4 is GW_OWNER.
             if (IsVisibleDialog(window) && GetWindow(window, 4u) != IntPtr.Zero)
@@ -74,7 +74,7 @@ internal static partial class NativeWindowFinder
         /// Collects every child window with its text; the text of static controls becomes the
         /// message, one line each.
         /// </summary>
-        public bool ddy(nint window, nint parameter)
+        public bool OnChildWindow(nint window, nint parameter)
         {
             string text = GetWindowTextOf(window);
             this.childWindows.Add(Tuple.Create(window, text));
@@ -91,7 +91,7 @@ internal static partial class NativeWindowFinder
         /// <summary>
         /// Takes the first visible top-level window with a title, the front one in Z order.
         /// </summary>
-        public bool dec(nint window, nint parameter)
+        public bool OnWindow(nint window, nint parameter)
         {
             if (IsWindowVisible(window) && GetWindowTextOf(window).Length > 0)
             {
@@ -107,7 +107,7 @@ internal static partial class NativeWindowFinder
         /// <summary>
         /// Takes the first visible dialog that belongs to the process.
         /// </summary>
-        public bool ddt(nint window, nint parameter)
+        public bool OnWindow(nint window, nint parameter)
         {
             GetWindowThreadProcessId(window, out uint windowProcessId);
             if (windowProcessId == this.processId && IsVisibleDialog(window))

@@ -92,7 +92,7 @@ internal static partial class NativeWindowFinder
         {
             windowHandle = IntPtr.Zero
         };
-        EnumWindows(search.dea, IntPtr.Zero);
+        EnumWindows(search.OnWindow, IntPtr.Zero);
         return search.windowHandle;
     }
 
@@ -148,7 +148,7 @@ internal static partial class NativeWindowFinder
         {
             windowHandle = IntPtr.Zero
         };
-        EnumWindows(search.ddv, IntPtr.Zero);
+        EnumWindows(search.OnWindow, IntPtr.Zero);
         return search.windowHandle;
     }
 
@@ -213,15 +213,14 @@ internal static partial class NativeWindowFinder
         IntPtr buttonHandle = IntPtr.Zero;
         string buttonText = null;
         scan.childWindows = new List<Tuple<IntPtr, string>>();
-        EnumChildWindows(window, new WindowEnumProc(scan.ddy), IntPtr.Zero);
+        EnumChildWindows(window, new WindowEnumProc(scan.OnChildWindow), IntPtr.Zero);
         if (buttonLabels != null && buttonLabels.Length != 0)
         {
-            string[] array = buttonLabels;
-            foreach (string text in array)
+            foreach (string label in buttonLabels)
             {
                 foreach (Tuple<IntPtr, string> item in scan.childWindows)
                 {
-                    if (item.Item2.Contains(text))
+                    if (item.Item2.Contains(label))
                     {
                         buttonHandle = item.Item1;
                         buttonText = item.Item2;
@@ -269,7 +268,7 @@ internal static partial class NativeWindowFinder
             Microsoft.Office.Core._CommandBars commandBars = vbe.CommandBars;
             // Finds a built-in command bar button by control id and runs it only when it is
             // enabled. Any COM failure yields false.
-            Microsoft.Office.Core.CommandBarControl control = commandBars.FindControl((object)Microsoft.Office.Core.MsoControlType.msoControlButton, 2511);
+            Microsoft.Office.Core.CommandBarControl control = commandBars.FindControl(Microsoft.Office.Core.MsoControlType.msoControlButton, 2511);
             if (control != null && control.Enabled)
             {
                 control.Execute();
@@ -300,7 +299,7 @@ internal static partial class NativeWindowFinder
         {
             windowHandle = IntPtr.Zero
         };
-        EnumWindows(search.dec, IntPtr.Zero);
+        EnumWindows(search.OnWindow, IntPtr.Zero);
         return search.windowHandle;
     }
 
@@ -318,7 +317,7 @@ internal static partial class NativeWindowFinder
             processId = processId,
             foundWindow = IntPtr.Zero
         };
-        EnumWindows(search.ddt, IntPtr.Zero);
+        EnumWindows(search.OnWindow, IntPtr.Zero);
         return search.foundWindow;
     }
 
