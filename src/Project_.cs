@@ -1070,8 +1070,7 @@ internal sealed class IntegerValue : OpaqueDataValue
 		// changes this value's tag.
 		this.bej(source.iyo());
 		// Only a source of kind 23 is accepted. Any other kind throws.
-		bool isSameKind = (int)source.bej() == 23;
-		if (isSameKind)
+		if ((int)source.bej() == 23)
 		{
 			this.SetValue(((IntegerValue)source).GetValue());
 		}
@@ -1127,57 +1126,49 @@ internal sealed class ByteValue3 : DataValue
 		// Numeric casts here truncate without checks in the default unchecked context. For
 		// example, 300 becomes 44 and 2.9 becomes 2. Other types go through Convert.ToByte, which
 		// throws when the value is out of range.
-		bool isShort = boxed is short;
-		if (isShort)
+		if (boxed is short)
 		{
 			this.SetValue((byte)((short)boxed));
 		}
 		else
 		{
-			bool isInt = boxed is int;
-			if (isInt)
+			if (boxed is int)
 			{
 				this.SetValue((byte)((int)boxed));
 			}
 			else
 			{
-				bool isLong = boxed is long;
-				if (isLong)
+				if (boxed is long)
 				{
 					this.SetValue((byte)((long)boxed));
 				}
 				else
 				{
-					bool isUShort = boxed is ushort;
-					if (isUShort)
+					if (boxed is ushort)
 					{
 						this.SetValue((byte)((ushort)boxed));
 					}
 					else
 					{
-						bool isUInt = boxed is uint;
-						if (isUInt)
+						if (boxed is uint)
 						{
 							this.SetValue((byte)((uint)boxed));
 						}
 						else
 						{
-							bool isULong = boxed is ulong;
-							if (isULong)
+							if (boxed is ulong)
 							{
 								this.SetValue((byte)((ulong)boxed));
 							}
 							else
 							{
-								bool isFloat = boxed is float;
-								if (isFloat)
+								if (boxed is float)
 								{
 									this.SetValue((byte)((float)boxed));
 								}
 								else
 								{
-									bool isDouble = boxed is double;
-									if (isDouble)
+									if (boxed is double)
 									{
 										this.SetValue((byte)((double)boxed));
 									}
@@ -1270,20 +1261,17 @@ internal sealed class FilePathEditor : UITypeEditor
 
 	public override object EditValue(ITypeDescriptorContext context, IServiceProvider provider, object value)
 	{
-		bool hasProvider = provider != null;
-		if (hasProvider)
+		if (provider != null)
 		{
 			IWindowsFormsEditorService windowsFormsEditorService = (IWindowsFormsEditorService)provider.GetService(typeof(IWindowsFormsEditorService));
-			bool hasService = windowsFormsEditorService != null;
-			if (hasService)
+			if (windowsFormsEditorService != null)
 			{
 				using (OpenFileDialog openFileDialog = new OpenFileDialog())
 				{
 					openFileDialog.Filter = RuntimeProbe.zc(720627664);
 					// A null value opens the dialog with an empty file name.
 					openFileDialog.FileName = ((value != null) ? value.ToString() : null) ?? string.Empty;
-					bool accepted = openFileDialog.ShowDialog() == DialogResult.OK;
-					if (accepted)
+					if (openFileDialog.ShowDialog() == DialogResult.OK)
 					{
 						return openFileDialog.FileName;
 					}
