@@ -9,7 +9,7 @@ internal sealed partial class ComObjectCache
     /// <summary>
     /// 按查询定位工作表区域，并写入单值、公式、扁平列表或按行二维数据；返回写入/失败/跳过计数
     /// </summary>
-    public static Dictionary<string, object> BuildRangeResult(WindowInfo window, string target, string sheetName, object value, string formula, IList<object> values, IList<string> formulas, IList<IList<object>> valueRows, IList<IList<string>> formulaRows)
+    public static Dictionary<string, object> WriteRange(WindowInfo window, string target, string sheetName, object value, string formula, IList<object> values, IList<string> formulas, IList<IList<object>> valueRows, IList<IList<string>> formulaRows)
     {
         string okKey = RuntimeProbe.zc(720600887);
         string messageKey = RuntimeProbe.zc(720600837);

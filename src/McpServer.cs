@@ -1432,7 +1432,7 @@ namespace soldador
                     {
                     }
                     ActivateSource(target);
-                    return ComObjectCache.BuildRangeResult(target, range, sheet, value, formula, valueRow, formulaRow, valueGrid, formulaGrid);
+                    return ComObjectCache.WriteRange(target, range, sheet, value, formula, valueRow, formulaRow, valueGrid, formulaGrid);
                 }
                 catch (ArgumentException ex)
                 {

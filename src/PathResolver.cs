@@ -50,9 +50,9 @@ internal static class PathResolver
                     {
                         try
                         {
-                            dynamic? wrap = null;
-                            try { wrap = target.FullName; } catch { }
-                            if (wrap != null)
+                            dynamic? fullName = null;
+                            try { fullName = target.FullName; } catch { }
+                            if (fullName != null)
                             {
                                 ComObjectCache.WindowInfo? window = ComObjectCache.FromHandle(new IntPtr(target.Application.Hwnd));
                                 dynamic? owner = window != null ? window.Instance : null;
@@ -202,9 +202,9 @@ internal static class PathResolver
             {
                 return null;
             }
-            dynamic? source = null;
-            try { source = target.FullName; } catch { }
-            if (source == null)
+            dynamic? fullName = null;
+            try { fullName = target.FullName; } catch { }
+            if (fullName == null)
             {
                 return null;
             }

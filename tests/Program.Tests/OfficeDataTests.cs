@@ -250,7 +250,7 @@ public class OfficeDataTests : IDisposable
     public void RangeIsWrittenInEachForm(string form)
     {
         app.WithMethod(Z(ConvertFormula), a => ((string)a[0]).Replace("B2", "R2C2"));
-        Dictionary<string, object> result = ComObjectCache.BuildRangeResult(window, "Other!A1:B2", null,
+        Dictionary<string, object> result = ComObjectCache.WriteRange(window, "Other!A1:B2", null,
             form == "value" ? 7 : null,
             form == "formula" ? F("B2*2") : null,
             form == "list" ? new List<object> { 1, 2, 3, 4 } : null,
@@ -276,7 +276,7 @@ public class OfficeDataTests : IDisposable
         cellSet.WithIndexer(i => (int)i[0] == 2 && (int)i[1] == 2 ? throw new InvalidOperationException("locked") : data.Cell((int)i[0], 5 + (int)i[1]));
         data.Sheet.With(Z(RangeAt), new OfficeObject().WithIndexer(i => range));
 
-        Dictionary<string, object> result = ComObjectCache.BuildRangeResult(window, "F1:G2", null, null, null, null,
+        Dictionary<string, object> result = ComObjectCache.WriteRange(window, "F1:G2", null, null, null, null,
             new List<string> { F("1"), " ", F("2"), F("3") }, null, null);
         Assert.Equal(true, result[Z(Ok)]);
         Assert.Equal(new object[] { 2, 1, 1 }, new[] { result[Z(Written)], result[Z(Failed)], result[Z(Skipped)] });
@@ -293,7 +293,7 @@ public class OfficeDataTests : IDisposable
     public void WriteRefusesInputAsTheCodeRefusesIt(string input, int message)
     {
         string target = input == "too many cells" ? "A1:B2600" : input == "bad target" ? "()" : "A1:B2";
-        Dictionary<string, object> result = ComObjectCache.BuildRangeResult(window, target, null,
+        Dictionary<string, object> result = ComObjectCache.WriteRange(window, target, null,
             input == "both" || input == "too many cells" || input == "bad target" ? 5 : null,
             input == "both" ? F("1") : null,
             input == "short list" ? new List<object> { 1 } : null,
