@@ -58,12 +58,12 @@ internal static class WorkspaceResolver
 			{
 				// The system disk is excluded by comparing roots without a trailing backslash, so
 				// "C:\" and "C:" match.
-				folderPath = Path.Combine(detectedDrive.RootDirectory.FullName, Adm.nau());
+				folderPath = Path.Combine(detectedDrive.RootDirectory.FullName, WorkspaceNames.RootFolderName());
 			}
 			else
 			{
 				// 没有可用的非系统固定盘 → 回退用户文档目录
-				folderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), Adm.nau());
+				folderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), WorkspaceNames.RootFolderName());
 			}
 
 			// 确保存储文件夹存在
@@ -73,14 +73,14 @@ internal static class WorkspaceResolver
 			}
 
 			// 确保初始化工作区配置文件
-			AthEnsureConfigFile(folderPath);
+			EnsureConfigFile(folderPath);
 
 			return folderPath;
 		}
 		catch (Exception)
 		{
 			// 异常兜底 → 用户文档目录
-			string fallbackPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), Adm.nau());
+			string fallbackPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), WorkspaceNames.RootFolderName());
 			if (!Directory.Exists(fallbackPath)) Directory.CreateDirectory(fallbackPath);
 			return fallbackPath;
 		}
@@ -89,11 +89,11 @@ internal static class WorkspaceResolver
 	/// <summary>
 	/// 初始化工作区配置文件（写入 APP_ID、更新时间和工作区路径）
 	/// </summary>
-	private static void AthEnsureConfigFile(string workspacePath)
+	private static void EnsureConfigFile(string workspacePath)
 	{
 		// An existing config file is never overwritten, so the first write's timestamp and path
 		// persist.
-		string configFilePath = Path.Combine(workspacePath, Adm.hin());
+		string configFilePath = Path.Combine(workspacePath, WorkspaceNames.ConfigFileName());
 		if (File.Exists(configFilePath)) return;
 
 		CacheSnapshot<int, DateTime, string> configData = new CacheSnapshot<int, DateTime, string>(2, DateTime.UtcNow, workspacePath);
@@ -136,7 +136,7 @@ internal static class WorkspaceResolver
 	public static bool IsMatchingMarker(string storeFolderPath, string hostFilePath)
 	{
 		if (!Directory.Exists(storeFolderPath)) return false;
-		string metaFilePath = Path.Combine(storeFolderPath, Adm.pra());
+		string metaFilePath = Path.Combine(storeFolderPath, WorkspaceNames.MetaFileName());
 		if (!File.Exists(metaFilePath)) return false;
 
 		try
@@ -169,12 +169,12 @@ internal static class WorkspaceResolver
 		}
 		if (!Directory.Exists(newStoragePath)) Directory.CreateDirectory(newStoragePath);
 		// The new root gets its own config file before any project lands in it.
-		AthEnsureConfigFile(newStoragePath);
+		EnsureConfigFile(newStoragePath);
 
 		string[] oldProjectDirectories = Directory.GetDirectories(oldStoragePath);
 		foreach (var oldProjectPath in oldProjectDirectories)
 		{
-			string metaFile = Path.Combine(oldProjectPath, Adm.pra());
+			string metaFile = Path.Combine(oldProjectPath, WorkspaceNames.MetaFileName());
 			if (!File.Exists(metaFile))
 			{
 				migrationResult.MinorVersion++;
@@ -208,10 +208,10 @@ internal static class WorkspaceResolver
 					continue;
 				}
 
-				TccCopyDirectory(oldProjectPath, newProjectPath);
+				CopyDirectory(oldProjectPath, newProjectPath);
 				// The source is deleted only after the copied metadata file is confirmed present
 				// in the target.
-				if (File.Exists(Path.Combine(newProjectPath, Adm.pra())))
+				if (File.Exists(Path.Combine(newProjectPath, WorkspaceNames.MetaFileName())))
 				{
 					Directory.Delete(oldProjectPath, true);
 					migrationResult.MajorVersion++;
@@ -233,12 +233,12 @@ internal static class WorkspaceResolver
 	/// <summary>
 	/// 递归目录拷贝
 	/// </summary>
-	private static void TccCopyDirectory(string sourceDir, string destDir)
+	private static void CopyDirectory(string sourceDir, string destDir)
 	{
 		Directory.CreateDirectory(destDir);
 		foreach (var file in Directory.GetFiles(sourceDir))
 			File.Copy(file, Path.Combine(destDir, Path.GetFileName(file)));
 		foreach (var folder in Directory.GetDirectories(sourceDir))
-			TccCopyDirectory(folder, Path.Combine(destDir, Path.GetFileName(folder)));
+			CopyDirectory(folder, Path.Combine(destDir, Path.GetFileName(folder)));
 	}
 }

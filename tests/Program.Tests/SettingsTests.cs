@@ -60,7 +60,7 @@ public class SettingsTests : IDisposable
     private static void Meta(string folder, string content)
     {
         Directory.CreateDirectory(folder);
-        File.WriteAllText(Path.Combine(folder, soldador.src.Utils.Adm.pra()), content);
+        File.WriteAllText(Path.Combine(folder, soldador.src.Utils.WorkspaceNames.MetaFileName()), content);
     }
 
     private static string MetaFor(string hostPath) => JsonConvert.SerializeObject(new { Path = hostPath });
@@ -241,7 +241,7 @@ public class SettingsTests : IDisposable
         Assert.Equal(root, WorkspaceResolver.ResolveWorkspaceRoot());
 
         Directory.Delete(root);
-        string detected = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), soldador.src.Utils.Adm.nau());
+        string detected = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), soldador.src.Utils.WorkspaceNames.RootFolderName());
         using (var driver = new ModalDriver())
         {
             Assert.Equal(detected, WorkspaceResolver.ResolveWorkspaceRoot());
@@ -302,7 +302,7 @@ public class SettingsTests : IDisposable
         Assert.False(Directory.Exists(Path.Combine(oldRoot, "a")));
         Assert.True(Directory.Exists(Path.Combine(oldRoot, "clash_旧版_" + DateTime.Now.ToString("yyyyMMdd") + "A")));
         // The new root's config file (CacheSnapshot) is written once.
-        var config = JObject.Parse(File.ReadAllText(Path.Combine(newRoot, soldador.src.Utils.Adm.hin())));
+        var config = JObject.Parse(File.ReadAllText(Path.Combine(newRoot, soldador.src.Utils.WorkspaceNames.ConfigFileName())));
         Assert.Equal(2, (int)config["APP_ID"]);
         Assert.Equal(newRoot, (string)config["Path"]);
         Assert.Equal(JTokenType.Date, config["UpdateTime"].Type);

@@ -2,14 +2,14 @@ namespace soldador.src.Utils
 {
     /// <summary>
     /// Fixed names of the workspace: the root folder, its config file and the per-project META
-    /// file. The code holds no hidden ids for them, so they are the plain names its comments use.
+    /// file.
     /// </summary>
-    internal static class Adm
+    internal static class WorkspaceNames
     {
         /// <summary>
         /// 工作空间根文件夹名称
         /// </summary>
-        public static string nau()
+        public static string RootFolderName()
         {
             return "selrizo";
         }
@@ -17,7 +17,7 @@ namespace soldador.src.Utils
         /// <summary>
         /// 工作空间根目录下的配置文件名称
         /// </summary>
-        public static string hin()
+        public static string ConfigFileName()
         {
             return "config.json";
         }
@@ -25,7 +25,7 @@ namespace soldador.src.Utils
         /// <summary>
         /// 每个工程存储文件夹中的 META 文件名称
         /// </summary>
-        public static string pra()
+        public static string MetaFileName()
         {
             return "META.json";
         }
