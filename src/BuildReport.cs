@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 
 /// <summary>
-/// Result of WorkspaceResolver.MigrateWorkspaces: MajorVersion counts moved projects, MinorVersion
-/// skipped folders, BuildNumber name clashes (listed in Warnings); Errors lists failed folders.
+/// Result of WorkspaceResolver.MigrateWorkspaces: MovedCount counts moved projects, SkippedCount
+/// skipped folders, ClashCount name clashes (listed in Warnings); Errors lists failed folders.
 /// </summary>
 internal sealed class BuildReport
 {
@@ -10,9 +10,9 @@ internal sealed class BuildReport
 
 	public List<string> Warnings { get; } = new List<string>();
 
-	public int MajorVersion { get; set; }
+	public int MovedCount { get; set; }
 
-	public int MinorVersion { get; set; }
+	public int SkippedCount { get; set; }
 
-	public int BuildNumber { get; set; }
+	public int ClashCount { get; set; }
 }

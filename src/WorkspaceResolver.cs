@@ -159,8 +159,8 @@ internal static class WorkspaceResolver
 	/// </summary>
 	public static BuildReport MigrateWorkspaces(string oldStoragePath, string newStoragePath)
 	{
-		// MajorVersion counts moved projects, MinorVersion skipped folders without usable
-		// metadata, BuildNumber name clashes.
+		// MovedCount counts moved projects, SkippedCount skipped folders without usable
+		// metadata, ClashCount name clashes.
 		var migrationResult = new BuildReport();
 		if (!Directory.Exists(oldStoragePath))
 		{
@@ -177,7 +177,7 @@ internal static class WorkspaceResolver
 			string metaFile = Path.Combine(oldProjectPath, WorkspaceNames.MetaFileName());
 			if (!File.Exists(metaFile))
 			{
-				migrationResult.MinorVersion++;
+				migrationResult.SkippedCount++;
 				continue;
 			}
 
@@ -187,7 +187,7 @@ internal static class WorkspaceResolver
 				string storedHostPath = metaObj == null ? null : (string)metaObj.Path;
 				if (string.IsNullOrEmpty(storedHostPath))
 				{
-					migrationResult.MinorVersion++;
+					migrationResult.SkippedCount++;
 					continue;
 				}
 
@@ -198,7 +198,7 @@ internal static class WorkspaceResolver
 
 				if (Directory.Exists(newProjectPath))
 				{
-					migrationResult.BuildNumber++;
+					migrationResult.ClashCount++;
 					migrationResult.Warnings.Add(newProjectPath);
 					// On a clash the old folder is renamed in place within the old root; nothing
 					// is copied or deleted.
@@ -214,7 +214,7 @@ internal static class WorkspaceResolver
 				if (File.Exists(Path.Combine(newProjectPath, WorkspaceNames.MetaFileName())))
 				{
 					Directory.Delete(oldProjectPath, true);
-					migrationResult.MajorVersion++;
+					migrationResult.MovedCount++;
 				}
 				else
 				{

@@ -293,9 +293,9 @@ public class SettingsTests : IDisposable
 
         var report = WorkspaceResolver.MigrateWorkspaces(oldRoot, newRoot);
 
-        Assert.Equal(1, report.MajorVersion);
-        Assert.Equal(2, report.MinorVersion);
-        Assert.Equal(1, report.BuildNumber);
+        Assert.Equal(1, report.MovedCount);
+        Assert.Equal(2, report.SkippedCount);
+        Assert.Equal(1, report.ClashCount);
         Assert.Equal(Path.Combine(newRoot, WorkspaceResolver.BuildFolderName(clash)), Assert.Single(report.Warnings));
         Assert.Contains("broken", Assert.Single(report.Errors));
         Assert.True(File.Exists(Path.Combine(newRoot, WorkspaceResolver.BuildFolderName(moved), "Module1.bas")));

@@ -245,11 +245,11 @@ namespace soldador.UserConfig
 
             var sb = new StringBuilder("工作空间数据迁移已完成。\n");
             sb.AppendLine();
-            sb.AppendLine(string.Format("导出目录数量：{0}个", migration.MajorVersion));
-            sb.AppendLine(string.Format("导出文件数量：{0}个", migration.MinorVersion));
-            if (migration.BuildNumber > 0)
+            sb.AppendLine(string.Format("导出目录数量：{0}个", migration.MovedCount));
+            sb.AppendLine(string.Format("导出文件数量：{0}个", migration.SkippedCount));
+            if (migration.ClashCount > 0)
             {
-                sb.AppendLine(string.Format("备份目录数量：{0}个", migration.BuildNumber));
+                sb.AppendLine(string.Format("备份目录数量：{0}个", migration.ClashCount));
             }
             // Folders listed here are named as possibly lost. The report icon switches to Warning
             // whenever there is at least one.
