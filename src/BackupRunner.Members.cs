@@ -14,8 +14,8 @@ using soldador;
 internal sealed partial class BackupRunner
 {
     private readonly dynamic vbe;
-    // Read by FindMatchingFile; nothing assigns it.
-    private dynamic lockObject;
+    // Read by FindMatchingPort; nothing assigns it.
+    private dynamic portRegistry;
 
     public BackupRunner(object vbe)
     {
@@ -25,15 +25,15 @@ internal sealed partial class BackupRunner
     /// <summary>
     /// Backs up every project of the VBE that has a document.
     /// </summary>
-    public object flq()
+    public object BackupAll()
     {
-        return ProjectFiles().Select(file => fls(file)).ToList();
+        return ProjectFiles().Select(file => Backup(file)).ToList();
     }
 
     /// <summary>
     /// The archives of every project of the VBE, newest first, by document path.
     /// </summary>
-    public object flr()
+    public object ListAllArchives()
     {
         return ProjectFiles().ToDictionary(file => file, file => (object)ListArchives(file));
     }
@@ -41,15 +41,15 @@ internal sealed partial class BackupRunner
     /// <summary>
     /// Backs up the project of the given document.
     /// </summary>
-    public object fls(string value)
+    public object Backup(string file)
     {
-        string exportPath = PathResolver.GetExportPath(value);
-        bool ok = !string.IsNullOrEmpty(exportPath) && new ProjectWatcher(vbe, value, exportPath, null, null).BackupProject(value);
+        string exportPath = PathResolver.GetExportPath(file);
+        bool ok = !string.IsNullOrEmpty(exportPath) && new ProjectWatcher(vbe, file, exportPath, null, null).BackupProject(file);
         return new Dictionary<string, object>
         {
             [StringDecoder.zc(720600887)] = ok,
-            [StringDecoder.zc(720598969)] = value,
-            ["archives"] = ListArchives(value)
+            [StringDecoder.zc(720598969)] = file,
+            ["archives"] = ListArchives(file)
         };
     }
 
@@ -57,16 +57,16 @@ internal sealed partial class BackupRunner
     /// Restores the project whose archive folder holds the given archive: the archive is
     /// extracted to a temporary folder and imported into the project.
     /// </summary>
-    public object flw(string value)
+    public object Restore(string archivePath)
     {
-        string archive = string.IsNullOrEmpty(value) ? null : Path.GetFullPath(value);
+        string archive = string.IsNullOrEmpty(archivePath) ? null : Path.GetFullPath(archivePath);
         string file = ProjectFiles().FirstOrDefault(f => ListArchives(f).Contains(archive, StringComparer.OrdinalIgnoreCase));
         if (file == null)
         {
             return new Dictionary<string, object>
             {
                 [StringDecoder.zc(720600887)] = false,
-                ["message"] = "No project of the VBE has this archive: " + value
+                ["message"] = "No project of the VBE has this archive: " + archivePath
             };
         }
         string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));

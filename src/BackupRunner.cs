@@ -9,13 +9,12 @@ internal sealed partial class BackupRunner
 {
     /// <summary>
     /// Returns the single non-loopback port whose started tests include an "expert" entry with
-    /// optimization 100 or 11, or null. Null also comes back for an empty path, a null lockObject,
+    /// optimization 100 or 11, or null. Null also comes back for an empty path, a null portRegistry,
     /// zero or several matches, or any exception.
     /// </summary>
-    private object FindMatchingFile(string path)
+    private object FindMatchingPort(string path)
     {
-        bool isEmpty = string.IsNullOrEmpty(path);
-        if (!isEmpty && lockObject != null)
+        if (!string.IsNullOrEmpty(path) && portRegistry != null)
         {
             try
             {
@@ -25,7 +24,7 @@ internal sealed partial class BackupRunner
                 dynamic match = null;
                 int matchCount = 0;
 
-                foreach (dynamic port in (IEnumerable)lockObject._ports)
+                foreach (dynamic port in (IEnumerable)portRegistry._ports)
                 {
                     try
                     {
@@ -71,8 +70,7 @@ internal sealed partial class BackupRunner
 
                 // With two matching ports, matchCount is 2 and null is returned even though match
                 // holds the last one.
-                bool isSingle = matchCount == 1;
-                if (isSingle && match != null)
+                if (matchCount == 1 && match != null)
                 {
                     return match;
                 }

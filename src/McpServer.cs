@@ -1059,13 +1059,13 @@ namespace soldador
                 return ResultFactory.PinVbeWindow(enabled, null, 0);
             }
             if (name == StringDecoder.zc(720581387))
-                return runner.flq();
+                return runner.BackupAll();
             if (name == StringDecoder.zc(720581358))
-                return runner.flr();
+                return runner.ListAllArchives();
             if (name == StringDecoder.zc(720580010))
-                return runner.fls(args[StringDecoder.zc(720579856)]?.ToString());
+                return runner.Backup(args[StringDecoder.zc(720579856)]?.ToString());
             if (name == StringDecoder.zc(720579954))
-                return runner.flw(args[StringDecoder.zc(720579800)]?.ToString());
+                return runner.Restore(args[StringDecoder.zc(720579800)]?.ToString());
             return BuildToolResult(StringDecoder.zc(720579170) + name, true);
         }
 
