@@ -36,9 +36,9 @@ internal sealed partial class ProjectWatcher
         var syncStarted = false;
         try
         {
-            if (sendSyncMarkers && configStore != null && configStore.HasConnections() && !string.IsNullOrEmpty(projectKey))
+            if (sendSyncMarkers && syncServer != null && syncServer.HasConnections() && !string.IsNullOrEmpty(projectKey))
             {
-                configStore.SendMessage(SyncMessage.CreateSyncStart(projectKey));
+                syncServer.SendMessage(SyncMessage.CreateSyncStart(projectKey));
                 syncStarted = true;
             }
 
@@ -62,7 +62,7 @@ internal sealed partial class ProjectWatcher
             // the write throws.
             if (syncStarted)
             {
-                configStore.SendMessage(SyncMessage.CreateSyncEnd(projectKey));
+                syncServer.SendMessage(SyncMessage.CreateSyncEnd(projectKey));
             }
 
             Action<string, string> diffAfter = GetStatusChangedHandler();
@@ -100,7 +100,7 @@ internal sealed partial class ProjectWatcher
 
     private void SendBatch(List<string> forChanged, List<string> forDeleted)
     {
-        if (configStore == null || !configStore.HasConnections())
+        if (syncServer == null || !syncServer.HasConnections())
         {
             return;
         }
@@ -113,7 +113,7 @@ internal sealed partial class ProjectWatcher
 
         try
         {
-            configStore.SendSyncPayload(projectKey, forChanged, forDeleted);
+            syncServer.SendSyncPayload(projectKey, forChanged, forDeleted);
         }
         catch (Exception)
         {

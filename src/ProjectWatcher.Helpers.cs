@@ -41,7 +41,7 @@ internal sealed partial class ProjectWatcher
     }
 
     // 从配置中读取基础延迟
-    private void SetCurrentId(ServerConfig config)
+    private void SetBaseDelay(ServerConfig config)
     {
         baseDelay = config.jid();
     }

@@ -21,9 +21,9 @@ internal sealed partial class ProjectWatcher
         string path = null;
         try
         {
-            if (shouldSync && configStore != null && configStore.HasConnections() && !string.IsNullOrEmpty(projectKey))
+            if (shouldSync && syncServer != null && syncServer.HasConnections() && !string.IsNullOrEmpty(projectKey))
             {
-                configStore.SendMessage(SyncMessage.CreateSyncStart(projectKey));
+                syncServer.SendMessage(SyncMessage.CreateSyncStart(projectKey));
                 // Set only after the start message is sent, so the finally block sends an end
                 // message only for a sync that was actually opened.
                 syncStarted = true;
@@ -59,12 +59,12 @@ internal sealed partial class ProjectWatcher
                 UpdateSettingsFile(component, path);
             }
 
-            if (shouldSync && configStore != null && configStore.HasConnections() && !string.IsNullOrEmpty(projectKey))
+            if (shouldSync && syncServer != null && syncServer.HasConnections() && !string.IsNullOrEmpty(projectKey))
             {
                 // This assumes path lies under backupRoot. A root of "C:\b" and a path of
                 // "C:\b\x\y" give "x/y".
                 string relativePath = path.Substring(this.backupRoot.Length + 1).Replace('\\', '/');
-                configStore.SendSyncPayload(projectKey, new List<string> { relativePath }, null);
+                syncServer.SendSyncPayload(projectKey, new List<string> { relativePath }, null);
             }
         }
         catch (Exception) { }
@@ -74,7 +74,7 @@ internal sealed partial class ProjectWatcher
             // sent is matched by one end message.
             if (syncStarted)
             {
-                configStore.SendMessage(SyncMessage.CreateSyncEnd(projectKey));
+                syncServer.SendMessage(SyncMessage.CreateSyncEnd(projectKey));
             }
         }
     }
@@ -91,9 +91,9 @@ internal sealed partial class ProjectWatcher
         string deletedPath = null;
         try
         {
-            if (shouldSync && configStore != null && configStore.HasConnections() && !string.IsNullOrEmpty(projectKey))
+            if (shouldSync && syncServer != null && syncServer.HasConnections() && !string.IsNullOrEmpty(projectKey))
             {
-                configStore.SendMessage(SyncMessage.CreateSyncStart(projectKey));
+                syncServer.SendMessage(SyncMessage.CreateSyncStart(projectKey));
                 syncStarted = true;
             }
 
@@ -146,10 +146,10 @@ internal sealed partial class ProjectWatcher
             RemoveFromJson(name);
 
             // Clients are told only when something on disk was actually deleted.
-            if (shouldSync && configStore != null && configStore.HasConnections() && !string.IsNullOrEmpty(projectKey) && !string.IsNullOrEmpty(deletedPath))
+            if (shouldSync && syncServer != null && syncServer.HasConnections() && !string.IsNullOrEmpty(projectKey) && !string.IsNullOrEmpty(deletedPath))
             {
                 string relativePath = deletedPath.Substring(this.backupRoot.Length + 1).Replace('\\', '/');
-                configStore.SendSyncPayload(projectKey, new List<string> { relativePath }, null);
+                syncServer.SendSyncPayload(projectKey, new List<string> { relativePath }, null);
             }
         }
         catch (Exception) { }
@@ -157,7 +157,7 @@ internal sealed partial class ProjectWatcher
         {
             if (syncStarted)
             {
-                configStore.SendMessage(SyncMessage.CreateSyncEnd(projectKey));
+                syncServer.SendMessage(SyncMessage.CreateSyncEnd(projectKey));
             }
         }
     }
@@ -175,7 +175,7 @@ internal sealed partial class ProjectWatcher
             var settings = JObject.Parse(FileStore.ReadText(settingsPath));
             if (settings["services"] == null) settings["services"] = new JObject();
             string relativePath = path.Substring(this.backupRoot.Length + 1).Replace('\\', '/');
-            string typeName = GetStateName((int)component.Type);
+            string typeName = GetTypeName((int)component.Type);
             var page = new JObject();
             page["name"] = component.Name;
             page["type"] = typeName;
@@ -187,7 +187,7 @@ internal sealed partial class ProjectWatcher
         catch { }
     }
 
-    private string GetStateName(int type)
+    private string GetTypeName(int type)
     {
         switch (type)
         {

@@ -20,7 +20,7 @@ internal sealed partial class ProjectWatcher
     private readonly string projectPath;
     private readonly string backupRoot;
     private readonly string archiveOutputDir;
-    private readonly SyncServer configStore;
+    private readonly SyncServer syncServer;
     private VbaModuleManager moduleManager;
 
     private readonly object syncLock = new object();
@@ -36,20 +36,20 @@ internal sealed partial class ProjectWatcher
     private readonly HashSet<string> queuedPaths = new HashSet<string>();
     private readonly Dictionary<string, DateTime> fileTimestamps = new Dictionary<string, DateTime>();
 
-    private string cachedSource;
+    private string selectedModuleName;
     private DateTime lastChangeTime;
     private DateTime lastSeenAt;
     // Holds the pause deadline (see BeginPause/PauseFor).
-    private DateTime lastCheckTime;
+    private DateTime pauseUntil;
     private DateTime lastModifiedTime;
     private readonly TimeSpan debounceWindow = TimeSpan.FromMilliseconds(500);
 
     private bool enabled;
     private bool archiveInProgress;
     // Holds the Ctrl key state of the previous poll (see UpdateKeyAndWindowState).
-    private bool isDisposed;
+    private bool ctrlWasDown;
     private volatile bool isRunning;
-    private bool IsSyncing;
+    private bool syncPending;
     private int pauseCount;
     private int baseDelay;
     private int failureCount;
@@ -65,14 +65,14 @@ internal sealed partial class ProjectWatcher
     /// <param name="projectPath">The host document's path, used to find the project.</param>
     /// <param name="backupRoot">The folder the modules are mirrored into.</param>
     /// <param name="archiveOutputDir">The folder BackupProject writes its zip archives to.</param>
-    /// <param name="configStore">The sync server that tells the editor.</param>
-    public ProjectWatcher(object hostObject, string projectPath, string backupRoot, string archiveOutputDir, SyncServer configStore)
+    /// <param name="syncServer">The sync server that tells the editor.</param>
+    public ProjectWatcher(object hostObject, string projectPath, string backupRoot, string archiveOutputDir, SyncServer syncServer)
     {
         this.hostObject = hostObject;
         this.projectPath = projectPath;
         this.backupRoot = backupRoot;
         this.archiveOutputDir = archiveOutputDir;
-        this.configStore = configStore;
+        this.syncServer = syncServer;
     }
 
     [DllImport("user32.dll")]
@@ -87,7 +87,7 @@ internal sealed partial class ProjectWatcher
     /// </summary>
     public void Start()
     {
-        SetCurrentId(ConfigLoader.bjc());
+        SetBaseDelay(ConfigLoader.bjc());
         lastModifiedTime = File.Exists(projectPath) ? File.GetLastWriteTime(projectPath) : DateTime.MinValue;
         isRunning = true;
         Thread monitorThread = new Thread(MonitorLoop);
@@ -262,23 +262,23 @@ internal sealed partial class ProjectWatcher
     }
 
     /// <summary>
-    /// The component selected in the editor of the project given as state, as FileName (its
-    /// name) and FileType (its kind); null when none is selected.
+    /// The component selected in the editor of the given project, as ModuleName (its name) and
+    /// ComponentType (its kind); null when none is selected.
     /// </summary>
-    private dynamic ParseChange(dynamic state)
+    private dynamic ReadSelection(dynamic project)
     {
-        dynamic component = GetActiveComponent(state);
+        dynamic component = GetActiveComponent(project);
         if (component == null)
         {
             return null;
         }
-        return new { FileName = (string)component.Name, FileType = (int)component.Type, Component = component };
+        return new { ModuleName = (string)component.Name, ComponentType = (int)component.Type, Component = component };
     }
 
     /// <summary>
     /// The line the cursor is on in the selected component's code pane.
     /// </summary>
-    private dynamic ReadLines(dynamic change)
+    private dynamic ReadCursorLine(dynamic change)
     {
         int startLine, startColumn, endLine, endColumn;
         change.Component.CodeModule.CodePane.GetSelection(out startLine, out startColumn, out endLine, out endColumn);

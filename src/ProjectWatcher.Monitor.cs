@@ -21,7 +21,7 @@ internal sealed partial class ProjectWatcher
             archiveInProgress = true;
             // MaxValue keeps IsPauseActive from ever timing out, so a counted pause lasts until
             // the matching EndPause.
-            lastCheckTime = DateTime.MaxValue;
+            pauseUntil = DateTime.MaxValue;
         }
         finally
         {
@@ -45,7 +45,7 @@ internal sealed partial class ProjectWatcher
             if (pauseCount == 0)
             {
                 archiveInProgress = false;
-                lastCheckTime = DateTime.MinValue;
+                pauseUntil = DateTime.MinValue;
             }
         }
         finally
@@ -69,7 +69,7 @@ internal sealed partial class ProjectWatcher
             // sooner through EndPause or ResetPause. A counted pause keeps its endless time.
             if (pauseCount == 0)
             {
-                lastCheckTime = DateTime.Now.AddMilliseconds(milliseconds);
+                pauseUntil = DateTime.Now.AddMilliseconds(milliseconds);
             }
         }
         finally
@@ -177,7 +177,7 @@ internal sealed partial class ProjectWatcher
             Monitor.Enter(obj, ref lockTaken);
             // Clears the timed pause but leaves pauseCount as it is.
             archiveInProgress = false;
-            lastCheckTime = DateTime.MinValue;
+            pauseUntil = DateTime.MinValue;
         }
         finally
         {
@@ -204,7 +204,7 @@ internal sealed partial class ProjectWatcher
             {
                 // An expired pause is cleared here, so the next call takes the fast path without
                 // comparing times.
-                if (DateTime.Now >= lastCheckTime)
+                if (DateTime.Now >= pauseUntil)
                 {
                     archiveInProgress = false;
                     return false;
@@ -282,9 +282,9 @@ internal sealed partial class ProjectWatcher
         {
             // Virtual key 17 is Ctrl; bit 0x8000 means it is held down now.
             bool num = (GetAsyncKeyState(17) & 0x8000) != 0;
-            // isDisposed holds the Ctrl state from the last poll, so a refresh fires only when
+            // ctrlWasDown holds the Ctrl state from the last poll, so a refresh fires only when
             // Ctrl goes down, not on every poll while it is held.
-            if (num && !isDisposed)
+            if (num && !ctrlWasDown)
             {
                 IntPtr intPtr = IntPtr.Zero;
                 try
@@ -303,7 +303,7 @@ internal sealed partial class ProjectWatcher
                     RefreshProject();
                 }
             }
-            isDisposed = num;
+            ctrlWasDown = num;
         }
         catch (Exception)
         {
@@ -365,7 +365,7 @@ internal sealed partial class ProjectWatcher
                     failureCount = 0;
                     // Only reached after 15 misses with no host process: the disconnect is sent
                     // before Stop so the message goes out while the watcher is still set up.
-                    configStore?.SendMessage(SyncMessage.CreateDisconnect(ComputeProjectKey()));
+                    syncServer?.SendMessage(SyncMessage.CreateDisconnect(ComputeProjectKey()));
                     Stop();
                     break;
                 }
@@ -378,22 +378,22 @@ internal sealed partial class ProjectWatcher
                 {
                     // Marks a sync as due, so the modules are synced on the first pass after the
                     // dialog closes.
-                    IsSyncing = true;
+                    syncPending = true;
                     NativeWindowFinder.FindDialog(0u);
                     Thread.Sleep(num);
                     continue;
                 }
-                if (IsSyncing)
+                if (syncPending)
                 {
                     TrySyncModules();
-                    IsSyncing = false;
+                    syncPending = false;
                 }
                 object currentProject = project;
                 // The steps named by hidden ids are reached where a method of that shape exists:
-                // the selection notice (TrySync) and the scan (Synchronize, the one method taking
-                // a project and the code dictionary, for the active and the idle step alike; the
-                // dictionary is shared across passes).
-                TrySync(currentProject);
+                // the selection notice (SendModuleSelection) and the scan (Synchronize, the one
+                // method taking a project and the code dictionary, for the active and the idle step
+                // alike; the dictionary is shared across passes).
+                SendModuleSelection(currentProject);
                 Synchronize(currentProject, dictionary);
                 // The last hidden step matches no single method here; the call fails and the pass's
                 // catch runs.

@@ -3,42 +3,38 @@ using soldador;
 
 internal sealed partial class ProjectWatcher
 {
-    private void TrySync(dynamic state)
+    private void SendModuleSelection(dynamic project)
     {
         try
         {
-            dynamic change = this.ParseChange(state);
+            dynamic change = this.ReadSelection(project);
             if (change == null)
             {
                 return;
             }
-            dynamic fileName = change.FileName;
+            dynamic moduleName = change.ModuleName;
             // Only a switch to a different module gets past here, so edits within the same module
             // never trigger a send.
-            if (this.cachedSource == fileName)
+            if (this.selectedModuleName == moduleName)
             {
                 return;
             }
-            var timeSpan = DateTime.Now - this.lastChangeTime;
-            var elapsedMilliseconds = timeSpan.TotalMilliseconds;
             // Throttle: at most one sync per 300 ms. A switch inside that window is dropped, not
             // queued.
-            if (elapsedMilliseconds < 300.0)
+            if ((DateTime.Now - this.lastChangeTime).TotalMilliseconds < 300.0)
             {
                 return;
             }
             // Cache and timestamp are set before reading lines, so a failed read is not retried
             // until the user switches module again.
-            this.cachedSource = fileName;
+            this.selectedModuleName = moduleName;
             this.lastChangeTime = DateTime.Now;
-            var vbaModuleType = this.ToModuleType((int)change.FileType);
-            dynamic lines = this.ReadLines(change);
+            var vbaModuleType = this.ToModuleType((int)change.ComponentType);
+            dynamic cursorLine = this.ReadCursorLine(change);
             var projectKey = this.ComputeProjectKey();
-            var canSend = !string.IsNullOrEmpty(projectKey) && this.configStore != null && this.configStore.HasConnections();
-            if (canSend)
+            if (!string.IsNullOrEmpty(projectKey) && this.syncServer != null && this.syncServer.HasConnections())
             {
-                dynamic message = SyncMessage.CreateModuleSelect(projectKey, fileName, vbaModuleType, null, lines);
-                this.configStore.SendMessage(message);
+                this.syncServer.SendMessage(SyncMessage.CreateModuleSelect(projectKey, moduleName, vbaModuleType, null, cursorLine));
             }
         }
         catch (Exception)
@@ -49,20 +45,20 @@ internal sealed partial class ProjectWatcher
     /// <summary>
     /// The numbers follow the VBE component types; any other kind maps to null and is still sent.
     /// </summary>
-    private VbaModuleType? ToModuleType(int fileType)
+    private VbaModuleType? ToModuleType(int componentType)
     {
-        switch (fileType)
+        switch (componentType)
         {
             case 1:
-                return new VbaModuleType?(VbaModuleType.StandardModule);
+                return VbaModuleType.StandardModule;
             case 2:
-                return new VbaModuleType?(VbaModuleType.ClassModule);
+                return VbaModuleType.ClassModule;
             case 3:
-                return new VbaModuleType?(VbaModuleType.UserForm);
+                return VbaModuleType.UserForm;
             case 100:
-                return new VbaModuleType?(VbaModuleType.Document);
+                return VbaModuleType.Document;
             default:
-                return default(VbaModuleType?);
+                return null;
         }
     }
 }

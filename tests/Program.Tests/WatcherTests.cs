@@ -390,7 +390,7 @@ public class WatcherTests : IDisposable
         this.module.CodeModule.CodePane.SetSelection(2, 1, 2, 1);
         OfficeObject editor = OfficeObject.Create().With("VBE", OfficeObject.Create().With("SelectedVBComponent", this.module));
 
-        typeof(ProjectWatcher).GetMethod("TrySync", Private).Invoke(this.Watch(), new object[] { editor });
+        typeof(ProjectWatcher).GetMethod("SendModuleSelection", Private).Invoke(this.Watch(), new object[] { editor });
 
         SyncMessage select = this.Next();
         Assert.Equal(SyncMessageType.MODULE_SELECT, select.Type);
