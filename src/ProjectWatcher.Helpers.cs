@@ -67,8 +67,8 @@ internal sealed partial class ProjectWatcher
     private sealed class CacheEntry
     {
         private object payload;
-        private string key;
-        private string label;
+        private string source;
+        private string content;
         private DateTime timestamp;
 
         public CacheEntry()
@@ -81,24 +81,24 @@ internal sealed partial class ProjectWatcher
             set { payload = value; }
         }
 
-        public string GetKey()
+        public string GetSource()
         {
-            return key;
+            return source;
         }
 
-        public void SetKey(string value)
+        public void SetSource(string value)
         {
-            key = value;
+            source = value;
         }
 
-        public string GetLabel()
+        public string GetContent()
         {
-            return label;
+            return content;
         }
 
-        public void SetLabel(string value)
+        public void SetContent(string value)
         {
-            label = value;
+            content = value;
         }
 
         public DateTime GetTimestamp()

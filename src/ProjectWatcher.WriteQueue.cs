@@ -42,11 +42,11 @@ internal sealed partial class ProjectWatcher
 			{
 				return;
 			}
-			JObject val = JObject.Parse(FileStore.ReadText(path));
-			if (val[RuntimeProbe.zc(720585389)] != null && val[RuntimeProbe.zc(720585389)][entryName] != null)
+			JObject settings = JObject.Parse(FileStore.ReadText(path));
+			if (settings[RuntimeProbe.zc(720585389)] != null && settings[RuntimeProbe.zc(720585389)][entryName] != null)
 			{
-				(val[RuntimeProbe.zc(720585389)] as JObject)?.Remove(entryName);
-				FileStore.SaveWithBackup(path, val.ToString(Formatting.Indented));
+				(settings[RuntimeProbe.zc(720585389)] as JObject)?.Remove(entryName);
+				FileStore.SaveWithBackup(path, settings.ToString(Formatting.Indented));
 			}
 		}
 		catch (Exception)
@@ -110,8 +110,8 @@ internal sealed partial class ProjectWatcher
 			{
 				Payload = component
 			};
-			entry.SetKey(source);
-			entry.SetLabel(content);
+			entry.SetSource(source);
+			entry.SetContent(content);
 			entry.SetTimestamp(DateTime.Now);
 			// Keyed by component, so repeated edits before a flush overwrite each other and only
 			// the latest content per component is written.
@@ -131,25 +131,25 @@ internal sealed partial class ProjectWatcher
 		{
 			return;
 		}
-		object obj = syncLock;
-		bool value = false;
-		List<CacheEntry> list;
+		object lockObject = syncLock;
+		bool lockTaken = false;
+		List<CacheEntry> pending;
 		try
 		{
-			Monitor.Enter(obj, ref value);
+			Monitor.Enter(lockObject, ref lockTaken);
 			// The pending entries are copied and cleared under the lock so the slow writes below
 			// run without holding it and new edits can queue meanwhile.
-			list = new List<CacheEntry>(cacheEntries.Values);
+			pending = new List<CacheEntry>(cacheEntries.Values);
 			cacheEntries.Clear();
 		}
 		finally
 		{
-			if (value)
+			if (lockTaken)
 			{
-				Monitor.Exit(obj);
+				Monitor.Exit(lockObject);
 			}
 		}
-		foreach (CacheEntry item in list)
+		foreach (CacheEntry item in pending)
 		{
 			// Entries skipped during a pause have already been removed from the queue and are not
 			// retried.
@@ -168,7 +168,7 @@ internal sealed partial class ProjectWatcher
 						CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null)
 					}));
 				}
-				string text = ConvertSites.GetKey.Target(ConvertSites.GetKey, component);
+				string key = ConvertSites.GetKey.Target(ConvertSites.GetKey, component);
 				if (ConvertSites.GetKind == null)
 				{
 					ConvertSites.GetKind = CallSite<Func<CallSite, object, dynamic>>.Create(Binder.GetMember(CSharpBinderFlags.None, RuntimeProbe.zc(720587800), typeof(ProjectWatcher), new CSharpArgumentInfo[1]
@@ -189,22 +189,22 @@ internal sealed partial class ProjectWatcher
 						}));
 					}
 					ConvertSites.ProcessForm.Target(ConvertSites.ProcessForm, this, component);
-					object obj2 = syncLock;
-					bool value2 = false;
+					object cacheLock = syncLock;
+					bool cacheLockTaken = false;
 					try
 					{
-						Monitor.Enter(obj2, ref value2);
+						Monitor.Enter(cacheLock, ref cacheLockTaken);
 						// After a form is handled its content and time are recorded, so Store
 						// treats the same text as unchanged and ignores edits inside the debounce
 						// window.
-						contentCache[text] = item.GetLabel();
-						timestamps[text] = DateTime.Now;
+						contentCache[key] = item.GetContent();
+						timestamps[key] = DateTime.Now;
 					}
 					finally
 					{
-						if (value2)
+						if (cacheLockTaken)
 						{
-							Monitor.Exit(obj2);
+							Monitor.Exit(cacheLock);
 						}
 					}
 				}
@@ -221,7 +221,7 @@ internal sealed partial class ProjectWatcher
 						}));
 					}
 					// The module step named by a hidden id is WriteFile, the method of that shape.
-					WriteFile(component, item.GetKey(), item.GetLabel());
+					WriteFile(component, item.GetSource(), item.GetContent());
 				}
 			}
 			catch (Exception)
