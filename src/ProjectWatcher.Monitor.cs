@@ -10,11 +10,11 @@ internal sealed partial class ProjectWatcher
 {
     public void BeginPause()
     {
-        object obj = pathLock;
+        object lockObject = pathLock;
         bool lockTaken = false;
         try
         {
-            Monitor.Enter(obj, ref lockTaken);
+            Monitor.Enter(lockObject, ref lockTaken);
             // Pauses nest: each BeginPause must be matched by one EndPause, and the watcher
             // resumes only when the count returns to zero.
             pauseCount++;
@@ -27,18 +27,18 @@ internal sealed partial class ProjectWatcher
         {
             if (lockTaken)
             {
-                Monitor.Exit(obj);
+                Monitor.Exit(lockObject);
             }
         }
     }
 
     public void EndPause()
     {
-        object obj = pathLock;
+        object lockObject = pathLock;
         bool lockTaken = false;
         try
         {
-            Monitor.Enter(obj, ref lockTaken);
+            Monitor.Enter(lockObject, ref lockTaken);
             // Clamped at zero so an extra EndPause cannot drive the count negative and swallow a
             // later BeginPause.
             pauseCount = Math.Max(0, pauseCount - 1);
@@ -52,18 +52,18 @@ internal sealed partial class ProjectWatcher
         {
             if (lockTaken)
             {
-                Monitor.Exit(obj);
+                Monitor.Exit(lockObject);
             }
         }
     }
 
     public void PauseFor(int milliseconds)
     {
-        object obj = pathLock;
+        object lockObject = pathLock;
         bool lockTaken = false;
         try
         {
-            Monitor.Enter(obj, ref lockTaken);
+            Monitor.Enter(lockObject, ref lockTaken);
             archiveInProgress = true;
             // A timed pause sets no count; it ends by itself once the clock passes this time, or
             // sooner through EndPause or ResetPause. A counted pause keeps its endless time.
@@ -76,7 +76,7 @@ internal sealed partial class ProjectWatcher
         {
             if (lockTaken)
             {
-                Monitor.Exit(obj);
+                Monitor.Exit(lockObject);
             }
         }
     }
@@ -170,11 +170,11 @@ internal sealed partial class ProjectWatcher
 
     public void ResetPause()
     {
-        object obj = pathLock;
+        object lockObject = pathLock;
         bool lockTaken = false;
         try
         {
-            Monitor.Enter(obj, ref lockTaken);
+            Monitor.Enter(lockObject, ref lockTaken);
             // Clears the timed pause but leaves pauseCount as it is.
             archiveInProgress = false;
             pauseUntil = DateTime.MinValue;
@@ -183,19 +183,19 @@ internal sealed partial class ProjectWatcher
         {
             if (lockTaken)
             {
-                Monitor.Exit(obj);
+                Monitor.Exit(lockObject);
             }
         }
     }
 
     private bool IsPauseActive()
     {
-        object obj = pathLock;
+        object lockObject = pathLock;
         bool lockTaken = false;
         bool result;
         try
         {
-            Monitor.Enter(obj, ref lockTaken);
+            Monitor.Enter(lockObject, ref lockTaken);
             if (!archiveInProgress)
             {
                 result = false;
@@ -216,7 +216,7 @@ internal sealed partial class ProjectWatcher
         {
             if (lockTaken)
             {
-                Monitor.Exit(obj);
+                Monitor.Exit(lockObject);
             }
         }
         return result;
@@ -244,9 +244,9 @@ internal sealed partial class ProjectWatcher
             {
                 currentName = current.ProcessName;
             }
-            Process[] array = Process.GetProcessesByName(currentName.ToUpperInvariant().Contains(RuntimeProbe.zc(720586255)) ? RuntimeProbe.zc(720586255) : RuntimeProbe.zc(720586269));
-            bool found = array.Length != 0;
-            foreach (Process process in array)
+            Process[] hosts = Process.GetProcessesByName(currentName.ToUpperInvariant().Contains(RuntimeProbe.zc(720586255)) ? RuntimeProbe.zc(720586255) : RuntimeProbe.zc(720586269));
+            bool found = hosts.Length != 0;
+            foreach (Process process in hosts)
             {
                 process.Dispose();
             }
@@ -281,29 +281,29 @@ internal sealed partial class ProjectWatcher
         try
         {
             // Virtual key 17 is Ctrl; bit 0x8000 means it is held down now.
-            bool num = (GetAsyncKeyState(17) & 0x8000) != 0;
+            bool ctrlDown = (GetAsyncKeyState(17) & 0x8000) != 0;
             // ctrlWasDown holds the Ctrl state from the last poll, so a refresh fires only when
             // Ctrl goes down, not on every poll while it is held.
-            if (num && !ctrlWasDown)
+            if (ctrlDown && !ctrlWasDown)
             {
-                IntPtr intPtr = IntPtr.Zero;
+                IntPtr hostWindow = IntPtr.Zero;
                 try
                 {
                     object window = hostObject.GetType().InvokeMember(RuntimeProbe.zc(720586346), BindingFlags.GetProperty, null, hostObject, null);
                     dynamic handle = window.GetType().InvokeMember(RuntimeProbe.zc(720586257), BindingFlags.GetProperty, null, window, null);
-                    intPtr = new IntPtr(handle);
+                    hostWindow = new IntPtr(handle);
                 }
                 catch
                 {
                 }
                 // Refreshes only when the host window has focus, so Ctrl pressed in other
                 // applications is ignored.
-                if (intPtr != IntPtr.Zero && GetForegroundWindow() == intPtr)
+                if (hostWindow != IntPtr.Zero && GetForegroundWindow() == hostWindow)
                 {
                     RefreshProject();
                 }
             }
-            ctrlWasDown = num;
+            ctrlWasDown = ctrlDown;
         }
         catch (Exception)
         {
@@ -312,18 +312,18 @@ internal sealed partial class ProjectWatcher
 
     private void MonitorLoop()
     {
-        Dictionary<string, string> dictionary = new Dictionary<string, string>();
+        Dictionary<string, string> knownCode = new Dictionary<string, string>();
         BindingFlags ownMethodFlags = BindingFlags.InvokeMethod | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
         while (isRunning)
         {
             // The delay is read once per pass, so every sleep in this pass uses the same value.
-            int num = GetPollDelay();
+            int delay = GetPollDelay();
             try
             {
                 UpdateKeyAndWindowState();
                 if (IsPauseActive() || ExclusiveScope.IsInScope())
                 {
-                    Thread.Sleep(num);
+                    Thread.Sleep(delay);
                     continue;
                 }
                 if (string.IsNullOrEmpty(projectPath))
@@ -343,7 +343,7 @@ internal sealed partial class ProjectWatcher
                 {
                     if (ExclusiveScope.IsInScope())
                     {
-                        Thread.Sleep(num);
+                        Thread.Sleep(delay);
                         continue;
                     }
                     // Tolerates 14 missed lookups in a row before checking whether the host is
@@ -351,7 +351,7 @@ internal sealed partial class ProjectWatcher
                     failureCount++;
                     if (failureCount < 15)
                     {
-                        Thread.Sleep(num);
+                        Thread.Sleep(delay);
                         continue;
                     }
                     if (HasHostProcess())
@@ -359,7 +359,7 @@ internal sealed partial class ProjectWatcher
                         // The host is still alive, so the counter starts over and this wait is
                         // doubled.
                         failureCount = 0;
-                        Thread.Sleep(num * 2);
+                        Thread.Sleep(delay * 2);
                         continue;
                     }
                     failureCount = 0;
@@ -380,7 +380,7 @@ internal sealed partial class ProjectWatcher
                     // dialog closes.
                     syncPending = true;
                     NativeWindowFinder.FindDialog(0u);
-                    Thread.Sleep(num);
+                    Thread.Sleep(delay);
                     continue;
                 }
                 if (syncPending)
@@ -394,7 +394,7 @@ internal sealed partial class ProjectWatcher
                 // method taking a project and the code dictionary, for the active and the idle step
                 // alike; the dictionary is shared across passes).
                 SendModuleSelection(currentProject);
-                Synchronize(currentProject, dictionary);
+                Synchronize(currentProject, knownCode);
                 // The last hidden step matches no single method here; the call fails and the pass's
                 // catch runs.
                 GetType().InvokeMember(RuntimeProbe.zc(720586324), ownMethodFlags, null, this, new object[] { currentProject });
@@ -402,29 +402,29 @@ internal sealed partial class ProjectWatcher
             catch (Exception)
             {
             }
-            Thread.Sleep(num);
+            Thread.Sleep(delay);
         }
     }
 
-    private void CheckProjectFileWrite(object obj)
+    private void CheckProjectFileWrite(object state)
     {
         if (string.IsNullOrEmpty(projectPath) || !File.Exists(projectPath))
         {
             return;
         }
         DateTime lastWriteTime;
-        object obj2 = fileLock;
+        object lockObject = fileLock;
         bool lockTaken = false;
         try
         {
-            Monitor.Enter(obj2, ref lockTaken);
+            Monitor.Enter(lockObject, ref lockTaken);
             lastWriteTime = File.GetLastWriteTime(projectPath);
         }
         finally
         {
             if (lockTaken)
             {
-                Monitor.Exit(obj2);
+                Monitor.Exit(lockObject);
             }
         }
         // Only a timestamp newer than the last one seen counts; an equal or older time is taken as
@@ -433,11 +433,11 @@ internal sealed partial class ProjectWatcher
         {
             return;
         }
-        obj2 = fileLock;
+        lockObject = fileLock;
         lockTaken = false;
         try
         {
-            Monitor.Enter(obj2, ref lockTaken);
+            Monitor.Enter(lockObject, ref lockTaken);
             // The new time is stored before the handler runs, so a slow or failing handler does
             // not cause the same write to be handled twice.
             lastModifiedTime = lastWriteTime;
@@ -446,11 +446,11 @@ internal sealed partial class ProjectWatcher
         {
             if (lockTaken)
             {
-                Monitor.Exit(obj2);
+                Monitor.Exit(lockObject);
             }
         }
         // The handler named by a hidden id is BackupProject, the method of that shape; the timer's
         // null state makes it back up this watcher's own project.
-        BackupProject(obj as string);
+        BackupProject(state as string);
     }
 }
