@@ -38,12 +38,9 @@ internal sealed partial class ProjectWatcher
 
             // PathResolver reads only a document's FullName, which a VBProject lacks; the project's
             // document path comes from VbaModuleManager, as ExportProject's check takes it.
-            var pathInfo = new VbaModuleManager(hostObject).GetProjectFilePath(project);
+            string projectFile = new VbaModuleManager(hostObject).GetProjectFilePath(project);
 
-            if ((bool)typeof(string).InvokeMember("IsNullOrEmpty",
-                System.Reflection.BindingFlags.InvokeMethod | System.Reflection.BindingFlags.Static |
-                System.Reflection.BindingFlags.Public,
-                null, null, new object[] { pathInfo }))
+            if (string.IsNullOrEmpty(projectFile))
                 throw new InvalidOperationException("");
 
             // 确保备份目录存在
