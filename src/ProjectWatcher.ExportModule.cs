@@ -22,7 +22,7 @@ internal sealed partial class ProjectWatcher
         string targetProjectPath = projectPathOverride ?? this.projectPath;
         // Remembers whether archiving was already flagged so a nested call does not clear the
         // outer caller's flag on exit.
-        var wasInternal = this.archiveInProgress;
+        var wasArchiving = this.archiveInProgress;
         this.archiveInProgress = true;
         IsArchiving = true;
         try
@@ -89,19 +89,18 @@ internal sealed partial class ProjectWatcher
             }
             else
             {
-                dynamic fullName = this.GetComponentFilePath(component);
-                if (string.IsNullOrEmpty(fullName))
+                string filePath = this.GetComponentFilePath(component);
+                if (string.IsNullOrEmpty(filePath))
                 {
                     return false;
                 }
-                dynamic directoryName = Path.GetDirectoryName(fullName);
-                Directory.CreateDirectory(directoryName);
+                Directory.CreateDirectory(Path.GetDirectoryName(filePath));
                 dynamic codeModule = component.CodeModule;
                 // Lines is 1-based, so reading from line 1 for CountOfLines lines takes the whole
                 // module; an empty module writes an empty file.
                 dynamic code = codeModule.CountOfLines > 0 ? codeModule.Lines[1, codeModule.CountOfLines] : string.Empty;
                 // UTF-8 is written without a byte order mark.
-                File.WriteAllText(fullName, code, new UTF8Encoding(false));
+                File.WriteAllText(filePath, code, new UTF8Encoding(false));
             }
             return true;
         }
@@ -113,7 +112,7 @@ internal sealed partial class ProjectWatcher
         {
             // IsArchiving is always cleared, even when an outer call is still archiving.
             IsArchiving = false;
-            if (!wasInternal)
+            if (!wasArchiving)
             {
                 this.archiveInProgress = false;
             }

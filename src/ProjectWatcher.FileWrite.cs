@@ -28,8 +28,8 @@ internal sealed partial class ProjectWatcher
             Directory.CreateDirectory(directory);
         }
 
-        Action<string, string> diffBefore = GetFileChangedHandler();
-        if (diffBefore != null) diffBefore(relativePath, absoluteFilePath);
+        Action<string, string> fileChanged = GetFileChangedHandler();
+        if (fileChanged != null) fileChanged(relativePath, absoluteFilePath);
 
         string projectKey = ComputeProjectKey();
         var sendSyncMarkers = !enabled;
@@ -65,8 +65,8 @@ internal sealed partial class ProjectWatcher
                 syncServer.SendMessage(SyncMessage.CreateSyncEnd(projectKey));
             }
 
-            Action<string, string> diffAfter = GetStatusChangedHandler();
-            if (diffAfter != null) diffAfter(relativePath, absoluteFilePath);
+            Action<string, string> statusChanged = GetStatusChangedHandler();
+            if (statusChanged != null) statusChanged(relativePath, absoluteFilePath);
         }
     }
 

@@ -176,12 +176,12 @@ internal sealed partial class ProjectWatcher
             if (settings["services"] == null) settings["services"] = new JObject();
             string relativePath = path.Substring(this.backupRoot.Length + 1).Replace('\\', '/');
             string typeName = GetTypeName((int)component.Type);
-            var page = new JObject();
-            page["name"] = component.Name;
-            page["type"] = typeName;
-            page["file"] = relativePath;
-            page["saved_at"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            settings["services"][component.Name] = page;
+            var entry = new JObject();
+            entry["name"] = component.Name;
+            entry["type"] = typeName;
+            entry["file"] = relativePath;
+            entry["saved_at"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            settings["services"][component.Name] = entry;
             FileStore.SaveWithBackup(settingsPath, settings.ToString(Formatting.Indented));
         }
         catch { }

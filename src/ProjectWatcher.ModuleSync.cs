@@ -26,24 +26,24 @@ internal sealed partial class ProjectWatcher
                     {
                         this.moduleManager = new VbaModuleManager(this.hostObject);
                     }
-                    dynamic obj = this.moduleManager.FindProjectByPath(this.projectPath);
-                    if (obj == null)
+                    dynamic project = this.moduleManager.FindProjectByPath(this.projectPath);
+                    if (project == null)
                     {
                         result = false;
                     }
                     else
                     {
-                        bool flag = false;
+                        bool written = false;
                         // A failure on one component is swallowed so the remaining components are
                         // still checked; its write, if any, is lost silently.
-                        foreach (dynamic obj2 in obj.VBComponents)
+                        foreach (dynamic component in project.VBComponents)
                         {
                             try
                             {
-                                string componentName = (string)obj2.Name;
-                                dynamic code = this.GetComponentCode(obj2);
+                                string componentName = (string)component.Name;
+                                dynamic code = this.GetComponentCode(component);
                                 dynamic normalizedCode = this.NormalizeCode(code);
-                                dynamic filePath = this.GetComponentFilePath(obj2);
+                                dynamic filePath = this.GetComponentFilePath(component);
                                 // Components without a mapped file path are skipped rather than
                                 // created.
                                 if (string.IsNullOrEmpty(filePath))
@@ -63,7 +63,7 @@ internal sealed partial class ProjectWatcher
                                         // UTF8Encoding(false) keeps the file free of a byte-order
                                         // mark.
                                         File.WriteAllText(filePath, code, new UTF8Encoding(false));
-                                        flag = true;
+                                        written = true;
                                     }
                                 }
                             }
@@ -71,7 +71,7 @@ internal sealed partial class ProjectWatcher
                             {
                             }
                         }
-                        result = flag;
+                        result = written;
                     }
                 }
                 catch (Exception)

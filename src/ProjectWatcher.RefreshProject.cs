@@ -1,20 +1,5 @@
 using System;
-using System.Collections.Generic;
-using System.Net.Sockets;
-using System.Net;
-using System.Windows.Forms;
-using System.Xml.Linq;
-using System.Collections.Concurrent;
-using System.Security.Cryptography;
-using Fleck;
-using Newtonsoft.Json;
 using Microsoft.Vbe.Interop;
-using VBIDE = Microsoft.Vbe.Interop;
-
-using System.Management;
-using Newtonsoft.Json.Linq;
-using static System.Net.WebRequestMethods;
-using System.Net.Http;
 using soldador;
 
 /// <summary>

@@ -68,7 +68,7 @@ internal sealed partial class ProjectWatcher
 		}
 		if (!IsPauseActive())
 		{
-			foreach (string removedName in System.Linq.Enumerable.ToList<string>(collectedNames.Except(seenNames)))
+			foreach (string removedName in collectedNames.Except(seenNames).ToList())
 			{
 				if (IsPauseActive())
 				{
