@@ -6,38 +6,38 @@ namespace soldador
     /// </summary>
     public class LaunchOptions
     {
-        private bool enabled;
-        private string target;
-        private string arguments;
+        private bool valid;
+        private string message;
+        private string suggestion;
 
-        public bool GetEnabled()
+        public bool IsValid()
         {
-            return this.enabled;
+            return this.valid;
         }
 
-        public void SetEnabled(bool value)
+        public void SetValid(bool value)
         {
-            this.enabled = value;
+            this.valid = value;
         }
 
-        public string GetTarget()
+        public string GetMessage()
         {
-            return this.target;
+            return this.message;
         }
 
-        public void SetTarget(string value)
+        public void SetMessage(string value)
         {
-            this.target = value;
+            this.message = value;
         }
 
-        public string GetArguments()
+        public string GetSuggestion()
         {
-            return this.arguments;
+            return this.suggestion;
         }
 
-        public void SetArguments(string value)
+        public void SetSuggestion(string value)
         {
-            this.arguments = value;
+            this.suggestion = value;
         }
     }
 }

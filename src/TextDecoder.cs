@@ -11,7 +11,7 @@ namespace soldador
         /// lines. Line breaks become CRLF and a final one is dropped. Text without a header comes
         /// back unchanged but for the line breaks.
         /// </summary>
-        public static string ExtractXmlBody(string text)
+        public static string ExtractCodeBody(string text)
         {
             if (string.IsNullOrEmpty(text))
             {

@@ -12,7 +12,7 @@ namespace soldador
         /// Replaces all code of the module with code, restoring the pane's selection and top line
         /// when a pane exists. Returns false if any step outside the pane handling throws.
         /// </summary>
-        private bool TryCopyModuleLines(object module, string code)
+        private bool TryReplaceModuleCode(object module, string code)
         {
             try
             {

@@ -79,12 +79,12 @@ namespace soldador
             LaunchOptions validation = ValidateModuleName(newName);
             // The name is checked before the project is touched, so an invalid name never reaches
             // the VBA project.
-            if (!validation.GetEnabled())
+            if (!validation.IsValid())
             {
                 result.Success = false;
-                result.Error = "名称不合法: " + validation.GetTarget() + " - " + validation.GetArguments();
+                result.Error = "名称不合法: " + validation.GetMessage() + " - " + validation.GetSuggestion();
                 // Message carries only the validation detail, without the prefix that Error has.
-                result.Message = validation.GetArguments();
+                result.Message = validation.GetSuggestion();
                 return result;
             }
 

@@ -86,12 +86,12 @@ namespace soldador
                 Directory.CreateDirectory(exportPath);
                 
                 // Remove existing files to avoid conflicts
-                ClearDirectory(Path.Combine(exportPath, "ThisWorkbook.cls"));
+                DeleteFileIfExists(Path.Combine(exportPath, "ThisWorkbook.cls"));
                 // Sheet1.cls is cleared twice; the second call repeats this path and adds no
                 // effect.
-                ClearDirectory(Path.Combine(exportPath, "Sheet1.cls"));
-                ClearDirectory(Path.Combine(exportPath, "ThisDocument.cls"));
-                ClearDirectory(Path.Combine(exportPath, "Sheet1.cls"));
+                DeleteFileIfExists(Path.Combine(exportPath, "Sheet1.cls"));
+                DeleteFileIfExists(Path.Combine(exportPath, "ThisDocument.cls"));
+                DeleteFileIfExists(Path.Combine(exportPath, "Sheet1.cls"));
                 
                 // Initialize export records
                 var records = new ExportManifest

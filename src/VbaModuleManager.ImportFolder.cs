@@ -13,9 +13,9 @@ namespace soldador
         /// then an item lookup by name, then a value property. Any null step or thrown error yields
         /// null rather than an exception.
         /// </summary>
-        private int? ReadNullableIntProperty(object target, string argument)
+        private int? ReadNullableIntProperty(object target, string itemName)
         {
-            if (target == null || string.IsNullOrEmpty(argument))
+            if (target == null || string.IsNullOrEmpty(itemName))
             {
                 return null;
             }
@@ -28,7 +28,7 @@ namespace soldador
                     return null;
                 }
 
-                object item = container.GetType().InvokeMember(StringDecoder.zc(720594554), System.Reflection.BindingFlags.InvokeMethod, null, container, new object[] { argument });
+                object item = container.GetType().InvokeMember(StringDecoder.zc(720594554), System.Reflection.BindingFlags.InvokeMethod, null, container, new object[] { itemName });
                 if (item == null)
                 {
                     return null;

@@ -23,7 +23,7 @@ namespace soldador
                     return false;
                 }
 
-                string content = TextDecoder.ExtractXmlBody(FileReader.ReadTextDetectEncoding(filePath));
+                string content = TextDecoder.ExtractCodeBody(FileReader.ReadTextDetectEncoding(filePath));
 
                 // 尝试找到是否已有同名模块
                 dynamic existing = null;
@@ -35,7 +35,7 @@ namespace soldador
                 {
                     // A module with no same-named component is not created here but handed to the
                     // script host, together with its companion files.
-                    return TryRunScript(project, module, baseDir);
+                    return TryImportWithScriptHost(project, module, baseDir);
                 }
 
                 dynamic codeModule = existing.CodeModule;
@@ -68,24 +68,23 @@ namespace soldador
         /// <summary>
         /// 通过脚本宿主导入模块文件（附带同目录下的 .frm/.cls 文件）
         /// </summary>
-        private bool TryRunScript(dynamic project, ModuleInfo module, string baseDir)
+        private bool TryImportWithScriptHost(dynamic project, ModuleInfo module, string baseDir)
         {
             try
             {
                 string filePath = Path.Combine(baseDir, module.File);
                 string dir = Path.GetDirectoryName(filePath);
                 string name = module.Name;
-                string fileBas = filePath;
-                string fileFrmCand = Path.Combine(dir, name + ".frm");
-                string fileClsCand = Path.Combine(dir, name + ".cls");
+                string frmFile = Path.Combine(dir, name + ".frm");
+                string clsFile = Path.Combine(dir, name + ".cls");
 
-                if (!File.Exists(fileBas)) return false;
+                if (!File.Exists(filePath)) return false;
 
                 ScriptHost host = new ScriptHost(hostObject);
 
                 // A .frm or .cls file beside the source, named after the module, is passed only if
                 // it exists; otherwise null is passed.
-                return host.ImportModule(name, fileBas, File.Exists(fileFrmCand) ? fileFrmCand : null, File.Exists(fileClsCand) ? fileClsCand : null, project);
+                return host.ImportModule(name, filePath, File.Exists(frmFile) ? frmFile : null, File.Exists(clsFile) ? clsFile : null, project);
             }
             catch (Exception)
             {

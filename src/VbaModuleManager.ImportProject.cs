@@ -26,26 +26,26 @@ namespace soldador
             try
             {
                 // 项目本地路径
-                dynamic projPath = GetExportPath(vbProject);
-                if (!Directory.Exists(projPath))
+                dynamic exportPath = GetExportPath(vbProject);
+                if (!Directory.Exists(exportPath))
                     return false;
 
                 // 读 export_list.json
-                dynamic dictFile = Path.Combine(projPath, "export_list.json");
-                if (!File.Exists(dictFile))
+                dynamic manifestPath = Path.Combine(exportPath, "export_list.json");
+                if (!File.Exists(manifestPath))
                     return false;
 
-                dynamic dictJson = File.ReadAllText(dictFile, Encoding.UTF8);
-                dynamic dict = JsonConvert.DeserializeObject<ExportManifest>(dictJson);
-                // A manifest that deserializes to null or has no Project section is treated like a
+                dynamic json = File.ReadAllText(manifestPath, Encoding.UTF8);
+                dynamic manifest = JsonConvert.DeserializeObject<ExportManifest>(json);
+                // A manifest that deserializes to null or has no module list is treated like a
                 // missing one.
-                if (dict == null || dict.Modules == null)
+                if (manifest == null || manifest.Modules == null)
                     return false;
 
                 int imported = 0;
-                foreach (var entry in dict.Modules.Values)
+                foreach (var entry in manifest.Modules.Values)
                 {
-                    if (TryImportModule(vbProject, entry, projPath))
+                    if (TryImportModule(vbProject, entry, exportPath))
                         imported++;
                 }
 

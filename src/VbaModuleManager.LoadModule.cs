@@ -16,52 +16,52 @@ namespace soldador
         /// </summary>
         /// <param name="doc">目标Office文档</param>
         /// <param name="folderPath">VBA源码文件夹路径</param>
-        /// <param name="m">VBA模块信息</param>
+        /// <param name="module">VBA模块信息</param>
         /// <returns>是否成功</returns>
-        private bool TryLoadModule(dynamic doc, string folderPath, ModuleInfo m)
+        private bool TryLoadModule(dynamic doc, string folderPath, ModuleInfo module)
         {
             // Every failure, including COM errors from the macro project, ends in the catch below
             // and returns false, so callers see only success or failure.
             try
             {
-                if (m.Type == StringDecoder.Decode(720585462))
+                if (module.Type == StringDecoder.Decode(720585462))
                 {
-                    return ImportDocumentModule(doc, m, folderPath);
+                    return ImportDocumentModule(doc, module, folderPath);
                 }
                 else
                 {
-                    string filePath = Path.Combine(folderPath, m.File);
+                    string filePath = Path.Combine(folderPath, module.File);
                     if (!File.Exists(filePath))
                         return false;
 
-                    string p = FileReader.ReadTextDetectEncoding(filePath);
-                    dynamic wbitem = null;
+                    string fileText = FileReader.ReadTextDetectEncoding(filePath);
+                    dynamic component = null;
                     try
                     {
                         // Looking up a missing component throws instead of returning null, so the
                         // catch treats any lookup failure as "create it from the file".
-                        wbitem = doc.VBProject.VBComponents.Item(m.Name);
+                        component = doc.VBProject.VBComponents.Item(module.Name);
                     }
                     catch
                     {
-                        wbitem = AddVBAFromFile(doc, m);
+                        component = AddVBAFromFile(doc, module);
                     }
-                    if (wbitem == null)
+                    if (component == null)
                     {
                         return false;
                     }
-                    var wbCodeMod = wbitem.CodeModule;
+                    var codeModule = component.CodeModule;
                     // DeleteLines fails on an empty module, so it runs only when there are lines
                     // to remove.
-                    if (wbCodeMod.CountOfLines > 0)
+                    if (codeModule.CountOfLines > 0)
                     {
-                        wbCodeMod.DeleteLines(1, wbCodeMod.CountOfLines);
+                        codeModule.DeleteLines(1, codeModule.CountOfLines);
                     }
                     // An empty or unreadable file leaves the module cleared but still counts as
                     // success.
-                    if (!string.IsNullOrEmpty(p))
+                    if (!string.IsNullOrEmpty(fileText))
                     {
-                        wbCodeMod.InsertLines(1, NormalizeSourceText(p));
+                        codeModule.InsertLines(1, NormalizeSourceText(fileText));
                     }
 
                     return true;

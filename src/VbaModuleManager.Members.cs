@@ -88,7 +88,7 @@ namespace soldador
             {
                 return false;
             }
-            string fileCode = TextDecoder.ExtractXmlBody(FileReader.ReadTextDetectEncoding(filePath));
+            string fileCode = TextDecoder.ExtractCodeBody(FileReader.ReadTextDetectEncoding(filePath));
             string code = GetComponentCode(component);
             return (NormalizeSourceText(fileCode) ?? string.Empty).TrimEnd('\r', '\n') == (NormalizeSourceText(code) ?? string.Empty).TrimEnd('\r', '\n');
         }
@@ -135,9 +135,9 @@ namespace soldador
         }
 
         /// <summary>
-        /// The callers pass file paths: a file left from an earlier export is deleted.
+        /// A file left from an earlier export is deleted.
         /// </summary>
-        private void ClearDirectory(string path)
+        private void DeleteFileIfExists(string path)
         {
             if (File.Exists(path))
             {
@@ -152,7 +152,7 @@ namespace soldador
         private Dictionary<string, string> BuildExportContext(dynamic vbProject, string hostDocument)
         {
             var documentNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            Dictionary<string, string> sheetCodeNames = ReadModuleProperties(null, hostDocument);
+            Dictionary<string, string> sheetCodeNames = ReadSheetCodeNames(null, hostDocument);
             foreach (KeyValuePair<string, string> pair in sheetCodeNames)
             {
                 documentNames[pair.Value] = pair.Key;
@@ -329,7 +329,7 @@ namespace soldador
         /// <summary>
         /// The workbook of the application whose sheets include the given sheet; null when none.
         /// </summary>
-        private dynamic FindWorkbookForComponent(dynamic application, dynamic worksheet)
+        private dynamic FindWorkbookForSheet(dynamic application, dynamic worksheet)
         {
             foreach (dynamic workbook in application.Workbooks)
             {

@@ -9,13 +9,13 @@ namespace soldador
         // 判断是否为 Word 项目
         public bool IsWordProject(dynamic vbProject)
         {
-            return application?.IsWordProject(vbProject) ?? false;
+            return scriptContext?.IsWordProject(vbProject) ?? false;
         }
 
         // 获取工作簿到项目的映射
         public Dictionary<string, object> GetWorkbookToProjectMapping()
         {
-            return application?.GetWorkbookToProjectMapping() ?? new Dictionary<string, object>();
+            return scriptContext?.GetWorkbookToProjectMapping() ?? new Dictionary<string, object>();
         }
 
         public object GetActiveProject()

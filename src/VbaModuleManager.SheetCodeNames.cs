@@ -12,7 +12,7 @@ namespace soldador
         /// Returns a map of sheet Name to CodeName, keyed case-insensitively; every failure yields
         /// the map built so far, so callers never see an exception.
         /// </summary>
-        private Dictionary<string, string> ReadModuleProperties(dynamic Worksheet, string strife)
+        private Dictionary<string, string> ReadSheetCodeNames(dynamic worksheet, string documentPath)
         {
             // Case-insensitive keys so lookups by sheet name match regardless of casing.
             var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -20,15 +20,15 @@ namespace soldador
             try
             {
                 // An empty or blank path returns an empty map without touching COM.
-                if (string.IsNullOrWhiteSpace(strife))
+                if (string.IsNullOrWhiteSpace(documentPath))
                 {
                     return result;
                 }
-                dynamic ExportedWorkbook = null;
+                dynamic hostWorkbook = null;
                 try
                 {
-                    ComObjectCache.WindowInfo cachedInfo = ComObjectCache.ResolveFile(strife);
-                    ExportedWorkbook = cachedInfo != null ? cachedInfo.Source : null;
+                    ComObjectCache.WindowInfo cachedInfo = ComObjectCache.ResolveFile(documentPath);
+                    hostWorkbook = cachedInfo != null ? cachedInfo.Source : null;
                 }
                 catch
                 {
@@ -36,7 +36,7 @@ namespace soldador
 
                 // Cache miss or cache failure falls back to scanning the host application's open
                 // workbooks.
-                if (ExportedWorkbook == null)
+                if (hostWorkbook == null)
                 {
                     try
                     {
@@ -46,7 +46,7 @@ namespace soldador
                         {
                             // Both sides are normalized so the same file written with different
                             // separators or casing still compares equal.
-                            string normalizedPath = PathResolver.NormalizePath(strife);
+                            string normalizedPath = PathResolver.NormalizePath(documentPath);
                             try
                             {
                                 foreach (dynamic workbook in application.Workbooks)
@@ -58,7 +58,7 @@ namespace soldador
                                         // skipped so it never matches.
                                         if (!string.IsNullOrEmpty(workbookPath) && workbookPath == normalizedPath)
                                         {
-                                            ExportedWorkbook = workbook;
+                                            hostWorkbook = workbook;
                                             break;
                                         }
                                     }
@@ -73,9 +73,9 @@ namespace soldador
 
                             // Only when no path matches is the owning workbook looked up through
                             // the sheet passed in.
-                            if (ExportedWorkbook == null && Worksheet != null)
+                            if (hostWorkbook == null && worksheet != null)
                             {
-                                ExportedWorkbook = FindWorkbookForComponent(application, Worksheet);
+                                hostWorkbook = FindWorkbookForSheet(application, worksheet);
                             }
                         }
                     }
@@ -83,13 +83,13 @@ namespace soldador
                     {
                     }
 
-                    if (ExportedWorkbook == null)
+                    if (hostWorkbook == null)
                     {
                         return result;
                     }
                 }
 
-                foreach (dynamic sheet in ExportedWorkbook.Worksheets)
+                foreach (dynamic sheet in hostWorkbook.Worksheets)
                 {
                     // A sheet that throws is skipped so the remaining sheets are still read.
                     try

@@ -7,12 +7,12 @@ namespace soldador
     public partial class VbaModuleManager
     {
         private readonly dynamic hostObject;
-        private readonly ScriptContext application;
+        private readonly ScriptContext scriptContext;
 
         public VbaModuleManager(dynamic vbe)
         {
             hostObject = vbe;
-            application = new ScriptContext(vbe);
+            scriptContext = new ScriptContext(vbe);
         }
 
         /// <summary>
@@ -47,9 +47,8 @@ namespace soldador
 
         /// <summary>
         /// Checks run in a fixed order and the first failure wins: empty, length over 31, leading
-        /// digit, illegal characters, reserved word. The returned options are disabled on failure,
-        /// carry the message as target and a suggested name as arguments; on success only enabled
-        /// is set.
+        /// digit, illegal characters, reserved word. The returned result is not valid on failure,
+        /// and carries the message and a suggested name; on success only valid is set.
         /// </summary>
         public LaunchOptions ValidateModuleName(string name)
         {
@@ -57,9 +56,9 @@ namespace soldador
 
             if (string.IsNullOrEmpty(name))
             {
-                result.SetEnabled(false);
-                result.SetTarget("模块名不能为空");
-                result.SetArguments("Module");
+                result.SetValid(false);
+                result.SetMessage("模块名不能为空");
+                result.SetSuggestion("Module");
                 return result;
             }
 
@@ -68,9 +67,9 @@ namespace soldador
             // once.
             if (name.Length > 31)
             {
-                result.SetEnabled(false);
-                result.SetTarget(string.Format("模块名过长，最多支持 {0} 个字符", 31));
-                result.SetArguments(SanitizeModuleName(name));
+                result.SetValid(false);
+                result.SetMessage(string.Format("模块名过长，最多支持 {0} 个字符", 31));
+                result.SetSuggestion(SanitizeModuleName(name));
                 return result;
             }
 
@@ -78,17 +77,17 @@ namespace soldador
             // anyway; this branch only gives a more specific message.
             if (char.IsDigit(name[0]))
             {
-                result.SetEnabled(false);
-                result.SetTarget("模块名不能以数字开头");
-                result.SetArguments(SanitizeModuleName(name));
+                result.SetValid(false);
+                result.SetMessage("模块名不能以数字开头");
+                result.SetSuggestion(SanitizeModuleName(name));
                 return result;
             }
 
             if (!Regex.IsMatch(name, "^[a-zA-Z_][a-zA-Z0-9_]*$"))
             {
-                result.SetEnabled(false);
-                result.SetTarget("模块名包含非法字符（只允许字母、数字、下划线）");
-                result.SetArguments(SanitizeModuleName(name));
+                result.SetValid(false);
+                result.SetMessage("模块名包含非法字符（只允许字母、数字、下划线）");
+                result.SetSuggestion(SanitizeModuleName(name));
                 return result;
             }
 
@@ -96,16 +95,16 @@ namespace soldador
             {
                 if (string.Equals(name, reserved, StringComparison.OrdinalIgnoreCase))
                 {
-                    result.SetEnabled(false);
-                    result.SetTarget("模块名「" + name + "」是 VBA 保留字");
+                    result.SetValid(false);
+                    result.SetMessage("模块名「" + name + "」是 VBA 保留字");
                     // The suggestion appends an underscore rather than sanitizing; for example
                     // "Date" becomes "Date_", which is 5 characters and matches no entry.
-                    result.SetArguments(name + "_");
+                    result.SetSuggestion(name + "_");
                     return result;
                 }
             }
 
-            result.SetEnabled(true);
+            result.SetValid(true);
             return result;
         }
 
@@ -271,12 +270,12 @@ namespace soldador
 
         public string GetProjectFilePath(dynamic vbProject)
         {
-            return application?.GetProjectFilePath(vbProject);
+            return scriptContext?.GetProjectFilePath(vbProject);
         }
 
         public bool IsExcelProject(dynamic vbProject)
         {
-            return application?.IsExcelProject(vbProject) ?? false;
+            return scriptContext?.IsExcelProject(vbProject) ?? false;
         }
     }
 }

@@ -9,7 +9,7 @@ public class ModuleNameTests
     [Fact]
     public void ValidNameIsEnabled()
     {
-        Assert.True(this.manager.ValidateModuleName("Module_1").GetEnabled());
+        Assert.True(this.manager.ValidateModuleName("Module_1").IsValid());
     }
 
     [Theory]
@@ -21,8 +21,8 @@ public class ModuleNameTests
     public void InvalidNameIsRefusedWithMessageAndSuggestion(string name, string suggestion)
     {
         var result = this.manager.ValidateModuleName(name);
-        Assert.False(result.GetEnabled());
-        Assert.False(string.IsNullOrEmpty(result.GetTarget()));
-        Assert.Equal(suggestion, result.GetArguments());
+        Assert.False(result.IsValid());
+        Assert.False(string.IsNullOrEmpty(result.GetMessage()));
+        Assert.Equal(suggestion, result.GetSuggestion());
     }
 }
