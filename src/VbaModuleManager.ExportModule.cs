@@ -15,8 +15,8 @@ namespace soldador
         /// </summary>
         private void ExportModule(dynamic component, string exportRoot, ExportManifest manifest, Dictionary<string, string> documentNames = null)
         {
-            dynamic name = component.Name;
-            dynamic typeName = this.GetModuleTypeName(component.Type);
+            string name = component.Name;
+            string typeName = this.GetModuleTypeName(component.Type);
             int kind = (int)component.Type;
             string file = string.Empty;
 
@@ -34,7 +34,7 @@ namespace soldador
                     break;
                 case 3:
                     // Forms get a path without extension; ExportFormModule decides the file names.
-                    dynamic formPath = Path.Combine(exportRoot, "forms", name);
+                    string formPath = Path.Combine(exportRoot, "forms", name);
                     file = $"forms/{name}.frm";
                     this.ExportFormModule(component, formPath);
                     break;
@@ -42,7 +42,7 @@ namespace soldador
                     string documentName = null;
                     // A missing key or null map leaves documentName null for ResolveDocumentName.
                     if (documentNames != null) documentNames.TryGetValue(name, out documentName);
-                    string fileName = (string)this.ResolveDocumentName(name, documentName);
+                    string fileName = this.ResolveDocumentName(name, documentName);
                     file = $"documents/{fileName}.cls";
                     this.ExportDocumentModule(component, Path.Combine(exportRoot, "documents", $"{fileName}.cls"));
                     break;
@@ -51,10 +51,10 @@ namespace soldador
             if (!string.IsNullOrEmpty(file))
             {
                 // Re-exporting a name overwrites its earlier entry instead of adding a duplicate.
-                manifest.Modules[(string)name] = new ModuleInfo
+                manifest.Modules[name] = new ModuleInfo
                 {
-                    Name = (string)name,
-                    Type = (string)typeName,
+                    Name = name,
+                    Type = typeName,
                     File = file,
                     UiFile = null,
                     LastModified = DateTime.UtcNow

@@ -43,8 +43,7 @@ namespace soldador
         /// </summary>
         public bool ModuleExists(string moduleName)
         {
-            dynamic vbProject = GetActiveProject();
-            return ModuleExists(vbProject, moduleName);
+            return ModuleExists(GetActiveProject(), moduleName);
         }
         
         /// <summary>
@@ -67,7 +66,7 @@ namespace soldador
                 Thread.Sleep(1000);
                 
                 // Get host document
-                dynamic hostDocument = GetHostDocument(vbProject);
+                string hostDocument = GetHostDocument(vbProject);
                 // The host document is compared as a string; a null or empty value is treated as
                 // break mode and aborts the export through the catch below.
                 if (string.IsNullOrEmpty(hostDocument)) {
@@ -103,14 +102,14 @@ namespace soldador
                     Modules = new Dictionary<string, ModuleInfo>()
                 };
                 
-                dynamic exportContext = BuildExportContext(vbProject, hostDocument);
+                Dictionary<string, string> documentNames = BuildExportContext(vbProject, hostDocument);
                 
                 // Export each VBA component
                 foreach (dynamic component in vbProject.VBComponents)
                 {
                     // Each component adds its entry to records, so the manifest written below
                     // lists only components exported before any failure.
-                    ExportModule(component, exportPath, records, exportContext);
+                    ExportModule(component, exportPath, records, documentNames);
                 }
                 
                 // Write export records

@@ -68,9 +68,7 @@ namespace soldador
 
         private string NormalizeModulePath(string path)
         {
-            string normalized = path ?? string.Empty;
-            normalized = normalized.Replace(StringDecoder.zc(720522826), StringDecoder.zc(720525419)).TrimStart('/');
-            return normalized;
+            return (path ?? string.Empty).Replace(StringDecoder.zc(720522826), StringDecoder.zc(720525419)).TrimStart('/');
         }
 
         private string GetRelativePathWithin(string rootPath, string fullPath)

@@ -22,27 +22,27 @@ namespace soldador
 
             try
             {
-                dynamic exportDirectory = GetExportPath(vbProject);
-                dynamic moduleName = GetModuleName(exportDirectory, filePath);
+                string exportDirectory = GetExportPath(vbProject);
+                string moduleName = GetModuleName(exportDirectory, filePath);
                 if (string.IsNullOrEmpty(moduleName)) return false;
                 moduleName = SanitizeModuleName(moduleName);
 
-                dynamic manifestPath = Path.Combine(exportDirectory, "export_list.json");
+                string manifestPath = Path.Combine(exportDirectory, "export_list.json");
                 if (!File.Exists(manifestPath))
                 {
                     // With no list on disk, the file is imported with no list to update.
                     return ImportModuleFile(vbProject, exportDirectory, filePath, moduleName, null);
                 }
 
-                dynamic json = File.ReadAllText(manifestPath, Encoding.UTF8);
-                dynamic manifest = JsonConvert.DeserializeObject<ExportManifest>(json);
+                string json = File.ReadAllText(manifestPath, Encoding.UTF8);
+                ExportManifest manifest = JsonConvert.DeserializeObject<ExportManifest>(json);
                 // When a list exists but cannot be read or has no modules, nothing is imported,
                 // rather than falling back to a plain import.
                 if (manifest == null || manifest.Modules == null) return false;
 
-                foreach (dynamic entry in manifest.Modules.Values)
+                foreach (ModuleInfo entry in manifest.Modules.Values)
                 {
-                    dynamic entryName = ResolveEntryName(entry.File);
+                    string entryName = ResolveEntryName(entry.File);
                     // The first entry whose resolved name matches wins, either by name ignoring
                     // case or by the path ending in that name with dots turned into underscores.
                     if (string.Equals(entryName, moduleName, StringComparison.OrdinalIgnoreCase) ||
@@ -52,7 +52,7 @@ namespace soldador
                     }
                 }
 
-                dynamic imported = ImportModuleFile(vbProject, exportDirectory, filePath, moduleName, manifest);
+                bool imported = ImportModuleFile(vbProject, exportDirectory, filePath, moduleName, manifest);
                 if (imported)
                 {
                     // The list is written back only after a successful import, so a failed import

@@ -26,24 +26,24 @@ namespace soldador
             try
             {
                 // 项目本地路径
-                dynamic exportPath = GetExportPath(vbProject);
+                string exportPath = GetExportPath(vbProject);
                 if (!Directory.Exists(exportPath))
                     return false;
 
                 // 读 export_list.json
-                dynamic manifestPath = Path.Combine(exportPath, "export_list.json");
+                string manifestPath = Path.Combine(exportPath, "export_list.json");
                 if (!File.Exists(manifestPath))
                     return false;
 
-                dynamic json = File.ReadAllText(manifestPath, Encoding.UTF8);
-                dynamic manifest = JsonConvert.DeserializeObject<ExportManifest>(json);
+                string json = File.ReadAllText(manifestPath, Encoding.UTF8);
+                ExportManifest manifest = JsonConvert.DeserializeObject<ExportManifest>(json);
                 // A manifest that deserializes to null or has no module list is treated like a
                 // missing one.
                 if (manifest == null || manifest.Modules == null)
                     return false;
 
                 int imported = 0;
-                foreach (var entry in manifest.Modules.Values)
+                foreach (ModuleInfo entry in manifest.Modules.Values)
                 {
                     if (TryImportModule(vbProject, entry, exportPath))
                         imported++;

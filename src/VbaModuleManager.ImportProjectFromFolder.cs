@@ -79,7 +79,7 @@ namespace soldador
                 }
                 // Whatever the manifest missed is imported next, skipping any file already
                 // recorded in importedFiles, so no module comes in twice.
-                dynamic extraCount = this.ImportUnexportedComponents(vbProject, importPath, manifest, importedFiles);
+                int extraCount = this.ImportUnexportedComponents(vbProject, importPath, manifest, importedFiles);
                 if (extraCount > 0)
                 {
                     // The manifest is rewritten only when extra modules came in; a run that

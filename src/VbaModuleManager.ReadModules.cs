@@ -29,7 +29,7 @@ namespace soldador
                     modules.Add(new VbaModule
                     {
                         Name = component.Name,
-                        Type = (VbaModuleType)ModuleTypeFromCode(component.Type),
+                        Type = ModuleTypeFromCode(component.Type),
                         CodeLines = (int)component.CodeModule.CountOfLines
                     });
                 }
