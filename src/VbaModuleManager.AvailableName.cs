@@ -1,7 +1,4 @@
 using System;
-using System.Reflection;
-using Microsoft.Vbe.Interop;
-using soldador.common;
 
 namespace soldador
 {

@@ -1,5 +1,4 @@
 using System;
-using Microsoft.Vbe.Interop;
 
 namespace soldador
 {

@@ -1,21 +1,14 @@
-using Newtonsoft.Json;
-using System.Data.Linq;
-using System.Management;
-using System.Net.Http;
-using System.Windows.Forms;
-using System.Xml.XPath;
-
 namespace soldador
 {
     public partial class VbaModuleManager
     {
         /// <summary>
         /// Exports the active project; exportPath may be omitted, leaving the folder choice to
-        /// ExportVbProject.
+        /// the overload that takes the project.
         /// </summary>
         public bool ExportProject(string exportPath = null)
         {
-            // The success result comes straight from ExportVbProject.
+            // The success result comes straight from the overload that takes the project.
             return ExportProject(GetActiveProject(), exportPath);
         }
     }

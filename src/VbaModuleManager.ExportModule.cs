@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
-using office = Microsoft.Office.Core;
-using Microsoft.Vbe.Interop;
 
 namespace soldador
 {

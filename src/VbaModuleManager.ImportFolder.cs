@@ -1,8 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
-using System.Windows.Forms;
-using Microsoft.Vbe.Interop;
 
 namespace soldador
 {

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using Microsoft.Vbe.Interop;
 using Newtonsoft.Json;
 
 namespace soldador

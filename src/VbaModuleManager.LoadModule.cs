@@ -1,8 +1,5 @@
 using System;
-using Microsoft.Vbe.Interop;
-using System.Windows.Forms;
 using System.IO;
-using soldador;
 
 namespace soldador
 {

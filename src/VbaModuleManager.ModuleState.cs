@@ -1,10 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.IO;
-using System.Windows.Forms;
 using Microsoft.CSharp.RuntimeBinder;
-using Microsoft.Vbe.Interop;
-using Newtonsoft.Json;
 
 namespace soldador
 {
