@@ -1569,7 +1569,7 @@ namespace soldador
                 if (server != null && server.HasConnections())
                 {
                     vbeResult = server.RequestVbeSync(moduleName, force);
-                    if (vbeResult.hcn())
+                    if (vbeResult.IsSuccess())
                     {
                         return BuildSyncResult(vbeResult, StringDecoder.zc(720577194));
                     }
@@ -1583,7 +1583,7 @@ namespace soldador
                 return new Dictionary<string, object>
                 {
                     [StringDecoder.zc(720600887)] = false,
-                    ["message"] = vbeResult?.jhu() ?? StringDecoder.zc(720577167),
+                    ["message"] = vbeResult?.GetMessage() ?? StringDecoder.zc(720577167),
                     [StringDecoder.zc(720577270)] = new List<string>(),
                     [StringDecoder.zc(720577218)] = new List<string>(),
                     [StringDecoder.zc(720599022)] = DateTime.Now.ToString(StringDecoder.zc(720597293))
@@ -1605,10 +1605,10 @@ namespace soldador
         {
             return new Dictionary<string, object>
             {
-                [StringDecoder.zc(720600887)] = result.hcn(),
-                ["message"] = result.jhu(),
-                [StringDecoder.zc(720577270)] = result.jhv(),
-                [StringDecoder.zc(720577218)] = result.hco(),
+                [StringDecoder.zc(720600887)] = result.IsSuccess(),
+                ["message"] = result.GetMessage(),
+                [StringDecoder.zc(720577270)] = result.GetSyncedModules(),
+                [StringDecoder.zc(720577218)] = result.GetMissingModules(),
                 [StringDecoder.zc(720577082)] = source,
                 [StringDecoder.zc(720599022)] = DateTime.Now.ToString(StringDecoder.zc(720597293))
             };

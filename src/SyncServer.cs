@@ -545,10 +545,10 @@ internal sealed class SyncServer
 				return;
 			}
 			SyncResult syncResult = new SyncResult();
-			syncResult.hcn(response.Success);
-			syncResult.hcn(response.Message);
-			syncResult.hcn(response.SyncedModules ?? new List<string>());
-			syncResult.hco(response.SkippedModules ?? new List<string>());
+			syncResult.SetSuccess(response.Success);
+			syncResult.SetMessage(response.Message);
+			syncResult.SetSyncedModules(response.SyncedModules ?? new List<string>());
+			syncResult.SetMissingModules(response.SkippedModules ?? new List<string>());
 			SyncResult result = syncResult;
 			completion.TrySetResult(result);
 		}
@@ -823,22 +823,22 @@ internal sealed class SyncServer
 	public SyncResult RequestVbeSync(string moduleName, bool force)
 	{
 		SyncResult result = new SyncResult();
-		result.hcn(false);
-		result.hcn(new List<string>());
-		result.hco(new List<string>());
+		result.SetSuccess(false);
+		result.SetSyncedModules(new List<string>());
+		result.SetMissingModules(new List<string>());
 		try
 		{
 			string clientId = GetFirstConnectionId();
 			if (string.IsNullOrWhiteSpace(clientId))
 			{
-				result.hcn("VBA客户端未连接");
+				result.SetMessage("VBA客户端未连接");
 				return result;
 			}
 			string requestId = Guid.NewGuid().ToString("N");
 			TaskCompletionSource<SyncResult> taskCompletionSource = new TaskCompletionSource<SyncResult>(TaskCreationOptions.RunContinuationsAsynchronously);
 			if (!pendingRequests.TryAdd(requestId, taskCompletionSource))
 			{
-				result.hcn("生成请求ID失败");
+				result.SetMessage("生成请求ID失败");
 				return result;
 			}
 			SyncMessage request = new SyncMessage();
@@ -855,15 +855,15 @@ internal sealed class SyncServer
 			if (!taskCompletionSource.Task.Wait(timeout))
 			{
 				pendingRequests.TryRemove(requestId, out var _);
-				result.hcn(false);
-				result.hcn($"等待VBE响应超时({timeout}ms)");
+				result.SetSuccess(false);
+				result.SetMessage($"等待VBE响应超时({timeout}ms)");
 				return result;
 			}
 			return taskCompletionSource.Task.Result;
 		}
 		catch (Exception ex)
 		{
-			result.hcn("同步模块失败: " + ex.Message);
+			result.SetMessage("同步模块失败: " + ex.Message);
 		}
 		return result;
 	}

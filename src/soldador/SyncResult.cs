@@ -3,9 +3,9 @@ using System.Collections.Generic;
 namespace soldador
 {
     /// <summary>
-    /// Outcome of a sync request. Callers use several names for the same values: the Set/Get pairs
-    /// (SyncService), the hcn/hco/jhu/jhv overloads (SyncServer, McpServer) and the properties
-    /// (SyncServer2). The missing modules of SyncService are the skipped modules of SyncServer.
+    /// Outcome of a sync request. Callers use the Set/Get pairs (SyncService, SyncServer, McpServer)
+    /// or the properties (SyncServer2). The missing modules of SyncService are the skipped modules
+    /// of SyncServer.
     /// </summary>
     internal sealed class SyncResult
     {
@@ -35,20 +35,6 @@ namespace soldador
 
         public List<string> GetMissingModules() => this.SkippedModules;
 
-        public bool hcn() => this.Success;
-
-        public void hcn(bool value) => this.Success = value;
-
-        public void hcn(string value) => this.Message = value;
-
-        public void hcn(List<string> value) => this.SyncedModules = value;
-
-        public List<string> hco() => this.SkippedModules;
-
-        public void hco(List<string> value) => this.SkippedModules = value;
-
-        public string jhu() => this.Message;
-
-        public List<string> jhv() => this.SyncedModules;
+        public List<string> GetSyncedModules() => this.SyncedModules;
     }
 }

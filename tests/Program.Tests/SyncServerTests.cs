@@ -233,10 +233,10 @@ public class SyncServerTests : IDisposable
 
         Assert.True(pending.Wait(5000));
         SyncResult result = pending.Result;
-        Assert.True(result.hcn());
-        Assert.Equal("ok", result.jhu());
-        Assert.Equal(new[] { "Module1" }, result.jhv());
-        Assert.Equal(new[] { "Sheet1" }, result.hco());
+        Assert.True(result.IsSuccess());
+        Assert.Equal("ok", result.GetMessage());
+        Assert.Equal(new[] { "Module1" }, result.GetSyncedModules());
+        Assert.Equal(new[] { "Sheet1" }, result.GetMissingModules());
     }
 
     [Fact]
