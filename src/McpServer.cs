@@ -61,7 +61,7 @@ namespace soldador
             {
                 // 使用插件配置文件中的端口设置
                 ServerConfig config = ConfigLoader.bjc();
-                serverPort = config.hma();
+                serverPort = config.GetMcpPort();
             }
         }
 

@@ -43,7 +43,7 @@ internal sealed partial class ProjectWatcher
     // 从配置中读取基础延迟
     private void SetBaseDelay(ServerConfig config)
     {
-        baseDelay = config.jid();
+        baseDelay = config.GetMonitorIntervalMs();
     }
 
     // 定时回调，提交待处理的变更

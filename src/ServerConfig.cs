@@ -23,12 +23,12 @@ internal sealed class ServerConfig
 	/// </summary>
 	public int LocalPort => this.settings.SyncServerPort;
 
-	public string jhx()
+	public string GetBindAddress()
 	{
 		return this.LocalAddress;
 	}
 
-	public int hlz()
+	public int GetSyncPort()
 	{
 		return this.LocalPort;
 	}
@@ -36,7 +36,7 @@ internal sealed class ServerConfig
 	/// <summary>
 	/// MCP 服务器端口
 	/// </summary>
-	public int hma()
+	public int GetMcpPort()
 	{
 		return this.settings.McpServerPort;
 	}
@@ -44,7 +44,7 @@ internal sealed class ServerConfig
 	/// <summary>
 	/// VBA 监控间隔（毫秒）
 	/// </summary>
-	public int jid()
+	public int GetMonitorIntervalMs()
 	{
 		return this.settings.VbaMonitorIntervalMs;
 	}
@@ -52,7 +52,7 @@ internal sealed class ServerConfig
 	/// <summary>
 	/// HTTP 日志端口
 	/// </summary>
-	public int GetPort()
+	public int GetHttpLogPort()
 	{
 		return this.settings.HttpLogPort;
 	}

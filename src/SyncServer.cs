@@ -240,8 +240,8 @@ internal sealed class SyncServer
 		try
 		{
 			ServerConfig config = ConfigLoader.bjc();
-			bindAddress = config.jhx() ?? "localhost";
-			port = config.hlz();
+			bindAddress = config.GetBindAddress() ?? "localhost";
+			port = config.GetSyncPort();
 			string configPath = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) ?? AppDomain.CurrentDomain.BaseDirectory, "config.json");
 			if (File.Exists(configPath))
 			{

@@ -331,7 +331,7 @@ internal sealed class SyncService : IDisposable
                     await Task.Delay(500).ConfigureAwait(false);
                     var config = ConfigLoader.Load();
                     // Falls back to port 9877 when the configuration gives no positive port.
-                    var port = config.GetPort() > 0 ? config.GetPort() : 9877;
+                    var port = config.GetHttpLogPort() > 0 ? config.GetHttpLogPort() : 9877;
                     var request = (HttpWebRequest)WebRequest.Create(string.Format(RuntimeProbe.GetString(720585845), port));
                     request.Method = RuntimeProbe.GetString(720585808);
                     // Both timeouts are 2000 ms, so one pass lasts about 2.5 s at most, counting

@@ -489,7 +489,7 @@ public class ServiceTests : IDisposable
 
         public Editor()
         {
-            int port = ConfigLoader.Load().hlz();
+            int port = ConfigLoader.Load().GetSyncPort();
             this.socket.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/"), CancellationToken.None).Wait(5000);
             Task.Run(this.Read);
         }
