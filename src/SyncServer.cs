@@ -225,8 +225,7 @@ internal sealed class SyncServer
 				update.Status = connectionStatus;
 				update.Message = message ?? string.Empty;
 				update.Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-				SyncMessage statusMessage = update;
-				SendMessage(statusMessage);
+				SendMessage(update);
 			}
 			catch (Exception ex)
 			{
@@ -280,7 +279,7 @@ internal sealed class SyncServer
 		}
 		try
 		{
-			string host = ((bindAddress.ToLower() != "localhost") ? bindAddress : "127.0.0.1");
+			string host = bindAddress.ToLower() != "localhost" ? bindAddress : "127.0.0.1";
 			string location = $"ws://{host}:{port}";
 			server = new WebSocketServer(location, true);
 			server.Start(OnClientConnected);
@@ -395,14 +394,13 @@ internal sealed class SyncServer
 				{
 					try
 					{
-						ConnectionStatus clientStatus = ((statusProvider != null) ? (statusProvider(item.Key) ? ConnectionStatus.Connected : ConnectionStatus.Disconnected) : GetStatus());
+						ConnectionStatus clientStatus = statusProvider != null ? (statusProvider(item.Key) ? ConnectionStatus.Connected : ConnectionStatus.Disconnected) : GetStatus();
 						SyncMessage heartbeat = new SyncMessage();
 						heartbeat.Type = SyncMessageType.HEARTBEAT;
 						heartbeat.ProjectId = item.Key;
 						heartbeat.Status = clientStatus;
 						heartbeat.Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-						SyncMessage heartbeatMessage = heartbeat;
-						item.Value.Send(heartbeatMessage.Serialize());
+						item.Value.Send(heartbeat.Serialize());
 					}
 					catch (Exception)
 					{
@@ -451,7 +449,7 @@ internal sealed class SyncServer
 		}
 		try
 		{
-			connectionChanged?.Invoke(clientId, arg2: false);
+			connectionChanged?.Invoke(clientId, false);
 		}
 		catch
 		{
@@ -544,12 +542,11 @@ internal sealed class SyncServer
 			{
 				return;
 			}
-			SyncResult syncResult = new SyncResult();
-			syncResult.SetSuccess(response.Success);
-			syncResult.SetMessage(response.Message);
-			syncResult.SetSyncedModules(response.SyncedModules ?? new List<string>());
-			syncResult.SetMissingModules(response.SkippedModules ?? new List<string>());
-			SyncResult result = syncResult;
+			SyncResult result = new SyncResult();
+			result.SetSuccess(response.Success);
+			result.SetMessage(response.Message);
+			result.SetSyncedModules(response.SyncedModules ?? new List<string>());
+			result.SetMissingModules(response.SkippedModules ?? new List<string>());
 			completion.TrySetResult(result);
 		}
 		catch (Exception)
@@ -715,25 +712,25 @@ internal sealed class SyncServer
 		SendMessage(message);
 	}
 
-	public void SendSyncPayload(string projectId, List<string> modules, List<string> skipped)
+	public void SendSyncPayload(string projectId, List<string> changedFiles, List<string> changedFolders)
 	{
-		SyncMessage message = SyncMessage.CreateSyncRequest(projectId, SyncSender.VBE, modules, skipped);
+		SyncMessage message = SyncMessage.CreateSyncRequest(projectId, SyncSender.VBE, changedFiles, changedFolders);
 		SendMessage(message);
 	}
 
-	public void SendSyncItems(string projectId, List<ConflictEntry> conflicts)
+	public void SendConflicts(string projectId, List<ConflictEntry> conflicts)
 	{
 		SyncMessage message = SyncMessage.CreateConflictDetect(projectId, conflicts);
 		SendMessage(message);
 	}
 
-	public void SendEnabledState(string projectId, bool success, string text)
+	public void SendSyncResponse(string projectId, bool success, string text)
 	{
 		SyncMessage message = SyncMessage.CreateSyncResponse(projectId, success, text);
 		SendMessage(message);
 	}
 
-	public void SendActiveState(string projectId, bool success, string text)
+	public void SendConfirm(string projectId, bool success, string text)
 	{
 		SyncMessage message = SyncMessage.CreateConfirm(projectId, success, text);
 		SendMessage(message);
@@ -744,10 +741,9 @@ internal sealed class SyncServer
 		using (MD5 md5 = MD5.Create())
 		{
 			byte[] bytes = Encoding.UTF8.GetBytes(input);
-			byte[] array = md5.ComputeHash(bytes);
+			byte[] hash = md5.ComputeHash(bytes);
 			StringBuilder stringBuilder = new StringBuilder();
-			byte[] array2 = array;
-			foreach (byte b in array2)
+			foreach (byte b in hash)
 			{
 				stringBuilder.Append(b.ToString("x2"));
 			}
@@ -835,8 +831,8 @@ internal sealed class SyncServer
 				return result;
 			}
 			string requestId = Guid.NewGuid().ToString("N");
-			TaskCompletionSource<SyncResult> taskCompletionSource = new TaskCompletionSource<SyncResult>(TaskCreationOptions.RunContinuationsAsynchronously);
-			if (!pendingRequests.TryAdd(requestId, taskCompletionSource))
+			TaskCompletionSource<SyncResult> completion = new TaskCompletionSource<SyncResult>(TaskCreationOptions.RunContinuationsAsynchronously);
+			if (!pendingRequests.TryAdd(requestId, completion))
 			{
 				result.SetMessage("生成请求ID失败");
 				return result;
@@ -849,17 +845,16 @@ internal sealed class SyncServer
 			request.Force = force;
 			request.RequestId = requestId;
 			request.Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-			SyncMessage requestMessage = request;
-			SendMessage(requestMessage);
+			SendMessage(request);
 			int timeout = 25000;
-			if (!taskCompletionSource.Task.Wait(timeout))
+			if (!completion.Task.Wait(timeout))
 			{
 				pendingRequests.TryRemove(requestId, out var _);
 				result.SetSuccess(false);
 				result.SetMessage($"等待VBE响应超时({timeout}ms)");
 				return result;
 			}
-			return taskCompletionSource.Task.Result;
+			return completion.Task.Result;
 		}
 		catch (Exception ex)
 		{
