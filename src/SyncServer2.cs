@@ -40,7 +40,7 @@ internal sealed class SyncServer2
     private ConnectionStatus _connectionStatus = ConnectionStatus.Disconnected;
 
     // ---------- 对外事件 ----------
-    public void AddMessageListener(Action<ConnectionStatus> handler)
+    public void AddStatusListener(Action<ConnectionStatus> handler)
     {
         Action<ConnectionStatus> original;
         Action<ConnectionStatus> combined;
@@ -55,7 +55,7 @@ internal sealed class SyncServer2
         while ((object)System.Threading.Interlocked.CompareExchange<Action<ConnectionStatus>>(ref this.StatusChanged, combined, original) != original);
     }
 
-    public void RemoveMessageListener(Action<ConnectionStatus> handler)
+    public void RemoveStatusListener(Action<ConnectionStatus> handler)
     {
         Action<ConnectionStatus> original;
         Action<ConnectionStatus> combined;
@@ -93,7 +93,7 @@ internal sealed class SyncServer2
     }
     private Action<string, SyncMessage> MessageReceived;         // 收到对端消息
 
-    public void AddMessageListener(Action<string> handler)
+    public void AddJoinListener(Action<string> handler)
     {
         Action<string> original;
         Action<string> combined;
@@ -105,7 +105,7 @@ internal sealed class SyncServer2
         while ((object)System.Threading.Interlocked.CompareExchange<Action<string>>(ref this.ConnectionEstablished, combined, original) != original);
     }
 
-    public void RemoveMessageListener(Action<string> handler)
+    public void RemoveJoinListener(Action<string> handler)
     {
         Action<string> original;
         Action<string> combined;
@@ -245,7 +245,7 @@ internal sealed class SyncServer2
             // When the address matches the default name in a case-insensitive way, it is swapped
             // for another bind address. Any other address is used as given.
             string bindAddress = this._listenAddress.ToLower() == RuntimeProbe.GetString(720624224) ? RuntimeProbe.GetString(720631300) : this._listenAddress;
-            string url = string.Format(RuntimeProbe.GetString(720631316), (object)bindAddress, (object)this._listenPort);
+            string url = string.Format(RuntimeProbe.GetString(720631316), bindAddress, this._listenPort);
 
             // Fleck's second argument lets the listening socket be reused, so a restart can rebind
             // the port.
@@ -319,35 +319,35 @@ internal sealed class SyncServer2
     /// <summary>
     /// 便捷方法：发送同步请求
     /// </summary>
-    public void PublishChange(string version, List<string> issues, List<string> logs)
+    public void PublishChange(string projectId, List<string> changedFiles, List<string> changedFolders)
     {
         // Unlike the other publishers, this one drops the request when no client is active instead
         // of queuing it.
         if (!HasClients()) return;
-        var payload = SyncMessage.CreateSyncRequest(version, SyncSender.VBE, issues, logs);
+        var payload = SyncMessage.CreateSyncRequest(projectId, SyncSender.VBE, changedFiles, changedFolders);
         Dispatch(payload);
     }
 
     /// <summary>
     /// 便捷方法：发送冲突检测信息
     /// </summary>
-    public void PublishEntries(string requestId, List<ConflictEntry> conflicts)
+    public void PublishConflicts(string projectId, List<ConflictEntry> conflicts)
     {
-        SyncMessage msg = SyncMessage.CreateConflictDetect(requestId, conflicts);
+        SyncMessage msg = SyncMessage.CreateConflictDetect(projectId, conflicts);
         Dispatch(msg);
     }
 
     // 便捷方法：发送同步响应
-    public void PublishState(string resourceType, bool enabled, string reason)
+    public void PublishSyncResponse(string projectId, bool success, string message)
     {
-        SyncMessage msg = SyncMessage.CreateSyncResponse(resourceType, enabled, reason);
+        SyncMessage msg = SyncMessage.CreateSyncResponse(projectId, success, message);
         Dispatch(msg);
     }
 
     // 便捷方法：发送确认信息
-    public void PublishNotice(string formName, bool enabled, string reason)
+    public void PublishConfirm(string projectId, bool success, string message)
     {
-        SyncMessage msg = SyncMessage.CreateConfirm(formName, enabled, reason);
+        SyncMessage msg = SyncMessage.CreateConfirm(projectId, success, message);
         Dispatch(msg);
     }
 
@@ -627,9 +627,9 @@ internal sealed class SyncServer2
         return ComputeMd5Hex(input);
     }
 
-    public static ExportManifest ReadSettingsFile(string filePath)
+    public static ExportManifest ReadExportManifest(string directory)
     {
-        string metaPath = Path.Combine(filePath, RuntimeProbe.GetString(720585540));
+        string metaPath = Path.Combine(directory, RuntimeProbe.GetString(720585540));
         // A missing file or unreadable JSON returns null, so callers must handle null.
         if (!File.Exists(metaPath)) return null;
         try
