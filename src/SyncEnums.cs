@@ -1,9 +1,4 @@
-using System.Net.Http;
-using Fleck;
-using Microsoft.Vbe.Interop;
 using Newtonsoft.Json;
-using System.Windows.Forms;
-using System.Windows.Forms.Design;
 
 namespace soldador
 {
