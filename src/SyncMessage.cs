@@ -87,10 +87,10 @@ internal sealed class SyncMessage
     public List<string> SkippedModules { get; set; }
     [JsonProperty("oldModuleName")]
     public string OldModuleName { get; set; }
-  
+
     [JsonProperty("filePath")]
     public string FilePath { get; set; }
-      [JsonProperty("oldFilePath")]
+    [JsonProperty("oldFilePath")]
     public string OldFilePath { get; set; }
     [JsonProperty("content")]
     public string Content { get; set; }
