@@ -3,9 +3,8 @@ using System.IO;
 using System.Text;
 
 /// <summary>
-/// Writes timestamped lines to the console. gjo and gjp are the info and warning levels under the
-/// names some callers use. Initialize sets up the console writer once per process; a later call
-/// keeps the writer in place.
+/// Writes timestamped lines to the console. Initialize sets up the console writer once per
+/// process; a later call keeps the writer in place.
 /// </summary>
 internal static class Logger
 {
@@ -34,16 +33,6 @@ internal static class Logger
     public static void Warn(string message)
     {
         Write("WARN", message);
-    }
-
-    public static void gjo(string message)
-    {
-        Info(message);
-    }
-
-    public static void gjp(string message)
-    {
-        Warn(message);
     }
 
     private static void Write(string level, string message)

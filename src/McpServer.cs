@@ -206,7 +206,7 @@ namespace soldador
                 // 检查系统是否支持HttpListener
                 if (!HttpListener.IsSupported)
                 {
-                    Logger.gjo("系统不支持 HttpListener，改用 TCP 兜底...");
+                    Logger.Info("系统不支持 HttpListener，改用 TCP 兜底...");
                     StartTcpListener();
                     return;
                 }
@@ -226,7 +226,7 @@ namespace soldador
                 // HttpListener 被禁用 → 直接走 TCP，不重试
                 try { httpListener?.Close(); } catch { }
                 httpListener = null;
-                Logger.gjo("HttpListener 不可用: " + pnse.Message);
+                Logger.Info("HttpListener 不可用: " + pnse.Message);
                 try
                 {
                     StartTcpListener();
@@ -234,7 +234,7 @@ namespace soldador
                 catch (Exception tcpEx)
                 {
                     SetLastStartError(DescribePlatformError(pnse) + $"\n TCP 兜底也失败：{tcpEx}");
-                    Logger.gjo($"TCP 兜底也启动失败：{tcpEx}");
+                    Logger.Info($"TCP 兜底也启动失败：{tcpEx}");
                 }
             }
             catch (HttpListenerException hle)
@@ -270,14 +270,14 @@ namespace soldador
                 // 错误处理
                 string userHint = DescribeListenerError(hle);
                 SetLastStartError($"启动HTTP监听器失败: {userHint} (原始错误: {hle.Message}) [{hle.ErrorCode}/{hle.NativeErrorCode}]");
-                Logger.gjo($"启动服务失败: {LastStartError}");
+                Logger.Info($"启动服务失败: {LastStartError}");
             }
             catch (Exception ex)
             {
                 try { httpListener?.Close(); } catch { }
                 httpListener = null;
                 SetLastStartError($"{ex.GetType().Name}: {ex.Message}\n{ex.StackTrace}");
-                Logger.gjo($"启动服务失败: {LastStartError}");
+                Logger.Info($"启动服务失败: {LastStartError}");
             }
         }
 
@@ -1676,7 +1676,7 @@ namespace soldador
             SetLastStartError(null);
             cancellation = new CancellationTokenSource();
             Task.Run(() => TcpAcceptLoopAsync(cancellation.Token));
-            Logger.gjo(string.Format(StringDecoder.zc(720624641), serverPort));
+            Logger.Info(string.Format(StringDecoder.zc(720624641), serverPort));
         }
 
         private async Task TcpAcceptLoopAsync(CancellationToken ct)

@@ -279,7 +279,7 @@ internal static class SessionState
         }
         catch (Exception ex)
         {
-            Logger.gjp(RuntimeProbe.zc(720618836) + ex.Message);
+            Logger.Warn(RuntimeProbe.zc(720618836) + ex.Message);
         }
     }
 

@@ -229,7 +229,7 @@ internal sealed class SyncServer
 			}
 			catch (Exception ex)
 			{
-				Logger.gjp("发送VBE状态失败: " + ex.Message);
+				Logger.Warn("发送VBE状态失败: " + ex.Message);
 			}
 		}
 	}
@@ -285,12 +285,12 @@ internal sealed class SyncServer
 			server.Start(OnClientConnected);
 			isRunning = true;
 			SetStatus(ConnectionStatus.Connected);
-			Logger.gjo("WebSocket服务器已启动，监听: " + location);
+			Logger.Info("WebSocket服务器已启动，监听: " + location);
 			StartHeartbeat();
 		}
 		catch (Exception ex)
 		{
-			Logger.gjo("启动WebSocket服务器失败: " + ex);
+			Logger.Info("启动WebSocket服务器失败: " + ex);
 			SetStatus(ConnectionStatus.Disconnected);
 		}
 	}
@@ -526,7 +526,7 @@ internal sealed class SyncServer
 		}
 		catch (Exception ex)
 		{
-			Logger.gjp("处理消息失败: " + ex.Message);
+			Logger.Warn("处理消息失败: " + ex.Message);
 		}
 	}
 
@@ -582,10 +582,10 @@ internal sealed class SyncServer
 		while (queue.Count >= 100)
 		{
 			queue.Dequeue();
-			Logger.gjp($"消息队列已满，丢弃旧消息 [客户端: {clientId}, 消息类型: {type}]");
+			Logger.Warn($"消息队列已满，丢弃旧消息 [客户端: {clientId}, 消息类型: {type}]");
 		}
 		queue.Enqueue(payload);
-		Logger.gjo($"消息已入队 [类型: {type}, 客户端: {clientId}, 队列长度: {queue.Count}]");
+		Logger.Info($"消息已入队 [类型: {type}, 客户端: {clientId}, 队列长度: {queue.Count}]");
 	}
 
 	private void FlushPendingMessages(string clientId)
@@ -616,11 +616,11 @@ internal sealed class SyncServer
 			try
 			{
 				connection.Send(item);
-				Logger.gjo("已发送缓存消息到客户端: " + clientId);
+				Logger.Info("已发送缓存消息到客户端: " + clientId);
 			}
 			catch (Exception ex)
 			{
-				Logger.gjp("发送缓存消息失败: " + ex.Message);
+				Logger.Warn("发送缓存消息失败: " + ex.Message);
 				break;
 			}
 		}
@@ -639,7 +639,7 @@ internal sealed class SyncServer
 		}
 		catch (Exception ex)
 		{
-			Logger.gjp("消息序列化失败: " + ex.Message);
+			Logger.Warn("消息序列化失败: " + ex.Message);
 			return;
 		}
 		lock (syncRoot)
@@ -658,7 +658,7 @@ internal sealed class SyncServer
 				}
 				catch (Exception ex2)
 				{
-					Logger.gjp("发送消息失败: " + ex2.Message);
+					Logger.Warn("发送消息失败: " + ex2.Message);
 					return;
 				}
 			}
@@ -670,17 +670,17 @@ internal sealed class SyncServer
 				}
 				else
 				{
-					Logger.gjp($"✗ 消息类型 {message.Type} 未发送到 clientId={message.ProjectId ?? "null"}，无可用VBA客户端");
+					Logger.Warn($"✗ 消息类型 {message.Type} 未发送到 clientId={message.ProjectId ?? "null"}，无可用VBA客户端");
 				}
 				return;
 			}
 			if (!string.IsNullOrEmpty(message.ProjectId) && ShouldQueue(message.Type))
 			{
 				EnqueueMessage(message.ProjectId, text, message.Type);
-				Logger.gjo($"消息已缓存 [类型: {message.Type}, 目标: {message.ProjectId}]");
+				Logger.Info($"消息已缓存 [类型: {message.Type}, 目标: {message.ProjectId}]");
 				return;
 			}
-			Logger.gjp($"✗ 消息类型 {message.Type} 未发送到 clientId={message.ProjectId ?? "null"}，目标客户端不在线");
+			Logger.Warn($"✗ 消息类型 {message.Type} 未发送到 clientId={message.ProjectId ?? "null"}，目标客户端不在线");
 		}
 	}
 
@@ -690,7 +690,7 @@ internal sealed class SyncServer
 		{
 			if (connections.Count == 0)
 			{
-				Logger.gjp("没有连接的客户端");
+				Logger.Warn("没有连接的客户端");
 				return;
 			}
 			foreach (IWebSocketConnection value in connections.Values)

@@ -265,7 +265,7 @@ internal sealed class SyncServer2
         catch (Exception ex)
         {
             // IsRunning stays false; the reason is logged, as SyncServer does.
-            Logger.gjo("启动WebSocket服务器失败: " + ex);
+            Logger.Info("启动WebSocket服务器失败: " + ex);
             UpdateConnectionStatus(ConnectionStatus.Disconnected);
         }
     }
