@@ -60,7 +60,7 @@ namespace soldador
             else
             {
                 // 使用插件配置文件中的端口设置
-                ServerConfig config = ConfigLoader.bjc();
+                ServerConfig config = ConfigLoader.Load();
                 serverPort = config.GetMcpPort();
             }
         }

@@ -87,7 +87,7 @@ internal sealed partial class ProjectWatcher
     /// </summary>
     public void Start()
     {
-        SetBaseDelay(ConfigLoader.bjc());
+        SetBaseDelay(ConfigLoader.Load());
         lastModifiedTime = File.Exists(projectPath) ? File.GetLastWriteTime(projectPath) : DateTime.MinValue;
         isRunning = true;
         Thread monitorThread = new Thread(MonitorLoop);

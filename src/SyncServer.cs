@@ -238,7 +238,7 @@ internal sealed class SyncServer
 	{
 		try
 		{
-			ServerConfig config = ConfigLoader.bjc();
+			ServerConfig config = ConfigLoader.Load();
 			bindAddress = config.GetBindAddress() ?? "localhost";
 			port = config.GetSyncPort();
 			string configPath = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) ?? AppDomain.CurrentDomain.BaseDirectory, "config.json");

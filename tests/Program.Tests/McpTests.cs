@@ -445,7 +445,7 @@ public class McpTests : IDisposable
             SessionState.SetSlotTwo(sync);
             using (var ws = new ClientWebSocket())
             {
-                await ws.ConnectAsync(new Uri($"ws://127.0.0.1:{ConfigLoader.bjc().GetSyncPort()}/"), CancellationToken.None);
+                await ws.ConnectAsync(new Uri($"ws://127.0.0.1:{ConfigLoader.Load().GetSyncPort()}/"), CancellationToken.None);
                 await SendWs(ws, SyncMessage.CreateConnect("p1", null, null));
                 for (int i = 0; i < 100 && !sync.HasConnections(); i++) Thread.Sleep(50);
 

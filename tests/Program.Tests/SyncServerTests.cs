@@ -40,7 +40,7 @@ public class SyncServerTests : IDisposable
     {
         var ws = new ClientWebSocket();
         this.clients.Add(ws);
-        int port = ConfigLoader.bjc().GetSyncPort();
+        int port = ConfigLoader.Load().GetSyncPort();
         await ws.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/"), Timeout(5000));
         return ws;
     }

@@ -49,7 +49,7 @@ public class WatcherTests : IDisposable
         var registered = new ManualResetEventSlim();
         this.server.AddConnectionHandler((id, up) => registered.Set());
         this.server.Start();
-        this.ws.ConnectAsync(new Uri($"ws://127.0.0.1:{ConfigLoader.bjc().GetSyncPort()}/"), CancellationToken.None).Wait(5000);
+        this.ws.ConnectAsync(new Uri($"ws://127.0.0.1:{ConfigLoader.Load().GetSyncPort()}/"), CancellationToken.None).Wait(5000);
         this.Send(SyncMessage.CreateConnect(this.Key, null, null).Serialize());
         Assert.True(registered.Wait(5000), "not registered");
         Task.Run(this.ReceiveLoop);
