@@ -67,7 +67,7 @@ namespace soldador
 
         private dynamic Vbe
         {
-            get { return vbeApplication ?? SessionState.ValueOne; }
+            get { return vbeApplication ?? SessionState.Vbe; }
         }
 
         private int ResolveVbeHwnd()
@@ -143,7 +143,7 @@ namespace soldador
         {
             try
             {
-                string path = SessionState.GetNameAlias();
+                string path = SessionState.GetDocumentPath();
                 if (!string.IsNullOrWhiteSpace(path))
                     return path;
             }
@@ -1009,8 +1009,8 @@ namespace soldador
         {
             try
             {
-                dynamic host = SessionState.ValueTwo;
-                VbaModuleManager manager = SessionState.GetSlotFour() as VbaModuleManager;
+                dynamic host = SessionState.ActiveProject;
+                VbaModuleManager manager = SessionState.GetModuleManager() as VbaModuleManager;
                 if (host != null && manager != null)
                 {
                     if (InvokeDynamicMember(manager, StringDecoder.zc(720579423), host))
@@ -1565,7 +1565,7 @@ namespace soldador
             try
             {
                 SyncResult vbeResult = null;
-                SyncServer server = SessionState.GetSlotTwo() as SyncServer;
+                SyncServer server = SessionState.GetSyncServer() as SyncServer;
                 if (server != null && server.HasConnections())
                 {
                     vbeResult = server.RequestVbeSync(moduleName, force);
@@ -1574,7 +1574,7 @@ namespace soldador
                         return BuildSyncResult(vbeResult, StringDecoder.zc(720577194));
                     }
                 }
-                SyncService service = SessionState.GetSlotFive() as SyncService;
+                SyncService service = SessionState.GetSyncService() as SyncService;
                 if (service != null)
                 {
                     SyncResult serviceResult = service.RequestModuleSync(moduleName, force);

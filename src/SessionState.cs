@@ -14,16 +14,16 @@ using System.Runtime.InteropServices.ComTypes;
 internal static class SessionState
 {
     private static StaTaskRunner context;
-    private static PipeServer store;
-    private static object valueOne;
-    private static object slotTwo;
-    private static object slotThree;
-    private static object slotFour;
-    private static object slotFive;
+    private static PipeServer pipeServer;
+    private static object vbe;
+    private static object syncServer;
+    private static object mcpServer;
+    private static object moduleManager;
+    private static object syncService;
     private static WorkbookSession engine;
-    private static object valueTwo;
-    private static string path;
-    private static string name;
+    private static object activeProject;
+    private static string projectId;
+    private static string documentPath;
     private static readonly Dictionary<int, object> connections = new Dictionary<int, object>();
 
     public static StaTaskRunner GetContext()
@@ -36,66 +36,66 @@ internal static class SessionState
         SessionState.context = value;
     }
 
-    public static PipeServer GetStore()
+    public static PipeServer GetPipeServer()
     {
-        return SessionState.store;
+        return SessionState.pipeServer;
     }
 
-    public static void SetStore(PipeServer value)
+    public static void SetPipeServer(PipeServer value)
     {
-        SessionState.store = value;
+        SessionState.pipeServer = value;
     }
 
-    public static dynamic ValueOne
+    public static dynamic Vbe
     {
         get
         {
-            return SessionState.valueOne;
+            return SessionState.vbe;
         }
         set
         {
-            SessionState.valueOne = value;
+            SessionState.vbe = value;
         }
     }
 
-    public static object GetSlotTwo()
+    public static object GetSyncServer()
     {
-        return SessionState.slotTwo;
+        return SessionState.syncServer;
     }
 
-    public static void SetSlotTwo(object value)
+    public static void SetSyncServer(object value)
     {
-        SessionState.slotTwo = value;
+        SessionState.syncServer = value;
     }
 
-    public static object GetSlotThree()
+    public static object GetMcpServer()
     {
-        return SessionState.slotThree;
+        return SessionState.mcpServer;
     }
 
-    public static void SetSlotThree(object value)
+    public static void SetMcpServer(object value)
     {
-        SessionState.slotThree = value;
+        SessionState.mcpServer = value;
     }
 
-    public static object GetSlotFour()
+    public static object GetModuleManager()
     {
-        return SessionState.slotFour;
+        return SessionState.moduleManager;
     }
 
-    public static void SetSlotFour(object value)
+    public static void SetModuleManager(object value)
     {
-        SessionState.slotFour = value;
+        SessionState.moduleManager = value;
     }
 
-    public static object GetSlotFive()
+    public static object GetSyncService()
     {
-        return SessionState.slotFive;
+        return SessionState.syncService;
     }
 
-    public static void SetSlotFive(object value)
+    public static void SetSyncService(object value)
     {
-        SessionState.slotFive = value;
+        SessionState.syncService = value;
     }
 
     public static WorkbookSession GetEngine()
@@ -108,44 +108,36 @@ internal static class SessionState
         SessionState.engine = value;
     }
 
-    public static object ValueTwo
+    public static object ActiveProject
     {
         get
         {
-            return SessionState.valueTwo;
+            return SessionState.activeProject;
         }
         set
         {
-            SessionState.valueTwo = value;
+            SessionState.activeProject = value;
         }
     }
 
-    public static string GetPath()
+    public static string GetProjectId()
     {
-        return SessionState.path;
+        return SessionState.projectId;
     }
 
-    public static void SetPath(string value)
+    public static void SetProjectId(string value)
     {
-        SessionState.path = value;
+        SessionState.projectId = value;
     }
 
-    public static string GetName()
+    public static string GetDocumentPath()
     {
-        return SessionState.name;
+        return SessionState.documentPath;
     }
 
-    public static void SetName(string value)
+    public static void SetDocumentPath(string value)
     {
-        SessionState.name = value;
-    }
-
-    /// <summary>
-    /// Returns the same value as GetName.
-    /// </summary>
-    public static string GetNameAlias()
-    {
-        return SessionState.GetName();
+        SessionState.documentPath = value;
     }
 
     /// <summary>
@@ -212,16 +204,17 @@ internal static class SessionState
     private static extern int CreateBindCtx(int reserved, out IBindCtx bindContext);
 
     /// <summary>
-    /// Releases the COM object held in ValueTwo, then evicts the named entry from ComObjectCache;
-    /// any failure is logged and never thrown to the caller.
+    /// Releases the COM object held in ActiveProject, then evicts the document's entry from
+    /// ComObjectCache; any failure is logged and never thrown to the caller.
     /// </summary>
     public static void CleanupResources()
     {
         try
         {
-            // Name is read first so the cache key is captured before any release step runs.
-            string text = SessionState.GetName();
-            // Dynamic call sites are created lazily once and reused, since ValueTwo is typed
+            // The document path is read first so the cache key is captured before any release step
+            // runs.
+            string documentPath = SessionState.GetDocumentPath();
+            // Dynamic call sites are created lazily once and reused, since ActiveProject is typed
             // object and its comparison is bound at run time.
             if (SessionState.BinderSites.IsTrueSite == null)
             {
@@ -240,37 +233,37 @@ internal static class SessionState
                     CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.Constant, null)
                 }));
             }
-            // Tests ValueTwo against null through the runtime binder; only a non-null value is
-            // released.
-            if (isTrue(isTrueSite, SessionState.BinderSites.NotEqualSite.Target(SessionState.BinderSites.NotEqualSite, SessionState.ValueTwo, null)))
+            // Tests ActiveProject against null through the runtime binder; only a non-null value
+            // is released.
+            if (isTrue(isTrueSite, SessionState.BinderSites.NotEqualSite.Target(SessionState.BinderSites.NotEqualSite, SessionState.ActiveProject, null)))
             {
                 try
                 {
                     if (SessionState.BinderSites.ReleaseSite == null)
                     {
-                        // Binds a static member call on Marshal with ValueTwo as its argument; the
-                        // result is discarded.
+                        // Binds a static member call on Marshal with ActiveProject as its argument;
+                        // the result is discarded.
                         SessionState.BinderSites.ReleaseSite = CallSite<Action<CallSite, Type, object>>.Create(Binder.InvokeMember(CSharpBinderFlags.ResultDiscarded, RuntimeProbe.zc(720598321), null, typeof(SessionState), new CSharpArgumentInfo[]
                         {
                             CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType | CSharpArgumentInfoFlags.IsStaticType, null),
                             CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null)
                         }));
                     }
-                    SessionState.BinderSites.ReleaseSite.Target(SessionState.BinderSites.ReleaseSite, typeof(Marshal), SessionState.ValueTwo);
+                    SessionState.BinderSites.ReleaseSite.Target(SessionState.BinderSites.ReleaseSite, typeof(Marshal), SessionState.ActiveProject);
                 }
                 catch
                 {
                 }
                 // Cleared even after a failed release, so a second cleanup never releases the same
                 // object again.
-                SessionState.ValueTwo = null;
+                SessionState.ActiveProject = null;
             }
-            // Null or empty names skip the cache eviction, and an eviction failure is swallowed.
-            if (!string.IsNullOrEmpty(text))
+            // Null or empty paths skip the cache eviction, and an eviction failure is swallowed.
+            if (!string.IsNullOrEmpty(documentPath))
             {
                 try
                 {
-                    ComObjectCache.RemoveByKey(text);
+                    ComObjectCache.RemoveByKey(documentPath);
                 }
                 catch
                 {

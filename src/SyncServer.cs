@@ -867,30 +867,30 @@ internal sealed class SyncServer
 	{
 		try
 		{
-			SessionState.SetPath(projectId);
-			SessionState.SetName(hostFilePath);
-			if (!string.IsNullOrWhiteSpace(hostFilePath) && SessionState.ValueOne != null)
+			SessionState.SetProjectId(projectId);
+			SessionState.SetDocumentPath(hostFilePath);
+			if (!string.IsNullOrWhiteSpace(hostFilePath) && SessionState.Vbe != null)
 			{
-				soldador.VbaModuleManager manager = SessionState.GetSlotFour() as soldador.VbaModuleManager;
+				soldador.VbaModuleManager manager = SessionState.GetModuleManager() as soldador.VbaModuleManager;
 				if (manager != null)
 				{
 					dynamic project = manager.FindProjectByPath(hostFilePath);
 					if (project != null)
 					{
-						SessionState.ValueTwo = project;
+						SessionState.ActiveProject = project;
 						return;
 					}
 				}
 				try
 				{
-					foreach (dynamic item in SessionState.ValueOne.VBProjects)
+					foreach (dynamic item in SessionState.Vbe.VBProjects)
 					{
 						try
 						{
 							string path = item.FileName;
 							if (!string.IsNullOrEmpty(path) && string.Equals(PathResolver.NormalizePath(path), PathResolver.NormalizePath(hostFilePath), StringComparison.OrdinalIgnoreCase))
 							{
-								SessionState.ValueTwo = item;
+								SessionState.ActiveProject = item;
 								return;
 							}
 						}
@@ -911,9 +911,9 @@ internal sealed class SyncServer
 
 	private static void ClearProject()
 	{
-		SessionState.SetPath(null);
-		SessionState.SetName(null);
-		SessionState.ValueTwo = null;
+		SessionState.SetProjectId(null);
+		SessionState.SetDocumentPath(null);
+		SessionState.ActiveProject = null;
 	}
 
 	private void OnClientConnected(IWebSocketConnection connection)

@@ -92,7 +92,7 @@ internal sealed class SyncService : IDisposable
     /// <summary>
     /// Order matters here. The STA runner is registered before anything that may need it. Each
     /// server is published to SessionState right after it starts. The MCP server receives whatever
-    /// SessionState.ValueOne holds at this moment, which can still be null before any connection is
+    /// SessionState.Vbe holds at this moment, which can still be null before any connection is
     /// attached. The client tracker starts last, so GetClientIds sees a running pipe server.
     /// </summary>
     private void StartServices()
@@ -111,23 +111,23 @@ internal sealed class SyncService : IDisposable
         this.pipeServer.SubscribeClientDisconnected(new Action<int>(this.OnClientDisconnected));
         this.pipeServer.SubscribeClientConnected(new Action<int, JObject>(this.OnPipeMessage));
         this.pipeServer.Start();
-        SessionState.SetStore(this.pipeServer);
+        SessionState.SetPipeServer(this.pipeServer);
 
         this.syncServer = new SyncServer();
         this.syncServer.AddMessageHandler(new Action<string, SyncMessage>(this.OnSyncMessage));
         this.syncServer.AddConnectionHandler(new Action<string, bool>(this.OnSyncConnectionChanged));
         this.syncServer.Start();
-        SessionState.SetSlotTwo(this.syncServer);
+        SessionState.SetSyncServer(this.syncServer);
 
         // The sync server asks back through IsClientKnown whether a client key currently has a
         // registered pipe connection.
         this.syncServer.SetStatusProvider(new Func<string, bool>(this.IsClientKnown));
 
-        this.mcpServer = new McpServer(SessionState.ValueOne, this.options.GetMcpServerPort());
+        this.mcpServer = new McpServer(SessionState.Vbe, this.options.GetMcpServerPort());
         this.mcpServer.Start();
 
-        SessionState.SetSlotThree(this.mcpServer);
-        SessionState.SetSlotFive(this);
+        SessionState.SetMcpServer(this.mcpServer);
+        SessionState.SetSyncService(this);
         this.EnsureEngine();
 
         // A worker port above zero is attached at startup instead of waiting for a pipe client.
@@ -178,18 +178,18 @@ internal sealed class SyncService : IDisposable
         this.staRunner?.Stop();
 
         SessionState.SetEngine((WorkbookSession)null);
-        SessionState.SetSlotThree((object)null);
-        SessionState.SetSlotTwo((object)null);
-        SessionState.SetStore((PipeServer)null);
+        SessionState.SetMcpServer((object)null);
+        SessionState.SetSyncServer((object)null);
+        SessionState.SetPipeServer((PipeServer)null);
         SessionState.SetContext((StaTaskRunner)null);
-        SessionState.ValueOne = (object)null;
+        SessionState.Vbe = (object)null;
 
         Logger.Info(RuntimeProbe.GetString(720619193));
     }
 
     /// <summary>
     /// Exceptions are logged and swallowed, so a failed attach never breaks the pipe callback that
-    /// triggered it. A module manager is created only once. Later attaches change ValueOne but keep
+    /// triggered it. A module manager is created only once. Later attaches change Vbe but keep
     /// the first manager.
     /// </summary>
     private void AttachConnection(int connectionId)
@@ -200,15 +200,15 @@ internal sealed class SyncService : IDisposable
             dynamic connection = SessionState.GetConnection(connectionId);
             if (connection != null)
             {
-                SessionState.ValueOne = connection;
+                SessionState.Vbe = connection;
                 Logger.Info(string.Format(RuntimeProbe.GetString(720619213), connectionId));
 
-                if (SessionState.GetSlotFour() == null)
+                if (SessionState.GetModuleManager() == null)
                 {
                     try
                     {
                         var moduleManager = new VbaModuleManager(connection);
-                        SessionState.SetSlotFour(moduleManager);
+                        SessionState.SetModuleManager(moduleManager);
                         Logger.Info(RuntimeProbe.GetString(720619058));
                     }
                     catch (Exception ex)
@@ -484,23 +484,23 @@ internal sealed class SyncService : IDisposable
 
         // Resolves the document project in order: through the existing module manager by path,
         // then by attaching this connection if nothing is attached yet, then by looking the
-        // document up directly. The direct lookup can also supply ValueOne and the module manager
+        // document up directly. The direct lookup can also supply Vbe and the module manager
         // when they are still missing.
         if (!string.IsNullOrWhiteSpace(documentPath))
         {
-            SessionState.SetName(documentPath);
-            SessionState.SetPath(clientKey);
-            if (SessionState.ValueOne != null)
+            SessionState.SetDocumentPath(documentPath);
+            SessionState.SetProjectId(clientKey);
+            if (SessionState.Vbe != null)
             {
                 try
                 {
-                    var moduleManager = SessionState.GetSlotFour() as VbaModuleManager;
+                    var moduleManager = SessionState.GetModuleManager() as VbaModuleManager;
                     if (moduleManager != null)
                     {
                         var project = moduleManager.FindProjectByPath(documentPath);
                         if (project != null)
                         {
-                            SessionState.ValueTwo = project;
+                            SessionState.ActiveProject = project;
                         }
                     }
                 }
@@ -510,35 +510,35 @@ internal sealed class SyncService : IDisposable
                 }
             }
 
-            if (SessionState.ValueOne == null)
+            if (SessionState.Vbe == null)
             {
                 Logger.Info(string.Format(RuntimeProbe.GetString(720633263), connectionId));
                 this.AttachConnection(connectionId);
             }
 
-            if (SessionState.ValueTwo == null)
+            if (SessionState.ActiveProject == null)
             {
                 try
                 {
                     object document = CallSiteHost.FindDocument(documentPath);
                     if (document != null)
                     {
-                        SessionState.ValueTwo = document;
+                        SessionState.ActiveProject = document;
                         Logger.Info(RuntimeProbe.GetString(720633130) + documentPath);
 
-                        if (SessionState.ValueOne == null)
+                        if (SessionState.Vbe == null)
                         {
                             try
                             {
                                 dynamic project = document.GetType().InvokeMember(RuntimeProbe.GetString(720598747), BindingFlags.GetProperty, null, document, null);
                                 if (project != null)
                                 {
-                                    SessionState.ValueOne = project;
+                                    SessionState.Vbe = project;
                                     Logger.Info(RuntimeProbe.GetString(720632999));
 
-                                    if (SessionState.GetSlotFour() == null)
+                                    if (SessionState.GetModuleManager() == null)
                                     {
-                                        SessionState.SetSlotFour(new VbaModuleManager(project));
+                                        SessionState.SetModuleManager(new VbaModuleManager(project));
                                         Logger.Info(RuntimeProbe.GetString(720633060));
                                     }
                                 }
@@ -827,12 +827,12 @@ internal sealed class SyncService : IDisposable
     {
         this.projectWatcher?.Stop();
         this.projectWatcher = null;
-        if (documentPath == null || SessionState.ValueOne == null || this.stopped)
+        if (documentPath == null || SessionState.Vbe == null || this.stopped)
         {
             return;
         }
 
-        var watcher = new ProjectWatcher(SessionState.ValueOne, documentPath, PathResolver.GetExportPath(documentPath), null, this.syncServer);
+        var watcher = new ProjectWatcher(SessionState.Vbe, documentPath, PathResolver.GetExportPath(documentPath), null, this.syncServer);
         this.BindVbaCallbacks(watcher);
         watcher.Start();
         this.projectWatcher = watcher;
@@ -855,8 +855,8 @@ internal sealed class SyncService : IDisposable
         {
             // The active registration is preferred. SessionState values are used when no client
             // has registered since the last full disconnect.
-            var projectId = this.activeClientKey ?? SessionState.GetPath();
-            var documentPath = this.activeDocumentPath ?? SessionState.GetName();
+            var projectId = this.activeClientKey ?? SessionState.GetProjectId();
+            var documentPath = this.activeDocumentPath ?? SessionState.GetDocumentPath();
 
             if (string.IsNullOrWhiteSpace(projectId) || string.IsNullOrWhiteSpace(documentPath))
             {

@@ -19,16 +19,15 @@ internal sealed class WorkbookSession
     /// </summary>
     public bool IsReady()
     {
-        return this.application != null || SessionState.ValueOne != null;
+        return this.application != null || SessionState.Vbe != null;
     }
 
     /// <summary>
-    /// Takes the document path SessionState holds now (it keeps it under Name); keeps the earlier
-    /// path when none is held.
+    /// Takes the document path SessionState holds now; keeps the earlier path when none is held.
     /// </summary>
     public string ReadPath()
     {
-        var current = SessionState.GetName();
+        var current = SessionState.GetDocumentPath();
         if (!string.IsNullOrEmpty(current))
         {
             this.path = current;

@@ -88,11 +88,11 @@ public class McpTests : IDisposable
     {
         server.Stop();
         ComObjectCache.RemoveByKey(bookPath);
-        SessionState.ValueOne = null;
-        SessionState.SetSlotTwo(null);
-        SessionState.SetSlotFive(null);
-        SessionState.SetPath(null);
-        SessionState.SetName(null);
+        SessionState.Vbe = null;
+        SessionState.SetSyncServer(null);
+        SessionState.SetSyncService(null);
+        SessionState.SetProjectId(null);
+        SessionState.SetDocumentPath(null);
         Directory.Delete(folder, true);
     }
 
@@ -333,7 +333,7 @@ public class McpTests : IDisposable
     public void VbeWindowStatusTool(bool withVbe, string status)
     {
         StartTcpFallback();
-        SessionState.ValueOne = withVbe ? vbe : null;
+        SessionState.Vbe = withVbe ? vbe : null;
         JObject result = JObject.Parse(Call(720583213).Text);
         // The stand-in VBE has no main window handle: 0, so it is never the foreground window.
         Assert.Equal(0, (int)result[Z(720579276)]);
@@ -354,7 +354,7 @@ public class McpTests : IDisposable
     public void WindowToolsGoThroughUser32(int tool, string arguments, string expected)
     {
         StartTcpFallback();
-        SessionState.ValueOne = vbe;
+        SessionState.Vbe = vbe;
         Assert.StartsWith("{" + expected, CallOk(tool, arguments.Replace("'*'", JsonConvert.ToString(bookPath))));
     }
 
@@ -387,7 +387,7 @@ public class McpTests : IDisposable
     public void BackupToolsArchiveListAndRestoreTheProjects()
     {
         StartTcpFallback();
-        SessionState.ValueOne = vbe;
+        SessionState.Vbe = vbe;
         string exportPath = PathResolver.GetExportPath(bookPath);
 
         // Every project: its export folder does not exist yet, so there is nothing to archive and
@@ -442,7 +442,7 @@ public class McpTests : IDisposable
         sync.Start();
         try
         {
-            SessionState.SetSlotTwo(sync);
+            SessionState.SetSyncServer(sync);
             using (var ws = new ClientWebSocket())
             {
                 await ws.ConnectAsync(new Uri($"ws://127.0.0.1:{ConfigLoader.Load().GetSyncPort()}/"), CancellationToken.None);
@@ -469,12 +469,12 @@ public class McpTests : IDisposable
         finally
         {
             sync.Stop();
-            SessionState.SetSlotTwo(null);
+            SessionState.SetSyncServer(null);
         }
 
-        SessionState.SetPath(null);
-        SessionState.SetName(null);
-        SessionState.SetSlotFive(new SyncService(new LauncherOptions(new string[0])));
+        SessionState.SetProjectId(null);
+        SessionState.SetDocumentPath(null);
+        SessionState.SetSyncService(new SyncService(new LauncherOptions(new string[0])));
         JObject service = JObject.Parse(Call(720581003).Text);
         Assert.Equal(new object[] { false, Z(720632785), Z(720577210) }, new object[] { (bool)service[Z(Ok)], (string)service["message"], (string)service[Z(720577082)] });
     }

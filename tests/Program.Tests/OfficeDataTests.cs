@@ -96,14 +96,14 @@ public class OfficeDataTests : IDisposable
     [Fact]
     public void SessionCleanupForgetsTheKeptWorkbook()
     {
-        SessionState.SetName(bookPath);
+        SessionState.SetDocumentPath(bookPath);
         try
         {
             SessionState.CleanupResources();
         }
         finally
         {
-            SessionState.SetName(null);
+            SessionState.SetDocumentPath(null);
         }
         Assert.Null(ComObjectCache.ResolveFile(bookPath));
     }

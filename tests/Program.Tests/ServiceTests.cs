@@ -52,10 +52,10 @@ public class ServiceTests : IDisposable
         FieldInfo probe = typeof(SyncService).GetField("probeRunning", BindingFlags.NonPublic | BindingFlags.Static);
         SpinWait.SpinUntil(() => (int)probe.GetValue(null) == 0, 5000);
         Connections().Clear();
-        SessionState.SetSlotFour(null);
-        SessionState.ValueTwo = null;
-        SessionState.SetPath(null);
-        SessionState.SetName(null);
+        SessionState.SetModuleManager(null);
+        SessionState.ActiveProject = null;
+        SessionState.SetProjectId(null);
+        SessionState.SetDocumentPath(null);
         Console.SetOut(this.originalOut);
         Directory.Delete(this.dir, true);
     }
@@ -86,7 +86,7 @@ public class ServiceTests : IDisposable
         var editor = new Editor();
         this.clients.Add(editor);
         editor.Send(SyncMessage.CreateConnect(projectId, null, null).Serialize());
-        Assert.True(SpinWait.SpinUntil(() => ((SyncServer)SessionState.GetSlotTwo()).IsConnected(projectId), 5000));
+        Assert.True(SpinWait.SpinUntil(() => ((SyncServer)SessionState.GetSyncServer()).IsConnected(projectId), 5000));
         return editor;
     }
 
@@ -123,11 +123,11 @@ public class ServiceTests : IDisposable
         this.Start();
 
         Assert.Equal(1, this.log.Count(K(720619475) + K(720619278) + K(720619284) + K(720619337)));
-        Assert.Same(this.service, SessionState.GetSlotFive());
+        Assert.Same(this.service, SessionState.GetSyncService());
         Assert.True(SessionState.GetContext().IsWorkerAlive());
-        Assert.True(SessionState.GetStore().IsRunning());
-        Assert.True(((SyncServer)SessionState.GetSlotTwo()).IsRunning());
-        var mcp = (McpServer)SessionState.GetSlotThree();
+        Assert.True(SessionState.GetPipeServer().IsRunning());
+        Assert.True(((SyncServer)SessionState.GetSyncServer()).IsRunning());
+        var mcp = (McpServer)SessionState.GetMcpServer();
         Assert.True(mcp.IsRunning);
         Assert.Equal(8766, mcp.Port);
         using (var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) })
@@ -163,8 +163,8 @@ public class ServiceTests : IDisposable
         Assert.Equal(1, this.log.Count(K(720619354)));
         Assert.Equal(1, this.log.Count(K(720619193)));
         Assert.Equal(1, this.log.Count(K(720619510)));
-        Assert.Null(SessionState.GetStore());
-        Assert.Null(SessionState.GetSlotTwo());
+        Assert.Null(SessionState.GetPipeServer());
+        Assert.Null(SessionState.GetSyncServer());
         Assert.Throws<TimeoutException>(() => new Pipe(Host, 300));
         using (var http = new HttpClient())
         {
@@ -190,7 +190,7 @@ public class ServiceTests : IDisposable
         Assert.Equal(ConnectionStatus.Disconnected, update.Status);
         Assert.Equal("p1", update.ProjectId);
         this.log.WaitFor(K(720617594));
-        Assert.Equal(0, SessionState.GetStore().ClientCount());
+        Assert.Equal(0, SessionState.GetPipeServer().ClientCount());
     }
 
     [Theory]
@@ -214,14 +214,14 @@ public class ServiceTests : IDisposable
 
         SyncMessage update = editor.Next(SyncMessageType.STATUS_UPDATE);
         Assert.Equal(ConnectionStatus.Connected, update.Status);
-        Assert.True(SpinWait.SpinUntil(() => vbeHeld ? SessionState.ValueTwo != null : this.log.Count(K(720617955)) == 2, 5000));
-        Assert.Equal(document, SessionState.GetName());
-        Assert.Equal("p1", SessionState.GetPath());
+        Assert.True(SpinWait.SpinUntil(() => vbeHeld ? SessionState.ActiveProject != null : this.log.Count(K(720617955)) == 2, 5000));
+        Assert.Equal(document, SessionState.GetDocumentPath());
+        Assert.Equal("p1", SessionState.GetProjectId());
         if (vbeHeld)
         {
-            Assert.Same(vbe, SessionState.ValueOne);
-            Assert.IsType<VbaModuleManager>(SessionState.GetSlotFour());
-            Assert.Same(project, SessionState.ValueTwo);
+            Assert.Same(vbe, SessionState.Vbe);
+            Assert.IsType<VbaModuleManager>(SessionState.GetModuleManager());
+            Assert.Same(project, SessionState.ActiveProject);
             Assert.Equal(0, this.log.Count(K(720633263)));
         }
         else
@@ -229,8 +229,8 @@ public class ServiceTests : IDisposable
             // Nothing attached: the register attaches its own connection, whose running-object
             // table lookup needs Windows and fails here, then the document lookup finds nothing.
             Assert.Equal(1, this.log.Count(K(720633263)));
-            Assert.Null(SessionState.ValueOne);
-            Assert.Null(SessionState.ValueTwo);
+            Assert.Null(SessionState.Vbe);
+            Assert.Null(SessionState.ActiveProject);
         }
         // The other editor's first message is the raw broadcast, not p1's status.
         pipe.Send(Payload("marker"));
@@ -310,13 +310,13 @@ public class ServiceTests : IDisposable
         else
         {
             this.Start();
-            Assert.Null(SessionState.ValueOne);
+            Assert.Null(SessionState.Vbe);
             SendToHub(new JObject { [Type] = "attach", [K(720625249)] = 7 });
             this.log.WaitFor(K(720619058));
         }
 
-        Assert.Same(vbe, SessionState.ValueOne);
-        Assert.IsType<VbaModuleManager>(SessionState.GetSlotFour());
+        Assert.Same(vbe, SessionState.Vbe);
+        Assert.IsType<VbaModuleManager>(SessionState.GetModuleManager());
     }
 
     [Fact]
@@ -357,7 +357,7 @@ public class ServiceTests : IDisposable
         Assert.Equal(K(720632785), this.service.RequestModuleSync(null, false).Message);
         Pipe pipe = this.ConnectPipe();
         Register(pipe, document, "p1");
-        Assert.True(SpinWait.SpinUntil(() => SessionState.GetName() == document, 5000));
+        Assert.True(SpinWait.SpinUntil(() => SessionState.GetDocumentPath() == document, 5000));
 
         Task<SyncResult> pending = Task.Run(() => this.service.RequestModuleSync(null, true));
         SyncMessage request = Forwarded(pipe.Next(K(720633459)));

@@ -30,10 +30,10 @@ public class SyncServerTests : IDisposable
     {
         this.server.Stop();
         foreach (ClientWebSocket ws in this.clients) ws.Dispose();
-        SessionState.ValueOne = null;
-        SessionState.ValueTwo = null;
-        SessionState.SetPath(null);
-        SessionState.SetName(null);
+        SessionState.Vbe = null;
+        SessionState.ActiveProject = null;
+        SessionState.SetProjectId(null);
+        SessionState.SetDocumentPath(null);
     }
 
     private async Task<ClientWebSocket> Connect()
@@ -119,16 +119,16 @@ public class SyncServerTests : IDisposable
     {
         var vbe = new VBE();
         VBProject project = vbe.VBProjects.Add(new VBProject("Book1", "/tmp/Book1.xlsm"));
-        SessionState.ValueOne = vbe;
+        SessionState.Vbe = vbe;
         this.server.SendSyncPayload("p1", new List<string> { "A.bas" }, null);
 
         ClientWebSocket ws = await this.Register("p1", "/tmp/Book1.xlsm");
 
         Assert.Equal(new[] { "p1" }, this.server.GetConnectionIds());
         Assert.Equal("/tmp/Book1.xlsm", this.server.GetConnectionTag("p1"));
-        Assert.Equal("p1", SessionState.GetPath());
-        Assert.Equal("/tmp/Book1.xlsm", SessionState.GetName());
-        Assert.Same(project, SessionState.ValueTwo);
+        Assert.Equal("p1", SessionState.GetProjectId());
+        Assert.Equal("/tmp/Book1.xlsm", SessionState.GetDocumentPath());
+        Assert.Same(project, SessionState.ActiveProject);
         SyncMessage flushed = await Receive(ws);
         Assert.Equal(SyncMessageType.SYNC_REQUEST, flushed.Type);
         Assert.Equal(new[] { "A.bas" }, flushed.ChangedFiles);
@@ -265,7 +265,7 @@ public class SyncServerTests : IDisposable
         Assert.Equal(("p1", false), this.NextChange());
         Assert.False(this.server.HasConnections());
         Assert.Equal(ConnectionStatus.Disconnected, this.server.GetStatus());
-        if (sendDisconnect) Assert.Null(SessionState.GetPath());
+        if (sendDisconnect) Assert.Null(SessionState.GetProjectId());
     }
 
     private Task Drop(ClientWebSocket ws, string projectId, bool sendDisconnect) => sendDisconnect

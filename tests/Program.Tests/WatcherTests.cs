@@ -65,8 +65,8 @@ public class WatcherTests : IDisposable
         this.server.Stop();
         this.ws.Dispose();
         AppSettings.Instance.VbaMonitorIntervalMs = this.interval;
-        SessionState.SetPath(null);
-        SessionState.SetName(null);
+        SessionState.SetProjectId(null);
+        SessionState.SetDocumentPath(null);
         try { Directory.Delete(this.dir, true); } catch (Exception) { }
     }
 
@@ -362,7 +362,7 @@ public class WatcherTests : IDisposable
     {
         var service = new SyncService(new LauncherOptions(new string[0]));
         typeof(SyncService).GetField("syncServer", Private).SetValue(service, this.server);
-        SessionState.ValueOne = this.vbe;
+        SessionState.Vbe = this.vbe;
         try
         {
             var register = new JObject { [RuntimeProbe.GetString(720618133)] = this.host, [RuntimeProbe.GetString(720617753)] = this.Key };
@@ -379,8 +379,8 @@ public class WatcherTests : IDisposable
         }
         finally
         {
-            SessionState.ValueOne = null;
-            SessionState.ValueTwo = null;
+            SessionState.Vbe = null;
+            SessionState.ActiveProject = null;
         }
     }
 
