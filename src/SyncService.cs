@@ -177,12 +177,12 @@ internal sealed class SyncService : IDisposable
         this.messageHub?.Stop();
         this.staRunner?.Stop();
 
-        SessionState.SetEngine((WorkbookSession)null);
-        SessionState.SetMcpServer((object)null);
-        SessionState.SetSyncServer((object)null);
-        SessionState.SetPipeServer((PipeServer)null);
-        SessionState.SetContext((StaTaskRunner)null);
-        SessionState.Vbe = (object)null;
+        SessionState.SetEngine(null);
+        SessionState.SetMcpServer(null);
+        SessionState.SetSyncServer(null);
+        SessionState.SetPipeServer(null);
+        SessionState.SetContext(null);
+        SessionState.Vbe = null;
 
         Logger.Info(RuntimeProbe.GetString(720619193));
     }
@@ -379,10 +379,10 @@ internal sealed class SyncService : IDisposable
         this.clientTracker?.UntrackClient(connectionId);
 
         // 找到并移除该连接对应的客户端映射
-        System.Collections.Generic.List<string> clientKeys;
+        List<string> clientKeys;
         lock (this.connectionLock)
         {
-            clientKeys = new System.Collections.Generic.List<string>();
+            clientKeys = new List<string>();
             foreach (var kvp in this.clientConnections)
             {
                 if (kvp.Value == connectionId)
@@ -762,8 +762,8 @@ internal sealed class SyncService : IDisposable
 
             try
             {
-                var app = new WorkbookSession(null, null, RuntimeProbe.GetString(720631909), null, RuntimeProbe.GetString(720631922), 7);
-                SessionState.SetEngine(app);
+                var engine = new WorkbookSession(null, null, RuntimeProbe.GetString(720631909), null, RuntimeProbe.GetString(720631922), 7);
+                SessionState.SetEngine(engine);
                 Logger.Info(RuntimeProbe.GetString(720631875));
             }
             catch (Exception ex)
