@@ -16,7 +16,7 @@ internal sealed class MessageHub
 
     public MessageHub()
     {
-        this.pipe.SubscribeClientConnected(new Action<int, JObject>(this.OnCommand));
+        this.pipe.SubscribeMessageReceived(new Action<int, JObject>(this.OnCommand));
     }
 
     public void SetShutdownHandler(Action handler)

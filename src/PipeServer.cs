@@ -44,9 +44,9 @@ internal sealed class PipeServer
     }
 
     /// <summary>
-    /// The message subscription: the handler gets the client's id and each JSON object it sends.
+    /// The handler gets the client's id and each JSON object it sends.
     /// </summary>
-    public void SubscribeClientConnected(Action<int, JObject> handler)
+    public void SubscribeMessageReceived(Action<int, JObject> handler)
     {
         lock (this.messageHandlers)
         {

@@ -109,7 +109,7 @@ internal sealed class SyncService : IDisposable
         this.pipeServer = new PipeServer(this.options.GetHostName());
         this.pipeServer.SubscribeClientConnected(new Action<int>(this.OnClientConnected));
         this.pipeServer.SubscribeClientDisconnected(new Action<int>(this.OnClientDisconnected));
-        this.pipeServer.SubscribeClientConnected(new Action<int, JObject>(this.OnPipeMessage));
+        this.pipeServer.SubscribeMessageReceived(new Action<int, JObject>(this.OnPipeMessage));
         this.pipeServer.Start();
         SessionState.SetPipeServer(this.pipeServer);
 
