@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Runtime.CompilerServices;
-using Microsoft.Vbe.Interop;
-using soldador;
 using UserConfig = soldador.UserConfig;
 
 /// <summary>
@@ -28,9 +25,8 @@ internal sealed class ExportModeConverter : EnumConverter
     public override object ConvertTo(ITypeDescriptorContext context,
         System.Globalization.CultureInfo culture, object value, Type destinationType)
     {
-        if (destinationType == typeof(string) && value is UserConfig.ExportMode)
+        if (destinationType == typeof(string) && value is UserConfig.ExportMode enumValue)
         {
-            UserConfig.ExportMode enumValue = (UserConfig.ExportMode)value;
             if (displayValues.TryGetValue(enumValue, out string displayText))
             {
                 return displayText;

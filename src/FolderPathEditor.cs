@@ -27,7 +27,7 @@ internal sealed class FolderPathEditor : UITypeEditor
 			{
 				using (FolderBrowserDialog folderBrowserDialog = new FolderBrowserDialog())
 				{
-					folderBrowserDialog.SelectedPath = ((value != null) ? value.ToString() : null) ?? string.Empty;
+					folderBrowserDialog.SelectedPath = value?.ToString() ?? string.Empty;
 					if (folderBrowserDialog.ShowDialog() == DialogResult.OK)
 					{
 						return folderBrowserDialog.SelectedPath;
