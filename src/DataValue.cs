@@ -1,8 +1,8 @@
 /// <summary>
-/// Base of the value classes: a kind code (bej(), fixed by the constructor and matching
-/// TypeHelpers.TypeCodes), a tag (bej(x) sets it, iyo() reads it) and three slots that the
+/// Base of the value classes: a kind code (GetKind(), fixed by the constructor and matching
+/// TypeHelpers.TypeCodes), a tag (SetTag(x) sets it, GetTag() reads it) and three slots that the
 /// subclasses fill under different names: the boxed value (Value, GetValue/SetValue, BoxedValue,
-/// GetBoxedValue/SetBoxedValue), the clone (Clone, __n06eefecff9551e6d1ec2d02a) and the copy from
+/// GetBoxedValue/SetBoxedValue), the clone (Clone, Duplicate) and the copy from
 /// another value (CopyFrom, AssignFrom). The names of a slot forward to each other in a ring, so any
 /// name reaches the one a subclass overrides; a subclass that overrides none must not call them.
 /// </summary>
@@ -17,17 +17,17 @@ internal abstract class DataValue
         this.kind = kind;
     }
 
-    public int bej()
+    public int GetKind()
     {
         return this.kind;
     }
 
-    public void bej(object tag)
+    public void SetTag(object tag)
     {
         this.tag = tag;
     }
 
-    public object iyo()
+    public object GetTag()
     {
         return this.tag;
     }
@@ -44,9 +44,9 @@ internal abstract class DataValue
 
     public virtual void SetBoxedValue(object value) => Value = value;
 
-    public virtual DataValue Clone() => __n06eefecff9551e6d1ec2d02a();
+    public virtual DataValue Clone() => Duplicate();
 
-    public virtual DataValue __n06eefecff9551e6d1ec2d02a() => Clone();
+    public virtual DataValue Duplicate() => Clone();
 
     public virtual DataValue CopyFrom(DataValue source) => AssignFrom(source);
 

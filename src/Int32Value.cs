@@ -67,21 +67,21 @@ internal sealed class Int32Value : DataValue
         SetInt(num);
     }
 
-    public override DataValue __n06eefecff9551e6d1ec2d02a()
+    public override DataValue Duplicate()
     {
         Int32Value val = new Int32Value();
         val.SetInt(value);
-        // The copy carries over the value and the iyo state.
-        val.bej(iyo());
+        // The copy carries over the value and the tag.
+        val.SetTag(GetTag());
         return val;
     }
 
     public override DataValue CopyFrom(DataValue dt)
     {
-        // The iyo state is taken before the kind switch, so it changes even when an unsupported
+        // The tag is taken before the kind switch, so it changes even when an unsupported
         // kind then throws.
-        bej(dt.iyo());
-        int num = dt.bej();
+        SetTag(dt.GetTag());
+        int num = dt.GetKind();
         int num2;
         // Dispatch is by the source's numeric kind code; the cast must match that code or it
         // throws.

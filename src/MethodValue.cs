@@ -43,9 +43,9 @@ internal sealed class MethodValue : DataValue
 
     public override DataValue CopyFrom(DataValue dt)
     {
-        // The iyo state is copied before the kind check, so a rejected source still changes it.
-        bej(dt.iyo());
-        if (dt.bej() == 21)
+        // The tag is copied before the kind check, so a rejected source still changes it.
+        SetTag(dt.GetTag());
+        if (dt.GetKind() == 21)
         {
             SetMethod(((MethodValue)dt).GetMethod());
         }
@@ -56,12 +56,12 @@ internal sealed class MethodValue : DataValue
         return this;
     }
 
-    public override DataValue __n06eefecff9551e6d1ec2d02a()
+    public override DataValue Duplicate()
     {
         MethodValue val = new MethodValue();
         // The clone shares the same MethodBase reference.
         val.SetMethod(method);
-        val.bej(iyo());
+        val.SetTag(GetTag());
         return val;
     }
 }

@@ -24,13 +24,13 @@ internal sealed class NativeUIntValue : DataValue
     }
 
     /// <summary>
-    /// Copy carries both the stored value and the bej/iyo state of the source.
+    /// Copy carries both the stored value and the tag of the source.
     /// </summary>
-    public override DataValue __n06eefecff9551e6d1ec2d02a()
+    public override DataValue Duplicate()
     {
         NativeUIntValue copy = new NativeUIntValue();
         copy.SetValue(storedValue);
-        copy.bej(iyo());
+        copy.SetTag(GetTag());
         return copy;
     }
 
@@ -48,10 +48,10 @@ internal sealed class NativeUIntValue : DataValue
 
     public override DataValue AssignFrom(DataValue source)
     {
-        // The source's iyo state is taken over before conversion, so it is already updated if the
+        // The source's tag is taken over before conversion, so it is already updated if the
         // conversion below throws.
-        bej(source.iyo());
-        switch (source.bej())
+        SetTag(source.GetTag());
+        switch (source.GetKind())
         {
             case 20:
                 SetValue(((NativeUIntValue)source).GetValue());

@@ -23,8 +23,8 @@ internal sealed class ObjectValue : OpaqueDataValue
 
     public override DataValue CopyFrom(DataValue dt)
     {
-        bej(dt.iyo());
-        if (dt.bej() == 2)
+        SetTag(dt.GetTag());
+        if (dt.GetKind() == 2)
         {
             // Only the reference is shared; the inner value is not duplicated.
             SetValue(((ObjectValue)dt).GetValue());
@@ -36,12 +36,12 @@ internal sealed class ObjectValue : OpaqueDataValue
         return this;
     }
 
-    public override DataValue __n06eefecff9551e6d1ec2d02a()
+    public override DataValue Duplicate()
     {
         ObjectValue val = new ObjectValue();
         // The clone points at the same inner value as the original.
         val.SetValue(GetValue());
-        val.bej(iyo());
+        val.SetTag(GetTag());
         return val;
     }
 }

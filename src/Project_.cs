@@ -1068,9 +1068,9 @@ internal sealed class IntegerValue : OpaqueDataValue
 	{
 		// The tag is copied from the source before its kind is checked, so a rejected source still
 		// changes this value's tag.
-		this.bej(source.iyo());
+		this.SetTag(source.GetTag());
 		// Only a source of kind 23 is accepted. Any other kind throws.
-		if ((int)source.bej() == 23)
+		if ((int)source.GetKind() == 23)
 		{
 			this.SetValue(((IntegerValue)source).GetValue());
 		}
@@ -1081,11 +1081,11 @@ internal sealed class IntegerValue : OpaqueDataValue
 		return this;
 	}
 
-	public override DataValue __n06eefecff9551e6d1ec2d02a()
+	public override DataValue Duplicate()
 	{
 		IntegerValue copy = new IntegerValue();
 		copy.SetValue(this.value);
-		copy.bej(base.iyo());
+		copy.SetTag(base.GetTag());
 		return copy;
 	}
 
@@ -1108,11 +1108,11 @@ internal sealed class ByteValue3 : DataValue
 		this.value = value;
 	}
 
-	public override DataValue __n06eefecff9551e6d1ec2d02a()
+	public override DataValue Duplicate()
 	{
 		ByteValue3 copy = new ByteValue3();
 		copy.SetValue(this.value);
-		copy.bej(base.iyo());
+		copy.SetTag(base.GetTag());
 		return copy;
 	}
 
@@ -1189,8 +1189,8 @@ internal sealed class ByteValue3 : DataValue
 	{
 		// The tag is copied before the switch, so an unsupported kind still changes the tag before
 		// the exception is thrown.
-		this.bej(source.iyo());
-		switch ((int)source.bej())
+		this.SetTag(source.GetTag());
+		switch ((int)source.GetKind())
 		{
 		case 15:
 			// Conversions through Convert.ToByte throw on out-of-range values, while the plain

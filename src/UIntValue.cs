@@ -70,19 +70,19 @@ internal sealed class UIntValue : DataValue
     {
         UIntValue copy = new UIntValue();
         copy.SetValue(this.value);
-        // The copy receives the same value as this object's iyo, alongside the number.
-        copy.bej(this.iyo());
+        // The copy receives the same tag as this object, alongside the number.
+        copy.SetTag(this.GetTag());
         return copy;
     }
 
     public override DataValue CopyFrom(DataValue value)
     {
-        // The value from the source's iyo is applied before the type switch, so it is set even
+        // The source's tag is applied before the type switch, so it is set even
         // when the switch throws.
-        this.bej(value.iyo());
+        this.SetTag(value.GetTag());
         // Dispatches on the source's type tag, and each case casts to the class for that tag; a
         // tag paired with a different class throws InvalidCastException.
-        switch (value.bej())
+        switch (value.GetKind())
         {
             case 0x0f:
                 this.SetValue((uint)System.Convert.ToByte(((ByteValue)value).cut()));
