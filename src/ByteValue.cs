@@ -10,7 +10,7 @@ internal sealed class ByteValue : DataValue
         this.value = value;
     }
 
-    public bool cut()
+    public bool GetBool()
     {
         return value;
     }

@@ -10,7 +10,7 @@ internal sealed class ByteValue2 : DataValue
         this.value = value;
     }
 
-    public float dzh()
+    public float GetFloat()
     {
         return value;
     }

@@ -10,7 +10,7 @@ internal sealed class CharValue : DataValue
         this.value = value;
     }
 
-    public char ctj()
+    public char GetChar()
     {
         return value;
     }

@@ -10,7 +10,7 @@ internal sealed class DateValue : DataValue
         this.value = value;
     }
 
-    public System.Enum edp()
+    public System.Enum GetEnum()
     {
         return value;
     }

@@ -10,7 +10,7 @@ internal sealed class DoubleValue : DataValue
         this.value = value;
     }
 
-    public short bmf()
+    public short GetShort()
     {
         return value;
     }

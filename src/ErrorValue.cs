@@ -10,7 +10,7 @@ internal sealed class ErrorValue : DataValue
         this.value = value;
     }
 
-    public double bel()
+    public double GetDouble()
     {
         return value;
     }

@@ -88,13 +88,13 @@ internal sealed class Int32Value : DataValue
         switch (num)
         {
             case 15:
-                num2 = Convert.ToByte(((ByteValue)dt).cut());
+                num2 = Convert.ToByte(((ByteValue)dt).GetBool());
                 break;
             case 12:
                 num2 = ((ByteValue3)dt).GetValue();
                 break;
             case 26:
-                num2 = ((DoubleValue)dt).bmf();
+                num2 = ((DoubleValue)dt).GetShort();
                 break;
             case 1:
                 num2 = ((Int32Value)dt).GetInt();
@@ -106,25 +106,25 @@ internal sealed class Int32Value : DataValue
                 num2 = ((UInt16Value)dt).GetValue();
                 break;
             case 13:
-                num2 = Convert.ToInt32(((UInt32Value)dt).gjl());
+                num2 = Convert.ToInt32(((UInt32Value)dt).GetLong());
                 break;
             case 19:
-                num2 = Convert.ToInt32(((DateValue)dt).edp());
+                num2 = Convert.ToInt32(((DateValue)dt).GetEnum());
                 break;
             case 7:
-                num2 = Convert.ToInt32(((CharValue)dt).ctj());
+                num2 = Convert.ToInt32(((CharValue)dt).GetChar());
                 break;
             case 0:
-                num2 = (int)((IntPtrValue)dt).bji();
+                num2 = (int)((IntPtrValue)dt).GetIntPtr();
                 break;
             case 20:
                 num2 = (int)(uint)((NativeUIntValue)dt).GetValue();
                 break;
             case 22:
-                num2 = (int)((ByteValue2)dt).dzh();
+                num2 = (int)((ByteValue2)dt).GetFloat();
                 break;
             case 8:
-                num2 = (int)((ErrorValue)dt).bel();
+                num2 = (int)((ErrorValue)dt).GetDouble();
                 break;
             case 14:
                 num2 = (int)((ULongNode)dt).GetULong();

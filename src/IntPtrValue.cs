@@ -10,7 +10,7 @@ internal sealed class IntPtrValue : DataValue
         this.value = value;
     }
 
-    public System.IntPtr bji()
+    public System.IntPtr GetIntPtr()
     {
         return value;
     }

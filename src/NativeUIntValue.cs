@@ -71,22 +71,22 @@ internal sealed class NativeUIntValue : DataValue
                 SetValue((UIntPtr)((UIntValue)source).Value());
                 break;
             case 13:
-                SetValue((nuint)(ulong)((UInt32Value)source).gjl());
+                SetValue((nuint)(ulong)((UInt32Value)source).GetLong());
                 break;
             case 14:
                 SetValue((UIntPtr)((ULongNode)source).GetULong());
                 break;
             case 7:
-                SetValue((nuint)((CharValue)source).ctj());
+                SetValue((nuint)((CharValue)source).GetChar());
                 break;
             case 22:
-                SetValue((nuint)(ulong)((ByteValue2)source).dzh());
+                SetValue((nuint)(ulong)((ByteValue2)source).GetFloat());
                 break;
             case 19:
-                SetValue(new UIntPtr(System.Convert.ToUInt64(((DateValue)source).edp())));
+                SetValue(new UIntPtr(System.Convert.ToUInt64(((DateValue)source).GetEnum())));
                 break;
             case 8:
-                SetValue((nuint)(ulong)((ErrorValue)source).bel());
+                SetValue((nuint)(ulong)((ErrorValue)source).GetDouble());
                 break;
             // Type codes not listed here have no conversion and throw.
             default:

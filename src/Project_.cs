@@ -1195,34 +1195,34 @@ internal sealed class ByteValue3 : DataValue
 		case 15:
 			// Conversions through Convert.ToByte throw on out-of-range values, while the plain
 			// casts in the other cases keep only the low byte.
-			this.SetValue(Convert.ToByte(((ByteValue)source).cut()));
+			this.SetValue(Convert.ToByte(((ByteValue)source).GetBool()));
 			break;
 		case 12:
 			this.SetValue(((ByteValue3)source).GetValue());
 			break;
 		case 26:
-			this.SetValue((byte)((DoubleValue)source).bmf());
+			this.SetValue((byte)((DoubleValue)source).GetShort());
 			break;
 		case 1:
 			this.SetValue((byte)((Int32Value)source).GetInt());
 			break;
 		case 13:
-			this.SetValue((byte)((UInt32Value)source).gjl());
+			this.SetValue((byte)((UInt32Value)source).GetLong());
 			break;
 		case 17:
 			this.SetValue((byte)((SByteValue)source).GetSByteValue());
 			break;
 		case 19:
-			this.SetValue(Convert.ToByte((object)((DateValue)source).edp()));
+			this.SetValue(Convert.ToByte((object)((DateValue)source).GetEnum()));
 			break;
 		case 8:
-			this.SetValue((byte)((ErrorValue)source).bel());
+			this.SetValue((byte)((ErrorValue)source).GetDouble());
 			break;
 		case 22:
-			this.SetValue((byte)((ByteValue2)source).dzh());
+			this.SetValue((byte)((ByteValue2)source).GetFloat());
 			break;
 		case 0:
-			this.SetValue((byte)(int)((IntPtrValue)source).bji());
+			this.SetValue((byte)(int)((IntPtrValue)source).GetIntPtr());
 			break;
 		case 20:
 			this.SetValue((byte)(uint)((NativeUIntValue)source).GetValue());
@@ -1237,7 +1237,7 @@ internal sealed class ByteValue3 : DataValue
 			this.SetValue((byte)((ULongNode)source).GetULong());
 			break;
 		case 7:
-			this.SetValue(Convert.ToByte(((CharValue)source).ctj()));
+			this.SetValue(Convert.ToByte(((CharValue)source).GetChar()));
 			break;
 		default:
 			throw new ArgumentOutOfRangeException();

@@ -10,7 +10,7 @@ internal sealed class UInt32Value : DataValue
         this.value = value;
     }
 
-    public long gjl()
+    public long GetLong()
     {
         return value;
     }

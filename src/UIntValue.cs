@@ -85,7 +85,7 @@ internal sealed class UIntValue : DataValue
         switch (value.GetKind())
         {
             case 0x0f:
-                this.SetValue((uint)System.Convert.ToByte(((ByteValue)value).cut()));
+                this.SetValue((uint)System.Convert.ToByte(((ByteValue)value).GetBool()));
                 break;
 
             case 0x0c:
@@ -93,7 +93,7 @@ internal sealed class UIntValue : DataValue
                 break;
 
             case 0x1a:
-                this.SetValue((uint)((DoubleValue)value).bmf());
+                this.SetValue((uint)((DoubleValue)value).GetShort());
                 break;
 
             case 1:
@@ -113,7 +113,7 @@ internal sealed class UIntValue : DataValue
                 break;
 
             case 0x0d:
-                this.SetValue((uint)((UInt32Value)value).gjl());
+                this.SetValue((uint)((UInt32Value)value).GetLong());
                 break;
 
             case 14:
@@ -122,17 +122,17 @@ internal sealed class UIntValue : DataValue
 
             case 0x13:
                 // The date path uses Convert, so it throws where the cast cases would wrap.
-                this.SetValue(System.Convert.ToUInt32((object)((DateValue)value).edp()));
+                this.SetValue(System.Convert.ToUInt32((object)((DateValue)value).GetEnum()));
                 break;
 
             case 7:
-                this.SetValue(System.Convert.ToUInt32(((CharValue)value).ctj()));
+                this.SetValue(System.Convert.ToUInt32(((CharValue)value).GetChar()));
                 break;
 
             case 0:
                 // Goes through ToInt32 first, which throws for a 64-bit pointer value beyond the
                 // int range.
-                this.SetValue((uint)((IntPtrValue)value).bji().ToInt32());
+                this.SetValue((uint)((IntPtrValue)value).GetIntPtr().ToInt32());
                 break;
 
             case 20:
@@ -140,11 +140,11 @@ internal sealed class UIntValue : DataValue
                 break;
 
             case 0x16:
-                this.SetValue((uint)((ByteValue2)value).dzh());
+                this.SetValue((uint)((ByteValue2)value).GetFloat());
                 break;
 
             case 8:
-                this.SetValue((uint)((ErrorValue)value).bel());
+                this.SetValue((uint)((ErrorValue)value).GetDouble());
                 break;
 
             default:
