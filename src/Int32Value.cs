@@ -35,36 +35,36 @@ internal sealed class Int32Value : DataValue
     [System.Runtime.CompilerServices.SpecialName]
     public override void SetValue(object value)
     {
-        int num;
+        int converted;
         switch (value)
         {
-            case ushort num2:
+            case ushort ushortValue:
                 // Wider and floating inputs are cast unchecked, so out-of-range values wrap or
                 // truncate instead of throwing.
-                num = num2;
+                converted = ushortValue;
                 break;
-            case uint num3:
-                num = (int)num3;
+            case uint uintValue:
+                converted = (int)uintValue;
                 break;
-            case long num4:
-                num = (int)num4;
+            case long longValue:
+                converted = (int)longValue;
                 break;
-            case ulong num5:
-                num = (int)num5;
+            case ulong ulongValue:
+                converted = (int)ulongValue;
                 break;
-            case float num6:
-                num = (int)num6;
+            case float floatValue:
+                converted = (int)floatValue;
                 break;
-            case double num7:
-                num = (int)num7;
+            case double doubleValue:
+                converted = (int)doubleValue;
                 break;
             default:
                 // Other types go through Convert, which throws on overflow or unsupported types.
-                num = Convert.ToInt32(value);
+                converted = Convert.ToInt32(value);
                 break;
         }
 
-        SetInt(num);
+        SetInt(converted);
     }
 
     public override DataValue Duplicate()
@@ -81,63 +81,62 @@ internal sealed class Int32Value : DataValue
         // The tag is taken before the kind switch, so it changes even when an unsupported
         // kind then throws.
         SetTag(dt.GetTag());
-        int num = dt.GetKind();
-        int num2;
+        int converted;
         // Dispatch is by the source's numeric kind code; the cast must match that code or it
         // throws.
-        switch (num)
+        switch (dt.GetKind())
         {
             case 15:
-                num2 = Convert.ToByte(((ByteValue)dt).GetBool());
+                converted = Convert.ToByte(((ByteValue)dt).GetBool());
                 break;
             case 12:
-                num2 = ((ByteValue3)dt).GetValue();
+                converted = ((ByteValue3)dt).GetValue();
                 break;
             case 26:
-                num2 = ((DoubleValue)dt).GetShort();
+                converted = ((DoubleValue)dt).GetShort();
                 break;
             case 1:
-                num2 = ((Int32Value)dt).GetInt();
+                converted = ((Int32Value)dt).GetInt();
                 break;
             case 17:
-                num2 = ((SByteValue)dt).GetSByteValue();
+                converted = ((SByteValue)dt).GetSByteValue();
                 break;
             case 16:
-                num2 = ((UInt16Value)dt).GetValue();
+                converted = ((UInt16Value)dt).GetValue();
                 break;
             case 13:
-                num2 = Convert.ToInt32(((UInt32Value)dt).GetLong());
+                converted = Convert.ToInt32(((UInt32Value)dt).GetLong());
                 break;
             case 19:
-                num2 = Convert.ToInt32(((DateValue)dt).GetEnum());
+                converted = Convert.ToInt32(((DateValue)dt).GetEnum());
                 break;
             case 7:
-                num2 = Convert.ToInt32(((CharValue)dt).GetChar());
+                converted = Convert.ToInt32(((CharValue)dt).GetChar());
                 break;
             case 0:
-                num2 = (int)((IntPtrValue)dt).GetIntPtr();
+                converted = (int)((IntPtrValue)dt).GetIntPtr();
                 break;
             case 20:
-                num2 = (int)(uint)((NativeUIntValue)dt).GetValue();
+                converted = (int)(uint)((NativeUIntValue)dt).GetValue();
                 break;
             case 22:
-                num2 = (int)((ByteValue2)dt).GetFloat();
+                converted = (int)((ByteValue2)dt).GetFloat();
                 break;
             case 8:
-                num2 = (int)((ErrorValue)dt).GetDouble();
+                converted = (int)((ErrorValue)dt).GetDouble();
                 break;
             case 14:
-                num2 = (int)((ULongNode)dt).GetULong();
+                converted = (int)((ULongNode)dt).GetULong();
                 break;
             case 3:
-                num2 = (int)((UIntValue)dt).Value();
+                converted = (int)((UIntValue)dt).Value();
                 break;
             default:
                 // Any kind not listed is rejected.
                 throw new ArgumentOutOfRangeException();
         }
 
-        SetInt(num2);
+        SetInt(converted);
         return this;
     }
 }

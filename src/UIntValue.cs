@@ -122,7 +122,7 @@ internal sealed class UIntValue : DataValue
 
             case 0x13:
                 // The date path uses Convert, so it throws where the cast cases would wrap.
-                this.SetValue(System.Convert.ToUInt32((object)((DateValue)value).GetEnum()));
+                this.SetValue(System.Convert.ToUInt32(((DateValue)value).GetEnum()));
                 break;
 
             case 7:
