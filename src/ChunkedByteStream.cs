@@ -2,8 +2,8 @@ using System;
 using System.IO;
 
 /// <summary>
-/// ByteSource over a byte array in memory. StreamBinaryReader reads it in place: jgk() is the
-/// current offset into giz(), jgi(n) consumes up to n bytes and gjb() reads an Int32.
+/// ByteSource over a byte array in memory. StreamBinaryReader reads it in place: GetOffset() is the
+/// current offset into GetBuffer(), Skip(n) consumes up to n bytes and ReadInt32() reads an Int32.
 /// </summary>
 internal sealed class ChunkedByteStream : ByteSource
 {
@@ -29,7 +29,7 @@ internal sealed class ChunkedByteStream : ByteSource
         this.isOpen = false;
     }
 
-    public override int __n72b36255c6556dc506222944()
+    public override int ReadByte()
     {
         if (this.position >= this.buffer.Length)
         {
@@ -38,35 +38,35 @@ internal sealed class ChunkedByteStream : ByteSource
         return this.buffer[this.position++];
     }
 
-    public override void __n72b36255c6556dc506222944(long position)
+    public override void SetPosition(long position)
     {
         this.position = (int)position;
     }
 
-    public override long __n72b36255c6556dc506222944(long offset, int origin)
+    public override long Seek(long offset, int origin)
     {
         this.position += (int)offset;
         return this.position;
     }
 
-    public override int __n72b36255c6556dc506222944(byte[] target, int offset, int count)
+    public override int Read(byte[] target, int offset, int count)
     {
-        int taken = this.jgi(count);
+        int taken = this.Skip(count);
         Buffer.BlockCopy(this.buffer, this.position - taken, target, offset, taken);
         return taken;
     }
 
-    public override bool __n9a205fefe559ceeb98371cc7()
+    public override bool CanSeek()
     {
         return this.isOpen;
     }
 
-    public override long __n50803c11f3c1e754ed2d0e39()
+    public override long GetPosition()
     {
         return this.position;
     }
 
-    public int jgk()
+    public int GetOffset()
     {
         return this.position;
     }
@@ -74,14 +74,14 @@ internal sealed class ChunkedByteStream : ByteSource
     /// <summary>
     /// Moves past up to count bytes and returns how many it moved, 0 at the end.
     /// </summary>
-    public int jgi(int count)
+    public int Skip(int count)
     {
         int taken = Math.Max(0, Math.Min(count, this.buffer.Length - this.position));
         this.position += taken;
         return taken;
     }
 
-    public byte[] giz()
+    public byte[] GetBuffer()
     {
         return this.buffer;
     }
@@ -90,7 +90,7 @@ internal sealed class ChunkedByteStream : ByteSource
     /// Reads four bytes in the order StreamBinaryReader.ReadInt32 uses for other sources ([0]
     /// lowest, then [2], [1], [3] highest), so both paths give the same number.
     /// </summary>
-    public int gjb()
+    public int ReadInt32()
     {
         if (this.buffer.Length - this.position < 4)
         {

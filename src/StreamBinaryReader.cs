@@ -113,13 +113,13 @@ internal sealed class StreamBinaryReader : IDisposable
     public int PeekChar()
     {
         EnsureOpen();
-        if (!stream.__n9a205fefe559ceeb98371cc7())
+        if (!stream.CanSeek())
         {
             return -1;
         }
-        long position = stream.__n50803c11f3c1e754ed2d0e39();
+        long position = stream.GetPosition();
         int next = Read();
-        stream.__n72b36255c6556dc506222944(position);
+        stream.SetPosition(position);
         return next;
     }
 
@@ -138,7 +138,7 @@ internal sealed class StreamBinaryReader : IDisposable
     public byte ReadByte()
     {
         EnsureOpen();
-        int value = stream.__n72b36255c6556dc506222944();
+        int value = stream.ReadByte();
         if (value == -1)
         {
             throw new Exception();
@@ -205,7 +205,7 @@ internal sealed class StreamBinaryReader : IDisposable
         do
         {
             int chunkSize = length - position > 128 ? 128 : (length - position);
-            int bytesRead = stream.__n72b36255c6556dc506222944(byteBuffer, 0, chunkSize);
+            int bytesRead = stream.Read(byteBuffer, 0, chunkSize);
             if (bytesRead == 0)
             {
                 throw new Exception();
@@ -272,17 +272,17 @@ internal sealed class StreamBinaryReader : IDisposable
             if (isChunkedStream)
             {
                 ChunkedByteStream chunked = (ChunkedByteStream)stream;
-                int offset = chunked.jgk();
-                bytesToRead = chunked.jgi(bytesToRead);
+                int offset = chunked.GetOffset();
+                bytesToRead = chunked.Skip(bytesToRead);
                 if (bytesToRead == 0)
                 {
                     return count - remaining;
                 }
-                charsRead = decoder.GetChars(chunked.giz(), offset, bytesToRead, target, index);
+                charsRead = decoder.GetChars(chunked.GetBuffer(), offset, bytesToRead, target, index);
             }
             else
             {
-                bytesToRead = stream.__n72b36255c6556dc506222944(byteBuffer, 0, bytesToRead);
+                bytesToRead = stream.Read(byteBuffer, 0, bytesToRead);
                 if (bytesToRead == 0)
                 {
                     return count - remaining;
@@ -304,16 +304,16 @@ internal sealed class StreamBinaryReader : IDisposable
         int charsRead = 0;
         int byteCount = 0;
         long position = 0L;
-        if (stream.__n9a205fefe559ceeb98371cc7())
+        if (stream.CanSeek())
         {
-            position = stream.__n50803c11f3c1e754ed2d0e39();
+            position = stream.GetPosition();
         }
         byteBuffer = byteBuffer ?? new byte[128];
         singleChar = singleChar ?? new char[1];
         while (charsRead == 0)
         {
             byteCount = isTwoBytesPerChar ? 2 : 1;
-            int nextByte = stream.__n72b36255c6556dc506222944();
+            int nextByte = stream.ReadByte();
             byteBuffer[0] = (byte)nextByte;
             if (nextByte == -1)
             {
@@ -321,7 +321,7 @@ internal sealed class StreamBinaryReader : IDisposable
             }
             if (byteCount == 2)
             {
-                nextByte = stream.__n72b36255c6556dc506222944();
+                nextByte = stream.ReadByte();
                 byteBuffer[1] = (byte)nextByte;
                 if (nextByte == -1)
                 {
@@ -338,11 +338,11 @@ internal sealed class StreamBinaryReader : IDisposable
             }
             catch
             {
-                if (stream.__n9a205fefe559ceeb98371cc7())
+                if (stream.CanSeek())
                 {
                     // If decoding fails on a seekable stream, the position is moved back to where
                     // this call started.
-                    stream.__n72b36255c6556dc506222944(position - stream.__n50803c11f3c1e754ed2d0e39(), 1);
+                    stream.Seek(position - stream.GetPosition(), 1);
                 }
                 throw;
             }
@@ -388,7 +388,7 @@ internal sealed class StreamBinaryReader : IDisposable
             throw new ArgumentException();
         }
         EnsureOpen();
-        return stream.__n72b36255c6556dc506222944(target, index, count);
+        return stream.Read(target, index, count);
     }
 
     private void EnsureOpen()
@@ -414,7 +414,7 @@ internal sealed class StreamBinaryReader : IDisposable
         int totalRead = 0;
         do
         {
-            int bytesRead = stream.__n72b36255c6556dc506222944(result, totalRead, count);
+            int bytesRead = stream.Read(result, totalRead, count);
             if (bytesRead == 0)
             {
                 break;
@@ -442,7 +442,7 @@ internal sealed class StreamBinaryReader : IDisposable
         int bytesRead = 0;
         if (count == 1)
         {
-            bytesRead = stream.__n72b36255c6556dc506222944();
+            bytesRead = stream.ReadByte();
             if (bytesRead == -1)
             {
                 throw new Exception();
@@ -452,7 +452,7 @@ internal sealed class StreamBinaryReader : IDisposable
         }
         do
         {
-            bytesRead = stream.__n72b36255c6556dc506222944(buffer, offset, count - offset);
+            bytesRead = stream.Read(buffer, offset, count - offset);
             if (bytesRead == 0)
             {
                 throw new Exception();
@@ -489,7 +489,7 @@ internal sealed class StreamBinaryReader : IDisposable
     {
         if (isChunkedStream)
         {
-            return ((ChunkedByteStream)stream).gjb();
+            return ((ChunkedByteStream)stream).ReadInt32();
         }
         FillBuffer(4);
         // Byte order is [0] lowest, then [2], [1], and [3] highest. The chunked stream path uses
