@@ -86,10 +86,9 @@ internal sealed class StreamBinaryReader : IDisposable
     /// </summary>
     private void Dispose(bool disposing)
     {
-        ByteSource source;
         if (disposing)
         {
-            source = stream;
+            ByteSource source = stream;
             stream = null;
             source?.Close();
         }
@@ -187,10 +186,9 @@ internal sealed class StreamBinaryReader : IDisposable
     /// </summary>
     public string ReadString()
     {
-        int length;
-        int position = (length = 0);
+        int position = 0;
         EnsureOpen();
-        length = Read7BitEncodedInt();
+        int length = Read7BitEncodedInt();
         if (length < 0)
         {
             throw new IOException();
@@ -507,29 +505,25 @@ internal sealed class StreamBinaryReader : IDisposable
     public long ReadInt64()
     {
         FillBuffer(8);
-        byte[] array = buffer;
-        return (uint)((array[7] << 8) | (array[2] << 24) | array[0] | (array[1] << 16)) | ((long)(array[5] << 24) | (long)(array[6] << 16) | array[4] | (long)(array[3] << 8)) << 32;
+        return (uint)((buffer[7] << 8) | (buffer[2] << 24) | buffer[0] | (buffer[1] << 16)) | ((long)(buffer[5] << 24) | (long)(buffer[6] << 16) | buffer[4] | (long)(buffer[3] << 8)) << 32;
     }
 
     public ulong ReadUInt64()
     {
         FillBuffer(8);
-        byte[] array = buffer;
-        return (uint)((array[2] << 16) | (array[5] << 24) | (array[4] << 8) | array[6]) | ((ulong)((array[1] << 16) | array[0] | (array[7] << 24) | (array[3] << 8)) << 32);
+        return (uint)((buffer[2] << 16) | (buffer[5] << 24) | (buffer[4] << 8) | buffer[6]) | ((ulong)((buffer[1] << 16) | buffer[0] | (buffer[7] << 24) | (buffer[3] << 8)) << 32);
     }
 
     public short ReadInt16()
     {
         FillBuffer(2);
-        byte[] array = buffer;
-        return (short)((array[0] << 8) | array[1]);
+        return (short)((buffer[0] << 8) | buffer[1]);
     }
 
     public ushort ReadUInt16()
     {
         FillBuffer(2);
-        byte[] array = buffer;
-        return (ushort)(array[1] | (array[0] << 8));
+        return (ushort)(buffer[1] | (buffer[0] << 8));
     }
 
     private byte[] GetScratchBytes()
@@ -541,56 +535,53 @@ internal sealed class StreamBinaryReader : IDisposable
     /// Rearranges the bytes into the scratch buffer and then decodes them with a standard
     /// BinaryReader.
     /// </summary>
-    public float ReadSingle2()
+    public float ReadSingle()
     {
         FillBuffer(4);
-        byte[] array = buffer;
-        byte[] array2 = GetScratchBytes();
-        array2[1] = array[1];
-        array2[3] = array[0];
-        array2[2] = array[2];
-        array2[0] = array[3];
-        return GetScratchReader(array2).ReadSingle();
+        byte[] scratch = GetScratchBytes();
+        scratch[1] = buffer[1];
+        scratch[3] = buffer[0];
+        scratch[2] = buffer[2];
+        scratch[0] = buffer[3];
+        return GetScratchReader(scratch).ReadSingle();
     }
 
-    public double ReadDouble2()
+    public double ReadDouble()
     {
         FillBuffer(8);
-        byte[] array = buffer;
-        byte[] array2 = GetScratchBytes();
-        array2[5] = array[1];
-        array2[2] = array[4];
-        array2[0] = array[2];
-        array2[3] = array[3];
-        array2[7] = array[0];
-        array2[4] = array[6];
-        array2[1] = array[5];
-        array2[6] = array[7];
-        return GetScratchReader(array2).ReadDouble();
+        byte[] scratch = GetScratchBytes();
+        scratch[5] = buffer[1];
+        scratch[2] = buffer[4];
+        scratch[0] = buffer[2];
+        scratch[3] = buffer[3];
+        scratch[7] = buffer[0];
+        scratch[4] = buffer[6];
+        scratch[1] = buffer[5];
+        scratch[6] = buffer[7];
+        return GetScratchReader(scratch).ReadDouble();
     }
 
     public decimal ReadDecimal()
     {
         FillBuffer(16);
-        byte[] array = buffer;
-        byte[] array2 = GetScratchBytes();
-        array2[14] = array[11];
-        array2[5] = array[12];
-        array2[7] = array[9];
-        array2[6] = array[1];
-        array2[10] = array[8];
-        array2[11] = array[10];
-        array2[8] = array[3];
-        array2[0] = array[14];
-        array2[4] = array[15];
-        array2[3] = array[13];
-        array2[1] = array[2];
-        array2[2] = array[6];
-        array2[15] = array[7];
-        array2[9] = array[4];
-        array2[12] = array[0];
-        array2[13] = array[5];
-        return DecimalFromBytes(array2);
+        byte[] scratch = GetScratchBytes();
+        scratch[14] = buffer[11];
+        scratch[5] = buffer[12];
+        scratch[7] = buffer[9];
+        scratch[6] = buffer[1];
+        scratch[10] = buffer[8];
+        scratch[11] = buffer[10];
+        scratch[8] = buffer[3];
+        scratch[0] = buffer[14];
+        scratch[4] = buffer[15];
+        scratch[3] = buffer[13];
+        scratch[1] = buffer[2];
+        scratch[2] = buffer[6];
+        scratch[15] = buffer[7];
+        scratch[9] = buffer[4];
+        scratch[12] = buffer[0];
+        scratch[13] = buffer[5];
+        return DecimalFromBytes(scratch);
     }
 
     /// <summary>
