@@ -829,7 +829,7 @@ internal sealed class ServiceMessage
 	}
 
 	[JsonProperty("conflict")]
-	public ca Conflict
+	public ModuleConflict Conflict
 	{
 		get
 		{
@@ -884,7 +884,7 @@ internal sealed class ServiceMessage
 		};
 	}
 
-	public static ServiceMessage CreateConflict(ca conflict, string moduleName, string requestId)
+	public static ServiceMessage CreateConflict(ModuleConflict conflict, string moduleName, string requestId)
 	{
 		return new ServiceMessage
 		{
@@ -925,7 +925,7 @@ internal sealed class ServiceMessage
 
 	private DateTime timestamp;
 
-	private ca conflict;
+	private ModuleConflict conflict;
 
 	private string type = RuntimeProbe.zc(720625456);
 }
