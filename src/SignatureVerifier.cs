@@ -7,14 +7,14 @@ internal sealed class ValueHolder
 {
     private byte byteValue;
     private int intValue;
-    private ValueBase ieValue;
+    private ValueBase innerValue;
 
     public byte GetByteValue() => byteValue;
     public void SetByteValue(byte value) { byteValue = value; }
     public int GetIntValue() => intValue;
     public void SetIntValue(int value) { intValue = value; }
-    public ValueBase GetIeValue() => ieValue;
-    public void SetIeValue(ValueBase value) { ieValue = value; }
+    public ValueBase GetInnerValue() => innerValue;
+    public void SetInnerValue(ValueBase value) { innerValue = value; }
 }
 internal sealed class IntPairValue : ValueBase
 {
@@ -36,7 +36,7 @@ internal sealed class IntPairValue : ValueBase
 }
 internal abstract class TypedNode : OpaqueDataValue {
     private Type targetType;
-    public TypedNode(int count) : base(count) { }
+    public TypedNode(int typeCode) : base(typeCode) { }
     public Type GetTargetType() => targetType;
     public void SetTargetType(Type value) { targetType = value; }
     public abstract override object GetValue();
